@@ -154,7 +154,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("The TPM start up failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    _logger.LogMessage("The TPM start up failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -166,7 +166,7 @@ namespace TpmUtils
                 status = ContinueSelfTest();
                 if (0 != status)
                 {
-                    _logger.LogMessage("The TPM continue self test failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    _logger.LogMessage("The TPM continue self test failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
 
@@ -1910,7 +1910,7 @@ namespace TpmUtils
             // owner.
             if (!GetOwner)
             {
-                TpmUtils._logger.LogMessage("Sorry can't reset lock value, there is no owner!", Message.Severity.High);
+                TpmUtils._logger.LogMessage("Sorry can't reset lock value, there is no owner!", Message.Severity.Error);
                 return TPM_FAIL;
             }
 
@@ -2254,7 +2254,7 @@ namespace TpmUtils
                 status = TPMEnable();
                 if (status != TPM_SUCCESS)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Enable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Enable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2264,7 +2264,7 @@ namespace TpmUtils
                 status = TPMActivated();
                 if (status != TPM_SUCCESS)
                 {
-                    TpmUtils._logger.LogMessage("the TPM activated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM activated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2284,7 +2284,7 @@ namespace TpmUtils
                 // TPM_OWNER_SET counts as success here, since an owner is what S1 needs.
                 if (TPM_SUCCESS != status && TPM_RC.TPM_OWNER_SET != status)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Take Ownership, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Take Ownership, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2319,7 +2319,7 @@ namespace TpmUtils
                 status = TPMTakeOwnership();
                 if (TPM_SUCCESS != status)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Take Ownership, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Take Ownership, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2332,7 +2332,7 @@ namespace TpmUtils
                 status = TPMActivated();
                 if (status != TPM_SUCCESS)
                 {
-                    TpmUtils._logger.LogMessage("the TPM activated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM activated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2354,7 +2354,7 @@ namespace TpmUtils
                 status = TPMDisable();
                 if (status != TPM_SUCCESS && status != TPM_RC.TPM_DISABLED)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Disable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Disable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2384,7 +2384,7 @@ namespace TpmUtils
                 status = TPMTakeOwnership();
                 if (TPM_SUCCESS != status)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Take Ownership, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Take Ownership, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2395,7 +2395,7 @@ namespace TpmUtils
                 status = TPMEnable();
                 if (status != TPM_SUCCESS)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Enable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Enable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2410,7 +2410,7 @@ namespace TpmUtils
                 status = TpmUtils._tpmAdmin.SetTempDeactivated();
                 if (status != TPM_SUCCESS && status != TPM_RC.TPM_DEACTIVATED)
                 {
-                    TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2447,7 +2447,7 @@ namespace TpmUtils
                 status = TPMTakeOwnership();
                 if (TPM_SUCCESS != status)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Take Ownership, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Take Ownership, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2466,7 +2466,7 @@ namespace TpmUtils
                 status = TpmUtils._tpmAdmin.SetTempDeactivated();
                 if (status != TPM_SUCCESS && status != TPM_RC.TPM_DEACTIVATED)
                 {
-                    TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2484,7 +2484,7 @@ namespace TpmUtils
                 status = TPMDisable();
                 if (status != TPM_SUCCESS && status != TPM_RC.TPM_DISABLED)
                 {
-                    TpmUtils._logger.LogMessage("the TPM disable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM disable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2528,12 +2528,12 @@ namespace TpmUtils
                         status = ForceClear();
                         if (status != TPM_SUCCESS)
                         {
-                            _logger.LogMessage("the TPM Clear failed", Message.Severity.High);
+                            _logger.LogMessage("the TPM Clear failed", Message.Severity.Error);
                         }
                     }
                     else
                     {
-                        _logger.LogMessage("the TPM Clear failed", Message.Severity.High);
+                        _logger.LogMessage("the TPM Clear failed", Message.Severity.Error);
                         return status;
                     }
                 }
@@ -2546,7 +2546,7 @@ namespace TpmUtils
                 status = TPMEnable();
                 if (status != TPM_SUCCESS)
                 {
-                    TpmUtils._logger.LogMessage("the TPM enable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM enable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2556,7 +2556,7 @@ namespace TpmUtils
                 status = TPMActivated();
                 if (status != TPM_SUCCESS)
                 {
-                    TpmUtils._logger.LogMessage("the TPM activated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM activated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2607,12 +2607,12 @@ namespace TpmUtils
                         status = ForceClear();
                         if (status != TPM_SUCCESS)
                         {
-                            _logger.LogMessage("the TPM Clear failed", Message.Severity.High);
+                            _logger.LogMessage("the TPM Clear failed", Message.Severity.Error);
                         }
                     }
                     else
                     {
-                        _logger.LogMessage("the TPM Clear failed", Message.Severity.High);
+                        _logger.LogMessage("the TPM Clear failed", Message.Severity.Error);
                         return status;
                     }
                 }
@@ -2625,7 +2625,7 @@ namespace TpmUtils
                 status = TPMActivated();
                 if (status != TPM_SUCCESS)
                 {
-                    TpmUtils._logger.LogMessage("the TPM activated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM activated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2645,7 +2645,7 @@ namespace TpmUtils
                 status = TPMDisable();
                 if (status != TPM_SUCCESS && status != TPM_RC.TPM_DISABLED)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Disabled, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Disabled, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2684,12 +2684,12 @@ namespace TpmUtils
                         status = ForceClear();
                         if (status != TPM_SUCCESS)
                         {
-                            _logger.LogMessage("the TPM Clear failed", Message.Severity.High);
+                            _logger.LogMessage("the TPM Clear failed", Message.Severity.Error);
                         }
                     }
                     else
                     {
-                        _logger.LogMessage("the TPM Clear failed", Message.Severity.High);
+                        _logger.LogMessage("the TPM Clear failed", Message.Severity.Error);
                         return status;
                     }
                 }
@@ -2700,7 +2700,7 @@ namespace TpmUtils
                 status = TPMEnable();
                 if (status != TPM_SUCCESS)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Enable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Enable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2717,7 +2717,7 @@ namespace TpmUtils
                 status = TpmUtils._tpmAdmin.SetTempDeactivated();
                 if (status != TPM_SUCCESS && status != TPM_RC.TPM_DEACTIVATED)
                 {
-                    TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2764,12 +2764,12 @@ namespace TpmUtils
                         status = ForceClear();
                         if (status != TPM_SUCCESS)
                         {
-                            _logger.LogMessage("the TPM Clear failed", Message.Severity.High);
+                            _logger.LogMessage("the TPM Clear failed", Message.Severity.Error);
                         }
                     }
                     else
                     {
-                        _logger.LogMessage("the TPM Clear failed", Message.Severity.High);
+                        _logger.LogMessage("the TPM Clear failed", Message.Severity.Error);
                         return status;
                     }
                 }
@@ -2789,7 +2789,7 @@ namespace TpmUtils
                 status = SetTempDeactivated();
                 if (status != TPM_SUCCESS && status != TPM_RC.TPM_DEACTIVATED)
                 {
-                    TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -2805,7 +2805,7 @@ namespace TpmUtils
                 status = TPMDisable();
                 if (status != TPM_SUCCESS && status != TPM_RC.TPM_DISABLED)
                 {
-                    TpmUtils._logger.LogMessage("the TPM Disable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.High);
+                    TpmUtils._logger.LogMessage("the TPM Disable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
                 }
             }
@@ -3449,7 +3449,7 @@ namespace TpmUtils
                 // Otherwise null is returned without querying.
                 if (pFlags.DisableFullDALogicInfo == (byte)0x00)
                 {
-                    TpmUtils._logger.LogMessage("TPM_PERMANENT_FLAGS->DisableFullDALogicInfo == false , use GetDAInfo", Message.Severity.High);
+                    TpmUtils._logger.LogMessage("TPM_PERMANENT_FLAGS->DisableFullDALogicInfo == false , use GetDAInfo", Message.Severity.Error);
                     return null;
                 }
 
@@ -3475,7 +3475,7 @@ namespace TpmUtils
                     GetTPM_PERMANENT_FLAGS(out pFlags);
                     if (pFlags.DisableFullDALogicInfo == (byte)0x01)
                     {
-                        TpmUtils._logger.LogMessage("TPM_PERMANENT_FLAGS->DisableFullDALogicInfo == true , use GetDAInfoLimited", Message.Severity.High);
+                        TpmUtils._logger.LogMessage("TPM_PERMANENT_FLAGS->DisableFullDALogicInfo == true , use GetDAInfoLimited", Message.Severity.Error);
                         return null;
                     }
                 }

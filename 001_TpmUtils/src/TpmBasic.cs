@@ -171,17 +171,17 @@ namespace TpmUtils
         /// <returns></returns>
         public static uint DelegationBasicFunctionality()
         {
-            _logger.LogMessage("Starting Delegation Basic Functionality Test", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Starting Delegation Basic Functionality Test", Message.Severity.Informational);
 
             //TPM_Delegate_Table
-            _logger.LogMessage("Invalidate all families", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Invalidate all families", Message.Severity.Informational);
             // Start from an empty family table so the later row-count check compares only against
             // the families created in this run.
             _tpmSession.FlushAllTpmFamilies();
 
             // TPM_Delegate_Manage - First call with OwnerAuth
             // Create a family
-            _logger.LogMessage("Create new family", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create new family", Message.Severity.Informational);
             uint labelIndex;
             // Each owner-authorised delegate command uses up its OSAP session, so a new one is
             // created before every call.
@@ -194,12 +194,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create new family - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create new family - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // Enable the family
-            _logger.LogMessage("Enable the created family", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Enable the created family", Message.Severity.Informational);
             ownerAuth = _tpmSession.CreateOSAPOwner();
             _status = _tpmSession.Delegate_Manage_EnableFamily(labelIndex, true,ownerAuth);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
@@ -208,13 +208,13 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to enable the created family - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to enable the created family - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_Delegate_CreatKeyDelegation
             //Create a new key for the Key delegation
-            _logger.LogMessage("Create a new storage key", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create a new storage key", Message.Severity.Informational);
             TPM_KEY key = new TPM_KEY();
             _status = _tpmStorage.CreateWrapKey(key);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
@@ -223,7 +223,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             // Load the new Key in the TPM 
@@ -234,12 +234,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             
             // Build TPM_DELEGATE_PUBLIC for key
-            _logger.LogMessage("Create key delegation",Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create key delegation",Message.Severity.Informational);
 
             TPM_DELEGATE_PUBLIC keyDelegatePub = new TPM_DELEGATE_PUBLIC();
             byte[] keyDelegationAuth = new byte[20];
@@ -265,12 +265,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create key delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create key delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_Delegate_CreatOwnerDelegation
-            _logger.LogMessage("Create owner delegation", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create owner delegation", Message.Severity.Informational);
 
             // Permission bit placed in Per1 of the owner delegation; the table check further down
             // expects this same value to come back.
@@ -297,12 +297,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_Delegate_LoadOwnerDelegation
-            _logger.LogMessage("Load owner delegation", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Load owner delegation", Message.Severity.Informational);
 
             // Delegate User 1 loads the Owner delegation
             uint index = 0;
@@ -316,12 +316,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_Delegate_ReadTable
-            _logger.LogMessage("Read (Family and Delegation) Table", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Read (Family and Delegation) Table", Message.Severity.Informational);
 
             TPM_FAMILY_TABLE famTable;
             List<uint> delTable;
@@ -334,7 +334,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to read Family and Delegation tables - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to read Family and Delegation tables - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -344,7 +344,7 @@ namespace TpmUtils
             {
                 _logger.LogMessage("Family table size is not accurate" + Common.NEW_LINE +
                     "Expected Size : " + _tpmSession.FamilyTable.Count + Common.NEW_LINE +
-                    "Reorted Size by TPM_Delegate_ReadTable : " + (famTable == null ? 0 : famTable.FamilyTableRow.Length),Message.Severity.ERROR);
+                    "Reorted Size by TPM_Delegate_ReadTable : " + (famTable == null ? 0 : famTable.FamilyTableRow.Length),Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -363,7 +363,7 @@ namespace TpmUtils
             if (!found || famTable.FamilyTableRow[rowIndex].FamilyVerificationCount != 0x00000001 || 
                 famTable.FamilyTableRow[rowIndex].Flags != 0x00000001)
             {
-                _logger.LogMessage("Family table information is not accurate", Message.Severity.ERROR);
+                _logger.LogMessage("Family table information is not accurate", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             _logger.LogMessage("Family table information and size are accurate");
@@ -373,14 +373,14 @@ namespace TpmUtils
                 pubTable[(int)index].Permissions.Per1 != perms || pubTable[(int)index].Permissions.Per2 != 0 || 
                 pubTable[(int)index].FamilyID != labelIndex || pubTable[(int)index].VerificationCount != famTable.FamilyTableRow[0].FamilyVerificationCount)
             {
-                _logger.LogMessage("Delegation table size and information are not accurate", Message.Severity.ERROR);
+                _logger.LogMessage("Delegation table size and information are not accurate", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             _logger.LogMessage("Delegation table information and size are accurate");
 
 
             // TPM_Delegate_SetOwnerPointer
-            _logger.LogMessage("Set Owner Pointer", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Set Owner Pointer", Message.Severity.Informational);
 
             _status = _tpmSession.SetOwnerPointer(index);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
@@ -389,12 +389,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to set owner pointer - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to set owner pointer - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // Create a Family using the owner delegate
-            _logger.LogMessage("Create new Family with delegation owner", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create new Family with delegation owner", Message.Severity.Informational);
             ownerAuth = _tpmSession.CreateOSAPOwner();
             // This runs while the owner pointer is set, so the command goes through the owner
             // delegation in row 0 and not through the real owner auth.
@@ -405,11 +405,11 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create new family using the owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create new family using the owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
-            _logger.LogMessage("Set Owner Pointer again (because creating new family reset it)", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Set Owner Pointer again (because creating new family reset it)", Message.Severity.Informational);
             // Per the step's log, creating a family reset the owner pointer, so it is set again
             // before the next negative test.
             _status = _tpmSession.SetOwnerPointer(index);
@@ -419,12 +419,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to set owner pointer - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to set owner pointer - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_Delegate_LoadOwnerDelegation with invalid Blob - have to fail
-            _logger.LogMessage("Try to send TPM_Delegate_LoadOwnerDelegation with invalid owner delegation", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Try to send TPM_Delegate_LoadOwnerDelegation with invalid owner delegation", Message.Severity.Informational);
 
             ownerAuth = _tpmSession.CreateOSAPOwner();
             // Expected to fail while the owner pointer is active; success here is counted as a
@@ -432,15 +432,15 @@ namespace TpmUtils
             _status = _tpmSession.Delegate_LoadOwnerDelegation(1, ownerBlob, ownerAuth);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("Owner delegation is loaded",Message.Severity.ERROR);
+                _logger.LogMessage("Owner delegation is loaded",Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             else
             {
-                _logger.LogMessage("Failed to load owner delegation as expected - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.INFORMATIONAL);
+                _logger.LogMessage("Failed to load owner delegation as expected - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Informational);
             }
 
-            _logger.LogMessage("Reset Owner Pointer", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Reset Owner Pointer", Message.Severity.Informational);
             // With no argument the pointer is cleared, so the next load goes back to real owner
             // auth.
             _status = _tpmSession.SetOwnerPointer();
@@ -450,11 +450,11 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to reset owner pointer - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to reset owner pointer - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
-            _logger.LogMessage("Try to send TPM_Delegate_LoadOwnerDelegation", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Try to send TPM_Delegate_LoadOwnerDelegation", Message.Severity.Informational);
 
             ownerAuth = _tpmSession.CreateOSAPOwner();
             // The same blob into row 1 must now succeed, because owner auth is back in use.
@@ -465,12 +465,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_Delegate_UpdateVerification & TPM_Delegate_VerifyDelegation
-            _logger.LogMessage("UpdateVerification & VerifyDelegation", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("UpdateVerification & VerifyDelegation", Message.Severity.Informational);
 
             // Create an owner delegation blob
             _status = _tpmSession.Delegate_CreateOwnerDelegation(true, ownerDelegatePub, secretAuth, out ownerVerificationCount, out ownerBlob);
@@ -480,7 +480,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -496,7 +496,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create owner delegation - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -510,7 +510,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to verify delegation blob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to verify delegation blob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -525,7 +525,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to update verification count - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to update verification count - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -537,14 +537,14 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to verify delegation blob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to verify delegation blob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             #region DSAP
             // Create an owner DSAP session
-            _logger.LogMessage("DSAP", Message.Severity.INFORMATIONAL);
-            _logger.LogMessage("Create Owner DSAP", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("DSAP", Message.Severity.Informational);
+            _logger.LogMessage("Create Owner DSAP", Message.Severity.Informational);
 
             // Session will not expire (timeout =0)
             uint handleOwnerSession = _tpmSession.CreateDSAPOwner(0, 0x7fffffff);
@@ -555,12 +555,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create owner DSAP sesssion - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create owner DSAP sesssion - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // Create an Srk DSAP session
-            _logger.LogMessage("Create SRK DSAP", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create SRK DSAP", Message.Severity.Informational);
 
             // Session will not expire (timeout =0)
             uint handleSrkSession = _tpmSession.CreateDSAPSrk(0, (uint)(0x1fffffff));
@@ -571,10 +571,10 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create SRK DSAP sesssion - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create SRK DSAP sesssion - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
-            _logger.LogMessage("Create Key DSAP", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create Key DSAP", Message.Severity.Informational);
 
             // Create a key DSAP session
             ownerAuth = _tpmSession.CreateOSAPOwner();
@@ -588,7 +588,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to update verification count - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to update verification count - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -600,7 +600,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create key DSAP sesssion - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create key DSAP sesssion - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -612,7 +612,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create key delegation using key DSAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create key delegation using key DSAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -631,7 +631,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create key delegation using SRK DSAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create key delegation using SRK DSAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -639,12 +639,12 @@ namespace TpmUtils
             _status = _tpmSession.Delegate_CreateKeyDelegation(keyHandle, keyDelegatePub, delegationAuth, handleOwnerSession, out verificationCount, out ownerDelegationBlob);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("Key delegation is created using owner DSAP",Message.Severity.ERROR);
+                _logger.LogMessage("Key delegation is created using owner DSAP",Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             else
             {
-                _logger.LogMessage("Failed to create key delegation using owner DSAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.INFORMATIONAL);
+                _logger.LogMessage("Failed to create key delegation using owner DSAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Informational);
             }
             #endregion DSAP
 
@@ -679,13 +679,13 @@ namespace TpmUtils
             _status = _tpmStorage.CreateWrapKey(signKeyDataUsage, signKeyDataUsage, signingKey);
             if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("Failed to create a Signing Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create a Signing Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             #region CreateNewIdentityKey
 
-            _logger.LogMessage("Create and Load new identity key", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create and Load new identity key", Message.Severity.Informational);
 
             // Create an Identity key using the new ordinals
             TPM_KEY_GEN idKey;
@@ -694,7 +694,7 @@ namespace TpmUtils
             _status = _tpmReporting.MakeIdentity("Alias", TPM_CONSTANT.RSA_DEFAULT_EXPONENT, 2048, _tpmConfig.ConfReporting.EKPubKey.Key, out idKey);
             if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("Can't create new identity key", Message.Severity.ERROR);
+                _logger.LogMessage("Can't create new identity key", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             
@@ -702,7 +702,7 @@ namespace TpmUtils
             uint idHandle = _tpmStorage.LoadKey2UsingOIAP(idKey);
             if (_tpmStorage.Status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("Can't load new identity key", Message.Severity.ERROR);
+                _logger.LogMessage("Can't load new identity key", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -722,7 +722,7 @@ namespace TpmUtils
             _status = _tpmSession.ChangeAuthAsymStart(idHandle, antiCA, new TPM_KEY_PARMS(), _tpmSession.CreateOIAP(), out certifyInfo, out signature, out verificationHandle, out verificationKey, out valid);
             if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("ChangeAuthAsymStart failed with error " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("ChangeAuthAsymStart failed with error " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             _logger.LogMessage("ChangeAuthAsymStart sent successfully");
@@ -734,7 +734,7 @@ namespace TpmUtils
             else
             {
                 // A bad signature is logged but does not stop the test, unlike a bad return code.
-                _logger.LogMessage("Failed to verify signature of TPM_CERTIFY_INFO", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to verify signature of TPM_CERTIFY_INFO", Message.Severity.Error);
             }
 
             // Create a new data usage for the signing key
@@ -749,7 +749,7 @@ namespace TpmUtils
             _status = _tpmSession.ChangeAuthAsymFinish((uint)TPM_CONSTANT.TPM_KH_SRK, verificationHandle, TPM_ENTITY_TYPE._TPM_ENTITY_TYPE.TPM_ET_KEY, verificationKey, signKeyDataUsage.AuthData, newSignDataUsage.AuthData, signingKey.EncData, _tpmSession.CreateOIAP(), out encChangePayload, out saltNonce, out changeProof, out valid);
             if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("ChangeAuthAsymFinish failed with error " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("ChangeAuthAsymFinish failed with error " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             _logger.LogMessage("ChangeAuthAsymFinish sent successfully");
@@ -759,7 +759,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to verify ChangeProof", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to verify ChangeProof", Message.Severity.Error);
             }
 
             _logger.LogMessage("Verify change AuthData of the signing was done correctly");
@@ -778,7 +778,7 @@ namespace TpmUtils
             newHandle = _tpmStorage.LoadKey2UsingOIAP(signingKey);
             if (_tpmStorage.Status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("Can't load new signing key", Message.Severity.ERROR);
+                _logger.LogMessage("Can't load new signing key", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -791,7 +791,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Signing failed with error " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Signing failed with error " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
             }
 
             _logger.LogMessage("Finished ChangeAuthAsym Basic Functionality Test");
@@ -819,7 +819,7 @@ namespace TpmUtils
             uint transportHandleToBeSaved = 0xffffffff;
             uint transportHandle = 0xffffffff;
 
-            _logger.LogMessage("Create and Load a new storage key that will be saved",Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create and Load a new storage key that will be saved",Message.Severity.Informational);
             // Create the Key
             _status = _tpmStorage.CreateWrapKey(key);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
@@ -828,12 +828,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // Create an OSAP session
-            _logger.LogMessage("Create a new OSAP session pointed to SRK that will be saved", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create a new OSAP session pointed to SRK that will be saved", Message.Severity.Informational);
             osapHandleToBeLoaded = _tpmSession.CreateOSAPSrk();
 
             if (osapHandleToBeLoaded != 0xffffffff)
@@ -842,7 +842,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create a new OSAP session - Error Code: " + Common.ReturnCodeOutput(_tpmSession.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create a new OSAP session - Error Code: " + Common.ReturnCodeOutput(_tpmSession.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -861,14 +861,14 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // Create an ESTABLISH_TRANSPORT session
             if (!_sendOrdinalsOverTransport)
             {
-                _logger.LogMessage("Create a new transport session that will be saved", Message.Severity.INFORMATIONAL);
+                _logger.LogMessage("Create a new transport session that will be saved", Message.Severity.Informational);
                 _status = _tpmSession.EstablishTransport(out transportHandleToBeSaved, out curTimeToBeSaved, out ticks);
                 if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
@@ -876,7 +876,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to create a new transport session - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to create a new transport session - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -892,7 +892,7 @@ namespace TpmUtils
             uint transportCurrentTicks = 0;
 
             //TPM_SaveOSAPContext (TPM_KH_SRK is the only entity that can be saved by this ordinal)
-            _logger.LogMessage("Save Context of OSAP session", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Save Context of OSAP session", Message.Severity.Informational);
             _status = _tpmSession.SaveAuthContext(osapHandleToBeLoaded, out outOsapContext, out osapCurrentTicks);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
@@ -900,12 +900,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to save an OSAP - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to save an OSAP - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_SaveKeyContext
-            _logger.LogMessage("Save Context of Key session", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Save Context of Key session", Message.Severity.Informational);
             _status = _tpmSession.SaveKeyContext(keyHandleToBeLoaded, out outKeyContext, out keyCurrentTicks);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
@@ -913,14 +913,14 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to save an key - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to save an key - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             if (!_sendOrdinalsOverTransport)
             {
                 //TPM_SaveTransportContext
-                _logger.LogMessage("Save Context of Transport session", Message.Severity.INFORMATIONAL);
+                _logger.LogMessage("Save Context of Transport session", Message.Severity.Informational);
                 _status = _tpmSession.SaveTransportContext(transportHandleToBeSaved, out outTransContext, out transportCurrentTicks);
                 if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
@@ -928,14 +928,14 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to save an transport - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to save an transport - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
 
             // Test load context
             // Load the OSAP session
-            _logger.LogMessage("Load Context of OSAP session", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Load Context of OSAP session", Message.Severity.Informational);
 
             // An OSAP context saved this way can only be reloaded against TPM_KH_SRK, the entity
             // it was opened for.
@@ -946,12 +946,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load an OSAP - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load an OSAP - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_LoadKeyContext
-            _logger.LogMessage("Load Context of Key session", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Load Context of Key session", Message.Severity.Informational);
 
             _status = _tpmSession.LoadContext(outKeyContext, keyCurrentTicks, out keyHandle);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
@@ -960,14 +960,14 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load an key - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load an key - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_LoadTransportContext
             if (!_sendOrdinalsOverTransport)
             {
-                _logger.LogMessage("Load Context of Transport session", Message.Severity.INFORMATIONAL);
+                _logger.LogMessage("Load Context of Transport session", Message.Severity.Informational);
                 _status = _tpmSession.LoadContext(outTransContext, transportCurrentTicks, out transportHandle);
                 if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
@@ -975,7 +975,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to load an transport - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to load an transport - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -1005,7 +1005,7 @@ namespace TpmUtils
         {
             _logger.LogMessage("Starting Transport Basic Functionality Test");
 
-            _logger.LogMessage("Create a new storage key", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create a new storage key", Message.Severity.Informational);
 
             // Create the Key
             TPM_KEY key = new TPM_KEY();
@@ -1016,7 +1016,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1028,7 +1028,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1076,7 +1076,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create a new transport session - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create a new transport session - Error Code: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1096,7 +1096,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_CertifyKey and TPM_Sign - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_CertifyKey and TPM_Sign - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1110,7 +1110,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send SHA1 ordinals", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send SHA1 ordinals", Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -1127,7 +1127,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_ReleaseTransportSigned - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_ReleaseTransportSigned - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1164,7 +1164,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_GetCapabilityOwner - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_GetCapabilityOwner - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1176,7 +1176,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_GetCapability (TPM_STCLEAR_FLAGS) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_GetCapability (TPM_STCLEAR_FLAGS) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1203,7 +1203,7 @@ namespace TpmUtils
                 {
                     _logger.LogMessage("Failed to send TSC_PhysicalPresence " +
                         "(TPM_PHYSICAL_PRESENCE_CMD_ENABLE) - Error: " + Common.ReturnCodeOutput(_status) + Common.NEW_LINE +
-                        "Ordinals that require Physical Presence won't be run", Message.Severity.ERROR);
+                        "Ordinals that require Physical Presence won't be run", Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -1224,14 +1224,14 @@ namespace TpmUtils
                 {
                     _logger.LogMessage("Failed to send TSC_PhysicalPresence " +
                         "(TPM_PHYSICAL_PRESENCE_PRESENT) - Error: " + Common.ReturnCodeOutput(_status) + 
-                        Common.NEW_LINE + "Ordinals that require Physical Presence won't be run", Message.Severity.ERROR);
+                        Common.NEW_LINE + "Ordinals that require Physical Presence won't be run", Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
             else if (!_tpmAdmin.GetPhysicalPresenceHWEnableState)
             {
                 _logger.LogMessage("Unable to set physical presence, aborting " +
-                    "CapabilityBasicFunctionality...", Message.Severity.WARNING);
+                    "CapabilityBasicFunctionality...", Message.Severity.Warning);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1253,7 +1253,7 @@ namespace TpmUtils
             else
             {
                 _logger.LogMessage("Failed to send TPM_SetCapability (capArea = TPM_SET_PERM_FLAGS and subCap = TPM_PF_DISABLE)" +
-                    " - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    " - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1266,7 +1266,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_GetCapability (TPM_PERMANENT_FLAGS) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_GetCapability (TPM_PERMANENT_FLAGS) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1300,7 +1300,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_PhysicalEnable - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_PhysicalEnable - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1316,7 +1316,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_PhysicalDisable - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_PhysicalDisable - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -1330,7 +1330,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_OwnerSetDisable - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_OwnerSetDisable - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1343,7 +1343,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_SetOwnerInstall - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_SetOwnerInstall - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1356,7 +1356,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_PhysicalSetDeactivated (TRUE) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_PhysicalSetDeactivated (TRUE) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1369,7 +1369,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_PhysicalSetDeactivated (FALSE) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_PhysicalSetDeactivated (FALSE) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1382,7 +1382,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_SetOperatorAuth - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_SetOperatorAuth - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1408,7 +1408,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_SelfTestFull - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_SelfTestFull - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1421,7 +1421,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_GetTestResult - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_GetTestResult - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1433,7 +1433,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_ContinueSelfTest - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_ContinueSelfTest - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1460,7 +1460,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_TakeOwnership - Error: " + Common.ReturnCodeOutput(takeOwnershipResp.ReturnCode), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_TakeOwnership - Error: " + Common.ReturnCodeOutput(takeOwnershipResp.ReturnCode), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1476,7 +1476,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_DisableForceClear - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_DisableForceClear - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -1495,7 +1495,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_DisableOwnerClear - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_DisableOwnerClear - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -1529,7 +1529,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TSC_ResetEstablishmentBit - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TSC_ResetEstablishmentBit - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1541,7 +1541,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TSC_PhysicalPresence - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TSC_PhysicalPresence - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1569,7 +1569,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_GetTicks - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_GetTicks - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1591,7 +1591,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_TickStampBlob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_TickStampBlob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1635,7 +1635,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_CreateWrapKey for Signing Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_CreateWrapKey for Signing Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1648,7 +1648,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_LoadKey2 for Signing Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_LoadKey2 for Signing Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1663,7 +1663,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_Sign - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_Sign - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1688,7 +1688,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_CertifyKey - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_CertifyKey - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1720,7 +1720,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create a new Identity key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create a new Identity key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1753,7 +1753,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create a TPM_KEY12 - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create a TPM_KEY12 - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1773,7 +1773,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load TPM_KEY12 - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load TPM_KEY12 - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -1808,7 +1808,7 @@ namespace TpmUtils
             else
             {
                 // A failure here is expected, so both keys are flushed and success is returned.
-                _logger.LogMessage("Failed to send TPM_CertifyKey2 - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_CertifyKey2 - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 // This is expected to fail on the TPM with this migration list
                 _tpmStorage.FlushKey(keyIndex);
                 _tpmStorage.FlushKey(keyIndex2);
@@ -1846,12 +1846,12 @@ namespace TpmUtils
                 // matches the TPM.
                 _tpmCrypto.ClearInternalCounters();
                 
-                _logger.LogMessage("Create a new Counter", Message.Severity.INFORMATIONAL);
+                _logger.LogMessage("Create a new Counter", Message.Severity.Informational);
 
                 _status = _tpmCrypto.CreateCounter(_counterAuthData, _counterLabel, out _countID, out _count);
                 if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to create a new counter - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to create a new counter - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -1879,7 +1879,7 @@ namespace TpmUtils
                 _status = _tpmCrypto.ReadCounter(_countID, out _count);
                 if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to read the value of the existing counter #" + _countID, Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to read the value of the existing counter #" + _countID, Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -1908,18 +1908,18 @@ namespace TpmUtils
                 _status = _tpmCrypto.ReadCounter(_countID, out _count);
                 if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to read the value of the counter #" + _countID,Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to read the value of the counter #" + _countID,Message.Severity.Error);
                 }
                 else if (!TpmGeneral.IsEqual(_count.Label, _internalCount.Label) || _count.Counter != _internalCount.Counter)
                 {
-                    _logger.LogMessage("ReadCounter - Error in counter valueExpected value was: " + Common.ValueOutput(_internalCount.Counter) + Common.NEW_LINE + "Received value waa: " + Common.ValueOutput(_count.Counter), Message.Severity.ERROR);
+                    _logger.LogMessage("ReadCounter - Error in counter valueExpected value was: " + Common.ValueOutput(_internalCount.Counter) + Common.NEW_LINE + "Received value waa: " + Common.ValueOutput(_count.Counter), Message.Severity.Error);
                 }
                 else
                 {
                     _status = _tpmCrypto.IncrementCounter(_countID, counterAuth, out _count);
                     if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                     {
-                        _logger.LogMessage("Can't increment Counter #" + Common.ValueOutput(_countID) + " - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                        _logger.LogMessage("Can't increment Counter #" + Common.ValueOutput(_countID) + " - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                         // The first failed increment ends the loop, since later ones would fail
                         // the same way.
                         break;
@@ -1932,7 +1932,7 @@ namespace TpmUtils
                         _internalCount.Counter = _internalCount.Counter + 1;
                         if (!TpmGeneral.IsEqual(_count.Label, _internalCount.Label) || _count.Counter != _internalCount.Counter)
                         {
-                            _logger.LogMessage("IncrementCounter - Error in counter valueExpected value was: " + _internalCount.Counter + Common.NEW_LINE + "Received value waa: " + _count.Counter, Message.Severity.ERROR);
+                            _logger.LogMessage("IncrementCounter - Error in counter valueExpected value was: " + _internalCount.Counter + Common.NEW_LINE + "Received value waa: " + _count.Counter, Message.Severity.Error);
                         }
                     }
                 }
@@ -1961,7 +1961,7 @@ namespace TpmUtils
                     _status = _tpmCrypto.ReadCounter(createdCounter, out createdCounterValue);
                     if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                     {
-                        _logger.LogMessage("Can't read counter #" + Common.ValueOutput(createdCounter) + " - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                        _logger.LogMessage("Can't read counter #" + Common.ValueOutput(createdCounter) + " - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                         _logger.LogMessage("Release all reported existing counters");
                         // This error return skips the release loop and leaves the created counters
                         // on the TPM.
@@ -1972,7 +1972,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Can not create counter! - Error: " + Common.ReturnCodeOutput(_status),Message.Severity.ERROR);
+                    _logger.LogMessage("Can not create counter! - Error: " + Common.ReturnCodeOutput(_status),Message.Severity.Error);
                 }
 
                 // Creating counters must not change which counter is active.
@@ -1980,7 +1980,7 @@ namespace TpmUtils
                 {
                     _logger.LogMessage("Active counter has changed!" + Common.NEW_LINE +
                         "Before CreateCounter it was Counter #" + Common.ValueOutput(activeCounterHandle) + Common.NEW_LINE + 
-                        "Now it is Counter #" + Common.ValueOutput(_tpmAdmin.GetCounterID), Message.Severity.ERROR);
+                        "Now it is Counter #" + Common.ValueOutput(_tpmAdmin.GetCounterID), Message.Severity.Error);
                 }
             }
             _logger.LogMessage("Release all available counters besides the active one");
@@ -1990,7 +1990,7 @@ namespace TpmUtils
                 _status = _tpmCrypto.ReleaseCounterOwner(i);
                 if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Can't release counter #" + Common.ValueOutput(i) + " - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Can't release counter #" + Common.ValueOutput(i) + " - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 }else
                 {
                     _logger.LogMessage("counter #" + Common.ValueOutput(i) + " correctly released");
@@ -2029,7 +2029,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_SHA1 ordinals", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_SHA1 ordinals", Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
                 _logger.LogMessage("Finished SHA1 Basic Functionality Test");
@@ -2070,7 +2070,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_OIAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_OIAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             // Writes DIR register 0 with owner auth through the OIAP session just opened.
@@ -2081,7 +2081,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_DirWriteAuth - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_DirWriteAuth - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2094,7 +2094,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_DirRead - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_DirRead - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2104,7 +2104,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("DIR values didn't remain intact", Message.Severity.ERROR);
+                _logger.LogMessage("DIR values didn't remain intact", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2147,7 +2147,7 @@ namespace TpmUtils
             else
             {
                 _logger.LogMessage("Failed to send TPM_DefineSpace - Error: " +
-                                           Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                                           Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2164,7 +2164,7 @@ namespace TpmUtils
             else
             {
                 _logger.LogMessage("Failed to send TPM_WriteValueAuth - Error: " +
-                                           Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                                           Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2180,7 +2180,7 @@ namespace TpmUtils
             else
             {
                 _logger.LogMessage("Failed to send TPM_ReadValueAuth - Error: " +
-                                           Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                                           Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2190,7 +2190,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("NV data didn't matched", Message.Severity.ERROR);
+                _logger.LogMessage("NV data didn't matched", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             // 0x00020002 sets the owner-write and owner-read bits, so the OIAP helpers below use
@@ -2208,7 +2208,7 @@ namespace TpmUtils
             else
             {
                 _logger.LogMessage("Failed to send TPM_DefineSpace - Error: " +
-                                           Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                                           Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2223,7 +2223,7 @@ namespace TpmUtils
             else
             {
                 _logger.LogMessage("Failed to send TPM_WriteValue - Error: " +
-                                           Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                                           Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2237,7 +2237,7 @@ namespace TpmUtils
             else
             {
                 _logger.LogMessage("Failed to send TPM_ReadValue - Error: " +
-                                           Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                                           Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             if (TpmGeneral.IsEqual(nvValueReadOIAP, nvData))
@@ -2246,7 +2246,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("NV data didn't matched", Message.Severity.ERROR);
+                _logger.LogMessage("NV data didn't matched", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2291,7 +2291,7 @@ namespace TpmUtils
             uint idHandle = _tpmStorage.LoadKey2UsingOIAP(idKey);
             if (idHandle == 0xffffffff)
             {
-                _logger.LogMessage("Can't Load the new Identity Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Can't Load the new Identity Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2335,7 +2335,7 @@ namespace TpmUtils
                 theJoin.PerformNextStage();
                 if (theJoin.HasFailed)
                 {
-                    _logger.LogMessage("Failed in DAA Join stage " + theJoin.NextStage, Message.Severity.ERROR);
+                    _logger.LogMessage("Failed in DAA Join stage " + theJoin.NextStage, Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -2353,7 +2353,7 @@ namespace TpmUtils
                 signature.PerformNextStage();
                 if (signature.HasFailed)
                 {
-                    _logger.LogMessage("Failed in DAA Sign stage " + signature.NextStage, Message.Severity.ERROR);
+                    _logger.LogMessage("Failed in DAA Sign stage " + signature.NextStage, Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -2383,7 +2383,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_CreateWrapKey for Signing Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_CreateWrapKey for Signing Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -2394,7 +2394,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_LoadKey2 for Signing Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_LoadKey2 for Signing Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -2417,14 +2417,14 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_Quote - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_Quote - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // A bad quote signature is only logged; the method keeps going.
             if (!TpmReporting.VerifyQuote(antiReplay, new TPM_PCR_SELECTION(0xffffff, false), quoteSignature, _signingKeyHandle))
             {
-                _logger.LogMessage("Failed to verify the signature", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to verify the signature", Message.Severity.Error);
             }
 
             // TPM_Quote2 ==========================================
@@ -2436,17 +2436,17 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_Quote2 - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_Quote2 - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             if (!TpmReporting.VerifyQuote2(antiReplay, new TPM_PCR_SELECTION(0xffffff, true), quoteSignature, Pack.ToBuffer(versionInfo), _signingKeyHandle))
             {
-                _logger.LogMessage("Failed to verify the signature", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to verify the signature", Message.Severity.Error);
             }
 
             // TPM_PCR_Reset ==========================================
-            _logger.LogMessage("Sending TPM_PCR_Reset", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Sending TPM_PCR_Reset", Message.Severity.Informational);
             _status = _tpmReporting.PCR_Reset(Convert.ToInt32(pcrResetSelection));
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
@@ -2454,7 +2454,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_PCR_Reset - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_PCR_Reset - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2486,7 +2486,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_OwnerReadPubek - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_OwnerReadPubek - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2499,7 +2499,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_OwnerReadInternalPub - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_OwnerReadInternalPub - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             //TPM_CreateEndorsementKeyPair
@@ -2511,7 +2511,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_CreateEndorsementKeyPair - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_CreateEndorsementKeyPair - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2526,7 +2526,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_CreateRevocableEK - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_CreateRevocableEK - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             //TPM_ReadPubEk
@@ -2539,7 +2539,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_ReadPubEk - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_ReadPubEk - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2551,7 +2551,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_DisablePubekRead - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_DisablePubekRead - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2587,7 +2587,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_GetRandom - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_GetRandom - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2603,7 +2603,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_StirRandom - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_StirRandom - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             _logger.LogMessage("Finished Random Basic Functionality Test");
@@ -2630,7 +2630,7 @@ namespace TpmUtils
             TPM_KEY12 keyToBeMigrated = new TPM_KEY12();
             TPM_KEY12 authenticateKey = new TPM_KEY12();
 
-            _logger.LogMessage("Create and Load 4 keys for migration purpose", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Create and Load 4 keys for migration purpose", Message.Severity.Informational);
 
             //Create and load the authenticate key
             _status = _tpmStorage.CreateWrapKey(authenticateKey);
@@ -2640,7 +2640,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             // Parent for the re-wrapped key in the end; its public key is passed to MigrateKey.
@@ -2651,7 +2651,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2665,7 +2665,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create new migrate key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create new migrate key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             uint migrateHandle = _tpmStorage.LoadKey2UsingOIAP(migrateKey);
@@ -2675,7 +2675,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2688,7 +2688,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create new storage key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             // Parent for the bind key; the bind key is migrated out from under it.
@@ -2699,7 +2699,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }  
             
@@ -2711,7 +2711,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create new bind key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create new bind key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             // Loaded under the storage key, which is its parent, and not under the SRK.
@@ -2722,7 +2722,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2741,7 +2741,7 @@ namespace TpmUtils
             else
             {
                 _logger.LogMessage("Failed to perform TPM_AuthorizeMigrationKey - Error: " +
-                                           Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                                           Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2760,7 +2760,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to perform TPM_CreateMigrationBlob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to perform TPM_CreateMigrationBlob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2777,7 +2777,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to perform TPM_MigrateKey - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to perform TPM_MigrateKey - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2789,7 +2789,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to perform TPM_ConvertMigrationBlob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to perform TPM_ConvertMigrationBlob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2798,7 +2798,7 @@ namespace TpmUtils
             keyToBeMigrated.EncDataSize = (uint)newEncData.Length;
 
             uint keyHandle = _tpmSession.CreateOSAPKeyHandle(keyAuthenticateHandle);
-            _logger.LogMessage("Load ReWrapped key", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Load ReWrapped key", Message.Severity.Informational);
             // The parent is the authenticate key, so the OSAP session is opened for that handle.
             uint keyHandle12 = _tpmStorage.LoadKey2(keyToBeMigrated, keyHandle, keyAuthenticateHandle);
 
@@ -2808,7 +2808,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load the key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2828,7 +2828,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to perform TPM_UnBind - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to perform TPM_UnBind - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
 
             }
@@ -2839,11 +2839,11 @@ namespace TpmUtils
             else
             {
                  // A mismatch is only logged; the keys are still flushed and success is returned.
-                 _logger.LogMessage("Unbind didn't work with rewrapped key", Message.Severity.ERROR);
+                 _logger.LogMessage("Unbind didn't work with rewrapped key", Message.Severity.Error);
             }
                     
             //flush all loaded keys
-            _logger.LogMessage("Flush all loaded keys for migration test", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Flush all loaded keys for migration test", Message.Severity.Informational);
             _tpmStorage.FlushKey(migrateHandle);
             _tpmStorage.FlushKey(keyToBeMigratedHandle);
             _tpmStorage.FlushKey(keyToBeMigratedHandle12);
@@ -2897,7 +2897,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create source key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create source key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2911,7 +2911,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load source key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load source key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2923,7 +2923,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create destination key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create destination key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2937,7 +2937,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load destination key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load destination key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2949,7 +2949,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create ma key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create ma key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2960,7 +2960,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load ma key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load ma key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2972,7 +2972,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create verification key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create verification key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2984,7 +2984,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load verification key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load verification key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -2996,7 +2996,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to get Ma public key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to get Ma public key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3008,7 +3008,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to get destination public key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to get destination public key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3020,7 +3020,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to get verification public key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to get verification public key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3044,7 +3044,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to Approve MA - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to Approve MA - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3056,7 +3056,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create CMK key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create CMK key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3067,7 +3067,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to load CMK key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load CMK key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3091,7 +3091,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to Sign restrict ticket - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to Sign restrict ticket - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3104,7 +3104,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create a ticket - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create a ticket - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3117,7 +3117,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed Authorize Migration Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed Authorize Migration Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3131,7 +3131,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to create blob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create blob - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3145,7 +3145,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to migrate key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to migrate key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3164,7 +3164,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to Convert migration - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to Convert migration - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             // update to new one
@@ -3182,12 +3182,12 @@ namespace TpmUtils
             else
             {
                 // Reports the older _status, because a load failure does not update it.
-                _logger.LogMessage("Failed to load cmk key" + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to load cmk key" + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             //flush all loaded keys
-            _logger.LogMessage("Flush all loaded keys for migration test", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Flush all loaded keys for migration test", Message.Severity.Informational);
             _tpmStorage.FlushKey(storageHandle);
             _tpmStorage.FlushKey(keyToBeMigratedHandle);
             _tpmStorage.FlushKey(cmkHandle);
@@ -3223,7 +3223,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Sending TPM_CreateWrappedKey", Message.Severity.INFORMATIONAL);
+                _logger.LogMessage("Sending TPM_CreateWrappedKey", Message.Severity.Informational);
                 _key12 = _tpmStorage.CreateStorageKey12();
                 if (_key12 != null)
                 {
@@ -3231,11 +3231,11 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_CreateWrappedKey - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_CreateWrappedKey - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
-                _logger.LogMessage("Sending TPM_LoadKey2", Message.Severity.INFORMATIONAL);
+                _logger.LogMessage("Sending TPM_LoadKey2", Message.Severity.Informational);
                 // This leaves _keyHandle12 different from _keyHandle, so SessionOrdinals takes the
                 // _key12 branch.
                 _keyHandle12 = _tpmStorage.LoadKey2UsingOIAP(_key12, (uint)TPM_CONSTANT.TPM_KH_SRK);
@@ -3245,12 +3245,12 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_LoadKey2 - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_LoadKey2 - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
             
-            _logger.LogMessage("Sending TPM_GetPubKey", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Sending TPM_GetPubKey", Message.Severity.Informational);
             TPM_PUBKEY pubKey=null;;
 
             // When _keyHandle is not loaded, the key from this method is queried instead. A failed
@@ -3264,7 +3264,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_GetPubKey - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_GetPubKey - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 }
             }else
             {
@@ -3275,7 +3275,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_GetPubKey - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_GetPubKey - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 }
             }
 
@@ -3293,7 +3293,7 @@ namespace TpmUtils
                 _logger.LogMessage("TPM_Seal was sent successfully");
             else
             {
-                _logger.LogMessage("Failed to send TPM_Seal - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_Seal - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3304,7 +3304,7 @@ namespace TpmUtils
                 _logger.LogMessage("TPM_Unseal was sent successfully");
             }else
             {
-                _logger.LogMessage("Failed to send TPM_Unseal - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_Unseal - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3315,7 +3315,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Unsealed data mismatched!", Message.Severity.ERROR);
+                _logger.LogMessage("Unsealed data mismatched!", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3330,7 +3330,7 @@ namespace TpmUtils
                     _logger.LogMessage("TPM_Sealx was sent successfully");
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_Sealx - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_Sealx - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -3341,7 +3341,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_Unseal - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_Unseal - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -3352,7 +3352,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Unsealed data mismatched!", Message.Severity.ERROR);
+                    _logger.LogMessage("Unsealed data mismatched!", Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -3370,7 +3370,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_CreateWrapKey for Bind Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_CreateWrapKey for Bind Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3382,7 +3382,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_LoadKey2 for Bind Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_LoadKey2 for Bind Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3399,7 +3399,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_UnBind - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_UnBind - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3410,7 +3410,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Unbind data mismatched!", Message.Severity.ERROR);
+                _logger.LogMessage("Unbind data mismatched!", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3422,7 +3422,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_EvictKey - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_EvictKey - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3440,7 +3440,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_CreateWrapKey for Legacy Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_CreateWrapKey for Legacy Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3452,7 +3452,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_LoadKey2 for Legacy Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_LoadKey2 for Legacy Key - Error: " + Common.ReturnCodeOutput(_tpmStorage.Status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3466,7 +3466,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_KeyControlOwner for Legacy Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_KeyControlOwner for Legacy Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3479,7 +3479,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_UnBind with Legacy Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_UnBind with Legacy Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3490,7 +3490,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Unbind data mismatched!", Message.Severity.ERROR);
+                _logger.LogMessage("Unbind data mismatched!", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3502,7 +3502,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_FlushKey of  Legacy Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_FlushKey of  Legacy Key - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3531,7 +3531,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Random ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Random ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3543,7 +3543,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send SHA1 ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send SHA1 ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3556,7 +3556,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Monotonic Counter ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Monotonic Counter ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3568,7 +3568,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_CertifyKey, TPM_CertifyKey2 and TPM_Sign", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_CertifyKey, TPM_CertifyKey2 and TPM_Sign", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3580,7 +3580,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Ticks Ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Ticks Ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             return TpmRoutine.SUCCESS_CODE;
@@ -3602,7 +3602,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Migration Ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Migration Ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3614,7 +3614,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("CMK Failed to send Migration Ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("CMK Failed to send Migration Ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3626,7 +3626,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Storage Functions Ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Storage Functions Ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3638,7 +3638,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send DIR ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send DIR ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3650,7 +3650,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send NV ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send NV ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3675,7 +3675,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Capability Ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Capability Ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3691,7 +3691,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TSC Ordinals", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TSC Ordinals", Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -3702,7 +3702,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send Opt-in Ordinals", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send Opt-in Ordinals", Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -3718,7 +3718,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Testing Ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Testing Ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3730,11 +3730,11 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Ownership Ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Ownership Ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             // TPM_ResetLockValue
-            _logger.LogMessage("Sending TPM_ResetLockValue", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Sending TPM_ResetLockValue", Message.Severity.Informational);
             _status = _tpmAdmin.ResetLockValue();
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
@@ -3742,7 +3742,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_ResetLockValue - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_ResetLockValue - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
             return TpmRoutine.SUCCESS_CODE;
@@ -3765,7 +3765,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send PCR ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send PCR ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3777,7 +3777,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send EK ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send EK ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3788,7 +3788,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send AIK ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send AIK ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3807,7 +3807,7 @@ namespace TpmUtils
             _logger.LogMessage("Starting Session Basic Functionality Test");
             // TPM_OIAP ==========================================
             //Send TPM_OIAP and on success we will hack the values in the session variables
-            _logger.LogMessage("Sending TPM_OIAP", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Sending TPM_OIAP", Message.Severity.Informational);
             uint authHandle;
             TPM_NONCE outNonceEven = new TPM_NONCE();
             _status = _tpmSession.OIAP(out authHandle, out outNonceEven);
@@ -3817,12 +3817,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_OIAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_OIAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_FlushSpecific ==========================================
-            _logger.LogMessage("Sending TPM_FlushSpecific", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Sending TPM_FlushSpecific", Message.Severity.Informational);
             _status = _tpmSession.FlushSession(authHandle);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
@@ -3830,12 +3830,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_FlushSpecific - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_FlushSpecific - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_OSAP ==========================================
-            _logger.LogMessage("Sending TPM_OSAP", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Sending TPM_OSAP", Message.Severity.Informational);
 
             TPM_NONCE nonceOddOSAP = new TPM_NONCE();
             
@@ -3847,12 +3847,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_OSAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_OSAP - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_Terminate_Handle ==========================================
-            _logger.LogMessage("Sending TPM_Terminate_Handle", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Sending TPM_Terminate_Handle", Message.Severity.Informational);
 
             _status = _tpmSession.TerminateSession(authHandle);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
@@ -3861,12 +3861,12 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send TPM_Terminate_Handle - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send TPM_Terminate_Handle - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
             // TPM_ChangeAuth ==========================================
-            _logger.LogMessage("Sending  TPM_ChangeAuth", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Sending  TPM_ChangeAuth", Message.Severity.Informational);
 
             byte[] newAuth = null;
 
@@ -3887,7 +3887,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send  TPM_ChangeAuth" + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send  TPM_ChangeAuth" + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3901,7 +3901,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send TPM_Reset - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send TPM_Reset - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -3917,7 +3917,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send  TPM_ChangeAuthOwner (for Owner) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send  TPM_ChangeAuthOwner (for Owner) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -3930,7 +3930,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send  TPM_ChangeAuthOwner (for SRK) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send  TPM_ChangeAuthOwner (for SRK) - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
 
@@ -3944,7 +3944,7 @@ namespace TpmUtils
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to send Transport ordinals", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to send Transport ordinals", Message.Severity.Error);
                     return TpmRoutine.ERROR_CODE;
                 }
             }
@@ -3958,7 +3958,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Context ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Context ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3970,7 +3970,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send ChangeAuthAsym ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send ChangeAuthAsym ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -3982,7 +3982,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Failed to send Delegation ordinals", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to send Delegation ordinals", Message.Severity.Error);
                 return TpmRoutine.ERROR_CODE;
             }
 
@@ -4004,12 +4004,12 @@ namespace TpmUtils
             {
                 if (_tpmAdmin.ForceClear() != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to FroceClear TPM !", Message.Severity.WARNING);
+                    _logger.LogMessage("Failed to FroceClear TPM !", Message.Severity.Warning);
                     return;
                 }
                 if (_tpmAdmin.SetToS1() != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to Enter S1 !", Message.Severity.WARNING);
+                    _logger.LogMessage("Failed to Enter S1 !", Message.Severity.Warning);
                     return;
                 }
                 
@@ -4026,7 +4026,7 @@ namespace TpmUtils
                 _tpmAdmin.GetLoadedSessions.Loaded != 0 ||
                 _tpmAdmin.GetLoadedTransports.Loaded != 0)
             {
-                _logger.LogMessage("Not all resources are released", Message.Severity.WARNING);
+                _logger.LogMessage("Not all resources are released", Message.Severity.Warning);
             }
 
             // Fill the TPM with Maximum data
@@ -4045,14 +4045,14 @@ namespace TpmUtils
                 status = _tpmCrypto.GetRandom(500, out random);
                 if (status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("GetRandom: Invalid error code returned", Message.Severity.ERROR);
+                    _logger.LogMessage("GetRandom: Invalid error code returned", Message.Severity.Error);
                 }
             }
 
             // 1 -- perform authorization ordinals under load
             if (_tpmAdmin.ResetLockValue() != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("ResetLockValue: Invalid error code returned", Message.Severity.ERROR);
+                _logger.LogMessage("ResetLockValue: Invalid error code returned", Message.Severity.Error);
             }
 
             // Set flag to be in Dictionary Attack to submit wrong authentications
@@ -4075,20 +4075,20 @@ namespace TpmUtils
                 status = _tpmAdmin.GetCapabilityOwner(out flag, out flag2, newOsapOwner);
                 if ((uint)TPM_RETURN_CODE.TPM_AUTHFAIL != status)
                 {
-                    _logger.LogMessage("GetCapabilityOwner: Invalid error code returned : " + Common.ReturnCodeOutput(status), Message.Severity.ERROR);
+                    _logger.LogMessage("GetCapabilityOwner: Invalid error code returned : " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                 }
             }
             // Now the TPM shold be under Attack
             newOsapOwner = _tpmSession.CreateOSAPOwner();
             if ((uint)TPM_RETURN_CODE.TPM_DEFEND_LOCK_RUNNING != _tpmAdmin.GetCapabilityOwner(out flag, out flag2, newOsapOwner))
             {
-                _logger.LogMessage("GetCapabilityOwner: Invalid error code returned - DA is not locked", Message.Severity.ERROR);
+                _logger.LogMessage("GetCapabilityOwner: Invalid error code returned - DA is not locked", Message.Severity.Error);
             }
 
             // Reset the lock because after the test the TPM might be locked
             if (_tpmAdmin.ResetLockValue() != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("ResetLockValue: Invalid error code returned", Message.Severity.ERROR);
+                _logger.LogMessage("ResetLockValue: Invalid error code returned", Message.Severity.Error);
             }
             // Unlock the DAMode
             TpmGeneral.DAMode = curr;
@@ -4109,7 +4109,7 @@ namespace TpmUtils
                 rand.NextBytes(maxData);
                 if (_tpmCrypto.SHA1Update(maxData) != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("SHA1Update: Invalid error code returned", Message.Severity.ERROR);
+                    _logger.LogMessage("SHA1Update: Invalid error code returned", Message.Severity.Error);
                 }
             }
 
@@ -4119,7 +4119,7 @@ namespace TpmUtils
             _tpmCrypto.SHA1CompleteExtend(maxData, 0x1, out hash, out output);
 
             // 4 - run a partial BAT
-            _logger.LogMessage("Running Partial BAT", Message.Severity.INFORMATIONAL);
+            _logger.LogMessage("Running Partial BAT", Message.Severity.Informational);
             RandomBasicFunctionality();
             DIRBasicFunctionality();
             TscBasicFunctionality();
@@ -4128,7 +4128,7 @@ namespace TpmUtils
             // Save the state of the TPM
             if (_tpmAdmin.SaveState() != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("Failed to save the current state",Message.Severity.ERROR);
+                _logger.LogMessage("Failed to save the current state",Message.Severity.Error);
                 return;
             }
 
@@ -4137,7 +4137,7 @@ namespace TpmUtils
             {
                 if (_tpmAdmin.OwnerClear() != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to owner clear", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to owner clear", Message.Severity.Error);
                     return;
                 }
 
@@ -4147,7 +4147,7 @@ namespace TpmUtils
 
                 if (_tpmAdmin.TPMTakeOwnership() != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to TakeOwnership", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to TakeOwnership", Message.Severity.Error);
                 }
 
             }
@@ -4172,7 +4172,7 @@ namespace TpmUtils
                 _status = _tpmCrypto.CreateCounter(out counterHandle,out counterValue);
                 if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to create counter ,"+Common.ReturnCodeOutput(_status), Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to create counter ,"+Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 }
                 // Waits the minimum increment interval between counter creations.
                 System.Threading.Thread.Sleep(_ctrSleepTime);
@@ -4181,7 +4181,7 @@ namespace TpmUtils
             if (_tpmAdmin.GetAvailableCounters != 0)
             {
                 _logger.LogMessage("Number of available counters is not 0 , " +
-                    " it is : " + _tpmAdmin.GetAvailableCounters, Message.Severity.ERROR);
+                    " it is : " + _tpmAdmin.GetAvailableCounters, Message.Severity.Error);
             }
             // Keys
             uint createdKeyHandle=0xffffffff;
@@ -4195,7 +4195,7 @@ namespace TpmUtils
             _status = _tpmStorage.CreateWrapKey(bindKey);
             if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("Failed to create a bind key", Message.Severity.ERROR);
+                _logger.LogMessage("Failed to create a bind key", Message.Severity.Error);
                 return;
             }
 
@@ -4208,13 +4208,13 @@ namespace TpmUtils
                 _status = _tpmStorage.LoadKey2(TPM_CONSTANT.TPM_KH_SRK, bindKey, _tpmSession.CreateOIAP(), TPM_CONSTANT.SRK_AUTHDATA, out createdKeyHandle);
                 if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to load bind key", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to load bind key", Message.Severity.Error);
                     return;
                 }
             }
             if (_tpmAdmin.GetAvailableKeys != 0)
             {
-                _logger.LogMessage("Number of available keys is not 0 , it is : " + _tpmAdmin.GetAvailableKeys, Message.Severity.ERROR);
+                _logger.LogMessage("Number of available keys is not 0 , it is : " + _tpmAdmin.GetAvailableKeys, Message.Severity.Error);
                 return;
             }
 
@@ -4254,7 +4254,7 @@ namespace TpmUtils
                 nvPubInfoEx.NvIndex = indexAdd;
                 if (TpmGeneral.VerifyErrorCode(_tpmStorage.DefineSpace(nvPubInfoEx, new TPM_AUTHDATA(), true, true), TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS, "Defining space #" + (48 - filledSize)))
                 {
-                    _logger.LogMessage("Failed to fill NV Space", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed to fill NV Space", Message.Severity.Error);
                     return;
                 }
                 else if (!TpmGeneral.VerifyErrorCode(_tpmStorage.WriteValue(nvPubInfoEx.NvIndex, 0, nvPubInfoEx.DataSize, new byte[nvPubInfoEx.DataSize], true, true), TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS, "Write value"))
@@ -4264,7 +4264,7 @@ namespace TpmUtils
                     // Only an error if the read worked but the data is not all zeros.
                     if (!TpmGeneral.VerifyErrorCode(_tpmStorage.Status, TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS, "read Data") && !TpmGeneral.IsEqual(des, new byte[nvPubInfoEx.DataSize]))
                     {
-                        _logger.LogMessage("The read data in not equal to the write data", Message.Severity.ERROR);
+                        _logger.LogMessage("The read data in not equal to the write data", Message.Severity.Error);
                     }
                 }
                 // Subtracted even when the write failed, since the space was still defined.
@@ -4300,12 +4300,12 @@ namespace TpmUtils
                 retOiapHandle = _tpmSession.CreateOIAP();
                 if (!_tpmSession.IsTpmSessionOpen(retOiapHandle))
                 {
-                    _logger.LogMessage("The Created OIAP session isn't open", Message.Severity.ERROR);
+                    _logger.LogMessage("The Created OIAP session isn't open", Message.Severity.Error);
                 }
                 #endregion
 
                 #region 2. save ctx
-                _logger.LogMessage("Try to save the created OIAP session using TPM_SaveContext", Message.Severity.INFORMATIONAL);
+                _logger.LogMessage("Try to save the created OIAP session using TPM_SaveContext", Message.Severity.Informational);
 
                 // Saving moves each session to context storage and frees its slot, so the loop
                 // fills the context slots and not the session slots.
@@ -4314,7 +4314,7 @@ namespace TpmUtils
                 {
                     if (_tpmSession.IsTpmSessionOpen(retOiapHandle))
                     {
-                        _logger.LogMessage("The saved OIAP session is still open", Message.Severity.ERROR);
+                        _logger.LogMessage("The saved OIAP session is still open", Message.Severity.Error);
                     }
                 }
                 #endregion
@@ -4405,7 +4405,7 @@ namespace TpmUtils
                                    TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS,
                                    "Establishing Transport " + (i9 + 1)))
                 {
-                    _logger.LogMessage("Failed Establish Transport", Message.Severity.ERROR);
+                    _logger.LogMessage("Failed Establish Transport", Message.Severity.Error);
                     return;
                 }
             }

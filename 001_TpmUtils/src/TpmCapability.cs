@@ -81,7 +81,7 @@ namespace TpmUtils
             {
                 // The failure is only logged as a warning; callers must treat zero or null in
                 // these properties as unknown.
-                _logger.LogMessage("Failed to read some capabilities", Message.Severity.WARN);
+                _logger.LogMessage("Failed to read some capabilities", Message.Severity.Warning);
             }
         } // END TpmCapability()
 

@@ -107,9 +107,9 @@ namespace TpmUtils
                 if (!_tpmConfig.ConfGeneral.ConfigRemote.Aps) {
                     throw new Exception("Burning flash can only be done on remote with APS");
                 }
-                log.AddColoredInfoMessage(Logger.MessageColor.yellow, "Burning a clean image");
+                log.AddColoredInfoMessage(Logger.MessageColor.Yellow, "Burning a clean image");
                 ((TpmRemotePipe)pipe).BurnFlashImageOnRemoteHost(_tpmConfig.ConfGeneral.ConfigRemote.ImagePath);
-                log.AddColoredInfoMessage(Logger.MessageColor.yellow, "Clean image burnt - transition " +
+                log.AddColoredInfoMessage(Logger.MessageColor.Yellow, "Clean image burnt - transition " +
                     "S0 to G3 to S0");
                 // The one-element array holds the enum's default value, which overrides the
                 // configured restart type.
@@ -327,7 +327,7 @@ namespace TpmUtils
                             log.LogMessage("Session is still open", Message.Severity.Error);
                         }
                         else {
-                            log.LogMessage("Session is closed as expected", Message.Severity.Information);
+                            log.LogMessage("Session is closed as expected", Message.Severity.Informational);
                         }
                     }
                     else {
@@ -335,7 +335,7 @@ namespace TpmUtils
                             log.LogMessage("Transport Session is still open", Message.Severity.Error);
                         }
                         else {
-                            log.LogMessage("Transport Session is closed as expected", Message.Severity.Information);
+                            log.LogMessage("Transport Session is closed as expected", Message.Severity.Informational);
                         }
                     }
 
@@ -358,7 +358,7 @@ namespace TpmUtils
                             log.LogMessage("Session is still open", Message.Severity.Error);
                         }
                         else {
-                            log.LogMessage("Session is closed as expected", Message.Severity.Information);
+                            log.LogMessage("Session is closed as expected", Message.Severity.Informational);
                         }
                     }
                     else {
@@ -366,7 +366,7 @@ namespace TpmUtils
                             log.LogMessage("Transport Session is still open", Message.Severity.Error);
                         }
                         else {
-                            log.LogMessage("Transport Session is closed as expected", Message.Severity.Information);
+                            log.LogMessage("Transport Session is closed as expected", Message.Severity.Informational);
                         }
                     }
                 }
@@ -479,7 +479,7 @@ namespace TpmUtils
 
             // verifying result of the ordinal's code compared to the returned code in the desired list
             if (ordinalCrashed) {
-                log.LogMessage(desc + retString + " as expected", Message.Severity.Information);
+                log.LogMessage(desc + retString + " as expected", Message.Severity.Informational);
                 return false;
             }
             // failed as expected, but with another error code
@@ -512,7 +512,7 @@ namespace TpmUtils
             Logger log = Logger.GetInstance();
 
             // checking the return code equals returnCode
-            log.LogMessage("Error code verification for: " + testedObject + Common.NEW_LINE + request.ToString(), Message.Severity.Information);
+            log.LogMessage("Error code verification for: " + testedObject + Common.NEW_LINE + request.ToString(), Message.Severity.Informational);
 
             // prepare for the return code test
             bool oldVal = SetSize;
@@ -528,7 +528,7 @@ namespace TpmUtils
             // check if the return code I expted is the same as the return code from TPM
             if (response.ReturnCode == (UInt32)returnCode) {
                 log.LogMessage("Return code returned: " + Common.ReturnCodeOutput((UInt32)returnCode),
-                                 Message.Severity.Information);
+                                 Message.Severity.Informational);
                 return (UInt32)TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS;
 
             }
@@ -674,17 +674,17 @@ namespace TpmUtils
                     // The tag, lock and failure-mode checks below are skipped.
                     return;
                 }
-                log.AddColoredInfoMessage(Logger.MessageColor.magenta, reqname + " wrapped into transport session successfully sent");
+                log.AddColoredInfoMessage(Logger.MessageColor.Magenta, reqname + " wrapped into transport session successfully sent");
             }
             else {
                 // With SetSize false the packer keeps the tag and size already in the request.
                 // This lets the error tests send a deliberately wrong header.
                 sendbuf = Pack.ToBuffer(request, SetSize);
                 if (_tpmConfig.ConfGeneral.DebugLevel >= 1) {
-                    log.LogMessage(reqname + " Request:" + Common.NEW_LINE + request.ToString(), Message.Severity.Information);
+                    log.LogMessage(reqname + " Request:" + Common.NEW_LINE + request.ToString(), Message.Severity.Informational);
                 }
                 if (_tpmConfig.ConfGeneral.DebugLevel >= 2) {
-                    log.LogMessage(reqname + " Request Buffer:" + Common.NEW_LINE + HexEncoding.ToString(sendbuf), Message.Severity.Information);
+                    log.LogMessage(reqname + " Request Buffer:" + Common.NEW_LINE + HexEncoding.ToString(sendbuf), Message.Severity.Informational);
                 }
                 recbuf = null;
 
@@ -732,12 +732,12 @@ namespace TpmUtils
                 
                 if (_tpmConfig.ConfGeneral.DebugLevel >= 1) {
                     log.LogMessage(respname + " Response:" + Common.NEW_LINE + response.ToString(),
-                                    Message.Severity.Information);
+                                    Message.Severity.Informational);
                 }
                 
                 if (_tpmConfig.ConfGeneral.DebugLevel >= 2) {
                     log.LogMessage(respname + " Response Buffer:" + Common.NEW_LINE + HexEncoding.ToString(recbuf),
-                                    Message.Severity.Information);
+                                    Message.Severity.Informational);
                 }
             }
 
@@ -769,7 +769,7 @@ namespace TpmUtils
                         || request.Ordinal == (UInt32)TPM_ORD.Ordinals.TPM_ORD_Sealx
                         || request.Ordinal == (UInt32)TPM_ORD.Ordinals.TPM_ORD_CertifyKey
                         || request.Ordinal == (UInt32)TPM_ORD.Ordinals.TPM_ORD_CertifyKey2) {
-                    log.LogMessage(respname + " done in " + CommandDurationFormated(pipe.LastCommandDuration), Message.Severity.Information);
+                    log.LogMessage(respname + " done in " + CommandDurationFormated(pipe.LastCommandDuration), Message.Severity.Informational);
                     
                     StreamWriter sw = File.AppendText(respname + ".txt");
                     sw.WriteLine(pipe.LastCommandDuration.TotalMilliseconds);
@@ -882,7 +882,7 @@ namespace TpmUtils
                             || response.ReturnCode == (UInt32)TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_DEFEND_LOCK_RUNNING
                             || response.ReturnCode == (UInt32)TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_AUTH2FAIL)
                     {
-                        log.LogMessage("Authorization failed occurs, Let's reset the lock value counter", Message.Severity.Information);
+                        log.LogMessage("Authorization failed occurs, Let's reset the lock value counter", Message.Severity.Informational);
                         admin.ResetLockValue();
                     }
                 }
@@ -908,9 +908,9 @@ namespace TpmUtils
                         me_status = TPM_STATUS.TpmErrorOutput(testresult[3]);
                     }
                 }
-                log.LogMessage("Test Result: " + me_status + " - " + HexEncoding.ToString(testresult), Message.Severity.FailedTest);
+                log.LogMessage("Test Result: " + me_status + " - " + HexEncoding.ToString(testresult), Message.Severity.Error);
                 log.LogMessage("iTPM entered failure mode after sending " + reqname + " ordinal - Test is halted!",
-                                Message.Severity.FailedTest);
+                                Message.Severity.Error);
                 // Throwing stops the whole test, since a TPM in failure mode cannot run further
                 // commands.
                 throw new System.Exception(((TPM_RETURN_CODE._TPM_RETURN_CODE)TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_FAILEDSELFTEST).ToString());
@@ -990,7 +990,7 @@ namespace TpmUtils
                 }
                 if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
                 {
-                    log.LogMessage("Verification of the " + respname + " Authorization Session Succeeded!!", Message.Severity.Information);
+                    log.LogMessage("Verification of the " + respname + " Authorization Session Succeeded!!", Message.Severity.Informational);
                 }
             }
         }
@@ -1088,7 +1088,7 @@ namespace TpmUtils
             }
 
             log.LogMessage("trying to send the " + Common.OrdinalCmdOutput(req.Ordinal) + " command in " + modeName + " mode",
-                            Message.Severity.Information);
+                            Message.Severity.Informational);
             ModesTestMessage(oprMod, resp.ReturnCode);
             return true;
         }
@@ -1221,7 +1221,7 @@ namespace TpmUtils
                 restartType = desiredRestartType[0];
             }
             int totalTimeToSleep = 0;
-            log.LogColoredMessage("Restart the Platform", Logger.MessageColor.cyan);
+            log.LogColoredMessage("Restart the Platform", Logger.MessageColor.Cyan);
 
             switch (restartType)
             {
@@ -1269,7 +1269,7 @@ namespace TpmUtils
             }
             else
             {
-                log.LogColoredMessage("Platform was restarted successfully after #" + (totalTimeToSleep + counter) + " seconds", Logger.MessageColor.cyan);
+                log.LogColoredMessage("Platform was restarted successfully after #" + (totalTimeToSleep + counter) + " seconds", Logger.MessageColor.Cyan);
                 // The tick count is reset because the restart starts the TPM's tick counter anew.
                 _tpmConfig.ConfCrypto.CurrentTick.CurrentTicks = 0;
 
@@ -1284,7 +1284,7 @@ namespace TpmUtils
                 // A pipe that is already open counts as reopened. Any other error throws.
                 if (retVal == 0 || (uint)TDDL_ERROR._TDDL_ERROR.TDDL_E_ALREADY_OPENED == retVal)
                 {
-                    log.LogMessage("Remote pipe has been reopened", Message.Severity.Information);
+                    log.LogMessage("Remote pipe has been reopened", Message.Severity.Informational);
                 }
                 else
                 {
@@ -1337,10 +1337,10 @@ namespace TpmUtils
 
         private static void RestartDevPlatform() {
             Logger log = Logger.GetInstance();
-            log.LogColoredMessage("Stop the DevPlatform", Logger.MessageColor.cyan);
+            log.LogColoredMessage("Stop the DevPlatform", Logger.MessageColor.Cyan);
             StopDevPlatform();
 
-            log.LogColoredMessage("Start again the DevPlatform", Logger.MessageColor.cyan);
+            log.LogColoredMessage("Start again the DevPlatform", Logger.MessageColor.Cyan);
             StartDevPlatform();
         }
 
@@ -1679,7 +1679,7 @@ namespace TpmUtils
                     log.LogMessage("Executing the CMD in this mode succeed althogh it's not an opration mode of this CMD", Message.Severity.Error);
                 }
                 else if (modeFailure) {
-                    log.LogMessage("Executing the ordinal in this mode Failed as expected", Message.Severity.Information);
+                    log.LogMessage("Executing the ordinal in this mode Failed as expected", Message.Severity.Informational);
                 }
                 else {
                     log.LogMessage("This mode is not oprational for this command and Executing the command Failed but from a different reason "
@@ -1689,7 +1689,7 @@ namespace TpmUtils
             }
 
             if (returnCode == 0) {
-                log.LogMessage("Executing the command in this mode succeeds", Message.Severity.Information);
+                log.LogMessage("Executing the command in this mode succeeds", Message.Severity.Informational);
             }
             else if (modeFailure) {
                 log.LogMessage("Executing the command in this mode failed although it's an operational mode of this command", Message.Severity.Error);
@@ -1714,8 +1714,8 @@ namespace TpmUtils
 
             if (_tpmConfig.ConfGeneral.DebugLevel >= 1) {
                 log.LogColoredMessage(reqname + " Request command is wrapped into TPM_ExecuteTransport - Transport Session #"
-                                        + Common.ValueOutput(_tpmSession.LatestTransportSessionHandle), Logger.MessageColor.magenta);
-                log.LogColoredMessage(reqname + " Request:" + Common.NEW_LINE + request.ToString(), Logger.MessageColor.magenta);
+                                        + Common.ValueOutput(_tpmSession.LatestTransportSessionHandle), Logger.MessageColor.Magenta);
+                log.LogColoredMessage(reqname + " Request:" + Common.NEW_LINE + request.ToString(), Logger.MessageColor.Magenta);
             }
 
             // The command is wrapped in the latest transport session. The response object is
@@ -1725,8 +1725,8 @@ namespace TpmUtils
                 log.LogColoredMessage(respname + " Response (" + Common.ReturnCodeOutput(response.ReturnCode)
                 + ") wrapped command received from TPM_ExecuteTransport with" + Common.NEW_LINE
                 + "Locality: " + Common.LocalitySelectionOutput((byte)locality) + Common.NEW_LINE
-                + "CurrentTicks: " + Common.ValueOutput(currentTicks), Logger.MessageColor.magenta);
-                log.LogColoredMessage(respname + " Response:" + Common.NEW_LINE + response.ToString(), Logger.MessageColor.magenta);
+                + "CurrentTicks: " + Common.ValueOutput(currentTicks), Logger.MessageColor.Magenta);
+                log.LogColoredMessage(respname + " Response:" + Common.NEW_LINE + response.ToString(), Logger.MessageColor.Magenta);
             }
 
             return retVal;

@@ -834,8 +834,8 @@ namespace TpmUtils
                 {
                     TpmOrdinals.DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE errorCode = (TpmOrdinals.DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE)responseOrdinal.ReturnCode;
                     _log.LogMessage("Response contains Error Code" +  NEW_LINE + "Error Code = " + errorCode.ToString(), Utils.Message.Severity.Error);
-                    _log.LogColoredMessage("Request Buffer: " + NEW_LINE + TpmOrdinals.Utils.HexEncoding.ToString(requestData), Logger.MessageColor.BrightCyan);
-                    _log.LogColoredMessage("Response Buffer: " + NEW_LINE + TpmOrdinals.Utils.HexEncoding.ToString(responseData), Logger.MessageColor.BrightCyan);
+                    _log.LogColoredMessage("Request Buffer: " + NEW_LINE + TpmOrdinals.Utils.HexEncoding.ToString(requestData), Logger.MessageColor.LightCyan);
+                    _log.LogColoredMessage("Response Buffer: " + NEW_LINE + TpmOrdinals.Utils.HexEncoding.ToString(responseData), Logger.MessageColor.LightCyan);
                     return true;
                 }
 
@@ -1204,7 +1204,7 @@ namespace TpmUtils
             #region print ordinal
             TpmOrdinals.Ordinals.Request.VEN_TestReq tpmRequest = new TpmOrdinals.Ordinals.Request.VEN_TestReq();
             TpmOrdinals.Utils.Pack.ToObject(dataArray, tpmRequest);
-            _log.LogColoredMessage("Try to send the following Request Ordinal = " + NEW_LINE + tpmRequest.ToString(), Logger.MessageColor.BrightCyan);
+            _log.LogColoredMessage("Try to send the following Request Ordinal = " + NEW_LINE + tpmRequest.ToString(), Logger.MessageColor.LightCyan);
             _log.LogMessage("Ordinal Buffer =" + NEW_LINE + TpmOrdinals.Utils.HexEncoding.ToString(dataArray), Utils.Message.Severity.Debug);  
             #endregion
             Random random = new Random();

@@ -554,7 +554,7 @@ namespace TpmUtils
         /// </summary>
         private void CreateReservedFamily()
         {
-            _logger.AddColoredInfoMessage(Logger.MessageColor.white, "Creating Reserved Family");
+            _logger.AddColoredInfoMessage(Logger.MessageColor.White, "Creating Reserved Family");
             uint authHandle0;
             if (_tpmAdmin.GetOwner)
                 authHandle0 = CreateOIAP();

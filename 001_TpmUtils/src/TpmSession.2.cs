@@ -104,7 +104,7 @@ namespace TpmUtils
             // check only BAD_HANDLE will go on.
             if (!_tpmStorage.LoadedKeys.ContainsKey(keyhandle))
             {
-                _logger.LogMessage("Key to be used is not loaded!", Message.Severity.HIGH);
+                _logger.LogMessage("Key to be used is not loaded!", Message.Severity.Error);
                 return 0x0000000c;
             }
             else if (adipEncryptionScheme.Length == 0 || !_tpmCapability.AesOsapSupport)
@@ -158,7 +158,7 @@ namespace TpmUtils
             // otherwise 0x45 is returned.
             if (!_tpmConfig.ConfCrypto.CounterStore.ContainsKey(ctrhandle))
             {
-                _logger.LogMessage("Counter to be used does not exist!", Message.Severity.HIGH);
+                _logger.LogMessage("Counter to be used does not exist!", Message.Severity.Error);
                 return 0x00000045;
             }
             else if (adipEncryptionScheme.Length == 0 || !_tpmCapability.AesOsapSupport)
@@ -358,8 +358,8 @@ namespace TpmUtils
             }
             catch (Exception ex)
             {
-                _logger.LogMessage(ex.Message, Message.Severity.HIGH);
-                _logger.LogMessage(ex.StackTrace, Message.Severity.HIGH);
+                _logger.LogMessage(ex.Message, Message.Severity.Error);
+                _logger.LogMessage(ex.StackTrace, Message.Severity.Error);
                 // Null is returned on any failure (for example an unknown handle key in
                 // _sessionStore); callers pass it on into the request unchecked.
                 return null;
@@ -401,8 +401,8 @@ namespace TpmUtils
             }
             catch (Exception ex)
             {
-                _logger.LogMessage(ex.Message, Message.Severity.HIGH);
-                _logger.LogMessage(ex.StackTrace, Message.Severity.HIGH);
+                _logger.LogMessage(ex.Message, Message.Severity.Error);
+                _logger.LogMessage(ex.StackTrace, Message.Severity.Error);
                 return null;
             }
         }
@@ -537,12 +537,12 @@ namespace TpmUtils
             status = FillSessionTrailer1(aReq, entityAuthData, LatestOsapSessionHandle, _continueSession);
             if (status == 1)
             {
-                _logger.LogMessage("Failed to fill first Authorisation Session Trailer", Message.Severity.HIGH);
+                _logger.LogMessage("Failed to fill first Authorisation Session Trailer", Message.Severity.Error);
             }
             status = FillSessionTrailer2(aReq, storedDataAuthData, LatestOiapSessionHandle, _continueSession);
             if (status == 1)
             {
-                _logger.LogMessage("Failed to fill second Authorisation Session Trailer", Message.Severity.HIGH);
+                _logger.LogMessage("Failed to fill second Authorisation Session Trailer", Message.Severity.Error);
             }
             TpmGeneral.SendTpmOrdinal(aReq, aResp);
             uint authResult = 0;
@@ -553,13 +553,13 @@ namespace TpmUtils
                 status = VerifySessionTrailer1(aResp, entityAuthData, LatestOsapSessionHandle);
                 if (status == 1)
                 {
-                    _logger.LogMessage("verification failed", Message.Severity.HIGH);
+                    _logger.LogMessage("verification failed", Message.Severity.Error);
                     authResult = status;
                 }
                 status = VerifySessionTrailer2(aResp, storedDataAuthData, LatestOiapSessionHandle);
                 if (status == 1)
                 {
-                    _logger.LogMessage("verification failed", Message.Severity.HIGH);
+                    _logger.LogMessage("verification failed", Message.Severity.Error);
                     authResult = status;
                 }
                 if (authResult == 0)
@@ -581,19 +581,19 @@ namespace TpmUtils
             // These checks only log whether the TPM ended each session; nothing is flushed here.
             if (!IsTpmSessionOpen(LatestOiapSessionHandle))
             {
-                _logger.LogMessage("OIAP session was correctly closed", Message.Severity.NONE);
+                _logger.LogMessage("OIAP session was correctly closed", Message.Severity.Informational);
             }
             else
             {
-                _logger.LogMessage("OIAP session was not closed", Message.Severity.HIGH);
+                _logger.LogMessage("OIAP session was not closed", Message.Severity.Error);
             }
             if (!IsTpmSessionOpen(LatestOsapSessionHandle))
             {
-                _logger.LogMessage("OSAP session was correctly closed", Message.Severity.NONE);
+                _logger.LogMessage("OSAP session was correctly closed", Message.Severity.Informational);
             }
             else
             {
-                _logger.LogMessage("OSAP session was not closed", Message.Severity.HIGH);
+                _logger.LogMessage("OSAP session was not closed", Message.Severity.Error);
             }
             // A local verification failure (1) takes priority over the TPM return code.
             return authResult != 0 ? authResult : aResp.ReturnCode;
@@ -685,12 +685,12 @@ namespace TpmUtils
             status = FillSessionTrailer1(aReq, entityAuthData, LatestOsapSessionHandle, _continueSession);
             if (status == 1)
             {
-                _logger.LogMessage("Failed to fill first Authorisation Session Trailer", Message.Severity.HIGH);
+                _logger.LogMessage("Failed to fill first Authorisation Session Trailer", Message.Severity.Error);
             }
             status = FillSessionTrailer2(aReq, keyAuthData, LatestOiapSessionHandle, _continueSession);
             if (status == 1)
             {
-                _logger.LogMessage("Failed to fill second Authorisation Session Trailer", Message.Severity.HIGH);
+                _logger.LogMessage("Failed to fill second Authorisation Session Trailer", Message.Severity.Error);
             }
 
             TpmGeneral.SendTpmOrdinal(aReq, aResp);
@@ -701,13 +701,13 @@ namespace TpmUtils
                 status = VerifySessionTrailer1(aResp,entityAuthData, LatestOsapSessionHandle);
                 if (status == 1)
                 {
-                    _logger.LogMessage("verification failed", Message.Severity.HIGH);
+                    _logger.LogMessage("verification failed", Message.Severity.Error);
                     authResult = status;
                 }
                 status = VerifySessionTrailer2(aResp, keyAuthData, LatestOiapSessionHandle);
                 if (status == 1)
                 {
-                    _logger.LogMessage("verification failed", Message.Severity.HIGH);
+                    _logger.LogMessage("verification failed", Message.Severity.Error);
                     authResult = status;
                 }
 
@@ -733,19 +733,19 @@ namespace TpmUtils
 
             if (!IsTpmSessionOpen(LatestOiapSessionHandle))
             {
-                _logger.LogMessage("OIAP session was correctly closed", Message.Severity.NONE);
+                _logger.LogMessage("OIAP session was correctly closed", Message.Severity.Informational);
             }
             else
             {
-                _logger.LogMessage("OIAP session was not closed", Message.Severity.HIGH);
+                _logger.LogMessage("OIAP session was not closed", Message.Severity.Error);
             }
             if (!IsTpmSessionOpen(LatestOsapSessionHandle))
             {
-                _logger.LogMessage("OSAP session was correctly closed", Message.Severity.NONE);
+                _logger.LogMessage("OSAP session was correctly closed", Message.Severity.Informational);
             }
             else
             {
-                _logger.LogMessage("OSAP session was not closed", Message.Severity.HIGH);
+                _logger.LogMessage("OSAP session was not closed", Message.Severity.Error);
             }
 
             return authResult != 0 ? authResult : aResp.ReturnCode;
@@ -800,12 +800,12 @@ namespace TpmUtils
             status = FillSessionTrailer1(aReq, tokenAuth, LatestOsapSessionHandle, _continueSession);
             if (status == 1)
             {
-                _logger.LogMessage("Failed to fill first Authorisation Session Trailer", Message.Severity.HIGH);
+                _logger.LogMessage("Failed to fill first Authorisation Session Trailer", Message.Severity.Error);
             }
             status = FillSessionTrailer2(aReq, oldAuth, LatestOiapSessionHandle, _continueSession);
             if (status == 1)
             {
-                _logger.LogMessage("Failed to fill second Authorisation Session Trailer", Message.Severity.HIGH);
+                _logger.LogMessage("Failed to fill second Authorisation Session Trailer", Message.Severity.Error);
             }
             TpmGeneral.SendTpmOrdinal(aReq, aResp);
 
@@ -815,13 +815,13 @@ namespace TpmUtils
                 status = VerifySessionTrailer1(aResp, tokenAuth, LatestOsapSessionHandle);
                 if (status == 1)
                 {
-                    _logger.LogMessage("verification failed", Message.Severity.HIGH);
+                    _logger.LogMessage("verification failed", Message.Severity.Error);
                     authResult = status;
                 }
                 status = VerifySessionTrailer2(aResp, oldAuth, LatestOiapSessionHandle);
                 if (status == 1)
                 {
-                    _logger.LogMessage("verification failed", Message.Severity.HIGH);
+                    _logger.LogMessage("verification failed", Message.Severity.Error);
                     authResult = status;
                 }
                 if (authResult == 0)
@@ -833,19 +833,19 @@ namespace TpmUtils
             }
             if (!IsTpmSessionOpen(LatestOiapSessionHandle))
             {
-                _logger.LogMessage("OIAP session was correctly closed", Message.Severity.NONE);
+                _logger.LogMessage("OIAP session was correctly closed", Message.Severity.Informational);
             }
             else
             {
-                _logger.LogMessage("OIAP session was not closed", Message.Severity.HIGH);
+                _logger.LogMessage("OIAP session was not closed", Message.Severity.Error);
             }
             if (!IsTpmSessionOpen(LatestOsapSessionHandle))
             {
-                _logger.LogMessage("OSAP session was correctly closed", Message.Severity.NONE);
+                _logger.LogMessage("OSAP session was correctly closed", Message.Severity.Informational);
             }
             else
             {
-                _logger.LogMessage("OSAP session was not closed", Message.Severity.HIGH);
+                _logger.LogMessage("OSAP session was not closed", Message.Severity.Error);
             }
             return authResult != 0 ? authResult : aResp.ReturnCode;
         }

@@ -5,7 +5,7 @@ using TpmOrdinals.DataStructure;
 using TpmOrdinals.Ordinals.Request;
 using TpmOrdinals.Ordinals.Response;
 using TpmOrdinals.Utils;
-using Utils.Message;
+using static Utils.Message;
 using TpmOrdinals.DataType;
 
 namespace TpmUtils
@@ -225,7 +225,7 @@ namespace TpmUtils
             if (!_tpmStorage.LoadedKeys.ContainsKey(idHandle))
             {
                 _logger.LogMessage("Identity Key is not loaded!", 
-                                            Severity.ERROR);
+                                            Severity.Error);
                 return (uint)TPM_RESULT.TPM_INVALID_KEYHANDLE;
             }
 
@@ -438,7 +438,7 @@ namespace TpmUtils
             if (parentHandle != (uint)TPM_KEY_HANDLE.TPM_KH_OWNER){
                 if (!_tpmStorage.LoadedKeys.ContainsKey(parentHandle)){
                     _logger.LogMessage("The parent key used for the " +
-                        "input data is not loaded!", Severity.ERROR);
+                        "input data is not loaded!", Severity.Error);
                     return (uint)TPM_RESULT.TPM_INVALID_KEYHANDLE;
                 }
             }
@@ -741,7 +741,7 @@ namespace TpmUtils
                     {
                         _logger.LogMessage(
                             "Can't encrypt the secret using public part of the key", 
-                            Severity.ERROR);
+                            Severity.Error);
 
                         transHandle = BAD_HANDLE;
                         locality = 0;
@@ -769,7 +769,7 @@ namespace TpmUtils
                 {
                     _logger.LogMessage(
                         "Can't encrypt the secret using public part of the key", 
-                        Severity.ERROR);
+                        Severity.Error);
 
                     transHandle = BAD_HANDLE;
                     locality = 0;
@@ -785,7 +785,7 @@ namespace TpmUtils
                 {
                     _logger.LogMessage(
                         "Start OSAP session creation pointed to the Key",
-                        Severity.SUCCESS);
+                        Severity.Informational);
 
                     authHandle = CreateOSAPKeyHandle(
                         _tpmStorage.LoadedKeys[encHandle].DataUsageAuth,
@@ -795,7 +795,7 @@ namespace TpmUtils
                 {
                     _logger.LogMessage( 
                         "Start OIAP session creation",
-                        Severity.SUCCESS);
+                        Severity.Informational);
 
                     authHandle = CreateOIAP();
                 }
@@ -811,7 +811,7 @@ namespace TpmUtils
                     if (_status == (uint)TPM_RESULT.TPM_AUTHFAIL)
                         _logger.LogMessage(
                             "Failed to fill Authorization Session Trailer",
-                            Severity.ERROR);
+                            Severity.Error);
 
                     SendTpmOrdinal(ordReq, ordResp);
 
@@ -849,12 +849,12 @@ namespace TpmUtils
                             _logger.LogMessage(
                                 "Verification of Authorization Session"+
                                 " Trailer Failed!!",
-                                Severity.ERROR);
+                                Severity.Error);
                         else
                             _logger.LogMessage(
                                 "Verification of Authorization Session"+
                                 " Trailer Succeeded!!",
-                                Severity.SUCCESS);
+                                Severity.Informational);
 
                         return ordResp.ReturnCode;
                     }
@@ -869,12 +869,12 @@ namespace TpmUtils
                         _logger.LogMessage(
                             "Can't create a new OSAP session pointed to the Key" +
                             " - Error: " + Status,
-                            Severity.ERROR);
+                            Severity.Error);
                     if (Oiap)
                         _logger.LogMessage(
                             "Can't create a new OIAP session" +
                             " - Error: " + Status,
-                            Severity.ERROR);
+                            Severity.Error);
 
                     transHandle = BAD_HANDLE;
                     locality = 0;

@@ -137,7 +137,7 @@ namespace TpmUtils
                     _logger.LogMessage("Locality Mismatch!" + Common.NEW_LINE + "TPM was set to Locality: " +
                         Common.LocalitySelectionOutput(_tpmConfig.ConfReporting.Locality) +
                         "Locality returned by TPM in TPM_EstablishTransport was: " +
-                        Common.LocalitySelectionOutput(transResp.Locality), Message.Severity.ERROR);
+                        Common.LocalitySelectionOutput(transResp.Locality), Message.Severity.Error);
                 }
 
                 // Ticks must never go backwards. The returned value is stored even when it fails
@@ -148,7 +148,7 @@ namespace TpmUtils
                         Common.ValueOutput(_tpmConfig.ConfCrypto.CurrentTick.CurrentTicks) +
                         "Ticks returned by TPM in TPM_ExecuteTransport was: " +
                         Common.ValueOutput(currentTicks),
-                        Message.Severity.ERROR);
+                        Message.Severity.Error);
                 }
                 _tpmConfig.ConfCrypto.CurrentTick.CurrentTicks = currentTicks;
 
@@ -173,7 +173,7 @@ namespace TpmUtils
 
                 if (_status == 1)
                 {
-                    _logger.LogMessage("Can't rebuild the wrapped response ordinal from wrappedRsp buffer", Message.Severity.FAILURE);
+                    _logger.LogMessage("Can't rebuild the wrapped response ordinal from wrappedRsp buffer", Message.Severity.Error);
                     return 1;
                 }
 
@@ -181,7 +181,7 @@ namespace TpmUtils
                 // code.
                 if (transResp.WrappedRspSize != resp.Size)
                 {
-                    _logger.LogMessage("the size of the wrapped response ordinal doesn't match the WrappedRspSize", Message.Severity.FAILURE);
+                    _logger.LogMessage("the size of the wrapped response ordinal doesn't match the WrappedRspSize", Message.Severity.Error);
                     return 1;
                 }
 
@@ -209,14 +209,14 @@ namespace TpmUtils
                 {
                     if (transResp.Trailer1.ContinueAuthSession != 0)
                     {
-                        _logger.LogMessage("continueTransSession must have been set to FALSE", Message.Severity.FAILURE);
+                        _logger.LogMessage("continueTransSession must have been set to FALSE", Message.Severity.Error);
                     }
                 }
                 else if (_transportStore[tranHandle].TransActive != transResp.Trailer1.ContinueAuthSession)
                 {
                     _logger.LogMessage("continueTransSession mismatch" + Common.NEW_LINE
                         + "Expected: " + Common.TpmBoolOutput(_transportStore[tranHandle].TransActive) + Common.NEW_LINE
-                        + "Received: " + Common.TpmBoolOutput(transResp.Trailer1.ContinueAuthSession), Message.Severity.FAILURE);
+                        + "Received: " + Common.TpmBoolOutput(transResp.Trailer1.ContinueAuthSession), Message.Severity.Error);
                 }
 
                 // The TPM's returned value becomes the session state, so a session the TPM closed
@@ -259,7 +259,7 @@ namespace TpmUtils
                             // Get the TPM log from the transport handle and compare with the internal one
                             byte[] buff = GetTransportLog(tranHandle);
                             if (!TpmGeneral.IsEqual(_transportStore[tranHandle].TransInternal.TransDigest.Digest, buff))
-                                _logger.LogMessage("The Digest of the log doesn't match", Message.Severity.FAILURE);
+                                _logger.LogMessage("The Digest of the log doesn't match", Message.Severity.Error);
                         }
                     }
                 }
@@ -343,22 +343,22 @@ namespace TpmUtils
                             HashParams(rtsResp, 1)), rtsResp.Trailer1.ResAuth.AuthData))
                     {
                         _logger.LogMessage("Verification of the Transport Authorization passed!",
-                            Message.Severity.OUTPUT);
+                            Message.Severity.Informational);
                     }
                     else
                     {
                         _logger.LogMessage("Verification of the Transport Authorization failed!",
-                            Message.Severity.FAILURE);
+                            Message.Severity.Error);
                     }
                 }
                 else
                 {
                     if (VerifySessionTrailer1(rtsResp, sharedSecret, authHandle) == 0)
                         _logger.LogMessage("Verification of the Session Authorization passed!",
-                            Message.Severity.OUTPUT);
+                            Message.Severity.Informational);
                     else
                         _logger.LogMessage("Verification of the Session Authorization failed!",
-                            Message.Severity.FAILURE);
+                            Message.Severity.Error);
 
                     rtsResp.Trailer2.EntityNonceOdd = rtsReq.Trailer2.EntitynonceOdd;
 
@@ -366,12 +366,12 @@ namespace TpmUtils
                             HashParams(rtsResp, 2)), rtsResp.Trailer2.EntityAuth.AuthData))
                     {
                         _logger.LogMessage("Verification of the Transport Authorization passed!",
-                            Message.Severity.OUTPUT);
+                            Message.Severity.Informational);
                     }
                     else
                     {
                         _logger.LogMessage("Verification of the Transport Authorization failed!",
-                            Message.Severity.FAILURE);
+                            Message.Severity.Error);
                     }
                 }
 
@@ -405,26 +405,26 @@ namespace TpmUtils
 
                     if (result)
                     {
-                        _logger.LogMessage("Verification of the Signature passed!", Message.Severity.OUTPUT);
+                        _logger.LogMessage("Verification of the Signature passed!", Message.Severity.Informational);
                     }
                     else
                     {
-                        _logger.LogMessage("Verification of the Signature failed!", Message.Severity.FAILURE);
+                        _logger.LogMessage("Verification of the Signature failed!", Message.Severity.Error);
                     }
 
 
                     if (rtsResp.Trailer2.ContinueEntitySession != (byte)0)
                     {
-                        _logger.LogMessage("continueTransSession was not set to FALSE!", Message.Severity.FAILURE);
+                        _logger.LogMessage("continueTransSession was not set to FALSE!", Message.Severity.Error);
                     }
 
                     if (IsTpmTransportSessionOpen(transHandle))
                     {
-                        _logger.LogMessage("Transport Session was not closed!", Message.Severity.FAILURE);
+                        _logger.LogMessage("Transport Session was not closed!", Message.Severity.Error);
                     }
                     else
                     {
-                        _logger.LogMessage("Transport Session was closed correctly", Message.Severity.OUTPUT);
+                        _logger.LogMessage("Transport Session was closed correctly", Message.Severity.Informational);
                     }
 
                     UpdateTransportStore(transHandle);
@@ -464,12 +464,12 @@ namespace TpmUtils
             {
                 if (Osap)
                 {
-                    _logger.LogMessage("Start OSAP session creation pointed to the Key", Message.Severity.OUTPUT);
+                    _logger.LogMessage("Start OSAP session creation pointed to the Key", Message.Severity.Informational);
                     tempAuthSession = CreateOSAPKeyHandle(_tpmStorage.LoadedKeys[keyHandle].DataUsageAuth, keyHandle);
                 }
                 else
                 {
-                    _logger.LogMessage("Start OIAP session creation", Message.Severity.OUTPUT);
+                    _logger.LogMessage("Start OIAP session creation", Message.Severity.Informational);
                     tempAuthSession = CreateOIAP();
                 }
                 return ReleaseTransportSigned(keyHandle, tempAuthSession, transHandle, out locality, out currentTicks, out signature, out result);
@@ -627,24 +627,24 @@ namespace TpmUtils
                             // report.
                             _logger.LogMessage("Context Store contains a context which didn't reported by TPM_GetCapability"
                                 + Common.NEW_LINE + "Context Count = " + ctxCountValue + Common.NEW_LINE + "Context Handle = " +
-                                Common.NEW_LINE + ctxHandle.ToString(), Message.Severity.FAILURE);
+                                Common.NEW_LINE + ctxHandle.ToString(), Message.Severity.Error);
                         }
                     }
                     _contextStore.Clear();
 
-                    _logger.LogMessage("Flush all saved contexts succeeds", Message.Severity.OUTPUT);
+                    _logger.LogMessage("Flush all saved contexts succeeds", Message.Severity.Informational);
                 }
                 else
                 {
-                    _logger.LogMessage("Failed to flush all saved contexts", Message.Severity.FAILURE);
+                    _logger.LogMessage("Failed to flush all saved contexts", Message.Severity.Error);
                 }
 
                 return flushResults;
             }
             catch (Exception ex)
             {
-                _logger.LogMessage(ex.ToString(), Message.Severity.ERROR);
-                _logger.LogMessage("Failed to flush saved contexts", Message.Severity.ERROR);
+                _logger.LogMessage(ex.ToString(), Message.Severity.Error);
+                _logger.LogMessage("Failed to flush saved contexts", Message.Severity.Error);
             }
             return 0;
         }
@@ -687,11 +687,11 @@ namespace TpmUtils
 
             if (handleList.Loaded == 0)
             {
-                _logger.LogMessage("Flush all transports succeeds", Message.Severity.OUTPUT);
+                _logger.LogMessage("Flush all transports succeeds", Message.Severity.Informational);
             }
             else
             {
-                _logger.LogMessage("Failed to flush all transports", Message.Severity.FAILURE);
+                _logger.LogMessage("Failed to flush all transports", Message.Severity.Error);
             }
             // Local tracking is cleared even when some transports stayed loaded.
             _activeTransportSessionList.Clear();
@@ -711,7 +711,7 @@ namespace TpmUtils
             if (IsTpmTransportSessionOpen(transHandle))
             {
                 _logger.LogMessage("Transport Session handle#" + Common.ValueOutput(transHandle) + " is still open!",
-                    Message.Severity.FAILURE);
+                    Message.Severity.Error);
             }
             return result;
         }
@@ -754,11 +754,11 @@ namespace TpmUtils
 
             if (handleList.Loaded == 0)
             {
-                _logger.LogMessage("Flush all sessions succeeds", Message.Severity.OUTPUT);
+                _logger.LogMessage("Flush all sessions succeeds", Message.Severity.Informational);
             }
             else
             {
-                _logger.LogMessage("Failed to flush all sessions", Message.Severity.FAILURE);
+                _logger.LogMessage("Failed to flush all sessions", Message.Severity.Error);
             }
             // All local session lists are cleared even if the TPM still reports loaded sessions.
             _activeOIAPSessionList.Clear();

@@ -9,7 +9,7 @@ using TpmOrdinals.Ordinals.Response;
 using TpmOrdinals.Utils;
 using TpmUtils.Session;
 using Utils;
-using Utils.Message;
+using static Utils.Message;
 
 namespace TpmUtils
 {
@@ -90,7 +90,7 @@ namespace TpmUtils
             // flush failed and the session stayed open.
             if (IsTpmSessionOpen(resourceHandle))
             {
-                _logger.LogMessage("Session handle#" + Common.ValueOutput(resourceHandle) + " is still open!", Severity.ERROR);
+                _logger.LogMessage("Session handle#" + Common.ValueOutput(resourceHandle) + " is still open!", Severity.Error);
 
             }
 
@@ -236,7 +236,7 @@ namespace TpmUtils
                     sessionType = (ushort)eSessionTypes.TPM_ST_OIAP;
                     if (IsTpmSessionOpen(sessionHandle))
                     {
-                        _logger.LogMessage("OIAP session still open after saving it using TPM_SaveContext. handle = " + sessionHandle, Severity.ERROR);
+                        _logger.LogMessage("OIAP session still open after saving it using TPM_SaveContext. handle = " + sessionHandle, Severity.Error);
                         return status;
                     }
 
@@ -246,7 +246,7 @@ namespace TpmUtils
                     sessionType = (ushort)eSessionTypes.TPM_ST_OSAP;
                     if (IsTpmSessionOpen(sessionHandle))
                     {
-                        _logger.LogMessage("OSAP session still open after saving it using TPM_SaveContext. handle = " + sessionHandle, Severity.ERROR);
+                        _logger.LogMessage("OSAP session still open after saving it using TPM_SaveContext. handle = " + sessionHandle, Severity.Error);
                         return status;
                     }
                 }
@@ -255,7 +255,7 @@ namespace TpmUtils
                     sessionType = (ushort)eSessionTypes.TPM_ST_DSAP;
                     if (IsTpmSessionOpen(sessionHandle))
                     {
-                        _logger.LogMessage("DSAP session still open after saving it using TPM_SaveContext. handle = " + sessionHandle, Severity.ERROR);
+                        _logger.LogMessage("DSAP session still open after saving it using TPM_SaveContext. handle = " + sessionHandle, Severity.Error);
                         return status;
                     }
 
@@ -264,7 +264,7 @@ namespace TpmUtils
                 {
                     // An unknown type is only a warning. The context is still stored, tagged with
                     // the default OIAP type set above.
-                    _logger.LogMessage("The saved session type seems to be invalid type. handle = " + sessionHandle, Severity.WARNING);
+                    _logger.LogMessage("The saved session type seems to be invalid type. handle = " + sessionHandle, Severity.Warning);
                 }
 
 
@@ -306,7 +306,7 @@ namespace TpmUtils
                 // closed the transport session on the TPM 
                 if (IsTransportSessionOpen(transHandle))
                 {
-                    _logger.LogMessage("Transport session still open after saving it using TPM_SaveContext. handle = " + transHandle, Severity.ERROR);
+                    _logger.LogMessage("Transport session still open after saving it using TPM_SaveContext. handle = " + transHandle, Severity.Error);
                     return status;
                 }
 
@@ -506,7 +506,7 @@ namespace TpmUtils
                     if (_sessionStore[oldResourceHandle].Active == 0)
                     {
                         _logger.LogMessage("TPM_LoadContext didn't load the resource with its previous handle, in spite of the previous hadle isn't occupid by another resource" + Common.NEW_LINE +
-                                            "Old handle = " + oldResourceHandle + Common.NEW_LINE + "New handle = " + newResourceHandle, Severity.ERROR);
+                                            "Old handle = " + oldResourceHandle + Common.NEW_LINE + "New handle = " + newResourceHandle, Severity.Error);
                     }
 
                     if (_sessionStore.ContainsKey(newResourceHandle))
@@ -517,7 +517,7 @@ namespace TpmUtils
                         if (1 == _sessionStore[newResourceHandle].Active)
                         {
                             _logger.LogMessage("TPM_LoadContext load the resource with handle which is currently in use by another resource" + Common.NEW_LINE +
-                            "Old handle = " + oldResourceHandle + Common.NEW_LINE + "New handle = " + newResourceHandle, Severity.ERROR);
+                            "Old handle = " + oldResourceHandle + Common.NEW_LINE + "New handle = " + newResourceHandle, Severity.Error);
                         }
                         else
                         {
@@ -575,7 +575,7 @@ namespace TpmUtils
                     if (_transportStore[oldResourceHandle].TransActive == 0)
                     {
                         _logger.LogMessage("TPM_LoadContext didn't load the resource with its previous handle, in spite of the previous hadle isn't occupid by another resource" + Common.NEW_LINE +
-                                            "Old handle = " + oldResourceHandle + Common.NEW_LINE + "New handle = " + newResourceHandle, Severity.ERROR);
+                                            "Old handle = " + oldResourceHandle + Common.NEW_LINE + "New handle = " + newResourceHandle, Severity.Error);
                     }
 
                     if (_transportStore.ContainsKey(newResourceHandle))
@@ -583,7 +583,7 @@ namespace TpmUtils
                         if (1 == _transportStore[newResourceHandle].TransActive)
                         {
                             _logger.LogMessage("TPM_LoadContext load the resource with handle which is currently in use by another resource" + Common.NEW_LINE +
-                            "Old handle = " + oldResourceHandle + Common.NEW_LINE + "New handle = " + newResourceHandle, Severity.ERROR);
+                            "Old handle = " + oldResourceHandle + Common.NEW_LINE + "New handle = " + newResourceHandle, Severity.Error);
                         }
                         else
                         {
@@ -635,7 +635,7 @@ namespace TpmUtils
 
             if (_status != (uint)eTpmResultCode.TPM_SUCCESS)
             {
-                _logger.LogMessage("TPM_GetCapability failed with error: " + Common.ReturnCodeOutput(_status), Severity.WARNING);
+                _logger.LogMessage("TPM_GetCapability failed with error: " + Common.ReturnCodeOutput(_status), Severity.Warning);
                 return _status;
             }
 
@@ -661,7 +661,7 @@ namespace TpmUtils
 
             if (_status != (uint)eTpmResultCode.TPM_SUCCESS)
             {
-                _logger.LogMessage("TPM_GetCapability failed with error: " + Common.ReturnCodeOutput(_status), Severity.WARNING);
+                _logger.LogMessage("TPM_GetCapability failed with error: " + Common.ReturnCodeOutput(_status), Severity.Warning);
                 return _status;
             }
 
@@ -688,7 +688,7 @@ namespace TpmUtils
 
             if (_status != (uint)eTpmResultCode.TPM_SUCCESS)
             {
-                _logger.LogMessage("TPM_GetCapability failed with error: " + Common.ReturnCodeOutput(_status), Severity.WARNING);
+                _logger.LogMessage("TPM_GetCapability failed with error: " + Common.ReturnCodeOutput(_status), Severity.Warning);
                 return _status;
             }
 
@@ -936,7 +936,7 @@ namespace TpmUtils
                 {
                     _logger.LogMessage("TPM_Delegate_Manage returned invalid retDataSize" + Common.NEW_LINE +
                         "Expected retDataSize = 4" + Common.NEW_LINE +
-                        "Actual retDataSize = " + retDataSize + Common.NEW_LINE, Severity.ERROR);
+                        "Actual retDataSize = " + retDataSize + Common.NEW_LINE, Severity.Error);
 
                 }
                 familyID = Pack.ToUInt32(retData);
@@ -973,7 +973,7 @@ namespace TpmUtils
                 {
                     _logger.LogMessage("TPM_Delegate_Manage returned invalid retDataSize" + Common.NEW_LINE +
                         "Expected retDataSize = 0" + Common.NEW_LINE +
-                        "Actual retDataSize = " + retDataSize + Common.NEW_LINE, Severity.ERROR);
+                        "Actual retDataSize = " + retDataSize + Common.NEW_LINE, Severity.Error);
                 }
             }
 
@@ -1007,7 +1007,7 @@ namespace TpmUtils
                 {
                     _logger.LogMessage("TPM_Delegate_Manage returned invalid retDataSize" + Common.NEW_LINE +
                         "Expected retDataSize = 0" + Common.NEW_LINE +
-                        "Actual retDataSize = " + retDataSize + Common.NEW_LINE, Severity.ERROR);
+                        "Actual retDataSize = " + retDataSize + Common.NEW_LINE, Severity.Error);
 
                 }
             }
@@ -1035,7 +1035,7 @@ namespace TpmUtils
                 {
                     _logger.LogMessage("TPM_Delegate_Manage returned invalid retDataSize" + Common.NEW_LINE +
                         "Expected retDataSize = 0" + Common.NEW_LINE +
-                        "Actual retDataSize = " + retDataSize + Common.NEW_LINE, Severity.ERROR);
+                        "Actual retDataSize = " + retDataSize + Common.NEW_LINE, Severity.Error);
 
                 }
             }

@@ -145,7 +145,7 @@ namespace TpmUtils
             // outputs stay null and zero.
             if (authHandle == BAD_HANDLE)
             {
-                _logger.LogMessage("CreateOSAPKeyHandle returned Bad Handle", Utils.Message.Severity.High);
+                _logger.LogMessage("CreateOSAPKeyHandle returned Bad Handle", Utils.Message.Severity.Error);
                 return _status;
             }
 
@@ -335,7 +335,7 @@ namespace TpmUtils
             uint authHandle = CreateOSAPOwner(adipEncryptionScheme);
             if (authHandle == BAD_HANDLE)
             {
-                _logger.LogMessage("CreateOSAPOwner returned Bad Handle", Utils.Message.Severity.High);
+                _logger.LogMessage("CreateOSAPOwner returned Bad Handle", Utils.Message.Severity.Error);
                 return _status;
             }
 
@@ -605,7 +605,7 @@ namespace TpmUtils
             uint authHandle = CreateOSAPOwner(adipEncryptionScheme);
             if (authHandle == BAD_HANDLE)
             {
-                _logger.LogMessage("CreateOSAPOwner returned Bad Handle", Utils.Message.Severity.High);
+                _logger.LogMessage("CreateOSAPOwner returned Bad Handle", Utils.Message.Severity.Error);
                 return _status;
             }
 
@@ -821,13 +821,13 @@ namespace TpmUtils
                 _logger.LogMessage("TPM_Delegate_UpdateVerification returned invalid OutputSize" + TpmOrdinals.Utils.Common.NEW_LINE +
                                    "Expected OutputSize = 0" + TpmOrdinals.Utils.Common.NEW_LINE +
                                    "Actual OutputSize = " + outputSize + TpmOrdinals.Utils.Common.NEW_LINE,
-                                   Utils.Message.Severity.High);
+                                   Utils.Message.Severity.Error);
 
             if (data != null)
                 _logger.LogMessage("TPM_Delegate_UpdateVerification returned invalid OutputData" + TpmOrdinals.Utils.Common.NEW_LINE +
                                    "Expected OutputData = null" + TpmOrdinals.Utils.Common.NEW_LINE +
                                    "Actual OutputData = " + data + TpmOrdinals.Utils.Common.NEW_LINE,
-                                   Utils.Message.Severity.High);
+                                   Utils.Message.Severity.Error);
 
             return _status;
         }
@@ -851,7 +851,7 @@ namespace TpmUtils
             uint authHandle = CreateOSAPOwner(adipEncryptionScheme);
             if (authHandle == BAD_HANDLE)
             {
-                _logger.LogMessage("CreateOSAPOwner returned Bad Handle", Utils.Message.Severity.High);
+                _logger.LogMessage("CreateOSAPOwner returned Bad Handle", Utils.Message.Severity.Error);
                 return _status;
             }
 

@@ -128,7 +128,7 @@ namespace TpmUtils
             _activeDSAPSessionList.Add(resp.AuthHandle);
             _activeSessionList.Add(resp.AuthHandle);
 
-            _logger.LogMessage("Total Active Session: "+TotalActive, Utils.Message.Severity.Info);
+            _logger.LogMessage("Total Active Session: "+TotalActive, Utils.Message.Severity.Informational);
 
             authHandle = resp.AuthHandle;
             nonceEven = resp.NonceEven;
@@ -401,11 +401,11 @@ namespace TpmUtils
             //check if the action was successful
             if (TpmFamilyTable == null || TpmFamilyTable.FamilyTableRow == null)
             {
-                _logger.LogMessage("Flush all families succeeds", Utils.Message.Severity.Info);
+                _logger.LogMessage("Flush all families succeeds", Utils.Message.Severity.Informational);
             }
             else if (TpmFamilyTable.FamilyTableRow[0].FamilyID == _reservedFamilyID )
             {
-                _logger.LogMessage("Flush all families succeeds", Utils.Message.Severity.Info);
+                _logger.LogMessage("Flush all families succeeds", Utils.Message.Severity.Informational);
             }
             else
             {

@@ -380,25 +380,25 @@ namespace TpmUtils
                 // Update session storage
                 this.UpdateSessionStore(authHandle);
                 if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
-                    _logger.LogMessage("Check session was closed", Utils.Message.Severity.Fine);
+                    _logger.LogMessage("Check session was closed", Utils.Message.Severity.Debug);
                 if (tpmResp.Ordinal != (uint)TpmOrdinalsFactory.Ordinals.FieldUpgrade && this.IsTpmSessionOpen(authHandle))
                     _logger.LogMessage("Session (handle #" + Common.ValueOutput(authHandle) + ") was not closed", Utils.Message.Severity.Error);
                 else
                     if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
-                        _logger.LogMessage("Session (handle #" + Common.ValueOutput(authHandle) + ") was correctly closed", Utils.Message.Severity.Fine);
+                        _logger.LogMessage("Session (handle #" + Common.ValueOutput(authHandle) + ") was correctly closed", Utils.Message.Severity.Debug);
             }
             else
             {
                 if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
                 {
                     if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
-                        _logger.LogMessage("Check session is still open", Utils.Message.Severity.Fine);
+                        _logger.LogMessage("Check session is still open", Utils.Message.Severity.Debug);
                 }
                 if (tpmResp.Ordinal != (uint)TpmOrdinalsFactory.Ordinals.FieldUpgrade && !this.IsTpmSessionOpen(authHandle))
                     _logger.LogMessage("Session (handle #" + Common.ValueOutput(authHandle) + ") was closed", Utils.Message.Severity.Error);
                 else
                     if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
-                        _logger.LogMessage("Session (handle #" + Common.ValueOutput(authHandle) + ") is still opened", Utils.Message.Severity.Fine);
+                        _logger.LogMessage("Session (handle #" + Common.ValueOutput(authHandle) + ") is still opened", Utils.Message.Severity.Debug);
             }
 
             // Display Response AuthData
@@ -416,7 +416,7 @@ namespace TpmUtils
                 "Received resAuth:" + Common.NEW_LINE + HexEncoding.ToString(((TPM_ORD_RESP_AUTH2)tpmResp).Trailer2.EntityAuth.AuthData); 
             }
             if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
-                _logger.LogMessage(cmdName + " Response:" + Common.NEW_LINE + responseDisplay + Common.NEW_LINE + "Expected resAuth:" + Common.NEW_LINE + HexEncoding.ToString(paramAuthData.AuthData), Utils.Message.Severity.Fine);
+                _logger.LogMessage(cmdName + " Response:" + Common.NEW_LINE + responseDisplay + Common.NEW_LINE + "Expected resAuth:" + Common.NEW_LINE + HexEncoding.ToString(paramAuthData.AuthData), Utils.Message.Severity.Debug);
 
             // Compare HMAC
             if (trailerNumber == 1)

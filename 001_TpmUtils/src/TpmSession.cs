@@ -9,7 +9,7 @@ using TPMConfig;
 using TpmOrdinals.Utils;
 using TPMConfig.TpmStorage;
 using TpmUtils.Session;
-using Utils.Message;
+using static Utils.Message;
 
 namespace TpmUtils
 {
@@ -483,7 +483,7 @@ namespace TpmUtils
 					
 					if(_status != (uint)TPM_RESULT.TPM_SUCCESS)
 					{
-						_logger.LogMessage("Failed to remove key",Severity.ERR);
+						_logger.LogMessage("Failed to remove key",Severity.Error);
 					}
 					
 					return true;
@@ -519,17 +519,17 @@ namespace TpmUtils
 		{
 			uint authHandle;
 			
-			_logger.LogMessage("Creating a new OIAP session",Severity.INFO);
+			_logger.LogMessage("Creating a new OIAP session",Severity.Informational);
 			authHandle = CreateOIAP();
 						
 			// Returns 0x01 instead of a chip return code when no OIAP session could be opened.
 			if(authHandle == BAD_HANDLE)
 			{
-				_logger.LogMessage("Failed to create a new OIAP session",Severity.ERR);
+				_logger.LogMessage("Failed to create a new OIAP session",Severity.Error);
 				return 0x01;
 			}
 			
-			_logger.LogMessage("OIAP session created, Handle # " + Common.ValueOutput(authHandle),Severity.INFO);
+			_logger.LogMessage("OIAP session created, Handle # " + Common.ValueOutput(authHandle),Severity.Informational);
 
 			// Without explicit auth data, the owner auth from the configuration is used. Only the
 			// first extra argument is ever read.
@@ -580,11 +580,11 @@ namespace TpmUtils
 			// only when the reset command itself returns success.
 			if(_tpmAdmin.GetLoadedSessions.Loaded == 0)
 			{
-				_logger.LogMessage("Reset all sessions succeeds",Severity.INFO);
+				_logger.LogMessage("Reset all sessions succeeds",Severity.Informational);
 			}
 			else
 			{
-				_logger.LogMessage("Failed to reset all sessions",Severity.ERR);
+				_logger.LogMessage("Failed to reset all sessions",Severity.Error);
 			}
 			
 			if(response.ReturnCode == (uint)0)
@@ -621,12 +621,12 @@ namespace TpmUtils
 			if(response.ReturnCode == 0)
 			{
 				UpdateSessionStore(handle);
-				_logger.LogMessage("Session #" + Common.ValueOutput(request.Sessionhandle) + " successfully terminated",Severity.INFO);
+				_logger.LogMessage("Session #" + Common.ValueOutput(request.Sessionhandle) + " successfully terminated",Severity.Informational);
 			}
 			else
 			{
 				_logger.LogMessage("Session #" + Common.ValueOutput(request.Sessionhandle) + " can't be terminated" + Common.NEW_LINE +
-				                  "TPM_Terminate_Handle Response:" + Common.NEW_LINE + response.ToString(), Severity.ERR);
+				                  "TPM_Terminate_Handle Response:" + Common.NEW_LINE + response.ToString(), Severity.Error);
 			}
 
 			return response.ReturnCode;
@@ -680,11 +680,11 @@ namespace TpmUtils
 			sessionListObj = _tpmAdmin.GetLoadedSessions;
 			if(sessionListObj.Loaded == 0)
 			{
-				_logger.LogMessage("Terminate all sessions succeeds",Severity.INFO);
+				_logger.LogMessage("Terminate all sessions succeeds",Severity.Informational);
 			}
 			else
 			{
-				_logger.LogMessage("Failed to terminate all sessions", Severity.ERR);
+				_logger.LogMessage("Failed to terminate all sessions", Severity.Error);
 			}
 			
 			// The local lists are cleared even if some terminations failed, so they can miss
@@ -715,7 +715,7 @@ namespace TpmUtils
 				// 0xFFFFFFFF, and this comparison then fails.
 				if(availSessionsAfter != availSessionsBefore -1)
 				{
-					_logger.LogMessage("The GetCapability didn't report correctly the new number of loaded sessions",Severity.WARN);
+					_logger.LogMessage("The GetCapability didn't report correctly the new number of loaded sessions",Severity.Warning);
 				}
 				
 				LatestOiapSessionHandle = response.AuthHandle;
@@ -727,7 +727,7 @@ namespace TpmUtils
 				_activeOIAPSessionList.Add(response.AuthHandle);
 				_activeSessionList.Add(response.AuthHandle);
 
-				_logger.LogMessage("Total Active Session: " + TotalActive,Severity.INFO);
+				_logger.LogMessage("Total Active Session: " + TotalActive,Severity.Informational);
 
 				return response.AuthHandle;
 			}
@@ -753,7 +753,7 @@ namespace TpmUtils
 				uint availSessionsAfter = _tpmAdmin.GetAvailableAuthSessions;
 				if(availSessionsAfter != availSessionsBefore -1)
 				{
-					_logger.LogMessage("The GetCapability didn't report correctly the new number of loaded sessions",Severity.WARN);
+					_logger.LogMessage("The GetCapability didn't report correctly the new number of loaded sessions",Severity.Warning);
 				}
 				
 				LatestOiapSessionHandle = response.AuthHandle;
@@ -762,7 +762,7 @@ namespace TpmUtils
 				_activeOIAPSessionList.Add(response.AuthHandle);
 				_activeSessionList.Add(response.AuthHandle);
 
-				_logger.LogMessage("Total Active Session: " + TotalActive,Severity.INFO);
+				_logger.LogMessage("Total Active Session: " + TotalActive,Severity.Informational);
 
 				authHandle = response.AuthHandle;
 				nonceEven = response.NonceEven;
@@ -787,7 +787,7 @@ namespace TpmUtils
 				// made stay open.
 				if(BAD_HANDLE == CreateOIAP())
 				{
-					_logger.LogMessage(Common.ReturnCodeOutput(_status) + " Error code return - Can't create OIAP session",Severity.WARN);
+					_logger.LogMessage(Common.ReturnCodeOutput(_status) + " Error code return - Can't create OIAP session",Severity.Warning);
 					return _status;
 				}
 			}
@@ -802,7 +802,7 @@ namespace TpmUtils
 			{
 				if(BAD_HANDLE == CreateOSAPOwner())
 				{
-					_logger.LogMessage(Common.ReturnCodeOutput(_status) + " Error code return - Can't create OSAP Owner session",Severity.WARN);
+					_logger.LogMessage(Common.ReturnCodeOutput(_status) + " Error code return - Can't create OSAP Owner session",Severity.Warning);
 					return _status;
 				}
 			}
@@ -816,7 +816,7 @@ namespace TpmUtils
 			{
 				if(BAD_HANDLE == CreateOSAPSrk())
 				{
-					_logger.LogMessage(Common.ReturnCodeOutput(_status) + " Error code return - Can't create OSAP SRK session",Severity.WARN);
+					_logger.LogMessage(Common.ReturnCodeOutput(_status) + " Error code return - Can't create OSAP SRK session",Severity.Warning);
 					return _status;
 				}
 			}
@@ -838,7 +838,7 @@ namespace TpmUtils
 			
 			if(TotalActive == 0)
 			{
-				_logger.LogMessage("Couldn't create any session - Error code: " + Common.ReturnCodeOutput(_status), Severity.ERR);
+				_logger.LogMessage("Couldn't create any session - Error code: " + Common.ReturnCodeOutput(_status), Severity.Error);
 			}
 			
 			return TotalActive;
@@ -869,7 +869,7 @@ namespace TpmUtils
 				uint availSessionsAfter = _tpmAdmin.GetAvailableAuthSessions;
 				if(availSessionsAfter != availSessionsBefore -1)
 				{
-					_logger.LogMessage("The GetCapability didn't report correctly the new number of loaded sessions",Severity.WARN);
+					_logger.LogMessage("The GetCapability didn't report correctly the new number of loaded sessions",Severity.Warning);
 				}
 				
 				//                         nonce             ||          nonce
@@ -888,7 +888,7 @@ namespace TpmUtils
 				_activeOSAPSessionList.Add(response.AuthHandle);
 				_activeSessionList.Add(response.AuthHandle);
 
-				_logger.LogMessage("Total Active Session: " + TotalActive,Severity.INFO);
+				_logger.LogMessage("Total Active Session: " + TotalActive,Severity.Informational);
 				authHandle = response.AuthHandle;
 				nonceEven = response.NonceEven;
 				nonceEvenOSAP = response.NonceEvenOSAP;
@@ -926,7 +926,7 @@ namespace TpmUtils
 				uint availSessionsAfter = _tpmAdmin.GetAvailableAuthSessions;
 				if(availSessionsAfter != availSessionsBefore -1)
 				{
-					_logger.LogMessage("The GetCapability didn't report correctly the new number of loaded sessions",Severity.WARN);
+					_logger.LogMessage("The GetCapability didn't report correctly the new number of loaded sessions",Severity.Warning);
 				}
 				
 				
@@ -950,7 +950,7 @@ namespace TpmUtils
 				_activeOSAPSessionList.Add(response.AuthHandle);
 				_activeSessionList.Add(response.AuthHandle);
 
-				_logger.LogMessage("Total Active Session: " + TotalActive,Severity.INFO);
+				_logger.LogMessage("Total Active Session: " + TotalActive,Severity.Informational);
 
 				return response.AuthHandle;
 			}

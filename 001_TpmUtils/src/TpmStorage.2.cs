@@ -28,14 +28,14 @@ namespace TpmUtils
             _status = _tpmReporting.MakeIdentity("Alias", TPM_CONSTANT.RSA_DEFAULT_EXPONENT, 2048, _tpmConfig.ConfReporting.EKPubKey.Key, out identityKey);
             if (_status != 0)
             {
-                _logger.LogMessage("Can't create new identity key", Message.Severity.ERROR);
+                _logger.LogMessage("Can't create new identity key", Message.Severity.Error);
                 return _status;
             }
             // A load failure is read from _tpmStorage.Status, not from the returned handle.
             uint key2load = _tpmStorage.LoadKey2UsingOIAP(identityKey);
             if (_tpmStorage.Status != 0)
             {
-                _logger.LogMessage("Can't load new identity key", Message.Severity.ERROR);
+                _logger.LogMessage("Can't load new identity key", Message.Severity.Error);
                 return _tpmStorage.Status;
             }
             TPM_NONCE newAuth = new TPM_NONCE();
@@ -510,7 +510,7 @@ namespace TpmUtils
             // null before loading the key.
             if (returnKey == null) 
             {
-                _logger.LogMessage("failed to create key", Message.Severity.ERROR);
+                _logger.LogMessage("failed to create key", Message.Severity.Error);
                 return null;
             }
             // modify public blob if need be
@@ -735,7 +735,7 @@ namespace TpmUtils
             // sent, so the TPM decides the outcome.
             if (!_loadedKeys.ContainsKey(keyHandle) && password.Length == 0)
             {
-                _logger.LogMessage("you Called GetPubKey to load key that is not Loaded(according to _LoadKey array", Message.Severity.INFO);
+                _logger.LogMessage("you Called GetPubKey to load key that is not Loaded(according to _LoadKey array", Message.Severity.Informational);
             }
             // The SRK always uses the configured SRK auth data, and any password passed in is
             // ignored.
@@ -779,7 +779,7 @@ namespace TpmUtils
             // the test sees the TPM's own return code instead of a local failure.
             if (!LoadedKeys.ContainsKey(keyHandle))
             {
-                _logger.LogMessage("key is not loaded!", Message.Severity.ERROR); 
+                _logger.LogMessage("key is not loaded!", Message.Severity.Error); 
                 req.Tag = (UInt16)TPM_STRUCTURE_TAG.RQU_COMMAND;
                 TpmGeneral.SendTpmOrdinal(req, resp);
                 return resp.ReturnCode;
@@ -937,7 +937,7 @@ namespace TpmUtils
             // skipped, and the same sentinel is returned as the key handle.
             if(Handle == UInt32.MaxValue)
             {
-                _logger.LogMessage("return bad handle AuthHandle for the session - 0XCh and the key will not be loaded", Utils.Message.Severity.WARNING);
+                _logger.LogMessage("return bad handle AuthHandle for the session - 0XCh and the key will not be loaded", Utils.Message.Severity.Warning);
                 return UInt32.MaxValue;
             }
             InternalLoadKey(2, parentHandle, inkey, Handle, out returnKeyHandle);

@@ -139,7 +139,7 @@ namespace TpmUtils
 
             if (!_tpmSession.IsTpmSessionOpen(authHandle))
             {
-                _logger.LogMessage("OSAP Session was terminated", Message.Severity.Information);
+                _logger.LogMessage("OSAP Session was terminated", Message.Severity.Informational);
             }
             else
             {
@@ -150,7 +150,7 @@ namespace TpmUtils
 
             if (response.ReturnCode != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("TPM Seal resp" + response.ToString(), Message.Severity.Information);   // debug only
+                _logger.LogMessage("TPM Seal resp" + response.ToString(), Message.Severity.Informational);   // debug only
                 return null;
             }
 			
@@ -243,7 +243,7 @@ namespace TpmUtils
 
             if (response.ReturnCode != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                _logger.LogMessage("TPM Sealx resp" + response.ToString(), Message.Severity.Information);   // debug only
+                _logger.LogMessage("TPM Sealx resp" + response.ToString(), Message.Severity.Informational);   // debug only
                 return null;
             }
 
@@ -265,7 +265,7 @@ namespace TpmUtils
 
             if (!_tpmSession.IsTpmSessionOpen(authHandle))
             {
-                _logger.LogMessage("OSAP Session was terminated", Message.Severity.Information);
+                _logger.LogMessage("OSAP Session was terminated", Message.Severity.Informational);
             }
             else
             {
@@ -435,7 +435,7 @@ namespace TpmUtils
 
                     if (!_tpmSession.IsTpmSessionOpen(authHandle))
                     {
-                        _logger.LogMessage("OSAP Session was terminated", Message.Severity.Information);
+                        _logger.LogMessage("OSAP Session was terminated", Message.Severity.Informational);
                     }
                     else
                     {
@@ -456,10 +456,10 @@ namespace TpmUtils
                     }
                     else
                     {
-                        _logger.LogMessage("OSAP Session is still open!", Message.Severity.Information);
+                        _logger.LogMessage("OSAP Session is still open!", Message.Severity.Informational);
                     }
 
-                    _logger.LogMessage("Close the OSAP Session using TPM_FlushSpecific", Message.Severity.Information);
+                    _logger.LogMessage("Close the OSAP Session using TPM_FlushSpecific", Message.Severity.Informational);
                     _tpmSession.FlushSession(authHandle);
                 }
             }
@@ -783,7 +783,7 @@ namespace TpmUtils
 
                 if (loadedKeys.Loaded == 0)
                 {
-                    _logger.LogMessage("Flush all loaded keys succeeds", Message.Severity.Information);
+                    _logger.LogMessage("Flush all loaded keys succeeds", Message.Severity.Informational);
                     ClearInternalLoadedKeys();
                 }
                 else
@@ -920,7 +920,7 @@ namespace TpmUtils
 
                 if (loadedKeys.Loaded == 0)
                 {
-                    _logger.LogMessage("Evict all loaded keys succeeds", Message.Severity.Information);
+                    _logger.LogMessage("Evict all loaded keys succeeds", Message.Severity.Informational);
                     ClearInternalLoadedKeys();
                 }
                 else

@@ -153,7 +153,7 @@ public uint MigrateKey(uint maKeyHandle, TPM_PUBKEY pubKey, byte[] inData, uint 
     // sent as a plain no-auth command and the chip's return code decides the outcome.
     if (!LoadedKeys.ContainsKey(maKeyHandle))
     {
-        _logger.LogMessage("Key to be used to migrate the key is not loaded!", Message.Severity.Info);
+        _logger.LogMessage("Key to be used to migrate the key is not loaded!", Message.Severity.Informational);
         req.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
         TpmGeneral.SendTpmOrdinal(req, rsp);
     }
@@ -215,7 +215,7 @@ public uint ConvertMigrationBlob(uint parentHandle, uint inDataSize, byte[] inDa
     // code is returned at once without copying outData.
     if (!LoadedKeys.ContainsKey(parentHandle))
     {
-        _logger.LogMessage("Key to be used to decrypt the key is not loaded!", Message.Severity.Info);
+        _logger.LogMessage("Key to be used to decrypt the key is not loaded!", Message.Severity.Informational);
         TpmGeneral.SendTpmOrdinal(req, rsp);
         return rsp.ReturnCode;
     }

@@ -332,7 +332,7 @@ namespace TpmUtils
                 {
                     // The call still returns success here; the key is only left unrecorded, and
                     // the message is logged at Info severity.
-                    _logger.LogMessage("Failed to add the migration key to the storage key", Utils.Message.Severity.Info);
+                    _logger.LogMessage("Failed to add the migration key to the storage key", Utils.Message.Severity.Informational);
                 }
             }
             return resp.ReturnCode;

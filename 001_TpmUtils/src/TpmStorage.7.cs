@@ -30,7 +30,7 @@ namespace TpmUtils
             }
             else
             {
-                _logger.LogMessage("Key not found", Utils.Message.Severity.ERROR);
+                _logger.LogMessage("Key not found", Utils.Message.Severity.Error);
             }
 
             _totalLoadedKey++;

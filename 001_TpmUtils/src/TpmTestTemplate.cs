@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using Utils;
-using Utils.Logger;
+using static Utils.Logger;
 using TPMConfig;
 using TpmOrdinals.Utils;
 using TpmOrdinals.Tddl;
@@ -88,11 +88,11 @@ namespace TpmUtils
                 _before = DateTime.Now;
                 if (_tpmConfig.ConfAdmin.PkTpm)
                 {
-                    AddColoredMessage("Initialize the PK-TPM (Startup + SelfTest)", MessageColor.FgBlue, Message.Severity.Info);
+                    AddColoredMessage("Initialize the PK-TPM (Startup + SelfTest)", MessageColor.Blue, Message.Severity.Informational);
                 }
                 else
                 {
-                    AddColoredMessage("Initialize the TPM (Startup + SelfTest)", MessageColor.FgBlue, Message.Severity.Info);
+                    AddColoredMessage("Initialize the TPM (Startup + SelfTest)", MessageColor.Blue, Message.Severity.Informational);
                 }
 
                 // If TPMInit throws, a second TPMInit is tried; the platform is restarted first
@@ -112,9 +112,9 @@ namespace TpmUtils
                     _status = _tpmAdmin.TPMInit();
                 }
 
-                AddColoredMessage("Retrieve TPM version", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("Retrieve TPM version", MessageColor.Blue, Message.Severity.Informational);
                 _tpmAdmin.GetTPMVersionInfo(out _tpmVersion);
-                AddMessage("TPM version:" + Common.NEW_LINE + _tpmVersion.ToString(), Message.Severity.Info);
+                AddMessage("TPM version:" + Common.NEW_LINE + _tpmVersion.ToString(), Message.Severity.Informational);
                 // A PK-TPM stops here, after startup and the version read, so none of the
                 // capability, flag, owner, counter or transport setup below runs for it. Dispose
                 // returns early for the same configuration.
@@ -148,13 +148,13 @@ namespace TpmUtils
                            "AES support for OSAP/DSAP: " + _tpmCapability.AesOsapSupport + Common.NEW_LINE +
                            "AES support for Transport: " + _tpmCapability.AesTransportSupport + Common.NEW_LINE +
                            "DAA Interupt: " + _tpmCapability.DAAInterrupt + Common.NEW_LINE +
-                           "Startup Effects: " + Common.StartupEffectsOutput(_tpmCapability.StartupEffect), Message.Severity.Info);
+                           "Startup Effects: " + Common.StartupEffectsOutput(_tpmCapability.StartupEffect), Message.Severity.Informational);
                 
-                AddColoredMessage("Retrieve TPM_PERMANENT_FLAGS and TPM_STCLEAR_FLAGS from the TPM", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("Retrieve TPM_PERMANENT_FLAGS and TPM_STCLEAR_FLAGS from the TPM", MessageColor.Blue, Message.Severity.Informational);
                 _status = _tpmAdmin.GetTPM_PERMANENT_FLAGS(out _prFlags);
                 if (_status == 0)
                 {
-                    AddMessage(_prFlags.ToString(), Message.Severity.Info);
+                    AddMessage(_prFlags.ToString(), Message.Severity.Informational);
                 }
                 else
                 {
@@ -164,14 +164,14 @@ namespace TpmUtils
                 _status = _tpmAdmin.GetTPM_STCLEAR_FLAGS(out _stFlags);
                 if (_status == 0)
                 {
-                    AddMessage(_stFlags.ToString(), Message.Severity.Info);
+                    AddMessage(_stFlags.ToString(), Message.Severity.Informational);
                 }
                 else
                 {
                     AddMessage("Could not read TPM_STCLEAR_FLAGS from iTPM", Message.Severity.Warning);
                 }
                 
-                AddColoredMessage("TPM Current State: " + _tpmAdmin.TpmState(false), MessageColor.FgCyan, Message.Severity.Info);
+                AddColoredMessage("TPM Current State: " + _tpmAdmin.TpmState(false), MessageColor.Cyan, Message.Severity.Informational);
                 // The EK is removed only when all four hold: CEKPUsed is 1, EnableRevokeEK is 0,
                 // the vendor ID equals TPM_VENDOR_ID_INTC and the run is remote. The branches
                 // below are tried in order: hardware physical presence, then software physical
@@ -184,12 +184,12 @@ namespace TpmUtils
                 {
                     if (_tpmAdmin.GetPhysicalPresenceHWEnableState)
                     {
-                        AddMessage("TPM has an unrevocable EK; Delete EK using vendor ordinal with HW Physical Presence", Message.Severity.Info);
+                        AddMessage("TPM has an unrevocable EK; Delete EK using vendor ordinal with HW Physical Presence", Message.Severity.Informational);
                         _tpmReporting.DeleteEK();
                     }
                     else if (0 == _stFlags.PhysicalPresenceLock)
                     {
-                        AddMessage("TPM has an unrevocable EK; Delete EK using vendor ordinal with SW Physical Presence", Message.Severity.Info);
+                        AddMessage("TPM has an unrevocable EK; Delete EK using vendor ordinal with SW Physical Presence", Message.Severity.Informational);
                         // Software physical presence needs two commands in this order: CMD_ENABLE
                         // makes the command form of physical presence usable, and only then can
                         // PRESENT assert it for DeleteEK.
@@ -199,18 +199,18 @@ namespace TpmUtils
                     }
                     else if (_tpmConfig.ConfGeneral.ConfigRemote.Aps)
                     {
-                        AddMessage("TPM has an unrevocable EK; reverting flash to default", Message.Severity.Info);
+                        AddMessage("TPM has an unrevocable EK; reverting flash to default", Message.Severity.Informational);
                         TpmGeneral.BurnFlash();
                     }
                     else 
                     {
-                        AddColoredMessage("Without APS, a new flash can't be burnt, Test Case will be run with a Non Revokable EK", MessageColor.FgYellow, Message.Severity.Info);
+                        AddColoredMessage("Without APS, a new flash can't be burnt, Test Case will be run with a Non Revokable EK", MessageColor.Yellow, Message.Severity.Informational);
                     }
                 }
 
                 if (!_tpmAdmin.IsTpmInSx(_tpmConfig.ConfAdmin.TpmState))
                 {
-                    AddColoredMessage("Moving the TPM in S" + _tpmConfig.ConfAdmin.TpmState + " State", MessageColor.FgBlue, Message.Severity.Info);
+                    AddColoredMessage("Moving the TPM in S" + _tpmConfig.ConfAdmin.TpmState + " State", MessageColor.Blue, Message.Severity.Informational);
 
                     _status = _tpmAdmin.SetToSx(_tpmConfig.ConfAdmin.TpmState);
                     if (_status != 0)
@@ -223,14 +223,14 @@ namespace TpmUtils
                     // values.
                     _status = _tpmAdmin.GetTPM_PERMANENT_FLAGS(out _prFlags);
                     _status = _tpmAdmin.GetTPM_STCLEAR_FLAGS(out _stFlags);
-                    AddMessage("The TPM was moved successfully in S" + _tpmConfig.ConfAdmin.TpmState + "  State", Message.Severity.Info);
+                    AddMessage("The TPM was moved successfully in S" + _tpmConfig.ConfAdmin.TpmState + "  State", Message.Severity.Informational);
                 }
                 else
                 {
-                    AddMessage("The TPM is already in S" + _tpmConfig.ConfAdmin.TpmState + "  State", Message.Severity.Info);
+                    AddMessage("The TPM is already in S" + _tpmConfig.ConfAdmin.TpmState + "  State", Message.Severity.Informational);
                 }
 
-                AddColoredMessage("Clean the TPM from Sessions, Delegations, Contexts, Transports and Keys", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("Clean the TPM from Sessions, Delegations, Contexts, Transports and Keys", MessageColor.Blue, Message.Severity.Informational);
                 FlushAllResource();
                 
                 // Everything from here on (lock reset, operator, activation, locality, ticks, key
@@ -241,15 +241,15 @@ namespace TpmUtils
                     return;
                 }
                 
-                AddColoredMessage("Try to Reset Lock Value", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("Try to Reset Lock Value", MessageColor.Blue, Message.Severity.Informational);
                 _status = _tpmAdmin.ResetLockValue();
                 if (0 == _status)
                 {
-                    AddMessage("Reset Lock Value done successfully", Message.Severity.Info);
+                    AddMessage("Reset Lock Value done successfully", Message.Severity.Informational);
                 }
                 else
                 {
-                    AddMessage("Can't Reset Lock Value - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Info);
+                    AddMessage("Can't Reset Lock Value - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Informational);
                     // A running dictionary-attack defence cannot be cleared from here, so
                     // construction is aborted rather than continuing against a locked TPM.
                     if (_status == (uint)(TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_DEFEND_LOCK_RUNNING))
@@ -262,7 +262,7 @@ namespace TpmUtils
                     // which reinstalls the known secrets.
                     if (_status == (uint)TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_AUTHFAIL)
                     {
-                        AddMessage("Clearing the TPM and moving to S" + _tpmConfig.ConfAdmin.TpmState + " State again", Message.Severity.Info);
+                        AddMessage("Clearing the TPM and moving to S" + _tpmConfig.ConfAdmin.TpmState + " State again", Message.Severity.Informational);
                         _status = _tpmAdmin.ForceClear(true);
 
                         // These two codes mean ForceClear was refused for lack of physical
@@ -274,7 +274,7 @@ namespace TpmUtils
                             throw new Exception("Can't clear the TPM using TPM_ForceClearPlease clear TPM through BIOS and run again your test case or burn a new flash");
                         }
 
-                        AddColoredMessage("Moving the TPM in S" + _tpmConfig.ConfAdmin.TpmState + " State", MessageColor.FgBlue, Message.Severity.Info);
+                        AddColoredMessage("Moving the TPM in S" + _tpmConfig.ConfAdmin.TpmState + " State", MessageColor.Blue, Message.Severity.Informational);
 
                         _status = _tpmAdmin.SetToSx(_tpmConfig.ConfAdmin.TpmState);
                         if (_status != 0)
@@ -284,16 +284,16 @@ namespace TpmUtils
                         }
                         _status = _tpmAdmin.GetTPM_PERMANENT_FLAGS(out _prFlags);
                         _status = _tpmAdmin.GetTPM_STCLEAR_FLAGS(out _stFlags);
-                        AddMessage("The TPM was moved successfully in S" + _tpmConfig.ConfAdmin.TpmState + "  State", Message.Severity.Info);
+                        AddMessage("The TPM was moved successfully in S" + _tpmConfig.ConfAdmin.TpmState + "  State", Message.Severity.Informational);
                     }
                 }
 
                 // The operator is added before activation is restored. Both helpers rely on the
                 // flags cached above and may assert physical presence themselves.
-                AddColoredMessage("Try to add an operator to the TPM", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("Try to add an operator to the TPM", MessageColor.Blue, Message.Severity.Informational);
                 TryToAddOperator();
 
-                AddColoredMessage("Try to restore Deactivated permanent flag to FALSE", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("Try to restore Deactivated permanent flag to FALSE", MessageColor.Blue, Message.Severity.Informational);
                 TryPhysicalSetActivated();
 
                 // The locality is changed only in test mode and only when it differs from 1.
@@ -302,21 +302,21 @@ namespace TpmUtils
                     TpmGeneral.SetLocality(_tpmConfig.ConfReporting.Locality);
                 }
 
-                AddColoredMessage("Get the current ticks count of the TPM.", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("Get the current ticks count of the TPM.", MessageColor.Blue, Message.Severity.Informational);
                 _status = _tpmCrypto.GetTicks(out TPM_CURRENT_TICKS _tick);
                 if (0 == _status)
                 {
-                    AddMessage("Current Ticks reported by the TPM is: " + Common.NEW_LINE + _tick.ToString(), Message.Severity.Info);
+                    AddMessage("Current Ticks reported by the TPM is: " + Common.NEW_LINE + _tick.ToString(), Message.Severity.Informational);
                 }
                 else
                 {
                     AddMessage("Can't get the current TPM ticks - Error: " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
                 }
-                AddColoredMessage("Read SRK and EK Internal Public Key", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("Read SRK and EK Internal Public Key", MessageColor.Blue, Message.Severity.Informational);
                 _status = _tpmReporting.OwnerReadInternalEKPub(out TPM_PUBKEY _ek);
                 if (_status == (uint)TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    AddMessage("EK Internal Public Key is: " + Common.NEW_LINE + _ek.ToString(), Message.Severity.Info);
+                    AddMessage("EK Internal Public Key is: " + Common.NEW_LINE + _ek.ToString(), Message.Severity.Informational);
                 }
                 else
                 {
@@ -325,7 +325,7 @@ namespace TpmUtils
                 _status = _tpmReporting.OwnerReadInternalSRKPub(out TPM_PUBKEY _srk);
                 if (_status == 0)
                 {
-                    AddMessage("SRK Internal Public Key is: " + Common.NEW_LINE + _srk.ToString(), Message.Severity.Info);
+                    AddMessage("SRK Internal Public Key is: " + Common.NEW_LINE + _srk.ToString(), Message.Severity.Informational);
                 }
                 else
                 {
@@ -338,9 +338,9 @@ namespace TpmUtils
                 {
                     PCRstring += "PCR #" + i + " = " + HexEncoding.ToString(_tpmConfig.ConfReporting.PcrValues[i].Digest) + Common.NEW_LINE;
                 }
-                AddMessage(PCRstring, Message.Severity.Info);
+                AddMessage(PCRstring, Message.Severity.Informational);
                 
-                AddColoredMessage("Check status of Monotonic Counters", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("Check status of Monotonic Counters", MessageColor.Blue, Message.Severity.Informational);
                 // Counters are synchronised before InitInternalMembers, but InitInternalMembers
                 // then sets _countID back to UInt32.MaxValue, so any active counter ID found by
                 // SyncUpCounters is overwritten.
@@ -351,11 +351,11 @@ namespace TpmUtils
                 InitInternalMembers();
                 if (_tpmConfig.ConfSession.Transport)
                 {
-                    AddColoredMessage("test case was requested to be run inside a transport session", MessageColor.FgBlue, Message.Severity.Info);
+                    AddColoredMessage("test case was requested to be run inside a transport session", MessageColor.Blue, Message.Severity.Informational);
                     _status = SetupTransportSession();
                     if (_status == 0)
                     {
-                        AddMessage("Transport session correctly setup", Message.Severity.Info);
+                        AddMessage("Transport session correctly setup", Message.Severity.Informational);
                     }
                     else
                     {
@@ -422,7 +422,7 @@ namespace TpmUtils
 
             if (0 == _status)
             {
-                AddMessage("SRK AuthData correctly restored to initial value", Message.Severity.Info);
+                AddMessage("SRK AuthData correctly restored to initial value", Message.Severity.Informational);
             }
             else
             {
@@ -433,7 +433,7 @@ namespace TpmUtils
 
             if (0 == _status)
             {
-                AddMessage("Owner AuthData correctly restored to initial value", Message.Severity.Info);
+                AddMessage("Owner AuthData correctly restored to initial value", Message.Severity.Informational);
             }
             else
             {
@@ -443,12 +443,12 @@ namespace TpmUtils
             // is not locked. Both decisions use the flags cached during setup, not a fresh read.
             if (0 == _prFlags.Operator)
             {
-                AddMessage("No Operator was installed, no need to restore default AuthData", Message.Severity.Info);
+                AddMessage("No Operator was installed, no need to restore default AuthData", Message.Severity.Informational);
                 return;
             }
             if (1 == _stFlags.PhysicalPresenceLock)
             {
-                AddMessage("Physical Presence is locked - Can't restore Operator AuthData", Message.Severity.Info);
+                AddMessage("Physical Presence is locked - Can't restore Operator AuthData", Message.Severity.Informational);
                 return;
             }
             // Physical presence is enabled and asserted only where the cached flags show it is
@@ -464,7 +464,7 @@ namespace TpmUtils
             _status = _tpmAdmin.SetOperatorAuth(opAuthData);
             if (0 == _status)
             {
-                AddMessage("Operator AuthData correctly restored to initial value", Message.Severity.Info);
+                AddMessage("Operator AuthData correctly restored to initial value", Message.Severity.Informational);
             }
             else
             {
@@ -533,7 +533,7 @@ namespace TpmUtils
             _status = _tpmStorage.CreateWrapKey(key);
             if (0 == _status)
             {
-                AddColoredMessage("TPM_KEY created successfully bounded to PCR #" + pcrnum + " with a size of " + key.KeyLength + " bits", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("TPM_KEY created successfully bounded to PCR #" + pcrnum + " with a size of " + key.KeyLength + " bits", MessageColor.Blue, Message.Severity.Informational);
             }
             else
             {
@@ -554,7 +554,7 @@ namespace TpmUtils
             // taken from _tpmStorage.Status.
             if (keyHandle != UInt32.MaxValue)
             {
-                AddMessage("TPM_KEY loaded successfully", Message.Severity.Info);
+                AddMessage("TPM_KEY loaded successfully", Message.Severity.Informational);
             }
             else
             {
@@ -579,7 +579,7 @@ namespace TpmUtils
             _status = _tpmStorage.CreateWrapKey(key12);
             if (0 == _status)
             {
-                AddColoredMessage("TPM_KEY12 created successfully bounded to PCR #" + pcrnum + " with a locality at release of " + Common.ValueOutput(localityAtRelease) + " and a size of " + key12.KeyLength + " bits", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("TPM_KEY12 created successfully bounded to PCR #" + pcrnum + " with a locality at release of " + Common.ValueOutput(localityAtRelease) + " and a size of " + key12.KeyLength + " bits", MessageColor.Blue, Message.Severity.Informational);
             }
             else
             {
@@ -596,7 +596,7 @@ namespace TpmUtils
             }
             if (key12Handle != UInt32.MaxValue)
             {
-                AddMessage("TPM_KEY12 loaded successfully", Message.Severity.Info);
+                AddMessage("TPM_KEY12 loaded successfully", Message.Severity.Informational);
             }
             else
             {
@@ -617,7 +617,7 @@ namespace TpmUtils
             _status = _tpmStorage.CreateWrapKey(key12);
             if (0 == _status)
             {
-                AddColoredMessage("TPM_KEY12 created successfully with a size of " + key12.KeyLength + " bits", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("TPM_KEY12 created successfully with a size of " + key12.KeyLength + " bits", MessageColor.Blue, Message.Severity.Informational);
             }
             else
             {
@@ -634,7 +634,7 @@ namespace TpmUtils
             }
             if (key12Handle != UInt32.MaxValue)
             {
-                AddMessage("TPM_KEY12 loaded successfully", Message.Severity.Info);
+                AddMessage("TPM_KEY12 loaded successfully", Message.Severity.Informational);
             }
             else
             {
@@ -653,7 +653,7 @@ namespace TpmUtils
             _status = _tpmStorage.CreateWrapKey(key);
             if (0 == _status)
             {
-                AddColoredMessage("TPM_KEY created successfully with a size of " + key.KeyLength + " bits", MessageColor.FgBlue, Message.Severity.Info);
+                AddColoredMessage("TPM_KEY created successfully with a size of " + key.KeyLength + " bits", MessageColor.Blue, Message.Severity.Informational);
             }
             else
             {
@@ -670,7 +670,7 @@ namespace TpmUtils
             }
             if (keyHandle != UInt32.MaxValue)
             {
-                AddMessage("TPM_KEY loaded successfully", Message.Severity.Info);
+                AddMessage("TPM_KEY loaded successfully", Message.Severity.Informational);
             }
             else
             {
@@ -690,7 +690,7 @@ namespace TpmUtils
             if (!_tpmAdmin.GetPhysicalPresenceHWEnableState &&
                  1 == _stFlags.PhysicalPresenceLock)
             {
-                AddColoredMessage("Physical Presence is locked - Can't set to FALSE, the Deactivated Permanent flag",MessageColor.FgYellow, Message.Severity.Info);
+                AddColoredMessage("Physical Presence is locked - Can't set to FALSE, the Deactivated Permanent flag",MessageColor.Yellow, Message.Severity.Informational);
                 return;
             }
             if (1 == _prFlags.Deactivated)
@@ -719,7 +719,7 @@ namespace TpmUtils
                     }
                 }
 
-                AddMessage("Deactivated Permanent flag is set to TRUE, restore it to it's default value (FALSE) in S1 state", Message.Severity.Info);
+                AddMessage("Deactivated Permanent flag is set to TRUE, restore it to it's default value (FALSE) in S1 state", Message.Severity.Informational);
                 _status = _tpmAdmin.PhysicalSetDeactivated(0);
                 if (_status != 0)
                 {
@@ -738,7 +738,7 @@ namespace TpmUtils
             if (!_tpmAdmin.GetPhysicalPresenceHWEnableState &&
                 1 == _stFlags.PhysicalPresenceLock)
             {
-                AddColoredMessage("Physical Presence is locked - Can't add Operator to the TPM", MessageColor.FgYellow, Message.Severity.Info);
+                AddColoredMessage("Physical Presence is locked - Can't add Operator to the TPM", MessageColor.Yellow, Message.Severity.Informational);
                 return;
             }
 
@@ -776,11 +776,11 @@ namespace TpmUtils
                     return;
                 }
 
-                AddMessage("Operator AuthData set successfully", Message.Severity.Info);
+                AddMessage("Operator AuthData set successfully", Message.Severity.Informational);
             }
             else
             {
-                AddMessage("Operator AuthData is already set", Message.Severity.Info);
+                AddMessage("Operator AuthData is already set", Message.Severity.Informational);
             }
         }
 
@@ -791,7 +791,7 @@ namespace TpmUtils
         /// </summary>
         protected UInt32 SetupTransportSession()
         {
-            AddMessage("Create a new transport session with attributes: " + Common.TransportAttributesOutput(_tpmConfig.ConfSession.TransportAttributes), Message.Severity.Info);
+            AddMessage("Create a new transport session with attributes: " + Common.TransportAttributesOutput(_tpmConfig.ConfSession.TransportAttributes), Message.Severity.Informational);
 
             TPM_TRANSPORT_PUBLIC transPublic = new TPM_TRANSPORT_PUBLIC();
             transPublic.TransAttributes = _tpmConfig.ConfSession.TransportAttributes;
@@ -818,7 +818,7 @@ namespace TpmUtils
             _status = _tpmSession.EstablishTransport((UInt32)TPM_CONSTANT.TPM_KH_SRK, transPublic, nonceOdd, out _transHandle, out validTime, out ctick);
             if (_status == (UInt32)TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                AddMessage("New transport session created successfully - Handle #" + Common.ValueOutput(_transHandle), Message.Severity.Info);
+                AddMessage("New transport session created successfully - Handle #" + Common.ValueOutput(_transHandle), Message.Severity.Informational);
             }
             else
             {
@@ -841,7 +841,7 @@ namespace TpmUtils
         /// </summary>
         protected void TerminateTransportLog()
         {
-            AddMessage("Create a new signing key for Releasing the Transport Session",Message.Severity.Info);
+            AddMessage("Create a new signing key for Releasing the Transport Session",Message.Severity.Informational);
 
             byte[] signature;
             bool sigValid;
@@ -864,7 +864,7 @@ namespace TpmUtils
             _status = _tpmSession.ReleaseTransportSigned(key12Handle, _transHandle, out currentTransportCount, out currentTransportTicks, out signature,out sigValid);
             if (_status == (UInt32)TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS)
             {
-                AddMessage("TPM_ReleaseTransportSigned sent successfully", Message.Severity.Info);
+                AddMessage("TPM_ReleaseTransportSigned sent successfully", Message.Severity.Informational);
             }
             else
             {
@@ -879,18 +879,18 @@ namespace TpmUtils
 
         private void SyncUpCounters()
         {
-            AddMessage("Read value of all existing counters", Message.Severity.Info);
+            AddMessage("Read value of all existing counters", Message.Severity.Informational);
             // Counters that the configuration's CounterStore knows are read; any other loaded
             // counter is released, so only known counters survive into the test.
             TPM_KEY_HANDLE_LIST handles = _tpmAdmin.GetLoadedCounters;
             if (handles.Loaded == 0)
             {
-                AddMessage("No counters exist in the TPM", Message.Severity.Info);
+                AddMessage("No counters exist in the TPM", Message.Severity.Informational);
                 _tpmCrypto.ClearInternalCounters();
             }
             else
             {
-                AddMessage(handles.Loaded + " counters exist in the TPM", Message.Severity.Info);
+                AddMessage(handles.Loaded + " counters exist in the TPM", Message.Severity.Informational);
                 TPM_COUNTER_VALUE counterValue;
                 foreach (UInt32 handle in handles.Handle)
                 {
@@ -912,12 +912,12 @@ namespace TpmUtils
                 // assignment. Any exception falls back to counter 0.
                 if (uint.MaxValue == _tpmAdmin.GetCounterID)
                 {
-                    AddMessage("No Active Counter in the TPM", Message.Severity.Info);
+                    AddMessage("No Active Counter in the TPM", Message.Severity.Informational);
                 }
                 else
                 {
                     _countID = _tpmAdmin.GetCounterID;
-                    AddMessage("Active Counter in the TPM is Counter #" + Common.ValueOutput(_countID), Message.Severity.Info);
+                    AddMessage("Active Counter in the TPM is Counter #" + Common.ValueOutput(_countID), Message.Severity.Informational);
                 }
             }
             catch
@@ -939,8 +939,8 @@ namespace TpmUtils
             // Locality 0 is activated before the registers are read.
             TpmHimUtils.ActivateLocality(registers);
             registers.ReadRegisters();
-            AddColoredMessage("TPM HIM Registers (Locality0):", MessageColor.FgRed, Message.Severity.Info);
-            AddMessage(registers.ToString(), Message.Severity.Info);
+            AddColoredMessage("TPM HIM Registers (Locality0):", MessageColor.Red, Message.Severity.Informational);
+            AddMessage(registers.ToString(), Message.Severity.Informational);
         }
         /// <summary>
         /// Resets the per-test state: every handle becomes UInt32.MaxValue meaning "none",

@@ -38,7 +38,7 @@ namespace TpmUtils.TpmHimRegisters
                 // Log the command
                 _log.LogMessage("Write Dword: " + TpmHimUtils.NEW_LINE + 
                     "Address = " + Address.ToString("X2") + TpmHimUtils.NEW_LINE + 
-                    "  Value = " + Data.ToString("X2"), Message.Severity.INFORM);
+                    "  Value = " + Data.ToString("X2"), Message.Severity.Informational);
             }
             return cmdRetValue;
         }
@@ -68,7 +68,7 @@ namespace TpmUtils.TpmHimRegisters
                 // Log the command
                 _log.LogMessage("Write Word: " + TpmHimUtils.NEW_LINE +
                     "Address = " + Address.ToString("X2") + TpmHimUtils.NEW_LINE +
-                    "  Value = " + Data.ToString("X2"), Message.Severity.INFORM);
+                    "  Value = " + Data.ToString("X2"), Message.Severity.Informational);
             }
             return cmdRetValue;
         }
@@ -97,7 +97,7 @@ namespace TpmUtils.TpmHimRegisters
                 // Log the command
                 _log.LogMessage("Write Byte: " + TpmHimUtils.NEW_LINE +
                     "Address = " + Address.ToString("X2") + TpmHimUtils.NEW_LINE +
-                    "  Value = " + Data.ToString("X2"), Message.Severity.INFORM);
+                    "  Value = " + Data.ToString("X2"), Message.Severity.Informational);
             }
             return cmdRetValue;
         }
@@ -118,7 +118,7 @@ namespace TpmUtils.TpmHimRegisters
                 // Log the command
                 _log.LogMessage("Read Dword: " + TpmHimUtils.NEW_LINE +
                     "Address = " + Address.ToString("X2") + TpmHimUtils.NEW_LINE + 
-                    "  Value = " + cmdRetValue.ToString("X2"), Message.Severity.INFORM);
+                    "  Value = " + cmdRetValue.ToString("X2"), Message.Severity.Informational);
             }
             return cmdRetValue;
         }
@@ -139,7 +139,7 @@ namespace TpmUtils.TpmHimRegisters
                 // Log the command
                 _log.LogMessage("Read Word: " + TpmHimUtils.NEW_LINE +
                     "Address = " + Address.ToString("X2") + TpmHimUtils.NEW_LINE + 
-                    "  Value = " + cmdRetValue.ToString("X2"), Message.Severity.INFORM);
+                    "  Value = " + cmdRetValue.ToString("X2"), Message.Severity.Informational);
             }
             return cmdRetValue;
         }
@@ -160,7 +160,7 @@ namespace TpmUtils.TpmHimRegisters
                 // Log the command
                 _log.LogMessage("Read Byte: " + TpmHimUtils.NEW_LINE +
                     "Address = " + Address.ToString("X2") + TpmHimUtils.NEW_LINE + 
-                    "  Value = " + cmdRetValue.ToString("X2"), Message.Severity.INFORM);
+                    "  Value = " + cmdRetValue.ToString("X2"), Message.Severity.Informational);
             }
             return cmdRetValue;
         }

@@ -59,11 +59,11 @@ namespace TpmUtils.TpmHimRegisters{
             _registerValue = _himIO.ReadDword(RegisterAddress);
             HimStatusCodes.STATUS retVal = InitBits(_registerValue);
             if (retVal != HimStatusCodes.STATUS.SUCCESS) {
-                _log.LogMessage("Register Bits aren't suitable, InitBits Failed", Message.Severity.ERROR);
+                _log.LogMessage("Register Bits aren't suitable, InitBits Failed", Message.Severity.Error);
             }
             // Lower DebugLevel means more output; levels 0 to 2 log every access.
             if (_conf.ConfGeneral.DebugLevel <= 2u) {
-                _log.LogMessage("Read Register:" + TpmHimUtils.NEW_LINE + this.ToString(), Message.Severity.INFORMATIONAL);
+                _log.LogMessage("Read Register:" + TpmHimUtils.NEW_LINE + this.ToString(), Message.Severity.Informational);
             }
             return retVal;
         }
@@ -71,7 +71,7 @@ namespace TpmUtils.TpmHimRegisters{
         public HimStatusCodes.STATUS WriteRegister() {
             _himIO.WriteDword(RegisterAddress, _registerValue);
             if (_conf.ConfGeneral.DebugLevel <= 2u) {
-                _log.LogMessage("Write (0x" + _registerValue.ToString("X2") + ") to " + _registerName + " (" + RegisterAddress.ToString("X2") + ") SUCCESSFULLY" + TpmHimUtils.NEW_LINE, Message.Severity.INFORMATIONAL);
+                _log.LogMessage("Write (0x" + _registerValue.ToString("X2") + ") to " + _registerName + " (" + RegisterAddress.ToString("X2") + ") SUCCESSFULLY" + TpmHimUtils.NEW_LINE, Message.Severity.Informational);
             }
             return _errorCode = HimStatusCodes.STATUS.SUCCESS;
         }
@@ -93,7 +93,7 @@ namespace TpmUtils.TpmHimRegisters{
         public HimStatusCodes.STATUS WriteRegisterImmediately(uint value) {
             _himIO.WriteDword(RegisterAddress, value);
             if (_conf.ConfGeneral.DebugLevel <= 2u) {
-                _log.LogMessage("Write (0x" + value.ToString("X2") + ") to " + _registerName + " (" + RegisterAddress.ToString("X2") + ") SUCCESSFULLY" + TpmHimUtils.NEW_LINE, Message.Severity.INFORMATIONAL);
+                _log.LogMessage("Write (0x" + value.ToString("X2") + ") to " + _registerName + " (" + RegisterAddress.ToString("X2") + ") SUCCESSFULLY" + TpmHimUtils.NEW_LINE, Message.Severity.Informational);
             }
             return ReadRegister();
         }

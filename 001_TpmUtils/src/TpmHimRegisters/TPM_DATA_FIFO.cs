@@ -1,5 +1,5 @@
 using System;
-using Utils.Message;
+using static Utils.Message;
 
 namespace TpmUtils.TpmHimRegisters
 {
@@ -51,7 +51,7 @@ namespace TpmUtils.TpmHimRegisters
             // Logs only when the configured debug level is at or below DEBUG.
             if ((UInt32)Utils.Debug.DebugLevel.DEBUG >= _conf.ConfGeneral.DebugLevel)
             {
-                _log.LogMessage("Read D-Word from FIFO => Read Data = " + RegisterValue, Severity.DEBUG);
+                _log.LogMessage("Read D-Word from FIFO => Read Data = " + RegisterValue, Severity.Debug);
             }
             return RegisterValue;
         }
@@ -67,7 +67,7 @@ namespace TpmUtils.TpmHimRegisters
             UInt16 readData = _himIO.ReadWord(address);
             if ((UInt32)Utils.Debug.DebugLevel.DEBUG >= _conf.ConfGeneral.DebugLevel)
             {
-                _log.LogMessage("Read Word from FIFO => Read Data = " + readData, Severity.DEBUG);
+                _log.LogMessage("Read Word from FIFO => Read Data = " + readData, Severity.Debug);
             }
             return readData;
         }
@@ -82,7 +82,7 @@ namespace TpmUtils.TpmHimRegisters
             Byte readData = _himIO.ReadByte(address);
             if ((UInt32)Utils.Debug.DebugLevel.DEBUG >= _conf.ConfGeneral.DebugLevel)
             {
-                _log.LogMessage("Read Byte from FIFO => Read Data = " + readData, Severity.DEBUG);
+                _log.LogMessage("Read Byte from FIFO => Read Data = " + readData, Severity.Debug);
             }
             return readData;
         }
@@ -96,7 +96,7 @@ namespace TpmUtils.TpmHimRegisters
         {
             if (_conf.ConfHim.IsFPGA)
             {
-                _log.LogMessage("Try to write word to FIFO on FPGA", Severity.FAILURE);
+                _log.LogMessage("Try to write word to FIFO on FPGA", Severity.Error);
                 return _errorCode = HimStatusCodes.STATUS.BAD_WRITE_TO_FPGA;
             }
             else
@@ -125,7 +125,7 @@ namespace TpmUtils.TpmHimRegisters
         {
             if (_conf.ConfHim.IsFPGA)
             {
-                _log.LogMessage("Try to write byte to FIFO on FPGA", Severity.FAILURE);
+                _log.LogMessage("Try to write byte to FIFO on FPGA", Severity.Error);
                 return _errorCode = HimStatusCodes.STATUS.BAD_WRITE_TO_FPGA;
             }
             else
