@@ -196,7 +196,7 @@ namespace TpmUtils
 			TpmUtils._tpmSession = TpmSession.GetInstance();
 			TpmUtils._tpmStorage = TpmStorage.GetInstance();
 
-			_r = new Random();	
+			_rng = new Random();	
 			TpmUtils._logger = Logger.GetInstance();
 		}
 

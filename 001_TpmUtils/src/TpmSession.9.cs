@@ -271,25 +271,25 @@ namespace TpmUtils
                 // For these ordinals the response flag is expected to be FALSE whatever was
                 // requested, so the usual request/response comparison is replaced by this stricter
                 // check.
-                if (((tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.Delegate_Manage)) || (tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.Delegate_LoadOwnerDelegation))) && IsDSAPSession(authHandle)) {
+                if (((tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_Delegate_Manage)) || (tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_Delegate_LoadOwnerDelegation))) && IsDSAPSession(authHandle)) {
                     if (
                         ((TPM_ORD_RESP_AUTH1)tpmResp).Trailer1.ContinueAuthSession != (byte)0x00)
                     {
                         _logger.LogMessage("ContinueAuthSession must have been set to FALSE", Utils.Message.Severity.Error);
                     }
                 } else
-                if (tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.CMK_CreateKey) ||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.CreateWrapKey) ||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.Seal) ||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.Sealx) ||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.ChangeAuth) ||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.ChangeAuthOwner) ||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.NV_DefineSpace)||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.CreateCounter)||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.OwnerClear)||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.Delegate_CreateKeyDelegation)||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.Delegate_CreateOwnerDelegation)||
-                    tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.MakeIdentity))
+                if (tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_CMK_CreateKey) ||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_CreateWrapKey) ||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_Seal) ||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_Sealx) ||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_ChangeAuth) ||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_ChangeAuthOwner) ||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_NV_DefineSpace)||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_CreateCounter)||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_OwnerClear)||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_Delegate_CreateKeyDelegation)||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_Delegate_CreateOwnerDelegation)||
+                    tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_MakeIdentity))
 
                 {
                         if (((TPM_ORD_RESP_AUTH1)tpmResp).Trailer1.ContinueAuthSession != (byte)0x00)
@@ -298,7 +298,7 @@ namespace TpmUtils
                         }
                 }
                 
-                else if (tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.ReleaseCounter) && IsOSAPSession(authHandle))
+                else if (tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_ReleaseCounter) && IsOSAPSession(authHandle))
                 {
                     if (((TPM_ORD_RESP_AUTH1)tpmResp).Trailer1.ContinueAuthSession != (byte)0x00)
                     {
@@ -325,7 +325,7 @@ namespace TpmUtils
             }
             else if (trailerNumber == 2)
             {
-                if ((tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.ChangeAuth)) || (tpmResp.Ordinal == ((uint)TpmOrdinalsFactory.Ordinals.MakeIdentity)))
+                if ((tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_ChangeAuth)) || (tpmResp.Ordinal == ((uint)TPM_ORD.Ordinals.TPM_ORD_MakeIdentity)))
                 {
                     if (((TPM_ORD_RESP_AUTH2)tpmResp).Trailer2.ContinueEntitySession != (byte)0x00)
                     {
@@ -381,7 +381,7 @@ namespace TpmUtils
                 this.UpdateSessionStore(authHandle);
                 if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
                     _logger.LogMessage("Check session was closed", Utils.Message.Severity.Debug);
-                if (tpmResp.Ordinal != (uint)TpmOrdinalsFactory.Ordinals.FieldUpgrade && this.IsTpmSessionOpen(authHandle))
+                if (tpmResp.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_FieldUpgrade && this.IsTpmSessionOpen(authHandle))
                     _logger.LogMessage("Session (handle #" + Common.ValueOutput(authHandle) + ") was not closed", Utils.Message.Severity.Error);
                 else
                     if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
@@ -394,7 +394,7 @@ namespace TpmUtils
                     if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
                         _logger.LogMessage("Check session is still open", Utils.Message.Severity.Debug);
                 }
-                if (tpmResp.Ordinal != (uint)TpmOrdinalsFactory.Ordinals.FieldUpgrade && !this.IsTpmSessionOpen(authHandle))
+                if (tpmResp.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_FieldUpgrade && !this.IsTpmSessionOpen(authHandle))
                     _logger.LogMessage("Session (handle #" + Common.ValueOutput(authHandle) + ") was closed", Utils.Message.Severity.Error);
                 else
                     if (_tpmConfig.ConfGeneral.DebugLevel >= 1)
@@ -497,7 +497,7 @@ namespace TpmUtils
             // For any ordinal other than DSAP, the Sha1Attribute fields are serialized and the
             // leading 4-byte ordinal is dropped. Only the parameters after the ordinal are
             // encrypted. For example, a 24-byte serialization gives 20 encrypted bytes.
-            if (req.Ordinal != (uint)TpmOrdinalsFactory.Ordinals.DSAP)
+            if (req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_DSAP)
             {
                 // Params
                 // rq = params of the request
@@ -574,7 +574,7 @@ namespace TpmUtils
 
             byte[] rq;
             int size;
-            if (req.Ordinal != (uint)TpmOrdinalsFactory.Ordinals.DSAP)
+            if (req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_DSAP)
             {
                 // Params
                 // rq = params of the request
@@ -620,7 +620,7 @@ namespace TpmUtils
         private byte[] TransportDecryptMGF1WrappedCmd(uint tranHandle, TpmOrdinals.Ordinals.Response.TPM_ExecuteTransportResp transResp, TpmOrdinals.TPM_ORD_GEN_RESP resp)
         {
             // DSAP response : the wrapped response is returned as is
-            if (resp.Ordinal == (uint)TpmOrdinalsFactory.Ordinals.DSAP)
+            if (resp.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_DSAP)
             {
                 return transResp.WrappedRsp;
             }
@@ -798,7 +798,7 @@ namespace TpmUtils
             byte[] publicKey = null;
 
             // 1/ Particular case : FlushSpecific
-            if (req.Ordinal == (uint)TpmOrdinalsFactory.Ordinals.FlushSpecific && ((TPM_FlushSpecificReq)req).ResourceType == (uint)TpmOrdinals.DataEnum.TPM_RT._TPM_RT.KEY)
+            if (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_FlushSpecific && ((TPM_FlushSpecificReq)req).ResourceType == (uint)TpmOrdinals.DataEnum.TPM_RT._TPM_RT.KEY)
             {
                 publicKey = this.TransportHashPubKey(((TPM_FlushSpecificReq)req).Handle);
                 if (publicKey != null)
@@ -806,7 +806,7 @@ namespace TpmUtils
             }
 
             // 2/ Particular case : ContextSave
-            if (req.Ordinal == (uint)TpmOrdinalsFactory.Ordinals.SaveContext &&
+            if (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_SaveContext &&
                     ((TPM_SaveContextReq)req).ResourceType == (uint)TpmOrdinals.DataEnum.TPM_RT._TPM_RT.KEY)
             {
                 publicKey = this.TransportHashPubKey(((TPM_SaveContextReq)req).Handle);
@@ -818,7 +818,7 @@ namespace TpmUtils
             if (ordFactory.Ordinals[req.Ordinal].NumberKeyHandle >= (byte)KeyHandleType.KeyHandle)
             {
                 uint KeyHandle;
-                if (req.Ordinal == (uint)TpmOrdinalsFactory.Ordinals.OwnerReadInternalPub)
+                if (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_OwnerReadInternalPub)
                 {
                     KeyHandle = ((TPM_OwnerReadInternalPubReq)req).KeyHandle;
                 }
@@ -879,13 +879,13 @@ namespace TpmUtils
         private byte[] TransportHashPubKey(uint keyHandle)
         {
             // Test if it is SRK key handle
-            if (keyHandle == TpmConfig.SRK_RESERVED_HANDLE)
+            if (keyHandle == TPMConfig.TpmConfig.SRK_RESERVED_HANDLE)
             {
                 return TpmCrypto.CreateSHA1(Pack.ToBuffer(_tpmConfig.ConfAdmin.SrkPub));
             }
 
             // Test if it is Endorsement key handle
-            if (keyHandle == TpmConfig.EK_RESERVED_HANDLE)
+            if (keyHandle == TPMConfig.TpmConfig.EK_RESERVED_HANDLE)
             {
                 return TpmCrypto.CreateSHA1(Pack.ToBuffer(_tpmConfig.ConfReporting.EKPubKey));
             }

@@ -2,7 +2,7 @@ using System;
 using System.Security.Cryptography;
 using Utils;
 using System.Security.Cryptography.X509Certificates;
-using TpmConfig;
+using TPMConfig;
 using TpmOrdinals;
 
 namespace TpmUtils

@@ -220,7 +220,7 @@ namespace TpmUtils
         private byte[] DecryptData(byte[] secret, uint authHandle, ushort et)
         {
             SessionHandle session = _tpmSession.SessionStore[authHandle];
-            return CryptData(secret, authHandle, (ushort)(et >> 8), session.NonceEven.Nonce, session.NonceOdd.Nonce);
+            return CryptData(secret, authHandle, (ushort)(et >> 8), session.AuthLastNonceEven.Nonce, session.NonceOdd.Nonce);
         }
 
         /// <summary>TPM 1.2 Part 1 §13.8: MGF1 XOR, or AES-128-CTR keyed by the shared secret with the nonce-derived counter.</summary>

@@ -29,6 +29,10 @@ namespace TpmUtils
         protected static TPMConfig.TpmConfig    _tpmConfig;
         private   static bool                   _osap;
         private   static bool                   _oiap; 
+        public const     uint                   TPM_SUCCESS = 0x00;
+        public const     uint                   TPM_FAIL = 0x09;
+        public const     uint                   _KH_SRK = 0x40000000;
+        public const     ushort                 _ET_KEYHANDLE = 0x0001, _ET_OWNER = 0x0002, _ET_SRK = 0x0004, _ET_NV = 0x000B;
 
         /// <summary>
         /// Fixed test secrets encoded as UTF-16, so each character takes two bytes; a new array is

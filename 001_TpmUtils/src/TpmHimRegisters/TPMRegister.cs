@@ -17,7 +17,7 @@ namespace TpmUtils.TpmHimRegisters{
         protected uint _address;
         protected uint _registerValue;
         protected string _registerName;
-        protected Locality.TPM_HIM_Locality _locality;
+        protected TPMConfig.TpmHim.Locality.TPM_HIM_Locality _locality;
         /// <summary>
         /// Subclasses decode the raw dword into their fields here; it is called from the base
         /// constructor, so it must not rely on fields the subclass constructor sets.
@@ -26,14 +26,14 @@ namespace TpmUtils.TpmHimRegisters{
         protected abstract void InitAddress();
         public abstract override string ToString();
 
-        public TPMRegister(Locality.TPM_HIM_Locality locality, string registerName) {
+        public TPMRegister(TPMConfig.TpmHim.Locality.TPM_HIM_Locality locality, string registerName) {
             // Name is suffixed with the locality number, e.g. "TPM_DID_VID" at locality 2 gives
             // "TPM_DID_VID2"; subclasses may overwrite it afterwards.
             _registerName = registerName + (uint)locality;
             InitRegister(locality, 0);
         }
 
-        public TPMRegister(Locality.TPM_HIM_Locality locality, string registerName, uint registerValue) {
+        public TPMRegister(TPMConfig.TpmHim.Locality.TPM_HIM_Locality locality, string registerName, uint registerValue) {
             _registerName = registerName + (uint)locality;
             InitRegister(locality, registerValue);
         }
@@ -42,7 +42,7 @@ namespace TpmUtils.TpmHimRegisters{
         /// Order matters: locality must be set before InitAddress, which switches on it, and the
         /// value before InitBits decodes it.
         /// </summary>
-        private void InitRegister(Locality.TPM_HIM_Locality locality, uint registerValue) {
+        private void InitRegister(TPMConfig.TpmHim.Locality.TPM_HIM_Locality locality, uint registerValue) {
             _locality = locality;
             _errorCode = HimStatusCodes.STATUS.SUCCESS;
             _registerValue = registerValue;
@@ -138,7 +138,7 @@ namespace TpmUtils.TpmHimRegisters{
         public HimStatusCodes.STATUS ErrorCode {
             get { return _errorCode; }
         }
-        public Locality.TPM_HIM_Locality Locality {
+        public TPMConfig.TpmHim.Locality.TPM_HIM_Locality Locality {
             get { return _locality; }
         }
 

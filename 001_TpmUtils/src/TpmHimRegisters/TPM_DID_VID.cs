@@ -19,7 +19,7 @@ namespace TpmUtils.TpmHimRegisters{
 
         private UInt16 _did; // Device ID of TPM
         private UInt16 _vid; // Vendor ID of TPM
-        public TPM_DID_VID(Locality.TPM_HIM_Locality locality)
+        public TPM_DID_VID(TPMConfig.TpmHim.Locality.TPM_HIM_Locality locality)
             : base(locality, REGISTER_NAME)
         { 
             // Overrides the base name so the result reads "TPM_DID_VID_0" rather than
@@ -27,7 +27,7 @@ namespace TpmUtils.TpmHimRegisters{
             _registerName = "TPM_DID_VID_" + (uint)locality;
         }
 
-        public TPM_DID_VID(Locality.TPM_HIM_Locality locality, uint registerValue)
+        public TPM_DID_VID(TPMConfig.TpmHim.Locality.TPM_HIM_Locality locality, uint registerValue)
             : base(locality, REGISTER_NAME, registerValue)
         { 
             _registerName = "TPM_DID_VID_" + (uint)locality;
@@ -39,19 +39,19 @@ namespace TpmUtils.TpmHimRegisters{
         /// </summary>
         protected override void InitAddress() {
             switch (this.Locality) {
-                case Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_0:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_0:
                     _address = TPM_DID_VID_0_ADDRESS;
                     break;
-                case Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_1:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_1:
                     _address = TPM_DID_VID_1_ADDRESS;
                     break;
-                case Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_2:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_2:
                     _address = TPM_DID_VID_2_ADDRESS;
                     break;
-                case Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_3:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_3:
                     _address = TPM_DID_VID_3_ADDRESS;
                     break;
-                case Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_4:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_4:
                     _address = TPM_DID_VID_4_ADDRESS;
                     break;
                 default: throw 
