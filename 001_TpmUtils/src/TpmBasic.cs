@@ -661,8 +661,8 @@ namespace TpmUtils
         public static uint ChangeAuthAsymBasicFunctionality()
         {
             // An unsupported pair of ordinals counts as a pass, so the session group goes on.
-            if (!_tpmAdmin.CheckOrdinalSupport(TPM_ORD_CMD._TPM_ORD_CMD.TPM_ORD_ChangeAuthAsymStart) ||
-                !_tpmAdmin.CheckOrdinalSupport(TPM_ORD_CMD._TPM_ORD_CMD.TPM_ORD_ChangeAuthAsymFinish))
+            if (!_tpmAdmin.CheckOrdinalSupport(TPM_ORD.Ordinals.TPM_ORD_ChangeAuthAsymStart) ||
+                !_tpmAdmin.CheckOrdinalSupport(TPM_ORD.Ordinals.TPM_ORD_ChangeAuthAsymFinish))
             {
                 _logger.LogMessage("ChangeAuthAsym ordinals are not supported - ChangeAuthAsym Basic Functionality Test is skipped");
                 return TpmRoutine.SUCCESS_CODE;
@@ -1626,8 +1626,8 @@ namespace TpmUtils
             TPM_KEY12 signingKey = new TPM_KEY12();
             signingKey.KeyUsage = (ushort)TPM_KEY_USAGE._TPM_KEY_USAGE.TPM_KEY_SIGNING;
             signingKey.KeyLength = 512;
-            signingKey.AlgorithmParms.EncScheme = (ushort)(TPM_ES._TPM_ENC_SCHEME.TPM_ES_NONE);
-            signingKey.AlgorithmParms.SigScheme = (ushort)(TPM_SS._TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1);
+            signingKey.AlgorithmParms.EncScheme = (ushort)(TPM_ENC_SCHEME._TPM_ENC_SCHEME.TPM_ES_NONE);
+            signingKey.AlgorithmParms.SigScheme = (ushort)(TPM_SIG_SCHEME._TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1);
             _status = _tpmStorage.CreateWrapKey(signingKey);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
@@ -2048,8 +2048,8 @@ namespace TpmUtils
         /// <returns></returns>
         public static uint DIRBasicFunctionality()
         {
-            if (!_tpmAdmin.CheckOrdinalSupport(TPM_ORD_CMD._TPM_ORD_CMD.TPM_ORD_DirRead) ||
-                !_tpmAdmin.CheckOrdinalSupport(TPM_ORD_CMD._TPM_ORD_CMD.TPM_ORD_DirWriteAuth))
+            if (!_tpmAdmin.CheckOrdinalSupport(TPM_ORD.Ordinals.TPM_ORD_DirRead) ||
+                !_tpmAdmin.CheckOrdinalSupport(TPM_ORD.Ordinals.TPM_ORD_DirWriteAuth))
             {
                 _logger.LogMessage("DIR ordinals are not supported - DIR Basic Functionality Test is skipped");
                 return TpmRoutine.SUCCESS_CODE;
@@ -2727,7 +2727,7 @@ namespace TpmUtils
             }
 
             //Autorize the migration key with the other keys
-            ushort migrationScheme = (ushort)TPM_MS._TPM_MIGRATE_SCHEME.TPM_MS_MIGRATE;
+            ushort migrationScheme = (ushort)TPM_MIGRATE_SCHEME.TPM_MS_MIGRATE;
             
             TPM_MIGRATIONKEYAUTH migrationKeyAuth;
             _status =
@@ -2884,7 +2884,7 @@ namespace TpmUtils
             uint authHandle;
 
             // Types defined by spec
-            ushort destinationMigScheme = (ushort)TPM_MS._TPM_MIGRATE_SCHEME.TPM_MS_RESTRICT_MIGRATE;
+            ushort destinationMigScheme = (ushort)TPM_MIGRATE_SCHEME.TPM_MS_RESTRICT_MIGRATE;
             TPM_PUBKEY sourceKey = new TPM_PUBKEY();
             TPM_PUBKEY authPubKey = new TPM_PUBKEY();
             TPM_PUBKEY migratePubKey = new TPM_PUBKEY();
@@ -3320,7 +3320,7 @@ namespace TpmUtils
             }
 
             // Only run when TPM_Sealx is supported; it reuses inData with fresh random bytes.
-            if (_tpmAdmin.CheckOrdinalSupport(TPM_ORD_CMD._TPM_ORD_CMD.TPM_ORD_Sealx))
+            if (_tpmAdmin.CheckOrdinalSupport(TPM_ORD.Ordinals.TPM_ORD_Sealx))
             {
                 _tpmSession.Rng.NextBytes(inData);
                 TPM_STORED_DATA12 outData2 = _tpmStorage.SealXUsingAES(_keyHandle12, dataUsageAuth,
@@ -3429,8 +3429,8 @@ namespace TpmUtils
             //Using Legacy Keys
             TPM_KEY legacyKey = new TPM_KEY();
             legacyKey.KeyUsage = (ushort)(TPM_KEY_USAGE._TPM_KEY_USAGE.TPM_KEY_LEGACY);
-            legacyKey.AlgorithmParms.SigScheme = (ushort)(TPM_SS._TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1);
-            legacyKey.AlgorithmParms.EncScheme = (ushort)(TPM_ES._TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15);
+            legacyKey.AlgorithmParms.SigScheme = (ushort)(TPM_SIG_SCHEME._TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1);
+            legacyKey.AlgorithmParms.EncScheme = (ushort)(TPM_ENC_SCHEME._TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15);
             
             // Legacy Key
             _status = _tpmStorage.CreateWrapKey(legacyKey);
@@ -3873,13 +3873,13 @@ namespace TpmUtils
             // TPM 1.2 takes a TPM 1.2 key, 1.1 key can change to 1.2 only using TPM_ChangeAuthAsym
             if (_keyHandle != _keyHandle12)
             {
-                _status = _tpmSession.ChangeKeyAuthData(_key12, _tpmStorage.LoadedKeys[_keyHandle12].DataUsageAuth, (uint)TPM_CONSTANT.TPM_KH_SRK, (ushort)TPM_PROTOCOL._TPM_PROTOCOL_IDS.TPM_PID_ADCP, 0, _tpmConfig.ConfAdmin.SrkAuthData,ref newAuth);
+                _status = _tpmSession.ChangeKeyAuthData(_key12, _tpmStorage.LoadedKeys[_keyHandle12].DataUsageAuth, (uint)TPM_CONSTANT.TPM_KH_SRK, (ushort)TPM_PROTOCOL_ID._TPM_PROTOCOL_ID.TPM_PID_ADCP, 0, _tpmConfig.ConfAdmin.SrkAuthData,ref newAuth);
             }
             else
             {
                 // The new auth equals the old one, so the key stays usable after the change.
                 newAuth = _tpmStorage.LoadedKeys[_keyHandle].DataUsageAuth;
-                _status = _tpmSession.ChangeKeyAuthData(_key, _tpmStorage.LoadedKeys[_keyHandle].DataUsageAuth,(uint)TPM_CONSTANT.TPM_KH_SRK, (ushort)TPM_PROTOCOL._TPM_PROTOCOL_IDS.TPM_PID_ADCP, 0, _tpmConfig.ConfAdmin.SrkAuthData,ref newAuth);
+                _status = _tpmSession.ChangeKeyAuthData(_key, _tpmStorage.LoadedKeys[_keyHandle].DataUsageAuth,(uint)TPM_CONSTANT.TPM_KH_SRK, (ushort)TPM_PROTOCOL_ID._TPM_PROTOCOL_ID.TPM_PID_ADCP, 0, _tpmConfig.ConfAdmin.SrkAuthData,ref newAuth);
             }
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
@@ -3892,7 +3892,7 @@ namespace TpmUtils
             }
 
             // TPM_Reset ==========================================
-            if (_tpmAdmin.CheckOrdinalSupport(TPM_ORD_CMD._TPM_ORD_CMD.TPM_ORD_Reset))
+            if (_tpmAdmin.CheckOrdinalSupport(TPM_ORD.Ordinals.TPM_ORD_Reset))
             {
                 _status = _tpmSession.Reset();
                 if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)

@@ -68,16 +68,11 @@ namespace TpmUtils
             return Keys.ContainsKey(keyHandle) ? Keys[keyHandle].DataUsageAuth : null;
         }
 
-        /// <summary>Public exponent from TPM_RSA_KEY_PARMS (keyLength, numPrimes, exponentSize, exponent); empty means 65537.</summary>
+        /// <summary>Public exponent of the key parms; an empty one means 65537.</summary>
         private static byte[] Exponent(TPM_KEY_PARMS parms)
         {
-            byte[] p = parms == null ? null : parms.Parms;
-            if (p == null || p.Length < 12) return DEFAULT_EXPONENT;
-            int size = (p[8] << 24) | (p[9] << 16) | (p[10] << 8) | p[11];
-            if (size <= 0 || p.Length < 12 + size) return DEFAULT_EXPONENT;
-            byte[] e = new byte[size];
-            Array.Copy(p, 12, e, 0, size);
-            return e;
+            TPM_RSA_KEY_PARMS rsa = parms == null ? null : parms.RsaKeyParms;
+            return rsa == null || rsa.Exponent == null || rsa.Exponent.Length == 0 ? DEFAULT_EXPONENT : rsa.Exponent;
         }
 
         private static RSAParameters RsaParams(byte[] modulus, byte[] exponent)
@@ -90,24 +85,18 @@ namespace TpmUtils
 
         private static RsaKeyParameters BcKey(RSAParameters p)
         {
-            return new RsaKeyParameters(false, new BcBigInteger(1, p.Modulus), new BcBigInteger(1, RsaParams(p.Modulus, p.Exponent).Exponent));
+            p = RsaParams(p.Modulus, p.Exponent);
+            return new RsaKeyParameters(false, new BcBigInteger(1, p.Modulus), new BcBigInteger(1, p.Exponent));
         }
 
         /// <summary>Left-pads an RSA result to the modulus length.</summary>
-        private static byte[] PadTo(byte[] data, int bits)
+        private static byte[] PadTo(byte[] data, uint bits)
         {
-            int len = (bits + 7) / 8;
+            int len = (int)(bits + 7) / 8;
             if (data.Length >= len) return data;
             byte[] r = new byte[len];
             Array.Copy(data, 0, r, len - data.Length, data.Length);
             return r;
-        }
-
-        private static bool Equal(byte[] a, byte[] b)
-        {
-            if (a == null || b == null || a.Length != b.Length) return false;
-            for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false;
-            return true;
         }
 
         /// <summary>PKCS#1 v1.5 check; the signed payload is the SHA-1 DigestInfo or (DER scheme) the data itself.</summary>
@@ -121,7 +110,7 @@ namespace TpmUtils
                 byte[] info = new byte[SHA1_DIGEST_INFO.Length + digest.Length];
                 Array.Copy(SHA1_DIGEST_INFO, info, SHA1_DIGEST_INFO.Length);
                 Array.Copy(digest, 0, info, SHA1_DIGEST_INFO.Length, digest.Length);
-                return Equal(m, info) || Equal(m, digest);
+                return TpmGeneral.IsEqual(m, info) || TpmGeneral.IsEqual(m, digest);
             }
             catch (Exception)
             {
@@ -165,7 +154,7 @@ namespace TpmUtils
                 // EK and SRK are always RSAESOAEP_SHA1_MGF1 keys
                 if (pub != null && pub.Key != null && pub.Key.Length != 0)
                 {
-                    return RSAOAEPEncrypt(data, RsaParams(pub.Key, null), pub.Key.Length * 8);
+                    return RSAOAEPEncrypt(data, RsaParams(pub.Key, null), (uint)pub.Key.Length * 8);
                 }
                 if (Keys.ContainsKey(keyHandle))
                 {
@@ -186,7 +175,7 @@ namespace TpmUtils
             try
             {
                 RSAParameters p = RsaParams(key.PubKey.Key, Exponent(key.AlgorithmParms));
-                int bits = key.PubKey.Key.Length * 8;
+                uint bits = (uint)key.PubKey.Key.Length * 8;
                 if (key.AlgorithmParms.EncScheme == ES_RSAESPKCSv15)
                 {
                     return RSAPKCSV15Encrypt(data, p, bits);
@@ -201,7 +190,7 @@ namespace TpmUtils
         }
 
         /// <summary>RSAES-OAEP with SHA-1/MGF1 and the label "TCPA" (TPM 1.2).</summary>
-        public static byte[] RSAOAEPEncrypt(byte[] data, RSAParameters rsaParameters, int bits)
+        public static byte[] RSAOAEPEncrypt(byte[] data, RSAParameters rsaParameters, uint bits)
         {
             Org.BouncyCastle.Crypto.Encodings.OaepEncoding oaep = new Org.BouncyCastle.Crypto.Encodings.OaepEncoding(
                 new Org.BouncyCastle.Crypto.Engines.RsaEngine(), new Org.BouncyCastle.Crypto.Digests.Sha1Digest(),
@@ -211,7 +200,7 @@ namespace TpmUtils
         }
 
         /// <summary>RSAES-PKCS1-v1_5.</summary>
-        public static byte[] RSAPKCSV15Encrypt(byte[] data, RSAParameters rsaParameters, int bits)
+        public static byte[] RSAPKCSV15Encrypt(byte[] data, RSAParameters rsaParameters, uint bits)
         {
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
             {
@@ -231,10 +220,10 @@ namespace TpmUtils
                 rsa.PersistKeyInCsp = false;
                 RSAParameters p = rsa.ExportParameters(true);
                 pubKey = new TPM_STORE_PUBKEY();
-                pubKey.KeyLength = p.Modulus.Length;
+                pubKey.KeyLength = (uint)p.Modulus.Length;
                 pubKey.Key = p.Modulus;
                 privKey = new TPM_STORE_PRIVKEY();
-                privKey.KeyLength = p.P.Length;
+                privKey.KeyLength = (uint)p.P.Length;
                 privKey.Key = p.P;
                 return p.D;
             }
@@ -707,7 +696,7 @@ namespace TpmUtils
             Array.Copy(data, offset, rest, 0, rest.Length);
             TPM_DIGEST hash;
             if (SHA1Complete(rest, out hash) != 0) return false;
-            bool equal = Equal(hash.Digest, CreateSHA1(data));
+            bool equal = TpmGeneral.IsEqual(hash.Digest, CreateSHA1(data));
             if (!equal) _logger.LogMessage("TPM_SHA1Complete returned a wrong digest", Message.Severity.Error);
             return equal;
         }

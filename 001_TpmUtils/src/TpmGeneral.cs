@@ -142,7 +142,7 @@ namespace TpmUtils
         }
 
         public static void VerifyErrorCodes(TPM_ORD_GEN_REQ request, TPM_ORD_GEN_RESP response, params byte[] authdata) {
-            TpmUtils.Session.SessionHandle sessionHandle = null;
+            global::TpmUtils.Session.SessionHandle sessionHandle = null;
             TpmSession tpmSession = TpmSession.GetInstance();
 
             // A session handle is taken from the store only for AUTH1 commands other than the two
@@ -154,7 +154,7 @@ namespace TpmUtils
 
                 // The indexer of SessionStore is used with the request's current AuthHandle, so
                 // the handle must already be registered there.
-                sessionHandle = new TpmUtils.Session.SessionHandle(
+                sessionHandle = new global::TpmUtils.Session.SessionHandle(
                     tpmSession.SessionStore[((TPM_ORD_REQ_AUTH1)request).Trailer1.AuthHandle]);  // request as TPM_ORD_REQ_AUTH1 != null because of the IF condition above
             }
 
@@ -375,7 +375,7 @@ namespace TpmUtils
 
         // called by VerifyErrorCodes()
         // create the session handle according to the type of the request
-        private static UInt32 CreateTrailerAndSessionForRequest(TPM_ORD_GEN_REQ request, TpmUtils.Session.SessionHandle sessionHandle, params byte[] authdata) {
+        private static UInt32 CreateTrailerAndSessionForRequest(TPM_ORD_GEN_REQ request, global::TpmUtils.Session.SessionHandle sessionHandle, params byte[] authdata) {
             TpmSession tpmSession = TpmSession.GetInstance();
 
             // trailer elements
@@ -394,31 +394,31 @@ namespace TpmUtils
                 if (retVal != 0) {
                     return auth;
                 }
-                tpmSession.FillTransportSessionTrailer((TPM_ExecuteTransportReq)request, auth);
+                tpmSession.FillTransportSessionTrailer((TPM_ExecuteTransportReq)request, auth, tpmSession.ContinueSession);
                 return auth;
             }
 
-            if (sessionHandle.Type == Session.SessionType.OSAP) {
+            if (sessionHandle.Type == TPM_Const.TPM_PID_OSAP) {
                 UInt32 osap = tpmSession.CreateOSAP(sessionHandle.EntityType, sessionHandle.EntityValue, sessionHandle.AuthData);
                 // UInt32.MaxValue is the failure value from session creation. The trailer is left
                 // untouched so the caller sees the failure.
                 if (osap != UInt32.MaxValue) {      // if malloc failed let the caller process retVal
-                    tpmSession.FillSessionTrailer1(request, (byte[])sessionHandle.AuthData, osap);
+                    tpmSession.FillSessionTrailer1(request, (byte[])sessionHandle.AuthData, osap, tpmSession.ContinueSession);
                 }
                 return osap;
             } 
-            else if (sessionHandle.Type == Session.SessionType.DSAP) {
+            else if (sessionHandle.Type == TPM_Const.TPM_PID_DSAP) {
                 UInt32 dsap = tpmSession.CreateDSAP(sessionHandle.EntityType, sessionHandle.DSAPEntityValueBuffer, sessionHandle.DSAPKeyHandle);
                 if (dsap != UInt32.MaxValue) {      // if malloc failed let the caller process retVal
-                    tpmSession.FillSessionTrailer1(request, (byte[])sessionHandle.AuthData, dsap);
+                    tpmSession.FillSessionTrailer1(request, (byte[])sessionHandle.AuthData, dsap, tpmSession.ContinueSession);
                 }
                 return dsap;
             } 
-            else if (sessionHandle.Type == Session.SessionType.OIAP) {
+            else if (sessionHandle.Type == TPM_Const.TPM_PID_OIAP) {
                 UInt32 oiap;
                 oiap = tpmSession.CreateOIAP();
                 if (oiap != UInt32.MaxValue) {      // if malloc failed let the caller process retVal
-                    tpmSession.FillSessionTrailer1(request, authdata, oiap);
+                    tpmSession.FillSessionTrailer1(request, authdata, oiap, tpmSession.ContinueSession);
                 }
                 return oiap;
             }

@@ -486,7 +486,7 @@ namespace TpmUtils
         {
             TPM_STORE_PUBKEY pub = new TPM_STORE_PUBKEY();
             pub.Key = modulus;
-            pub.KeyLength = modulus.Length;
+            pub.KeyLength = (uint)modulus.Length;
             return new TPM_PUBKEY(new TPM_KEY_PARMS(TPM_ALGORITHM_ID._TPM_ALGORITHM_ID.TPM_ALG_RSA, TPM_KEY_USAGE._TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1,
                 TPM_KEY_USAGE._TPM_SIG_SCHEME.TPM_SS_NONE, TPM_CONSTANT.RSA_DEFAULT_EXPONENT, modulus.Length * 8), pub);
         }
@@ -579,8 +579,9 @@ namespace TpmUtils
         #region DAA
 
         /// <summary>
-        /// Smallest working form of the DAA protocol: an issuer with made-up public values, and join/sign
-        /// sessions that send TPM_DAA_Join / TPM_DAA_Sign stage by stage while the TPM accepts them.
+        /// Smallest working form of the DAA protocol: an issuer with made-up public values (w = 1 stands
+        /// for a proper group element), and join/sign sessions that send TPM_DAA_Join (stages 0-24) and
+        /// TPM_DAA_Sign (stages 0-15) one stage at a time; the TPM's answers are the result.
         /// </summary>
         public class TPMDAA
         {
@@ -588,27 +589,43 @@ namespace TpmUtils
             public void FlushDAASessions()
             {
                 TPM_KEY_HANDLE_LIST list = TpmAdmin.GetInstance().GetDAATPM;
-                for (int i = 0; list.Handle != null && i < list.Handle.Length; i++)
-                {
-                    TPM_FlushSpecificReq req = new TPM_FlushSpecificReq();
-                    TPM_FlushSpecificResp resp = new TPM_FlushSpecificResp();
-                    req.Handle = list.Handle[i];
-                    req.ResourceType = (uint)TPM_RESOURCE_TYPE.TPM_RT_DAA_TPM;
-                    TpmGeneral.SendTpmOrdinal(req, resp);
-                }
+                for (int i = 0; list.Handle != null && i < list.Handle.Length; i++) Flush(list.Handle[i]);
             }
 
-            /// <summary>Issuer public data: root RSA key (n0) signing the TPM_DAA_ISSUER settings, and R0, R1, S0, S1, n, gamma, q.</summary>
+            private static uint Flush(uint handle)
+            {
+                TPM_FlushSpecificReq req = new TPM_FlushSpecificReq();
+                TPM_FlushSpecificResp resp = new TPM_FlushSpecificResp();
+                req.Handle = handle;
+                req.ResourceType = (uint)TPM_RESOURCE_TYPE.TPM_RT_DAA_TPM;
+                TpmGeneral.SendTpmOrdinal(req, resp);
+                return resp.ReturnCode;
+            }
+
+            private static byte[] RandomBytes(int size)
+            {
+                byte[] v = new byte[size];
+                RandomNumberGenerator.Create().GetBytes(v);
+                return v;
+            }
+
+            /// <summary>
+            /// Issuer public data: the root RSA key (modulus n0) that signs the TPM_DAA_ISSUER settings,
+            /// and R0, R1, S0, S1, n (2048 bits), gamma (1632 bits), q (208 bits).
+            /// </summary>
             public class IssuerKey
             {
                 public readonly RSACryptoServiceProvider RootKey = new RSACryptoServiceProvider(2048);
-                public readonly byte[] R0, R1, S0, S1, N, Gamma, Q;
+                public readonly byte[] R0 = Value(256), R1 = Value(256), S0 = Value(256), S1 = Value(256), N = Value(256), Gamma = Value(204), Q = Value(26);
+                /// <summary>w = 1: w^q mod gamma = 1 holds for any gamma.</summary>
+                public readonly byte[] W = new byte[256];
                 public readonly byte[] Settings;
+                /// <summary>Signature of SHA1(n0) || Settings with the root key (checked in join stage 2).</summary>
                 public readonly byte[] SettingsSignature;
 
                 public IssuerKey()
                 {
-                    R0 = Value(256); R1 = Value(256); S0 = Value(256); S1 = Value(256); N = Value(256); Gamma = Value(204); Q = Value(26);
+                    W[255] = 1;
                     TPM_DAA_ISSUER settings = new TPM_DAA_ISSUER();
                     settings.DAA_digest_R0 = new TPM_DIGEST(TpmCrypto.CreateSHA1(R0));
                     settings.DAA_digest_R1 = new TPM_DIGEST(TpmCrypto.CreateSHA1(R1));
@@ -618,22 +635,21 @@ namespace TpmUtils
                     settings.DAA_digest_gamma = new TPM_DIGEST(TpmCrypto.CreateSHA1(Gamma));
                     settings.DAA_generic_q = Q;
                     Settings = Pack.ToBuffer(settings);
-                    SettingsSignature = RootKey.SignData(Settings, new SHA1CryptoServiceProvider());
-                }
-
-                /// <summary>Random odd number of the given byte size with its top bit set.</summary>
-                private static byte[] Value(int size)
-                {
-                    byte[] v = new byte[size];
-                    RandomNumberGenerator.Create().GetBytes(v);
-                    v[0] |= 0x80;
-                    v[size - 1] |= 1;
-                    return v;
+                    SettingsSignature = RootKey.SignData(TpmGeneral.Concatenate(TpmCrypto.CreateSHA1(Modulus), Settings), new SHA1CryptoServiceProvider());
                 }
 
                 public byte[] Modulus
                 {
                     get { return RootKey.ExportParameters(false).Modulus; }
+                }
+
+                /// <summary>Random odd number of the given byte size with its top bit set.</summary>
+                private static byte[] Value(int size)
+                {
+                    byte[] v = RandomBytes(size);
+                    v[0] |= 0x80;
+                    v[size - 1] |= 1;
+                    return v;
                 }
             }
 
@@ -652,20 +668,19 @@ namespace TpmUtils
                 public Verifier(string basename) { Basename = basename; }
 
                 /// <summary>A fresh nonce, and the verifier's entropy: SHA1 of its basename.</summary>
-                public void Tspi_DAA_Verifier_Init(byte[] credential, out byte[] nonce, out byte[] entropy)
+                public void Tspi_DAA_Verifier_Init(byte[][] credential, out byte[] nonce, out byte[] entropy)
                 {
-                    nonce = new byte[20];
-                    RandomNumberGenerator.Create().GetBytes(nonce);
+                    nonce = RandomBytes(20);
                     entropy = TpmCrypto.CreateSHA1(Encoding.ASCII.GetBytes(Basename));
                 }
             }
 
-            /// <summary>Runs the stages of TPM_DAA_Join or TPM_DAA_Sign, owner authorized (OIAP).</summary>
+            /// <summary>Sends the stages of TPM_DAA_Join or TPM_DAA_Sign, owner authorized (OIAP); the session is flushed at the end.</summary>
             public abstract class Session
             {
                 private readonly bool _join;
                 private readonly int _lastStage;
-                protected uint _handle;
+                private uint _handle;
                 protected readonly List<byte[]> _outputs = new List<byte[]>();
 
                 protected Session(bool join, int lastStage)
@@ -681,12 +696,13 @@ namespace TpmUtils
                     get { return HasFailed || NextStage > _lastStage; }
                 }
 
-                /// <summary>inputData0 and inputData1 of a stage.</summary>
+                /// <summary>inputData0 and inputData1 of a stage (null = empty).</summary>
                 protected abstract byte[][] Inputs(int stage);
 
                 public void PerformNextStage()
                 {
                     byte[][] input = Inputs(NextStage);
+                    byte[] input0 = input[0] ?? new byte[0], input1 = input[1] ?? new byte[0];
                     TPM_ORD_REQ_AUTH1 req;
                     TPM_ORD_RESP_AUTH1 resp;
                     if (_join)
@@ -694,10 +710,10 @@ namespace TpmUtils
                         TPM_DAA_JoinReq join = new TPM_DAA_JoinReq();
                         join.Handle = _handle;
                         join.Stage = (byte)NextStage;
-                        join.InputSize0 = (uint)input[0].Length;
-                        join.InputData0 = input[0];
-                        join.InputSize1 = (uint)input[1].Length;
-                        join.InputData1 = input[1];
+                        join.InputSize0 = (uint)input0.Length;
+                        join.InputData0 = input0;
+                        join.InputSize1 = (uint)input1.Length;
+                        join.InputData1 = input1;
                         req = join;
                         resp = new TPM_DAA_JoinResp();
                     }
@@ -706,10 +722,10 @@ namespace TpmUtils
                         TPM_DAA_SignReq sign = new TPM_DAA_SignReq();
                         sign.Handle = _handle;
                         sign.Stage = (byte)NextStage;
-                        sign.InputSize0 = (uint)input[0].Length;
-                        sign.InputData0 = input[0];
-                        sign.InputSize1 = (uint)input[1].Length;
-                        sign.InputData1 = input[1];
+                        sign.InputSize0 = (uint)input0.Length;
+                        sign.InputData0 = input0;
+                        sign.InputSize1 = (uint)input1.Length;
+                        sign.InputData1 = input1;
                         req = sign;
                         resp = new TPM_DAA_SignResp();
                     }
@@ -718,72 +734,70 @@ namespace TpmUtils
                     {
                         _logger.LogMessage((_join ? "TPM_DAA_Join" : "TPM_DAA_Sign") + " stage " + NextStage + " refused - Error: " + Common.ReturnCodeOutput(rc), Message.Severity.Informational);
                         HasFailed = true;
-                        return;
                     }
-                    byte[] output = _join ? ((TPM_DAA_JoinResp)resp).OutputData : ((TPM_DAA_SignResp)resp).OutputData;
-                    if (NextStage == 0) _handle = Pack.ToUInt32(output);
-                    _outputs.Add(output);
-                    NextStage++;
+                    else
+                    {
+                        byte[] output = _join ? ((TPM_DAA_JoinResp)resp).OutputData : ((TPM_DAA_SignResp)resp).OutputData;
+                        if (NextStage == 0) _handle = Pack.ToUInt32(output);
+                        _outputs.Add(output);
+                        NextStage++;
+                    }
+                    if (IsFinished && _handle != 0) Flush(_handle);
                 }
 
                 protected static byte[][] In(byte[] input0, byte[] input1)
                 {
-                    return new byte[][] { input0 ?? new byte[0], input1 ?? new byte[0] };
-                }
-
-                protected static byte[] Random(int size)
-                {
-                    byte[] v = new byte[size];
-                    RandomNumberGenerator.Create().GetBytes(v);
-                    return v;
+                    return new byte[][] { input0, input1 };
                 }
             }
 
-            /// <summary>TPM_DAA_Join stages 0-24; the output of the last stage is kept as the credential.</summary>
+            /// <summary>TPM_DAA_Join; the credential is the encrypted output of stages 22 (v0), 23 (v1) and 24 (TPM specific data).</summary>
             public class JoinSession : Session
             {
                 private readonly IssuerKey _key;
 
                 public JoinSession(Issuer issuer) : base(true, 24) { _key = issuer.Key; }
 
-                public byte[] DaaCredential
+                public byte[][] DaaCredential
                 {
-                    get { return _outputs.Count == 0 ? null : _outputs[_outputs.Count - 1]; }
+                    get { return _outputs.Count < 25 ? null : new byte[][] { _outputs[22], _outputs[23], _outputs[24] }; }
                 }
 
                 protected override byte[][] Inputs(int stage)
                 {
                     switch (stage)
                     {
-                        case 0: return In(Pack.ToBuffer((uint)1), null);          // DAA_count
+                        case 0: case 3: return In(Pack.ToBuffer((uint)1), null);    // DAA_count
                         case 1: return In(_key.Modulus, null);                      // n0
-                        case 2: return In(_key.Settings, _key.SettingsSignature);   // issuer settings signed with n0
-                        case 3: return In(Pack.ToBuffer((uint)1), null);
+                        case 2: return In(_key.Settings, _key.SettingsSignature);
                         case 4: case 9: return In(_key.R0, _key.N);
                         case 5: case 10: return In(_key.R1, _key.N);
                         case 6: case 11: return In(_key.S0, _key.N);
                         case 7: case 12: return In(_key.S1, _key.N);
-                        case 8: return In(TpmCrypto.EncryptSecret((uint)TPM_KEY_HANDLES.TPM_KH_EK, Random(20)), null);  // NE
-                        case 13: return In(_key.Gamma, new byte[] { 1 });           // w = 1 has order dividing q
+                        case 8: return In(TpmCrypto.EncryptSecret((uint)TPM_KEY_HANDLES.TPM_KH_EK, RandomBytes(20)), null);  // NE
+                        case 13: return In(_key.Gamma, _key.W);
                         case 14: case 15: return In(_key.Gamma, null);
-                        case 16: return In(Random(20), null);                       // challenge
-                        default: return In(Random(20), null);
+                        case 16: return In(RandomBytes(20), null);                  // issuer nonce
+                        case 22: return In(RandomBytes(128), null);                 // issuer's v''
+                        case 23: return In(RandomBytes(192), null);
+                        default: return In(null, null);
                     }
                 }
             }
 
-            /// <summary>TPM_DAA_Sign stages 0-17 over the verifier's nonce and entropy.</summary>
+            /// <summary>TPM_DAA_Sign of the message digest over the verifier's nonce (entropy is not used by the TPM stages).</summary>
             public class SignSession : Session
             {
                 private readonly IssuerKey _key;
-                private readonly byte[] _credential, _entropy, _nonce;
+                private readonly byte[][] _credential;
+                private readonly byte[] _message, _nonce;
 
-                public SignSession(IssuerKey issuerKey, byte[] credential, byte[] entropy, TPM_DIGEST message, bool[] selection, byte[] nonce, object arg1, object arg2)
-                    : base(false, 17)
+                public SignSession(IssuerKey issuerKey, byte[][] credential, byte[] entropy, TPM_DIGEST message, bool[] attributes, byte[] nonce, object arg1, object arg2)
+                    : base(false, 15)
                 {
                     _key = issuerKey;
-                    _credential = credential;
-                    _entropy = entropy;
+                    _credential = credential ?? new byte[3][];
+                    _message = message.Digest;
                     _nonce = nonce;
                 }
 
@@ -792,14 +806,18 @@ namespace TpmUtils
                     switch (stage)
                     {
                         case 0: return In(_key.Settings, null);
-                        case 1: return In(_credential, null);
+                        case 1: return In(_credential[2], null);
                         case 2: return In(_key.R0, _key.N);
                         case 3: return In(_key.R1, _key.N);
                         case 4: return In(_key.S0, _key.N);
                         case 5: return In(_key.S1, _key.N);
-                        case 6: case 7: return In(_key.Gamma, _entropy);
-                        case 8: return In(_nonce, null);
-                        default: return In(Random(20), null);
+                        case 6: return In(_key.Gamma, _key.W);
+                        case 7: case 8: return In(_key.Gamma, null);
+                        case 9: return In(_nonce, null);
+                        case 10: return In(new byte[] { 1 }, _message);           // selector 1: sign a message
+                        case 13: case 14: return In(_credential[0], null);
+                        case 15: return In(_credential[1], null);
+                        default: return In(null, null);
                     }
                 }
             }

@@ -65,7 +65,7 @@ namespace TpmUtils
  *	e. EntityType - the entity type to be changed
  */
 
-            ordReq.ProtocolID = (ushort)TPM_Tag.TPM_PID_ADCP;
+            ordReq.ProtocolID = (ushort)TPM_PROTOCOL_ID._TPM_PROTOCOL_ID.TPM_PID_ADCP;
             if (newAuthData == null)
             {
                 newAuthData = new byte[20];
@@ -237,7 +237,7 @@ namespace TpmUtils
             if (_tpmStorage.LoadedKeys[idHandle].Key.AuthDataUsage ==
                     (byte)TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER)
             {
-                ordReq.Tag = (ushort)TPM_Tag.TPM_TAG_RQU_COMMAND;
+                ordReq.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
 
                 TpmGeneral.SendTpmOrdinal(ordReq, ordResp);
             }
@@ -435,7 +435,7 @@ namespace TpmUtils
             ordReq.EncData = encData;
             ordReq.EncDataSize = (uint) encData.Length;
 
-            if (parentHandle != (uint)TPM_KEY_HANDLE.TPM_KH_OWNER){
+            if (parentHandle != (uint)TPM_KEY_HANDLES.TPM_KH_OWNER){
                 if (!_tpmStorage.LoadedKeys.ContainsKey(parentHandle)){
                     _logger.LogMessage("The parent key used for the " +
                         "input data is not loaded!", Severity.Error);
@@ -453,7 +453,7 @@ namespace TpmUtils
                     ==
                     (byte) TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
             {
-                ordReq.Tag = (ushort) TPM_Tag.TPM_TAG_RQU_COMMAND;
+                ordReq.Tag = (ushort) TPM_TAG.TPM_TAG_RQU_COMMAND;
 
                 TpmGeneral.SendTpmOrdinal(ordReq, ordResp);
             }
@@ -461,7 +461,7 @@ namespace TpmUtils
             {
                 if (IsOSAPSession(authHandle))
                     TpmGeneral.SendTpmOrdinal(ordReq, ordResp, authHandle);
-                else if (parentHandle == (uint) TPM_KEY_HANDLE.TPM_KH_OWNER)
+                else if (parentHandle == (uint) TPM_KEY_HANDLES.TPM_KH_OWNER)
                     TpmGeneral.SendTpmOrdinal(ordReq, ordResp, authHandle,
                                                            _tpmConfig.ConfAdmin.OwnerAuthData);
                 else
@@ -719,15 +719,15 @@ namespace TpmUtils
                     transPublic.TransAttributes;
             ordReq.TransPublic.EncSchem = transPublic.EncSchem;
 
-            if ((encHandle == (uint) TPM_KEY_HANDLE.TPM_KH_TRANSPORT) ||
+            if ((encHandle == (uint) TPM_KEY_HANDLES.TPM_KH_TRANSPORT) ||
                 ( (_tpmStorage.LoadedKeys.ContainsKey(encHandle))&&
                     (_tpmStorage.LoadedKeys[encHandle].Key.AuthDataUsage ==
                     (byte)TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER) )
                )
             {
-                ordReq.Tag = (ushort)TPM_Tag.TPM_TAG_RQU_COMMAND;
+                ordReq.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
 
-                if (encHandle == (uint)TPM_KEY_HANDLE.TPM_KH_TRANSPORT)
+                if (encHandle == (uint)TPM_KEY_HANDLES.TPM_KH_TRANSPORT)
                     ordReq.Secret = secret;
                 else
                 {
@@ -933,7 +933,7 @@ namespace TpmUtils
             out TPM_CURRENT_TICKS currentTicks)
         {
             return EstablishTransport(
-                            (uint)TPM_KEY_HANDLE.TPM_KH_TRANSPORT, 
+                            (uint)TPM_KEY_HANDLES.TPM_KH_TRANSPORT, 
                             transPublic,
                             secret,
                             out transHandle,
@@ -1046,7 +1046,7 @@ namespace TpmUtils
                 out TPM_CURRENT_TICKS currentTicks)
         {
             return EstablishExclusiveTransport(
-                        (uint)TPM_KEY_HANDLE.TPM_KH_TRANSPORT,
+                        (uint)TPM_KEY_HANDLES.TPM_KH_TRANSPORT,
                         secret,
                         out transHandle,
                         out locality,
@@ -1077,7 +1077,7 @@ namespace TpmUtils
             Rng.NextBytes(secret);
 
             return EstablishExclusiveTransport(
-                        (uint)TPM_KEY_HANDLE.TPM_KH_TRANSPORT,
+                        (uint)TPM_KEY_HANDLES.TPM_KH_TRANSPORT,
                         secret,
                         out transHandle,
                         out locality,
@@ -1114,7 +1114,7 @@ namespace TpmUtils
                 out TPM_CURRENT_TICKS currentTicks)
         {
             return EstablishEncryptTransport(
-                        (uint)TPM_KEY_HANDLE.TPM_KH_TRANSPORT,
+                        (uint)TPM_KEY_HANDLES.TPM_KH_TRANSPORT,
                         secret, algId,
                         out transHandle,
                         out locality,
@@ -1132,7 +1132,7 @@ namespace TpmUtils
             Rng.NextBytes(secret);
 
             return EstablishEncryptTransport(
-                        (uint)TPM_KEY_HANDLE.TPM_KH_TRANSPORT,
+                        (uint)TPM_KEY_HANDLES.TPM_KH_TRANSPORT,
                         secret, algId,
                         out transHandle,
                         out locality,
@@ -1167,7 +1167,7 @@ namespace TpmUtils
                 out TPM_CURRENT_TICKS currentTicks)
         {
             return EstablishLogTransport(
-                        (uint)TPM_KEY_HANDLE.TPM_KH_TRANSPORT,
+                        (uint)TPM_KEY_HANDLES.TPM_KH_TRANSPORT,
                         secret,
                         out transHandle,
                         out locality,
@@ -1184,7 +1184,7 @@ namespace TpmUtils
             Rng.NextBytes(secret);
 
             return EstablishLogTransport(
-                        (uint)TPM_KEY_HANDLE.TPM_KH_TRANSPORT,
+                        (uint)TPM_KEY_HANDLES.TPM_KH_TRANSPORT,
                         secret,
                         out transHandle,
                         out locality,

@@ -60,7 +60,7 @@ namespace TpmUtils
             {
                 byte[] buffWrappedCmd;
 
-                if (_transportStore[tranHandle].TransInternal.TransPublic.AlgId == (uint)TPM_ALG_ID._TPM_ALG_MGF1)
+                if (_transportStore[tranHandle].TransInternal.TransPublic.AlgId == (uint)TPM_ALGORITHM_ID._TPM_ALGORITHM_ID.TPM_ALG_MGF1)
                     buffWrappedCmd = TransportEncryptMGF1WrappedCmd(tranHandle, transReq, req);
                 else
                     buffWrappedCmd = TransportEncryptAESWrappedCmd(tranHandle, transReq, req);
@@ -127,7 +127,7 @@ namespace TpmUtils
 
             SendTpmOrdinal(transReq, transResp);
 
-            if (transResp.ReturnCode == (uint)TPM_RESULT._TPM_SUCCESS)
+            if (transResp.ReturnCode == (uint)TPM_RESULT.TPM_SUCCESS)
             {
                 locality = transResp.Locality;
                 currentTicks = transResp.CurrentTicks;
@@ -163,7 +163,7 @@ namespace TpmUtils
                     && req.Ordinal != 17u
                     && req.Ordinal != 10u)
                 {
-                    if (_transportStore[tranHandle].TransInternal.TransPublic.AlgId == (uint)TPM_ALG_ID._TPM_ALG_MGF1)
+                    if (_transportStore[tranHandle].TransInternal.TransPublic.AlgId == (uint)TPM_ALGORITHM_ID._TPM_ALGORITHM_ID.TPM_ALG_MGF1)
                         TransportDecryptMGF1WrappedCmd(tranHandle, transResp, resp);
                     else
                         TransportDecryptAESWrappedCmd(tranHandle, transResp, resp);
@@ -191,7 +191,7 @@ namespace TpmUtils
                 // For these successful commands the TPM must end the transport session, so the
                 // returned continue flag has to be FALSE whatever was requested. For every other
                 // command it must echo the requested value.
-                if (resp.ReturnCode == (uint)TPM_RESULT._TPM_SUCCESS
+                if (resp.ReturnCode == (uint)TPM_RESULT.TPM_SUCCESS
                     && ((req.Ordinal == 16u
                        || req.Ordinal == 115u
                        || req.Ordinal == 112u
@@ -302,9 +302,9 @@ namespace TpmUtils
             // A key with AUTH_NEVER needs no key authorization, so the transport session moves
             // into the first trailer and the tag is switched to AUTH1. Otherwise the key auth goes
             // in trailer 1 and the transport auth goes in trailer 2.
-            if (_tpmStorage.LoadedKeys[keyHandle].Key.AuthDataUsage == (byte)TPM_AUTH_DATA_USAGE._TPM_AUTH_NEVER)
+            if (_tpmStorage.LoadedKeys[keyHandle].Key.AuthDataUsage == (byte)TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER)
             {
-                rtsReq.Tag = (ushort)TPM_TAG._TPM_TAG_RQU_AUTH1_COMMAND;
+                rtsReq.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_AUTH1_COMMAND;
                 rtsReq.Trailer1.AuthHandle = transHandle;
                 Rng.NextBytes(rtsReq.Trailer1.NonceOdd.Nonce);
                 // Release always ends the transport session, so continue is sent as FALSE.
@@ -327,7 +327,7 @@ namespace TpmUtils
 
             SendTpmOrdinal(rtsReq, rtsResp);
 
-            if (rtsResp.ReturnCode == (uint)TPM_RESULT._TPM_SUCCESS)
+            if (rtsResp.ReturnCode == (uint)TPM_RESULT.TPM_SUCCESS)
             {
                 // After a successful release, commands are no longer forced through a transport.
                 ForceTransportUse = false;
@@ -335,7 +335,7 @@ namespace TpmUtils
                 currentTicks = rtsResp.CurrentTicks;
                 signature = rtsResp.Signature;
 
-                if (_tpmStorage.LoadedKeys[keyHandle].Key.AuthDataUsage == (byte)TPM_AUTH_DATA_USAGE._TPM_AUTH_NEVER)
+                if (_tpmStorage.LoadedKeys[keyHandle].Key.AuthDataUsage == (byte)TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER)
                 {
                     rtsResp.Trailer1.NonceOdd = rtsReq.Trailer1.NonceOdd;
 
@@ -456,7 +456,7 @@ namespace TpmUtils
         public uint ReleaseTransportSigned(uint keyHandle, uint transHandle, out uint locality, out TPM_CURRENT_TICKS currentTicks, out byte[] signature, out bool result)
         {
             uint tempAuthSession;
-            if (_tpmStorage.LoadedKeys[keyHandle].Key.AuthDataUsage == (byte)TPM_AUTH_DATA_USAGE._TPM_AUTH_NEVER)
+            if (_tpmStorage.LoadedKeys[keyHandle].Key.AuthDataUsage == (byte)TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER)
             {
                 return ReleaseTransportSigned(keyHandle, 0, transHandle, out locality, out currentTicks, out signature, out result);
             }
@@ -491,7 +491,7 @@ namespace TpmUtils
             _continueTransport = 0x01;
             _status = ExecuteTransport(transHandle, getRandomReq, getRandomResp, out currentTicks, out locality);
             _continueTransport = tempContinueTransport;
-            if (_status == (uint)TPM_RESULT._TPM_SUCCESS)
+            if (_status == (uint)TPM_RESULT.TPM_SUCCESS)
             {
                 return true;
             }
@@ -527,8 +527,8 @@ namespace TpmUtils
                 _forceTransportUse = true;
             }
 
-            _tpmAdmin.GetCapability((uint) TPM_CAPABILITY_AREA._TPM_CAP_HANDLE,
-                (uint) TPM_RESOURCE_TYPE._TPM_RESOURCE_TYPE._TPM_RT_TRANS, out pbData);
+            _tpmAdmin.GetCapability((uint) TPM_CAPABILITY_AREA.TPM_CAP_HANDLE,
+                (uint) TPM_RESOURCE_TYPE._TPM_RESOURCE_TYPE.TPM_RT_TRANS, out pbData);
 
             _forceTransportUse = tempFtu;
 
@@ -584,8 +584,8 @@ namespace TpmUtils
 
         public uint FlushContext(uint contextCountValue)
         {
-            uint res = FlushSpecific(contextCountValue, TPM_RESOURCE_TYPE._TPM_RESOURCE_TYPE._TPM_RT_CONTEXT);
-            if (res == (uint)TPM_RESULT._TPM_SUCCESS)
+            uint res = FlushSpecific(contextCountValue, TPM_RESOURCE_TYPE._TPM_RESOURCE_TYPE.TPM_RT_CONTEXT);
+            if (res == (uint)TPM_RESULT.TPM_SUCCESS)
             {
                 _contextStore.Remove(contextCountValue);
             }
@@ -598,7 +598,7 @@ namespace TpmUtils
             {
                 int flushResults = 0;
                 TPM_KEY_HANDLE_LIST handleList;
-                if (GetTpmContextCountList(out handleList) != (uint)TPM_RESULT._TPM_SUCCESS)
+                if (GetTpmContextCountList(out handleList) != (uint)TPM_RESULT.TPM_SUCCESS)
                     return 0;
                 // Handles are flushed in ascending order. The count is read again afterwards to
                 // confirm the TPM holds no saved contexts.
@@ -606,7 +606,7 @@ namespace TpmUtils
                     Array.Sort(handleList.Handle);
                 for (int i = 0; i < handleList.Loaded; i++)
                 {
-                    if (FlushContext(handleList.Handle[i]) == (uint)TPM_RESULT._TPM_SUCCESS)
+                    if (FlushContext(handleList.Handle[i]) == (uint)TPM_RESULT.TPM_SUCCESS)
                     {
                         flushResults++;
                     }
@@ -621,7 +621,7 @@ namespace TpmUtils
                     foreach (uint ctxCountValue in new List<uint>(_contextStore.Keys))
                     {
                         var ctxHandle = _contextStore[ctxCountValue];
-                        if (FlushContext(ctxCountValue) == (uint)TPM_RESULT._TPM_SUCCESS)
+                        if (FlushContext(ctxCountValue) == (uint)TPM_RESULT.TPM_SUCCESS)
                         {
                             // Success here means the TPM knew a context that GetCapability did not
                             // report.
@@ -661,7 +661,7 @@ namespace TpmUtils
             }
             foreach (uint ctxCountValue in ctxCountValues)
             {
-                if (FlushContext(ctxCountValue) == (uint)TPM_RESULT._TPM_SUCCESS)
+                if (FlushContext(ctxCountValue) == (uint)TPM_RESULT.TPM_SUCCESS)
                 {
                     flushResults++;
                 }
@@ -677,7 +677,7 @@ namespace TpmUtils
                 Array.Sort(handleList.Handle);
             for (int i = 0; i < handleList.Loaded; i++)
             {
-                if (FlushTransportSession(handleList.Handle[i]) == (uint)TPM_RESULT._TPM_SUCCESS)
+                if (FlushTransportSession(handleList.Handle[i]) == (uint)TPM_RESULT.TPM_SUCCESS)
                 {
                     flushResults++;
                 }
@@ -701,8 +701,8 @@ namespace TpmUtils
 
         public uint FlushTransportSession(uint transHandle)
         {
-            uint result = FlushSpecific(transHandle, TPM_RESOURCE_TYPE._TPM_RESOURCE_TYPE._TPM_RT_TRANS);
-            if (result == (uint)TPM_RESULT._TPM_SUCCESS)
+            uint result = FlushSpecific(transHandle, TPM_RESOURCE_TYPE._TPM_RESOURCE_TYPE.TPM_RT_TRANS);
+            if (result == (uint)TPM_RESULT.TPM_SUCCESS)
             {
                 UpdateTransportStore(transHandle);
             }
@@ -728,7 +728,7 @@ namespace TpmUtils
             }
             foreach (uint ctxTransport in ctxTransportList)
             {
-                if (FlushTransportSession(ctxTransport) == (uint)TPM_RESULT._TPM_SUCCESS)
+                if (FlushTransportSession(ctxTransport) == (uint)TPM_RESULT.TPM_SUCCESS)
                 {
                     flushResults++;
                 }
@@ -744,7 +744,7 @@ namespace TpmUtils
                 Array.Sort(handleList.Handle);
             for (int i = 0; i < handleList.Loaded; i++)
             {
-                if (FlushSession(handleList.Handle[i]) == (uint)TPM_RESULT._TPM_SUCCESS)
+                if (FlushSession(handleList.Handle[i]) == (uint)TPM_RESULT.TPM_SUCCESS)
                 {
                     flushResults++;
                 }
@@ -780,7 +780,7 @@ namespace TpmUtils
             }
             foreach (uint ssnHandle in sessionList)
             {
-                if (FlushSession(ssnHandle) == (uint)TPM_RESULT._TPM_SUCCESS)
+                if (FlushSession(ssnHandle) == (uint)TPM_RESULT.TPM_SUCCESS)
                 {
                     flushResults++;
                 }

@@ -63,7 +63,7 @@ namespace TpmUtils
 
             // On failure nothing is recorded in the session store or the active lists, so a failed
             // DSAP leaves no local session state behind.
-            if (_status != (uint)TPM_RETURN_CODE._TPM_SUCCESS)
+            if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 return _status;
             }
@@ -122,7 +122,7 @@ namespace TpmUtils
             // The stored entity type is the one sent to the chip, including any encryption scheme
             // bits, and the delegator is kept as the decoded blob or row index rather than the raw
             // bytes.
-            _sessionStore.Add(resp.AuthHandle, new Session.SessionHandle((ushort)TPM_ST._TPM_ST_DSAP, resp.NonceEven, resp.AuthHandle, 
+            _sessionStore.Add(resp.AuthHandle, new Session.SessionHandle((ushort)eSessionTypes.TPM_ST_DSAP, resp.NonceEven, resp.AuthHandle, 
                 mac, delAuth, cmd.EntityType, 0, delegator, keyHandle, _isOwnerDelegated));
 
             _activeDSAPSessionList.Add(resp.AuthHandle);
@@ -154,7 +154,7 @@ namespace TpmUtils
             _status = DSAP(entityType, keyHandle, nonceOdd, (uint) entityValue.Length, entityValue, out authHandle,
                 out nonceEven, out nonceEvenDSAP, adipEncryptionScheme);
 
-            if (_status != (uint)TPM_RETURN_CODE._TPM_SUCCESS)
+            if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 _logger.AddFailureMessage("TPM_DSAP Failed - Error: " + Common.ReturnCodeOutput(_status));
             }
@@ -178,7 +178,7 @@ namespace TpmUtils
             // Owner delegations are not tied to a loaded key, so key handle 0 is passed.
             _status = DSAP(entityType, 0, nonceOdd, (uint) entityValue.Length, entityValue, out authHandle, out nonceEven, out nonceEvenDSAP, adipEncryptionScheme);
 
-            if (_status != (uint)TPM_RETURN_CODE._TPM_SUCCESS)
+            if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 _logger.AddFailureMessage("TPM_DSAP Failed - Error: " + Common.ReturnCodeOutput(_status));
             }
@@ -201,7 +201,7 @@ namespace TpmUtils
 
             _status = DSAP(entityType, keyHandle, nonceOdd, (uint) entityValue.Length, entityValue, out authHandle, out nonceEven, out nonceEvenDSAP, adipEncryptionScheme);
 
-            if (_status != (uint)TPM_RETURN_CODE._TPM_SUCCESS)
+            if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 _logger.AddFailureMessage("TPM_DSAP Failed - Error: " + Common.ReturnCodeOutput(_status));
             }
@@ -226,7 +226,7 @@ namespace TpmUtils
             // value, and take no key handle.
             _status = DSAP(entityType, 0, nonceOdd, (uint) entityValue.Length, entityValue, out authHandle, out nonceEven, out nonceEvenDSAP, adipEncryptionScheme);
 
-            if (_status != (uint)TPM_RETURN_CODE._TPM_SUCCESS)
+            if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 _logger.AddFailureMessage("TPM_DSAP Failed - Error: " + Common.ReturnCodeOutput(_status));
             }
@@ -275,7 +275,7 @@ namespace TpmUtils
             // The delegation is created without incrementing the verification count, so existing
             // blobs of the family stay valid.
             _status = Delegate_CreateOwnerDelegation(false, delegatePublic, delAuth, out rowIndex, out ownerBlob);
-            if (_status != (uint)TPM_RETURN_CODE._TPM_SUCCESS)
+            if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 _logger.AddFailureMessage("CreateDSAPOwner failed while trying to create new owner delegation - Error: " + Common.ReturnCodeOutput(_status));
                 return BAD_HANDLE;
@@ -290,7 +290,7 @@ namespace TpmUtils
         /// </summary>
         public uint CreateDSAPSrk(uint familyID, uint permissions, params ushort[] adipEncryptionScheme)
         {
-            return CreateDSAPKeyHandle((uint)TPM_KH._TPM_KH_SRK, familyID, permissions, adipEncryptionScheme);
+            return CreateDSAPKeyHandle((uint)TPM_KEY_HANDLES.TPM_KH_SRK, familyID, permissions, adipEncryptionScheme);
         }
 
         /// <summary>
@@ -330,7 +330,7 @@ namespace TpmUtils
             // The key delegation is bound to the same key handle that the session is later opened
             // against.
             _status = Delegate_CreateKeyDelegation(keyhandle, delegatePublic, delAuth, out rowIndex, out keyBlob);
-            if (_status != (uint)TPM_RETURN_CODE._TPM_SUCCESS)
+            if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 _logger.AddFailureMessage("CreateDSAPKeyHandle failed while trying to create new key delegation- Error: " + Common.ReturnCodeOutput(_status));
                 return BAD_HANDLE;
@@ -354,7 +354,7 @@ namespace TpmUtils
             _status = Delegate_ReadTable(out TpmFamilyTable, out rowIndexList, out delegatePublics);
             // A failed table read is reported through VerifyErrorCode; an empty or null table then
             // counts as nothing to flush and returns 0.
-            TpmGeneral.VerifyErrorCode(_status, "TPM_ReadTable", TpmOrdinals.DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE._TPM_SUCCESS);
+            TpmGeneral.VerifyErrorCode(_status, "TPM_ReadTable", TpmOrdinals.DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS);
 
             //check if TPM table is NULL
             if (TpmFamilyTable == null || TpmFamilyTable.FamilyTableRow == null)
@@ -387,7 +387,7 @@ namespace TpmUtils
                     //delete all delegations inside the family
                     status = Delegate_Manage_InvalidateFamily(TpmFamilyTable.FamilyTableRow[i].FamilyID, oiapHandle);
                     // Families that fail to invalidate are not counted and not retried.
-                    if (status == (uint)TPM_RETURN_CODE._TPM_SUCCESS)
+                    if (status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                     {
                         DeletedFamilies++;
                     }

@@ -195,15 +195,15 @@ namespace TpmUtils
             // OIAP keys the HMAC with the entity's own authorization data, while OSAP and DSAP key
             // it with the session shared secret. Any other session type leaves AuthData null, and
             // the method returns 1.
-            if (this._sessionStore[authHandle].Type == (byte)SessionHandle.AuthType.TPM_PID_OIAP)
+            if (this._sessionStore[authHandle].Type == (byte)TPM_Const.TPM_PID_OIAP)
             {
                 // OIAP session
                 hmac = TpmCrypto.CreateHMACSHA1(entityAuthData,
                                                 this.HashParams(tpmReq, trailerNumber));
                 paramAuthData.AuthData = hmac;
             }
-            else if ((this._sessionStore[authHandle].Type == (byte)SessionHandle.AuthType.TPM_PID_OSAP) ||
-                     (this._sessionStore[authHandle].Type == (byte)SessionHandle.AuthType.TPM_PID_DSAP))
+            else if ((this._sessionStore[authHandle].Type == (byte)TPM_Const.TPM_PID_OSAP) ||
+                     (this._sessionStore[authHandle].Type == (byte)TPM_Const.TPM_PID_DSAP))
             {
                 // OSAP or DSAP session
                 hmac = TpmCrypto.CreateHMACSHA1(this._sessionStore[authHandle].SharedSecret,
@@ -358,15 +358,15 @@ namespace TpmUtils
             // Verify HMAC authorization
             byte[] hmac;
             TpmOrdinals.DataStructure.TPM_AUTHDATA paramAuthData = new TpmOrdinals.DataStructure.TPM_AUTHDATA();
-            if (this._sessionStore[authHandle].Type == (byte)SessionHandle.AuthType.TPM_PID_OIAP)
+            if (this._sessionStore[authHandle].Type == (byte)TPM_Const.TPM_PID_OIAP)
             {
                 // OIAP session
                 hmac = TpmCrypto.CreateHMACSHA1(entityAuthData,
                                                 this.HashParams(tpmResp, trailerNumber));
                 paramAuthData.AuthData = hmac;
             }
-            else if ((this._sessionStore[authHandle].Type == (byte)SessionHandle.AuthType.TPM_PID_OSAP) ||
-                (this._sessionStore[authHandle].Type == (byte)SessionHandle.AuthType.TPM_PID_DSAP))
+            else if ((this._sessionStore[authHandle].Type == (byte)TPM_Const.TPM_PID_OSAP) ||
+                (this._sessionStore[authHandle].Type == (byte)TPM_Const.TPM_PID_DSAP))
             {
                 // OSAP or DSAP session
                 hmac = TpmCrypto.CreateHMACSHA1(this._sessionStore[authHandle].SharedSecret,
@@ -798,7 +798,7 @@ namespace TpmUtils
             byte[] publicKey = null;
 
             // 1/ Particular case : FlushSpecific
-            if (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_FlushSpecific && ((TPM_FlushSpecificReq)req).ResourceType == (uint)TpmOrdinals.DataEnum.TPM_RT._TPM_RT.KEY)
+            if (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_FlushSpecific && ((TPM_FlushSpecificReq)req).ResourceType == (uint)TpmOrdinals.DataStructure.TPM_RESOURCE_TYPE.TPM_RT_KEY)
             {
                 publicKey = this.TransportHashPubKey(((TPM_FlushSpecificReq)req).Handle);
                 if (publicKey != null)
@@ -807,7 +807,7 @@ namespace TpmUtils
 
             // 2/ Particular case : ContextSave
             if (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_SaveContext &&
-                    ((TPM_SaveContextReq)req).ResourceType == (uint)TpmOrdinals.DataEnum.TPM_RT._TPM_RT.KEY)
+                    ((TPM_SaveContextReq)req).ResourceType == (uint)TpmOrdinals.DataStructure.TPM_RESOURCE_TYPE.TPM_RT_KEY)
             {
                 publicKey = this.TransportHashPubKey(((TPM_SaveContextReq)req).Handle);
                 if (publicKey != null)

@@ -404,7 +404,7 @@ namespace TpmUtils
 			
 			// Asks the chip for the loaded auth handles and treats the session as open only if its
 			// handle is among them; if it is not, local tracking is updated.
-			_tpmAdmin.GetCapability((uint)TPM_CAP.TPM_CAP_HANDLE, (uint)TPM_RT.TPM_RT_AUTH, out outData);
+			_tpmAdmin.GetCapability((uint)TpmOrdinals.TPM_CAPABILITY_AREA.TPM_CAP_HANDLE, (uint)TPM_RESOURCE_TYPE.TPM_RT_AUTH, out outData);
 			
 			Pack.ToObject(outData, handleList);
 			if(handleList.Loaded == 0)

@@ -4,6 +4,9 @@ using Utils;
 using System.Security.Cryptography.X509Certificates;
 using TPMConfig;
 using TpmOrdinals;
+using DataEnum = TpmOrdinals.DataEnum;
+using DataStructure = TpmOrdinals.DataStructure;
+using Ordinals = TpmOrdinals.Ordinals;
 
 namespace TpmUtils
 {
@@ -78,7 +81,7 @@ namespace TpmUtils
             // Physical enable and presence are asserted first so that the delete can go through
             // even without owner authorisation.
             _tpmAdmin.PhysicalEnable();
-            _tpmAdmin.PhysicalPresencePresent();
+            _tpmAdmin.PhysicalPresencePresent(DataEnum.TPM_PHYSICAL_PRESENCE.TPM_PHYSICAL_PRESENCE_PRESENT);
             // With an owner the delete runs under an owner OSAP session; without one it is sent
             // unauthenticated.
             if (_tpmAdmin.GetOwner)
@@ -95,7 +98,7 @@ namespace TpmUtils
             get
             {
                 byte[] results;
-                _tpmAdmin.GetCapability((uint)DataEnum.TPM_CAPABILITY_AREA.TPM_CAP_NV_INDEX, null, out results);
+                _tpmAdmin.GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_NV_INDEX, null, out results);
                 if (results == null)
                     return null;
                 // A null capability result makes the getter return null, which callers must
@@ -177,7 +180,7 @@ namespace TpmUtils
             // unauthorised command and sent without an auth trailer.
             if (authHandle == uint.MaxValue)
             {
-                defineSpaceRequest.Tag = (ushort)DataEnum.TPM_TAG.TPM_TAG_RQU_COMMAND;
+                defineSpaceRequest.Tag = (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RQU_COMMAND;
                 TpmGeneral.SendTpmOrdinal(defineSpaceRequest, defineSpaceResponse);
             }
             else
@@ -192,7 +195,7 @@ namespace TpmUtils
             // capability check or _status, so _status keeps its earlier value.
             if (defineSpaceResponse.ReturnCode != (uint)DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS)
                 return defineSpaceResponse.ReturnCode;
-            if (defineSpaceResponse.Tag == (ushort)DataEnum.TPM_TAG.TPM_TAG_RSP_COMMAND
+            if (defineSpaceResponse.Tag == (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RSP_COMMAND
                 && defineSpaceResponse.ReturnCode == (uint)DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS
                 && !_tpmAdmin.GetOwner)
             {
@@ -255,10 +258,10 @@ namespace TpmUtils
             }
             else
             {
-                defineSpaceRequest.Tag = (ushort)DataEnum.TPM_TAG.TPM_TAG_RQU_COMMAND;
+                defineSpaceRequest.Tag = (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RQU_COMMAND;
                 TpmGeneral.SendTpmOrdinal(defineSpaceRequest, defineSpaceResponse);
             }
-            if (defineSpaceResponse.Tag == (ushort)DataEnum.TPM_TAG.TPM_TAG_RSP_COMMAND
+            if (defineSpaceResponse.Tag == (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RSP_COMMAND
                && defineSpaceResponse.ReturnCode == (uint)DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 if (!_tpmAdmin.GetOwner)
@@ -342,7 +345,7 @@ namespace TpmUtils
             }
             else
             {//NVData reads can be authenticated as well as unauthenticated depending on the NV Permission Info
-                readValueRequest.Tag = (ushort)DataEnum.TPM_TAG.TPM_TAG_RQU_COMMAND;
+                readValueRequest.Tag = (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RQU_COMMAND;
                 TpmGeneral.SendTpmOrdinal(readValueRequest, readValueResponse);
             }
             _status = readValueResponse.ReturnCode;
@@ -380,7 +383,7 @@ namespace TpmUtils
             else
             {
                 //NVData reads can be authenticated as well as unauthenticated depending on the NV Permission Info
-                readValueRequest.Tag = (ushort)DataEnum.TPM_TAG.TPM_TAG_RQU_COMMAND;
+                readValueRequest.Tag = (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RQU_COMMAND;
                 TpmGeneral.SendTpmOrdinal(readValueRequest, readValueResponse);
             }
             _status = readValueResponse.ReturnCode;
@@ -556,11 +559,11 @@ namespace TpmUtils
             {
                 //Nv Writes can be authenticated, or unauthenticated
                 //If it is Write_defineSpace Pcr may not be set and WriteInit could be zero, so unauthenticated write will work
-                writeValueRequest.Tag = (ushort)DataEnum.TPM_TAG.TPM_TAG_RQU_COMMAND;
+                writeValueRequest.Tag = (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RQU_COMMAND;
                 TpmGeneral.SendTpmOrdinal(writeValueRequest, writeValueResponse);
             }
             _status = writeValueResponse.ReturnCode;
-            if (writeValueResponse.Tag == (ushort)DataEnum.TPM_TAG.TPM_TAG_RSP_COMMAND
+            if (writeValueResponse.Tag == (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RSP_COMMAND
                 && writeValueResponse.ReturnCode == (uint)DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 if (!_tpmAdmin.GetOwner)
@@ -623,12 +626,12 @@ namespace TpmUtils
             {
                 //Nv Writes can be authenticated, or unauthenticated
                 //If it is Write_defineSpace Pcr may not be set and WriteInit could be zero, so unauthenticated write will work
-                writeValueRequest.Tag = (ushort)DataEnum.TPM_TAG.TPM_TAG_RQU_COMMAND;
+                writeValueRequest.Tag = (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RQU_COMMAND;
                 TpmGeneral.SendTpmOrdinal(writeValueRequest, writeValueResponse);
             }
 
             _status = writeValueResponse.ReturnCode;
-            if (writeValueResponse.Tag == (ushort)DataEnum.TPM_TAG.TPM_TAG_RSP_COMMAND
+            if (writeValueResponse.Tag == (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RSP_COMMAND
                 && writeValueResponse.ReturnCode == (uint)DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 if (!_tpmAdmin.GetOwner)

@@ -157,7 +157,7 @@ public uint MigrateKey(uint maKeyHandle, TPM_PUBKEY pubKey, byte[] inData, uint 
         req.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
         TpmGeneral.SendTpmOrdinal(req, rsp);
     }
-    else if (LoadedKeys[maKeyHandle].Key.AuthDataUsage == (TPM_KEY_AUTH_DATA_USAGE._TPM_AUTH_NEVER))
+    else if (LoadedKeys[maKeyHandle].Key.AuthDataUsage == (TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
     {
         req.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
         TpmGeneral.SendTpmOrdinal(req, rsp);
@@ -180,7 +180,7 @@ public uint MigrateKey(uint maKeyHandle, TPM_PUBKEY pubKey, byte[] inData, out b
 
     // A never-authorize key skips session creation entirely. For any other key LoadedKeys must
     // contain maKeyHandle, or the OSAP branch throws on the dictionary lookup.
-    if (LoadedKeys.ContainsKey(maKeyHandle) && LoadedKeys[maKeyHandle].Key.AuthDataUsage == (TPM_KEY_AUTH_DATA_USAGE._TPM_AUTH_NEVER))
+    if (LoadedKeys.ContainsKey(maKeyHandle) && LoadedKeys[maKeyHandle].Key.AuthDataUsage == (TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
         return MigrateKey(maKeyHandle, pubKey, inData, authHandle, out outData);
     if (Osap)
     {
@@ -220,7 +220,7 @@ public uint ConvertMigrationBlob(uint parentHandle, uint inDataSize, byte[] inDa
         return rsp.ReturnCode;
     }
 
-    if (LoadedKeys[parentHandle].Key.AuthDataUsage == (TPM_KEY_AUTH_DATA_USAGE._TPM_AUTH_NEVER))
+    if (LoadedKeys[parentHandle].Key.AuthDataUsage == (TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
     {
         req.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
         TpmGeneral.SendTpmOrdinal(req, rsp);
@@ -265,7 +265,7 @@ public uint ConvertMigrationBlob(uint parentHandle, byte[] inData, byte[] random
     }
 
     //for 1.2 keys with AuthDataUsage = 0, command should be sent with a Tag = 0xc1
-    if (LoadedKeys[parentHandle].Key.AuthDataUsage == (TPM_KEY_AUTH_DATA_USAGE._TPM_AUTH_NEVER))
+    if (LoadedKeys[parentHandle].Key.AuthDataUsage == (TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
     {
         // UInt32.MaxValue is never used as a real session; the never-authorize branch in the
         // overload sends without it.
@@ -340,7 +340,7 @@ public uint CreateMigrationBlob( uint parentHandle,
     {
         // A never-authorize parent drops the first trailer, so the request is retagged as
         // single-auth and only the migration secret is sent.
-        if (LoadedKeys[parentHandle].Key.AuthDataUsage == (TPM_KEY_AUTH_DATA_USAGE._TPM_AUTH_NEVER))
+        if (LoadedKeys[parentHandle].Key.AuthDataUsage == (TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
         {
             req.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_AUTH1_COMMAND;
             TpmGeneral.SendTpmOrdinal(req, rsp, entityAuthHandle, entityMigrationAuth);
@@ -357,7 +357,7 @@ public uint CreateMigrationBlob( uint parentHandle,
     {
         // Response trailers are checked only when two sessions were used; the single-auth path
         // skips this local check.
-        if (LoadedKeys[parentHandle].Key.AuthDataUsage != (TPM_KEY_AUTH_DATA_USAGE._TPM_AUTH_NEVER))
+        if (LoadedKeys[parentHandle].Key.AuthDataUsage != (TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
         {
             _tpmSession.VerifySessionTrailer1(rsp, LoadedKeys[parentHandle].DataUsageAuth, parentAuthHandle);
             _tpmSession.VerifySessionTrailer2(rsp, entityMigrationAuth, entityAuthHandle);
@@ -740,7 +740,7 @@ public uint CreateMigrationBlob( uint parentHandle,
 			// add key to keyHandle
 			keyHandle.DataUsageAuth = dataUsageAuth.AuthData;
 			keyHandle.Key = keyInfo;
-			keyHandle.Payload = TPM_PAYLOAD_TYPE._TPM_PAYLOAD_TYPE._TPM_PT_MIGRATE_RESTRICTED;
+			keyHandle.Payload = TPM_PAYLOAD_TYPE._TPM_PAYLOAD_TYPE.TPM_PT_MIGRATE_RESTRICTED;
 			// The stored entry keeps the plain usage secret and marks the payload as
 			// migrate-restricted so later key operations can tell it apart.
 			_keyList.Add (keyHandle);

@@ -31,7 +31,7 @@ namespace TpmUtils
             // uint.MaxValue is only an initial value; every branch below assigns a real session
             // handle.
             var authHandle = uint.MaxValue;
-            if (parentHandle != (uint)TPM_KH._TPM_KH_SRK)
+            if (parentHandle != (uint)TPM_KEY_HANDLES.TPM_KH_SRK)
             {
                 // Non-SRK parents need an entry in LoadedKeys, since its usage secret seeds the
                 // OSAP session; an unknown handle throws here.
@@ -85,7 +85,7 @@ namespace TpmUtils
             TPM_DIGEST migrationAuthorityDigest, params ushort[] adipEncryptionScheme)
         {
             // With no parent given, the key is created under the SRK.
-            var parentHandle = (uint)TPM_KH._TPM_KH_SRK;
+            var parentHandle = (uint)TPM_KEY_HANDLES.TPM_KH_SRK;
             return CMK_CreateKey(parentHandle, keyInfo, migrationAuthorityApproval, migrationAuthorityDigest,
                 adipEncryptionScheme);
         }
@@ -249,7 +249,7 @@ namespace TpmUtils
             var authHandle = uint.MaxValue;
             if (Osap)
             {
-                if (parentHandle != (uint)TPM_KH._TPM_KH_SRK)
+                if (parentHandle != (uint)TPM_KEY_HANDLES.TPM_KH_SRK)
                 {
                     authHandle = _tpmSession.CreateOSAPKeyHandle(parentHandle, adipEncryptionScheme);
                 }
@@ -273,7 +273,7 @@ namespace TpmUtils
             params ushort[] adipEncryptionScheme)
         {
             // The blob is built under the SRK when no parent is given.
-            var parentHandle = (uint)TPM_KH._TPM_KH_SRK;
+            var parentHandle = (uint)TPM_KEY_HANDLES.TPM_KH_SRK;
             return CMK_CreateBlob(parentHandle, migrationType, migrationKeyAuth, pubSourceKeyDigest, msaList,
                 restrictTicket, sigTicket, encData, out random, out outData, adipEncryptionScheme);
         }
@@ -376,7 +376,7 @@ namespace TpmUtils
             var authHandle = uint.MaxValue;
             if (Osap)
             {
-                if (parentHandle != (uint)TPM_KH._TPM_KH_SRK)
+                if (parentHandle != (uint)TPM_KEY_HANDLES.TPM_KH_SRK)
                 {
                     authHandle = _tpmSession.CreateOSAPKeyHandle(LoadedKeys[parentHandle].DataUsageAuth, parentHandle,
                         adipEncryptionScheme);
@@ -419,15 +419,15 @@ namespace TpmUtils
         public void KeyUsage(TPM_KEY_GEN key, uint keyHandle, params bool[] isBoundToPcr)
         {
 
-            if (keyHandle != (uint)TPM_KH._TPM_KH_SRK)
+            if (keyHandle != (uint)TPM_KEY_HANDLES.TPM_KH_SRK)
                 PublicKeyUsed(key, keyHandle, isBoundToPcr);
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_SIGNING)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_SIGNING)
                 Sign(key, keyHandle, isBoundToPcr);
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_LEGACY)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_LEGACY)
                 Legacy(key, keyHandle, isBoundToPcr);
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_STORAGE)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_STORAGE)
                 Storage(key, keyHandle, isBoundToPcr);
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_BIND)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_BIND)
                 Bind(key, keyHandle, isBoundToPcr);
             if (_startUp)
             {
@@ -465,60 +465,60 @@ namespace TpmUtils
             var rsaParms = new TPM_RSA_KEY_PARMS();
             // A non-SRK parent has to be a storage key, and its handle has to be in _loadedKeys,
             // or the lookup throws.
-            if (parentHandle != (uint)TPM_KH._TPM_KH_SRK &&
-              _loadedKeys[parentHandle].Key.KeyUsage != (ushort)TPM_KEY_USAGE._TPM_KEY_STORAGE)
+            if (parentHandle != (uint)TPM_KEY_HANDLES.TPM_KH_SRK &&
+              _loadedKeys[parentHandle].Key.KeyUsage != (ushort)TPM_KEY_USAGE.TPM_KEY_STORAGE)
                 return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
 
             // Usage values above the migrate type are outside the known range.
-            if (key.KeyUsage > (ushort)TPM_KEY_USAGE._TPM_KEY_MIGRATE)
+            if (key.KeyUsage > (ushort)TPM_KEY_USAGE.TPM_KEY_MIGRATE)
                 return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
 
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_IDENTITY) return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_IDENTITY) return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
 
             // The _wrongEncData and _wrongPubKeyKey flags stand for earlier corrupted inputs and
             // map them to the chip's errors.
             if (_wrongEncData)
                 return (uint)TPM_RESULT.TPM_DECRYPT_ERROR;
 
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_AUTHCHANGE) return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_AUTHCHANGE) return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
 
             // Storage and migrate keys allow only OAEP with SHA-1 and no signature scheme.
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_STORAGE ||
-                key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_MIGRATE)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_STORAGE ||
+                key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_MIGRATE)
             {
-                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme != (ushort)TPM_SS.TPM_SS_NONE
+                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme != (ushort)TPM_SIG_SCHEME.TPM_SS_NONE
                    )
                     return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
 
                 if (rsaParms.KeyLength != 2048) return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
             }
 
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_LEGACY)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_LEGACY)
             {
                 // Legacy keys accept any encryption scheme from PKCS#1 v1.5 through OAEP, and
                 // signature schemes from SHA-1 through DER.
-                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ES.TPM_ES_RSAESPKCSv15 ||
-                    key.AlgorithmParms.EncScheme > (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme < (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_SHA1 ||
-                    key.AlgorithmParms.SigScheme > (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_DER)
+                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15 ||
+                    key.AlgorithmParms.EncScheme > (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme < (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1 ||
+                    key.AlgorithmParms.SigScheme > (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_DER)
                     return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
             }
 
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_SIGNING)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_SIGNING)
             {
                 // Signing keys have no encryption scheme, and their signature scheme ranges from
                 // SHA-1 through INFO.
-                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ES.TPM_ES_NONE ||
-                    key.AlgorithmParms.SigScheme < (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_SHA1 ||
-                    key.AlgorithmParms.SigScheme > (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_INFO)
+                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ENC_SCHEME.TPM_ES_NONE ||
+                    key.AlgorithmParms.SigScheme < (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1 ||
+                    key.AlgorithmParms.SigScheme > (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_INFO)
                     return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
             }
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_BIND)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_BIND)
             {
-                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ES.TPM_ES_RSAESPKCSv15 ||
-                    key.AlgorithmParms.EncScheme > (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme != (ushort)TPM_SS.TPM_SS_NONE)
+                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15 ||
+                    key.AlgorithmParms.EncScheme > (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme != (ushort)TPM_SIG_SCHEME.TPM_SS_NONE)
                     return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
             }
 
@@ -537,7 +537,7 @@ namespace TpmUtils
             if (rsaParms.KeyLength != 2048 && rsaParms.KeyLength != 1024 && rsaParms.KeyLength != 512)
                 return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
 
-            if (key.AlgorithmParms.AlgorithmID != (uint)TPM_ALGORITHM_ID._TPM_ALG_RSA)
+            if (key.AlgorithmParms.AlgorithmID != (uint)TPM_ALGORITHM_ID.TPM_ALG_RSA)
                 return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
 
             // The encrypted part and public key each need a non-empty buffer whose length equals
@@ -573,31 +573,31 @@ namespace TpmUtils
             if (key.AuthDataUsage == 2)
                 return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
 
-            if (key.KeyUsage > (ushort)TPM_KEY_USAGE._TPM_KEY_MIGRATE)
+            if (key.KeyUsage > (ushort)TPM_KEY_USAGE.TPM_KEY_MIGRATE)
                 return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
 
-            if (parentHandle != (uint)TPM_KH._TPM_KH_SRK &&
-                _loadedKeys[parentHandle].Key.KeyUsage != (ushort)TPM_KEY_USAGE._TPM_KEY_STORAGE)
+            if (parentHandle != (uint)TPM_KEY_HANDLES.TPM_KH_SRK &&
+                _loadedKeys[parentHandle].Key.KeyUsage != (ushort)TPM_KEY_USAGE.TPM_KEY_STORAGE)
                 return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
 
             // A migratable parent can only hold migratable children.
-            if (parentHandle != (uint)TPM_KH._TPM_KH_SRK &&
-                System.Convert.ToBoolean(_loadedKeys[parentHandle].Key.KeyFlags & (uint)TPM_KEY_FLAGS.migratable)
-                && !System.Convert.ToBoolean(key.KeyFlags & (uint)TPM_KEY_FLAGS.migratable))
+            if (parentHandle != (uint)TPM_KEY_HANDLES.TPM_KH_SRK &&
+                System.Convert.ToBoolean(_loadedKeys[parentHandle].Key.KeyFlags & (uint)TPM_KEY_FLAGS._TPM_KEY_FLAGS.MIGRATABLE)
+                && !System.Convert.ToBoolean(key.KeyFlags & (uint)TPM_KEY_FLAGS._TPM_KEY_FLAGS.MIGRATABLE))
                 return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
 
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_IDENTITY ||
-                key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_AUTHCHANGE)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_IDENTITY ||
+                key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_AUTHCHANGE)
                 return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
 
             // Parameters are unpacked before the usage checks because storage and FIPS checks read
             // the key length.
             Pack.ToObject(key.AlgorithmParms.Parms, rsaParms);
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_STORAGE ||
-                key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_MIGRATE)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_STORAGE ||
+                key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_MIGRATE)
             {
-                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme != (ushort)TPM_SS.TPM_SS_NONE)
+                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme != (ushort)TPM_SIG_SCHEME.TPM_SS_NONE)
                     return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
 
                 // Storage and migrate keys have to be 2048 bits; a different length gives
@@ -605,38 +605,38 @@ namespace TpmUtils
                 if (rsaParms.KeyLength != 2048) return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
             }
 
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_LEGACY)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_LEGACY)
             {
-                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ES.TPM_ES_RSAESPKCSv15 ||
-                    key.AlgorithmParms.EncScheme > (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme < (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_SHA1 ||
-                    key.AlgorithmParms.SigScheme > (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_DER)
+                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15 ||
+                    key.AlgorithmParms.EncScheme > (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme < (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1 ||
+                    key.AlgorithmParms.SigScheme > (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_DER)
                     return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
                 if (isFIPS)
                     return (uint)TPM_RESULT.TPM_NOTFIPS; // not valid in FIPS
             }
 
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_SIGNING)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_SIGNING)
             {
-                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ES.TPM_ES_NONE ||
-                    key.AlgorithmParms.SigScheme < (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_SHA1 ||
-                    key.AlgorithmParms.SigScheme > (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_INFO)
+                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ENC_SCHEME.TPM_ES_NONE ||
+                    key.AlgorithmParms.SigScheme < (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1 ||
+                    key.AlgorithmParms.SigScheme > (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_INFO)
                     return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
             }
-            if (key.KeyUsage == (ushort)TPM_KEY_USAGE._TPM_KEY_BIND)
+            if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_BIND)
             {
-                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ES.TPM_ES_RSAESPKCSv15 ||
-                    key.AlgorithmParms.EncScheme > (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme != (ushort)TPM_SS.TPM_SS_NONE)
+                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15 ||
+                    key.AlgorithmParms.EncScheme > (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme != (ushort)TPM_SIG_SCHEME.TPM_SS_NONE)
                     return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
             }
             // The migrate-authority flag cannot be set by this creation path.
-            if (System.Convert.ToBoolean(key.KeyFlags & (uint)TPM_KEY_FLAGS.migrateAuthority))
+            if (System.Convert.ToBoolean(key.KeyFlags & (uint)TPM_KEY_FLAGS._TPM_KEY_FLAGS.MIGRATEAUTHORITY))
                 return (uint)TPM_RESULT.TPM_INVALID_KEYUSAGE;
 
             if (isFIPS)
             {
-                if (rsaParms.KeyLength < 1024 || key.AuthDataUsage == (ushort)TPM_AUTH_DATA_USAGE._TPM_AUTH_NEVER)
+                if (rsaParms.KeyLength < 1024 || key.AuthDataUsage == (ushort)TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER)
                     return (uint)TPM_RESULT.TPM_NOTFIPS;
             }
 

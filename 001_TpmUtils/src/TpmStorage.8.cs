@@ -9,6 +9,7 @@ using TpmOrdinals.Ordinals.Request;
 using TpmOrdinals.Ordinals.Response;
 using TpmOrdinals.Utils;
 using TPMConfig;
+using TpmUtils.Session;
 
 namespace TpmUtils
 {
@@ -17,7 +18,7 @@ namespace TpmUtils
     /// </summary>
     public partial class TpmStorage : TpmUtils
     {
-        private TPM_KEY_PARMS _algIdRSA = new TPM_KEY_PARMS((uint)TPM_ALGORITHM.TPM_ALG_RSA, 0, 0, 0, 0);
+        private TPM_KEY_PARMS _algIdRSA = new TPM_KEY_PARMS(TPM_ALGORITHM_ID._TPM_ALGORITHM_ID.TPM_ALG_RSA, TPM_KEY_USAGE._TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1, TPM_KEY_USAGE._TPM_SIG_SCHEME.TPM_SS_NONE, new byte[0], 2048);
 
         /// <summary>
         /// Builds the key template and creates it under keyHandle. authData[0] and authData[1]
@@ -121,7 +122,7 @@ namespace TpmUtils
             _status = response.ReturnCode;
             if (response.ReturnCode == (uint)TPM_RESULT.TPM_SUCCESS)
             {
-                inkeyHandle = response.InkeyHandle;
+                inkeyHandle = response.InKeyHandle;
                 UpdateKeyStores(inKey, inkeyHandle, parentHandle);
             }
             return response.ReturnCode;
@@ -213,7 +214,7 @@ namespace TpmUtils
         /// <summary>Encrypts TPM_Sealx input with the OSAP session's XOR or AES-CTR scheme.</summary>
         private byte[] EncryptData(byte[] inData, uint authHandle, TPM_SealxReq request)
         {
-            return CryptData(inData, authHandle, (ushort)(_tpmSession.SessionStore[authHandle].EntityType >> 8), request.Trailer1.AuthLastNonceEven.Nonce, request.Trailer1.NonceOdd.Nonce);
+            return CryptData(inData, authHandle, (ushort)(_tpmSession.SessionStore[authHandle].EntityType >> 8), _tpmSession.SessionStore[authHandle].AuthLastNonceEven.Nonce, request.Trailer1.NonceOdd.Nonce);
         }
 
         /// <summary>Decrypts a TPM_Unseal secret with the session's scheme.</summary>
@@ -291,8 +292,9 @@ namespace TpmUtils
         {
             byte[] secret = new byte[20];
             Rng.NextBytes(secret);
-            TPM_STORED_GEN sealedData = Seal(keyHandle, secret);
-            byte[] unsealed = sealedData == null ? null : UnSeal(keyHandle, sealedData, new byte[20]);
+            TPM_AUTHDATA dataAuth = new TPM_AUTHDATA();
+            TPM_STORED_GEN sealedData = Seal(keyHandle, dataAuth, 0, null, (uint)secret.Length, secret, true, true);
+            byte[] unsealed = sealedData == null ? null : UnSeal(keyHandle, sealedData, dataAuth.AuthData);
             if (unsealed == null || !TpmGeneral.compareByteArrays(unsealed, secret))
                 _logger.LogMessage("The storage key did not seal and unseal the secret", Message.Severity.Error);
         }
@@ -302,7 +304,8 @@ namespace TpmUtils
         {
             byte[] secret = new byte[20];
             Rng.NextBytes(secret);
-            byte[] unbound = UnBind(keyHandle, Bind(key, secret));
+            byte[] unbound;
+            UnBind(keyHandle, Bind(key, secret), out unbound);
             if (unbound == null || !TpmGeneral.compareByteArrays(unbound, secret))
                 _logger.LogMessage("The key did not unbind the bound secret", Message.Severity.Error);
         }

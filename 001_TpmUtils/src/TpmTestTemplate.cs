@@ -970,7 +970,7 @@ namespace TpmUtils
             _before = DateTime.Now;
             // MinCounterIncTime is multiplied by 100 to give milliseconds, matching the capability
             // log. Example: a value of 50 gives 5000 ms between counter increments.
-            _ctrSleepTime = _tpmCapability.MinCounterIncTime * 100;
+            _ctrSleepTime = (Int32)_tpmCapability.MinCounterIncTime * 100;
         }
         #endregion
         /// <summary>

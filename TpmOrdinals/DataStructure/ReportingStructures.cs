@@ -1,3 +1,5 @@
+using TpmOrdinals.DataEnum;
+
 namespace TpmOrdinals.DataStructure
 {
     /// <summary>TPM_QUOTE_INFO: what TPM_Quote signs (SHA1 of it).</summary>
@@ -14,7 +16,7 @@ namespace TpmOrdinals.DataStructure
     /// <summary>TPM_QUOTE_INFO2: what TPM_Quote2 signs (SHA1 of it, followed by the version info if asked).</summary>
     public class TPM_QUOTE_INFO2
     {
-        public ushort Tag = 0x0036;
+        public ushort Tag = (ushort)TPM_STRUCTURE_TAG.TPM_TAG_QUOTE_INFO2;
         [Size(4)]
         public byte[] Fixed = { (byte)'Q', (byte)'U', (byte)'T', (byte)'2' };
         public TPM_NONCE ExternalData = new TPM_NONCE();
@@ -31,7 +33,7 @@ namespace TpmOrdinals.DataStructure
     /// <summary>TPM_EK_BLOB_ACTIVATE: payload of a TPM_EK_BLOB of type TPM_EK_TYPE_ACTIVATE.</summary>
     public class TPM_EK_BLOB_ACTIVATE
     {
-        public ushort Tag = 0x002B;
+        public ushort Tag = (ushort)TPM_STRUCTURE_TAG.TPM_TAG_EK_BLOB_ACTIVATE;
         public TPM_SYMMETRIC_KEY SessionKey = new TPM_SYMMETRIC_KEY();
         public TPM_DIGEST IdDigest = new TPM_DIGEST();
         public TPM_PCR_INFO_SHORT PcrInfo = new TPM_PCR_INFO_SHORT();
@@ -40,8 +42,8 @@ namespace TpmOrdinals.DataStructure
     /// <summary>TPM_EK_BLOB: EK-encrypted blob of TPM_ActivateIdentity (second form).</summary>
     public class TPM_EK_BLOB
     {
-        public ushort Tag = 0x000C;
-        public ushort EkType = 0x0001;
+        public ushort Tag = (ushort)TPM_STRUCTURE_TAG.TPM_TAG_EK_BLOB;
+        public ushort EkType = 0x0001; // TPM_EK_TYPE_ACTIVATE
         public uint BlobSize;
         public byte[] Blob = new byte[0];
     }
@@ -49,7 +51,7 @@ namespace TpmOrdinals.DataStructure
     /// <summary>TPM_DAA_ISSUER: digests of the issuer's public DAA values, input of TPM_DAA_Join stage 2 / TPM_DAA_Sign stage 0.</summary>
     public class TPM_DAA_ISSUER
     {
-        public ushort Tag = 0x002F;
+        public ushort Tag = (ushort)TPM_STRUCTURE_TAG.TPM_TAG_DAA_ISSUER;
         public TPM_DIGEST DAA_digest_R0 = new TPM_DIGEST();
         public TPM_DIGEST DAA_digest_R1 = new TPM_DIGEST();
         public TPM_DIGEST DAA_digest_S0 = new TPM_DIGEST();

@@ -168,11 +168,6 @@ namespace TpmOrdinals.DataEnum
         TPM_CONTINUESESSION_YES = 0x01
     }
 
-    public enum GEN_CONTINUE : byte
-    {
-        _TPM_CONTINUE = 0x01
-    }
-
     public enum TpmSessionCont : byte
     {
         CONT_SESSION = 0x01

@@ -7,7 +7,7 @@ namespace TpmOrdinals.DataStructure
         public const byte TRUE = 0x01;
         public const uint TPM_KH_SRK = 0x40000000;
         public const uint TPM_DIGEST_SIZE = 20;
-        /// <summary>65537; converts to uint/int (the value) and to byte[] (big-endian, 01 00 01).</summary>
+        /// <summary>65537; implicitly a byte[] (big-endian 01 00 01), explicitly (uint)/(int) the value.</summary>
         public static readonly RsaExponent RSA_DEFAULT_EXPONENT = new RsaExponent(65537);
         /// <summary>Well-known SRK secret: 20 zero bytes.</summary>
         public static readonly byte[] SRK_AUTHDATA = new byte[20];
@@ -23,7 +23,7 @@ namespace TpmOrdinals.DataStructure
 
             public RsaExponent(uint value) { Value = value; }
 
-            public static implicit operator uint(RsaExponent e) { return e.Value; }
+            public static explicit operator uint(RsaExponent e) { return e.Value; }
             public static explicit operator int(RsaExponent e) { return (int)e.Value; }
 
             public static implicit operator byte[](RsaExponent e)

@@ -58,6 +58,15 @@ namespace TpmOrdinals.Ordinals.Request
 
         public TPM_RevokeTrustReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_RevokeTrust; }
     }
+
+    /// <summary>Vendor command deleting a non-revocable EK (physical presence); other TPMs answer TPM_BAD_ORDINAL.</summary>
+    public class VEN_DeleteEKReq : TPM_ORD_GEN_REQ
+    {
+        /// <summary>Vendor ordinal (TPM_VENDOR_COMMAND bit); no value is given by the code, this one is chosen.</summary>
+        public const uint VEN_ORD_DeleteEK = 0x20000004;
+
+        public VEN_DeleteEKReq() { Ordinal = VEN_ORD_DeleteEK; }
+    }
 }
 
 namespace TpmOrdinals.Ordinals.Response
@@ -78,6 +87,15 @@ namespace TpmOrdinals.Ordinals.Response
         public TPM_PUBKEY PubEndorsementKey = new TPM_PUBKEY();
 
         public TPM_OwnerReadPubekResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_OwnerReadPubek; }
+    }
+
+    /// <summary>Response of TPM_OwnerReadInternalPub (its request is in AdminOwnership.cs).</summary>
+    public class TPM_OwnerReadInternalPubResp : TPM_ORD_RESP_AUTH1
+    {
+        [Sha1]
+        public TPM_PUBKEY PublicPortion = new TPM_PUBKEY();
+
+        public TPM_OwnerReadInternalPubResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_OwnerReadInternalPub; }
     }
 
     public class TPM_DisablePubekReadResp : TPM_ORD_RESP_AUTH1
@@ -110,5 +128,10 @@ namespace TpmOrdinals.Ordinals.Response
     public class TPM_RevokeTrustResp : TPM_ORD_GEN_RESP
     {
         public TPM_RevokeTrustResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_RevokeTrust; }
+    }
+
+    public class VEN_DeleteEKResp : TPM_ORD_GEN_RESP
+    {
+        public VEN_DeleteEKResp() { Ordinal = TpmOrdinals.Ordinals.Request.VEN_DeleteEKReq.VEN_ORD_DeleteEK; }
     }
 }

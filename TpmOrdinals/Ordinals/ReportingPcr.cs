@@ -9,7 +9,7 @@ namespace TpmOrdinals.Ordinals.Request
         [Sha1]
         public uint PcrIndex;
 
-        public TPM_PCRReadReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_PCRRead; }
+        public TPM_PCRReadReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_PcrRead; }
     }
 
     /// <summary>TPM_Extend: PCR = SHA1(PCR || inDigest).</summary>
@@ -66,7 +66,7 @@ namespace TpmOrdinals.Ordinals.Response
         [Sha1]
         public TPM_DIGEST OutDigest = new TPM_DIGEST();
 
-        public TPM_PCRReadResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_PCRRead; }
+        public TPM_PCRReadResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_PcrRead; }
     }
 
     public class TPM_ExtendResp : TPM_ORD_GEN_RESP

@@ -57,7 +57,7 @@ namespace TpmOrdinals.Utils
         }
 
         /// <summary>TPM_LOCALITY_SELECTION: the selected localities, then the hex value.</summary>
-        public static string LocalitySelectionOutput(byte value)
+        public static string LocalitySelectionOutput(uint value)
         {
             List<string> l = new List<string>();
             for (int i = 0; i < 5; i++)

@@ -169,10 +169,10 @@ namespace TpmUtils.Session
 
             // Only OSAP and DSAP sessions print their shared secret; only DSAP prints its entity
             // value and delegation flag.
-            if (this._type == TpmOrdinals.ProtocolId.TPM_PID_OSAP)
+            if (this._type == TpmOrdinals.TPM_Const.TPM_PID_OSAP)
                 output += "OSAP Shared Secret: " + HexEncoding.ToString(_sharedSecret) + Common.NEW_LINE;
 
-            if (this._type == TpmOrdinals.ProtocolId.TPM_PID_DSAP)
+            if (this._type == TpmOrdinals.TPM_Const.TPM_PID_DSAP)
             {
                 output += "DSAP Shared Secret: " + HexEncoding.ToString(_sharedSecret) + Common.NEW_LINE;
                 output += "DSAP Entity Value: ";

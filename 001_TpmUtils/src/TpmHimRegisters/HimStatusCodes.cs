@@ -17,7 +17,9 @@ namespace TpmUtils.TpmHimRegisters
             /// <summary>
             /// Returned when a word or byte write is attempted on an FPGA target.
             /// </summary>
-            BAD_WRITE_TO_FPGA = 0x07
+            BAD_WRITE_TO_FPGA = 0x07,
+            UNKNOWNDATA = 0x08,
+            ERR_TPM_INVALID_VALUE = 0x09
         };
     }
 }

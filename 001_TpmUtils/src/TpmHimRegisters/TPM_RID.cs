@@ -108,7 +108,7 @@ namespace TpmUtils.TpmHimRegisters
             _rid = (byte) _registerValue;
 
             // This method never reports failure. It stores OK in _errorCode and also returns it.
-            return this._errorCode = HimStatusCodes.STATUS.OK;
+            return this._errorCode = HimStatusCodes.STATUS.SUCCESS;
         }
 
         #endregion

@@ -1,0 +1,113 @@
+using System;
+using TpmOrdinals.DataStructure;
+using TpmOrdinals.Utils;
+
+namespace TpmOrdinals.Ordinals.Request
+{
+    public class TPM_CreateWrapKeyReq : TPM_ORD_REQ_AUTH1
+    {
+        public uint ParentHandle;
+        [Sha1]
+        public TPM_AUTHDATA DataUsageAuth = new TPM_AUTHDATA();
+        [Sha1]
+        public TPM_AUTHDATA DataMigrationAuth = new TPM_AUTHDATA();
+        /// <summary>TPM_KEY or TPM_KEY12.</summary>
+        [Sha1]
+        public TPM_KEY_GEN KeyInfo = new TPM_KEY12();
+
+        public TPM_CreateWrapKeyReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_CreateWrapKey; }
+    }
+
+    /// <summary>Also sends TPM_LoadKey (same parameters) when the caller sets Ordinal.</summary>
+    public class TPM_LoadKey2Req : TPM_ORD_REQ_AUTH1
+    {
+        public uint ParentHandle;
+        [Sha1]
+        public TPM_KEY_GEN InKey = new TPM_KEY12();
+
+        public TPM_LoadKey2Req() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_LoadKey2; }
+    }
+
+    public class TPM_EvictKeyReq : TPM_ORD_GEN_REQ
+    {
+        public uint EvictHandle;
+
+        public TPM_EvictKeyReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_EvictKey; }
+    }
+
+    public class TPM_GetPubKeyReq : TPM_ORD_REQ_AUTH1
+    {
+        public uint KeyHandle;
+
+        public TPM_GetPubKeyReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_GetPubKey; }
+    }
+
+    public class TPM_KeyControlOwnerReq : TPM_ORD_REQ_AUTH1
+    {
+        public uint KeyHandle;
+        [Sha1]
+        public TPM_PUBKEY PubKey = new TPM_PUBKEY();
+        [Sha1]
+        public uint BitName;
+        [Sha1]
+        public byte BitValue;
+
+        public TPM_KeyControlOwnerReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_KeyControlOwner; }
+    }
+}
+
+namespace TpmOrdinals.Ordinals.Response
+{
+    /// <summary>Pack parses a field into its declared type: this re-reads a TPM_KEY_GEN / TPM_STORED_GEN as the 1.1 or 1.2 structure its first byte names.</summary>
+    internal static class WireType
+    {
+        internal static T Typed<T>(T gen, Func<T> v11, Func<T> v12) where T : class
+        {
+            if (gen == null || gen.GetType() != typeof(T)) return gen;
+            byte[] wire = Pack.ToBuffer(gen);
+            T typed = wire[0] == 1 ? v11() : v12();
+            Pack.ToObject(wire, typed);
+            return typed;
+        }
+    }
+
+    public class TPM_CreateWrapKeyResp : TPM_ORD_RESP_AUTH1
+    {
+        [Sha1]
+        private TPM_KEY_GEN _wrappedKey = new TPM_KEY12();
+
+        /// <summary>TPM_KEY or TPM_KEY12, as the keyInfo sent.</summary>
+        public TPM_KEY_GEN WrappedKey
+        {
+            get { return _wrappedKey = WireType.Typed(_wrappedKey, () => new TPM_KEY(), () => new TPM_KEY12()); }
+            set { _wrappedKey = value; }
+        }
+
+        public TPM_CreateWrapKeyResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_CreateWrapKey; }
+    }
+
+    public class TPM_LoadKey2Resp : TPM_ORD_RESP_AUTH1
+    {
+        public uint InKeyHandle;
+
+        public TPM_LoadKey2Resp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_LoadKey2; }
+    }
+
+    public class TPM_EvictKeyResp : TPM_ORD_GEN_RESP
+    {
+        public TPM_EvictKeyResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_EvictKey; }
+    }
+
+    public class TPM_GetPubKeyResp : TPM_ORD_RESP_AUTH1
+    {
+        [Sha1]
+        public TPM_PUBKEY PubKey = new TPM_PUBKEY();
+
+        public TPM_GetPubKeyResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_GetPubKey; }
+    }
+
+    public class TPM_KeyControlOwnerResp : TPM_ORD_RESP_AUTH1
+    {
+        public TPM_KeyControlOwnerResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_KeyControlOwner; }
+    }
+}
