@@ -12,39 +12,39 @@ using Xunit;
 namespace Tests
 {
     /// <summary>Admin, session and NV ordinals of TpmOrdinals sent to a real swtpm through TpmPipe and Pack.</summary>
-    public class OrdinalsSwtpmTests : IClassFixture<SwtpmFixture>
+    public abstract class OrdinalsSwtpmBase
     {
         // TPM 1.2 constants (Part 2).
-        private const ushort TPM_ST_CLEAR = 1, PP_CMD_ENABLE = 0x0020, PP_PRESENT = 0x0008, TPM_ET_NV = 0x000B;
-        private const uint TPM_CAP_FLAG = 4, TPM_CAP_FLAG_PERMANENT = 0x108, TPM_CAP_FLAG_VOLATILE = 0x109, TPM_CAP_VERSION_VAL = 0x1A;
-        private const uint TPM_RT_AUTH = 2, TPM_NV_PER_PPWRITE = 1, TPM_BAD_ORDINAL = 0x0A, TPM_INVALID_POSTINIT = 0x26, NV_INDEX = 0x00011101;
+        protected const ushort TPM_ST_CLEAR = 1, PP_CMD_ENABLE = 0x0020, PP_PRESENT = 0x0008;
+        protected const uint TPM_CAP_FLAG = 4, TPM_CAP_FLAG_PERMANENT = 0x108, TPM_CAP_FLAG_VOLATILE = 0x109, TPM_CAP_VERSION_VAL = 0x1A;
+        protected const uint TPM_RT_AUTH = 2, TPM_NV_PER_PPWRITE = 1, TPM_BAD_ORDINAL = 0x0A, TPM_INVALID_POSTINIT = 0x26, NV_INDEX = 0x00011101;
 
-        private readonly SwtpmFixture _tpm;
+        protected readonly SwtpmFixture _tpm;
 
-        public OrdinalsSwtpmTests(SwtpmFixture tpm) { _tpm = tpm; }
+        protected OrdinalsSwtpmBase(SwtpmFixture tpm) { _tpm = tpm; }
 
-        private byte[] Transmit(TPM_ORD_GEN_REQ req) { return _tpm.Pipe.TransmitData(Pack.ToBuffer(req)); }
+        protected byte[] Transmit(TPM_ORD_GEN_REQ req) { return _tpm.Pipe.TransmitData(Pack.ToBuffer(req)); }
 
         /// <summary>Sends req, parses the answer into resp (which must succeed) and returns the TPM's return code.</summary>
-        private uint Send(TPM_ORD_GEN_REQ req, TPM_ORD_GEN_RESP resp)
+        protected uint Send(TPM_ORD_GEN_REQ req, TPM_ORD_GEN_RESP resp)
         {
             Assert.Equal(0u, Pack.ToObject(Transmit(req), resp));
             return resp.ReturnCode;
         }
 
-        private void PowerCycle()
+        protected void PowerCycle()
         {
             ((TpmRemotePipe)_tpm.Pipe).PerformPowerTransaction(TPM_REMOTING_CONSTANT._POWER_TRANSACTION_TYPE.POWER_TRANSACTION_G3);
         }
 
         /// <summary>Power cycle and TPM_Startup(CLEAR): every test starts from the same volatile state.</summary>
-        private void Boot()
+        protected void Boot()
         {
             PowerCycle();
             Assert.Equal(0u, Send(new TPM_StartupReq { StartupType = TPM_ST_CLEAR }, new TPM_StartupResp()));
         }
 
-        private TPM_GetCapabilityResp GetCapability(uint capArea, params uint[] subCap)
+        protected TPM_GetCapabilityResp GetCapability(uint capArea, params uint[] subCap)
         {
             TPM_GetCapabilityReq req = new TPM_GetCapabilityReq { CapArea = capArea };
             if (subCap.Length > 0)
@@ -58,19 +58,26 @@ namespace Tests
             return resp;
         }
 
-        private T Flags<T>(uint subCap) where T : new()
+        protected T Flags<T>(uint subCap) where T : new()
         {
             T flags = new T();
             Assert.Equal(0u, Pack.ToObject(GetCapability(TPM_CAP_FLAG, subCap).Resp, flags));
             return flags;
         }
 
-        private static bool NonZero(TPM_NONCE nonce) { return nonce.Nonce.Any(b => b != 0); }
+        protected static bool NonZero(TPM_NONCE nonce) { return nonce.Nonce.Any(b => b != 0); }
 
-        private uint Flush(uint handle)
+        protected uint Flush(uint handle)
         {
             return Send(new TPM_FlushSpecificReq { Handle = handle, ResourceType = TPM_RT_AUTH }, new TPM_FlushSpecificResp());
         }
+
+    }
+
+    /// <summary>A TPM without owner (fresh state).</summary>
+    public class OrdinalsSwtpmTests : OrdinalsSwtpmBase, IClassFixture<SwtpmFixture>
+    {
+        public OrdinalsSwtpmTests(SwtpmFixture tpm) : base(tpm) { }
 
         [Fact]
         public void PowerCycleNeedsStartup()
@@ -116,7 +123,7 @@ namespace Tests
         }
 
         [Fact]
-        public void NvSpaceAndSessions()
+        public void NvSpaceAndOiapSession()
         {
             Boot();
             Send(new TSC_PhysicalPresenceReq { PhysicalPresence = PP_CMD_ENABLE }, new TSC_PhysicalPresenceResp());
@@ -145,14 +152,6 @@ namespace Tests
             Assert.True(NonZero(oiap.NonceEven));
             Assert.Equal(0u, Flush(oiap.AuthHandle));
             Assert.NotEqual(0u, Flush(oiap.AuthHandle));
-
-            TPM_OSAPReq osapReq = new TPM_OSAPReq { EntityType = TPM_ET_NV, EntityValue = NV_INDEX };
-            new Random().NextBytes(osapReq.NonceOddOSAP.Nonce);
-            TPM_OSAPResp osap = new TPM_OSAPResp();
-            uint dbg = Send(osapReq, osap); Assert.True(dbg == 0, "osap " + dbg);
-            Assert.NotEqual(0u, osap.AuthHandle);
-            Assert.True(NonZero(osap.NonceEven) && NonZero(osap.NonceEvenOSAP));
-            Assert.Equal(0u, Flush(osap.AuthHandle));
         }
 
         [Fact]
@@ -163,6 +162,29 @@ namespace Tests
             VEN_TestResp resp = new VEN_TestResp();
             Assert.Equal(TPM_BAD_ORDINAL, Send(req, resp));
             Assert.Null(resp.MyArray);
+        }
+    }
+
+    /// <summary>libtpms opens OSAP sessions only once an SRK exists, hence an owned TPM.</summary>
+    public class OrdinalsSwtpmOwnedTests : OrdinalsSwtpmBase, IClassFixture<OwnedSwtpmFixture>
+    {
+        private const ushort TPM_ET_OWNER = 0x0002;
+        private const uint TPM_KH_OWNER = 0x40000001;
+
+        public OrdinalsSwtpmOwnedTests(OwnedSwtpmFixture tpm) : base(tpm) { }
+
+        [Fact]
+        public void OsapSession()
+        {
+            Boot();
+            TPM_OSAPReq req = new TPM_OSAPReq { EntityType = TPM_ET_OWNER, EntityValue = TPM_KH_OWNER };
+            new Random().NextBytes(req.NonceOddOSAP.Nonce);
+            TPM_OSAPResp osap = new TPM_OSAPResp();
+            Assert.Equal(0u, Send(req, osap));
+            Assert.NotEqual(0u, osap.AuthHandle);
+            Assert.True(NonZero(osap.NonceEven) && NonZero(osap.NonceEvenOSAP));
+            Assert.Equal(0u, Flush(osap.AuthHandle));
+            Assert.NotEqual(0u, Flush(osap.AuthHandle));
         }
     }
 }

@@ -20,9 +20,13 @@ namespace Tests
         public int Port { get; private set; }
         public TpmPipe Pipe { get; private set; }
 
-        public SwtpmFixture()
+        public SwtpmFixture() : this(false) { }
+
+        /// <param name="owned">state prepared by swtpm_setup: EK created, owner and SRK secrets 20 zero bytes</param>
+        protected SwtpmFixture(bool owned)
         {
             Directory.CreateDirectory(_stateDir);
+            if (owned) Run("swtpm_setup", "--tpmstate " + _stateDir + " --take-ownership --owner-well-known --srk-well-known");
             Port = FreePortPair();
             _swtpm = Process.Start(new ProcessStartInfo("swtpm",
                 "socket --tpmstate dir=" + _stateDir +
@@ -41,6 +45,16 @@ namespace Tests
             _swtpm.WaitForExit(5000);
             _swtpm.Dispose();
             try { Directory.Delete(_stateDir, true); } catch (IOException) { }
+        }
+
+        private static void Run(string file, string arguments)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0) throw new InvalidOperationException(file + " failed with code " + p.ExitCode);
+            }
         }
 
         /// <summary>A port P such that P and P + 1 are both free on 127.0.0.1.</summary>
@@ -76,5 +90,11 @@ namespace Tests
             }
             throw new TimeoutException("swtpm does not listen on port " + port);
         }
+    }
+
+    /// <summary>An swtpm with an owner (secret 20 zero bytes) and an SRK: OSAP sessions need the SRK.</summary>
+    public class OwnedSwtpmFixture : SwtpmFixture
+    {
+        public OwnedSwtpmFixture() : base(true) { }
     }
 }
