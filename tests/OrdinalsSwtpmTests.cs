@@ -71,7 +71,6 @@ namespace Tests
         {
             return Send(new TPM_FlushSpecificReq { Handle = handle, ResourceType = TPM_RT_AUTH }, new TPM_FlushSpecificResp());
         }
-
     }
 
     /// <summary>A TPM without owner (fresh state).</summary>
@@ -96,6 +95,7 @@ namespace Tests
             Boot();
             TPM_CAP_VERSION_INFO version = new TPM_CAP_VERSION_INFO();
             Assert.Equal(0u, Pack.ToObject(GetCapability(TPM_CAP_VERSION_VAL).Resp, version));
+            Assert.Equal(new byte[] { 1, 2 }, version.Version.Take(2)); // TPM 1.2
             Assert.Equal(4, version.TpmVendorID.Length);
 
             TPM_GetRandomReq random = new TPM_GetRandomReq { bytesRequested = 16 };
