@@ -110,7 +110,8 @@ namespace TpmOrdinals.DataStructure
 
         public TPM_FAMILY_TABLE(TPM_FAMILY_TABLE other)
         {
-            if (other != null && other.FamilyTableRow != null) FamilyTableRow = (TPM_FAMILY_TABLE_ENTRY[])other.FamilyTableRow.Clone();
+            // A table the TPM did not return (size 0) has no rows.
+            FamilyTableRow = other == null || other.FamilyTableRow == null ? null : (TPM_FAMILY_TABLE_ENTRY[])other.FamilyTableRow.Clone();
         }
     }
 }

@@ -193,7 +193,17 @@ namespace TpmOrdinals.Utils
             if (t.IsArray)
             {
                 Type element = t.GetElementType();
-                Array array = Array.CreateInstance(element, Math.Max(length, 0));
+                if (length < 0)
+                {
+                    // No count on the wire: the elements fill the rest of the window.
+                    List<object> items = new List<object>();
+                    while (offset < end) items.Add(ReadElement(buffer, ref offset, end, element));
+                    length = items.Count;
+                    Array all = Array.CreateInstance(element, length);
+                    for (int i = 0; i < length; i++) all.SetValue(items[i], i);
+                    return all;
+                }
+                Array array = Array.CreateInstance(element, length);
                 for (int i = 0; i < array.Length; i++) array.SetValue(ReadElement(buffer, ref offset, end, element), i);
                 return array;
             }
