@@ -104,12 +104,13 @@ namespace TpmUtils
         private uint InternalLoadKey(int version, uint parentHandle, TPM_KEY_GEN inKey, uint authHandle, byte[] parentAuthData, out uint inkeyHandle)
         {
             TPM_LoadKey2Req request = new TPM_LoadKey2Req();
-            TPM_LoadKey2Resp response = new TPM_LoadKey2Resp();
+            TPM_LoadKey2Resp response2 = new TPM_LoadKey2Resp();
+            TPM_LoadKeyResp response1 = new TPM_LoadKeyResp();
+            TpmOrdinals.Utils.TPM_ORD_RESP_AUTH1 response = version == 1 ? (TpmOrdinals.Utils.TPM_ORD_RESP_AUTH1)response1 : response2;
             // TPM_LoadKey takes the same parameters as TPM_LoadKey2.
             if (version == 1)
             {
                 request.Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_LoadKey;
-                response.Ordinal = request.Ordinal;
             }
             request.ParentHandle = parentHandle;
             request.InKey = inKey;
@@ -122,7 +123,7 @@ namespace TpmUtils
             _status = response.ReturnCode;
             if (response.ReturnCode == (uint)TPM_RESULT.TPM_SUCCESS)
             {
-                inkeyHandle = response.InKeyHandle;
+                inkeyHandle = version == 1 ? response1.InKeyHandle : response2.InKeyHandle;
                 UpdateKeyStores(inKey, inkeyHandle, parentHandle);
             }
             return response.ReturnCode;

@@ -93,6 +93,15 @@ namespace TpmOrdinals.Ordinals.Response
         public TPM_LoadKey2Resp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_LoadKey2; }
     }
 
+    /// <summary>TPM_LoadKey answers as TPM_LoadKey2, but its handle enters the digest (3S).</summary>
+    public class TPM_LoadKeyResp : TPM_ORD_RESP_AUTH1
+    {
+        [Sha1]
+        public uint InKeyHandle;
+
+        public TPM_LoadKeyResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_LoadKey; }
+    }
+
     public class TPM_EvictKeyResp : TPM_ORD_GEN_RESP
     {
         public TPM_EvictKeyResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_EvictKey; }
