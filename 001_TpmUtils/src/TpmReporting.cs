@@ -81,7 +81,6 @@ namespace TpmUtils
         public static TPM_PCR_INFO_LONG GetPcrInfoLong(TPM_PCR_SELECTION selection, TPM_DIGEST[] pcrValues, byte localityAtRelease)
         {
             TPM_PCR_INFO_LONG info = new TPM_PCR_INFO_LONG();
-            info.LocalityAtCreation = localityAtRelease;
             info.LocalityAtRelease = localityAtRelease;
             info.CreationPCRSelection = selection;
             info.ReleasePCRSelection = selection;
@@ -217,7 +216,7 @@ namespace TpmUtils
             return Done("TPM_PCRRead of PCR #" + pcr, resp.ReturnCode);
         }
 
-        /// <summary>Extends a random digest into every PCR; PCRs the locality may not extend are skipped. Returns the last error, or 0.</summary>
+        /// <summary>Extends a random digest into every PCR (those the locality may not extend stay as they are); returns the last error, or 0.</summary>
         public uint AssignRandomValuesToPCRs()
         {
             uint rc = 0;
@@ -416,7 +415,6 @@ namespace TpmUtils
         {
             byte[] label = new byte[labelSize];
             _rng.NextBytes(label);
-            template.KeyLength = keyLength;
             SetIdentityParms(template, keyLength, new byte[0], 2);
             return MakeIdentity(new TPM_AUTHDATA(TpmCrypto.CreateSHA1(label)), CreateChosenIDHash(label, CAPubKey(caPubKey)),
                 template, SrkSession(), _tpmSession.CreateOSAPOwner(), out idKey, out identityBinding);
@@ -431,13 +429,8 @@ namespace TpmUtils
             key.KeyUsage = (ushort)TPM_KEY_USAGE._TPM_KEY_USAGE.TPM_KEY_IDENTITY;
             key.KeyFlags = keyFlags;
             key.AuthDataUsage = (byte)authDataUsage;
-            key.KeyLength = keyLength;
+            key.PcrInfo = pcrInfo;
             SetIdentityParms(key, keyLength, exponent, (uint)numPrimes);
-            if (pcrInfo != null)
-            {
-                key.PcrInfo = pcrInfo;
-                key.PcrInfoSize = Pack.Size(pcrInfo);
-            }
             byte[] binding;
             return MakeIdentity(identityAuth ?? new TPM_AUTHDATA(TpmCrypto.CreateSHA1(labelBytes)), CreateChosenIDHash(labelBytes, CAPubKey(caPubKey)),
                 key, SrkSession(), _tpmSession.CreateOSAPOwner(), out idKey, out binding);
@@ -454,7 +447,7 @@ namespace TpmUtils
             TPM_MakeIdentityResp resp = new TPM_MakeIdentityResp();
             byte[] srkSecret = Secret(srkAuthHandle, _tpmConfig.ConfAdmin.SrkAuthData);
             byte[] ownerSecret = Secret(ownerAuthHandle, _tpmConfig.ConfAdmin.OwnerAuthData);
-            req.IdentityAuth = _tpmSession.EncryptAuthData(identityAuth, ownerAuthHandle);
+            req.IdentityAuth = _tpmSession.EncryptAuthData(identityAuth, ownerAuthHandle) ?? new TPM_AUTHDATA();
             req.LabelPrivCADigest = labelPrivCADigest;
             req.IdKeyParams = idKeyParams;
             _tpmSession.FillSessionTrailer1(req, srkSecret, srkAuthHandle, _tpmSession.ContinueSession);
@@ -502,8 +495,7 @@ namespace TpmUtils
             key.AlgorithmParms.AlgorithmID = (uint)TPM_ALGORITHM_ID._TPM_ALGORITHM_ID.TPM_ALG_RSA;
             key.AlgorithmParms.EncScheme = (ushort)TPM_KEY_USAGE._TPM_ENC_SCHEME.TPM_ES_NONE;
             key.AlgorithmParms.SigScheme = (ushort)TPM_KEY_USAGE._TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1;
-            key.AlgorithmParms.Parms = Pack.ToBuffer(rsa);
-            key.AlgorithmParms.ParmSize = (uint)key.AlgorithmParms.Parms.Length;
+            key.AlgorithmParms.RsaKeyParms = rsa;
         }
 
         public uint ActivateIdentity(uint idKeyHandle, byte[] sessionKeyData, TPM_ALGORITHM_ID._TPM_ALGORITHM_ID algId,
@@ -548,7 +540,7 @@ namespace TpmUtils
                 plain = Pack.ToBuffer(ekBlob);
             }
             req.IdKeyHandle = idKeyHandle;
-            req.Blob = TpmCrypto.EncryptSecret((uint)TPM_KEY_HANDLES.TPM_KH_EK, plain);
+            req.Blob = TpmCrypto.EncryptSecret((uint)TPM_KEY_HANDLES.TPM_KH_EK, plain) ?? new byte[0];
             req.BlobSize = (uint)req.Blob.Length;
 
             uint keyAuthHandle = _tpmSession.CreateOIAP();
