@@ -23,6 +23,9 @@ namespace TPMConfig
         private static TpmConfig _instance;
         private static string _loadedFile;
 
+        // The pipe's register calls go to the register interface the current settings name.
+        static TpmConfig() { TpmPipe.RegisterPort = () => GetInstance().ConfHim.RegisterPort; }
+
         public TpmGeneralConfig ConfGeneral = new TpmGeneralConfig();
         public TpmAdminConfig ConfAdmin = new TpmAdminConfig();
         public TpmSessionConfig ConfSession = new TpmSessionConfig();
@@ -63,7 +66,7 @@ namespace TPMConfig
         public bool Infineon;
         public bool Vista;
         public bool Deprecated;
-        public string DllPath;
+        public string DllPath = "";
         public DriverDirect.DRIVER_INTERFACE DriverInterface;
         public Remote ConfigRemote = new Remote();
         public DevPlatform ConfigDevPlatform = new DevPlatform();
@@ -161,6 +164,8 @@ namespace TPMConfig
         public uint FpgaBaseAddress;
         public uint SiliconBaseAddress;
         public bool LogHimRegisters;
+        /// <summary>Port of the TIS register interface on the TPM's host (0: none); the registers sit at the base addresses above.</summary>
+        public int RegisterPort;
     }
 
     /// <summary>The TPM of the migration machine; by default the same as the main one.</summary>

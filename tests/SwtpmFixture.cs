@@ -58,7 +58,7 @@ namespace Tests
         }
 
         /// <summary>A port P such that P and P + 1 are both free on 127.0.0.1.</summary>
-        private static int FreePortPair()
+        internal static int FreePortPair()
         {
             for (int attempt = 0; ; attempt++)
             {

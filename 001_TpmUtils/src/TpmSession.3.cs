@@ -461,7 +461,7 @@ namespace TpmUtils
             {
                 if (IsOSAPSession(authHandle))
                     TpmGeneral.SendTpmOrdinal(ordReq, ordResp, authHandle);
-                else if (parentHandle == (uint) TPM_KEY_HANDLES.TPM_KH_OWNER)
+                else if (parentHandle == (uint) TPM_KEY_HANDLES.TPM_KH_SRK)
                     TpmGeneral.SendTpmOrdinal(ordReq, ordResp, authHandle,
                                                            _tpmConfig.ConfAdmin.OwnerAuthData);
                 else

@@ -326,7 +326,7 @@ namespace TpmUtils
                         return null;
                     }
 
-                    _status = _tpmSession.FillSessionTrailer2(request, encData, oiapHandle, (byte)ContinueAuthSession.TPM_CONTINUESESSION_YES);
+                    _status = _tpmSession.FillSessionTrailer2(request, encData, oiapHandle, (byte)ContinueAuthSession.TPM_CONTINUESESSION_NO);
 
                     if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                     {
@@ -711,7 +711,7 @@ namespace TpmUtils
 
             // An owner-evict key cannot be flushed. When asked, the method clears its owner-evict
             // bit and retries once, and the retry's code is what gets returned.
-            if (ownerEvictToo.Length > 0 && ownerEvictToo[0] && response.ReturnCode == (uint)TPM_RETURN_CODE.TPM_OWNER_CONTROL)
+            if (ownerEvictToo.Length > 0 && ownerEvictToo[0] && response.ReturnCode == (uint)TPM_RETURN_CODE.TPM_KEY_OWNER_CONTROL)
             {
                 KeyControlOwner(k, (uint)TPM_KEY_CONTROL.TPM_KEY_CONTROL_OWNER_EVICT, 0x00);
 

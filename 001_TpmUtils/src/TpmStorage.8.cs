@@ -206,10 +206,13 @@ namespace TpmUtils
             return CreateKey12((ushort)usage, keySize);
         }
 
-        /// <summary>A startup clears every volatile key from the TPM.</summary>
+        /// <summary>A startup clears every volatile key from the TPM; the SRK stays. A run that
+        /// finds the TPM already owned knows the SRK too (its entry is what FlushAllTpmKeys counts).</summary>
         public void FlushAllVolatileKeysOnStartup()
         {
             ClearInternalLoadedKeys();
+            if (!_loadedKeys.ContainsKey((uint)TPM_KEY_HANDLES.TPM_KH_SRK))
+                _loadedKeys[(uint)TPM_KEY_HANDLES.TPM_KH_SRK] = new TPMConfig.TpmStorage.KeyHandle(new TPM_KEY(), _tpmConfig.ConfAdmin.SrkAuthData, _tpmConfig.ConfAdmin.SrkAuthData);
         }
 
         /// <summary>Encrypts TPM_Sealx input with the OSAP session's XOR or AES-CTR scheme.</summary>
@@ -234,7 +237,7 @@ namespace TpmUtils
                 byte[] key = new byte[16];
                 byte[] counter = new byte[16];
                 Array.Copy(secret, key, 16);
-                Array.Copy(nonceEven, counter, 16);
+                Array.Copy(TpmCrypto.CreateSHA1(nonceEven, nonceOdd), counter, 16);
                 return TpmCrypto.AESCTREncrypt(key, data, counter);
             }
             byte[] seed = TpmGeneral.Concatenate(TpmGeneral.Concatenate(nonceEven, nonceOdd), TpmGeneral.Concatenate(System.Text.Encoding.ASCII.GetBytes("XOR"), secret));

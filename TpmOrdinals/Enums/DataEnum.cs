@@ -162,9 +162,10 @@ namespace TpmOrdinals.DataEnum
         PCR0 = 0
     }
 
-    /// <summary>continueAuthSession = TRUE.</summary>
+    /// <summary>continueAuthSession: TRUE keeps the session, FALSE ends it with the command.</summary>
     public enum ContinueAuthSession : byte
     {
+        TPM_CONTINUESESSION_NO = 0x00,
         TPM_CONTINUESESSION_YES = 0x01
     }
 

@@ -127,6 +127,7 @@ namespace TpmOrdinals.DataEnum
         public const uint TPM_BAD_MODE = 44;
         public const uint TPM_BAD_LOCALITY = 61;
         public const uint TPM_FAMILY_COUNT = 64;      // TPM_FAMILYCOUNT
+        public const uint TPM_KEY_OWNER_CONTROL = 68;
         public const uint TPM_OWNER_CONTROL = 79;
         public const uint TPM_DEFEND_LOCK_RUNNING = 0x803;
     }

@@ -56,7 +56,6 @@ namespace TpmOrdinals.Ordinals.Response
     public class TPM_OIAPResp : TPM_ORD_GEN_RESP
     {
         public uint AuthHandle;
-        [Sha1]
         public TPM_NONCE NonceEven = new TPM_NONCE();
 
         public TPM_OIAPResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_OIAP; }

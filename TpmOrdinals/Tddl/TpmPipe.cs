@@ -138,6 +138,10 @@ namespace TpmOrdinals.Tddl
                 Array.Copy(header, response, 6);
                 Array.Copy(ReadExactly(stream, response.Length - 6), 0, response, 6, response.Length - 6);
                 _previousCommand = command;
+                // One connection per command: the TPM serves one connection at a time, and its
+                // other client (the TIS register interface) takes its turn between commands.
+                _client.Close();
+                _client = null;
                 return response;
             }
             catch (IOException)
@@ -188,13 +192,52 @@ namespace TpmOrdinals.Tddl
             return Control(CMD_SET_LOCALITY, new byte[] { (byte)locality });
         }
 
-        // TIS registers belong to a register interface this connection does not have.
-        public virtual uint ReadDword(uint address) { throw new IOException("TDDL_E_FAIL: no register interface"); }
-        public virtual ushort ReadWord(uint address) { throw new IOException("TDDL_E_FAIL: no register interface"); }
-        public virtual byte ReadByte(uint address) { throw new IOException("TDDL_E_FAIL: no register interface"); }
-        public virtual bool WriteDword(uint address, uint value) { throw new IOException("TDDL_E_FAIL: no register interface"); }
-        public virtual bool WriteWord(uint address, ushort value) { throw new IOException("TDDL_E_FAIL: no register interface"); }
-        public virtual bool WriteByte(uint address, byte value) { throw new IOException("TDDL_E_FAIL: no register interface"); }
+        /// <summary>
+        /// Port of the TPM's TIS register interface on the TPM's host, from the settings
+        /// (TPMConfig sets it to read ConfHim.RegisterPort); 0: the TPM has none.
+        /// </summary>
+        public static Func<int> RegisterPort = () => 0;
+        private TcpClient _registers;
+        private int _registersPort;
+
+        public virtual uint ReadDword(uint address) { return Register('R', 4, address, 0); }
+        public virtual ushort ReadWord(uint address) { return (ushort)Register('R', 2, address, 0); }
+        public virtual byte ReadByte(uint address) { return (byte)Register('R', 1, address, 0); }
+        public virtual bool WriteDword(uint address, uint value) { return Register('W', 4, address, value) == 1; }
+        public virtual bool WriteWord(uint address, ushort value) { return Register('W', 2, address, value) == 1; }
+        public virtual bool WriteByte(uint address, byte value) { return Register('W', 1, address, value) == 1; }
+
+        /// <summary>
+        /// One register access: op ('R' or 'W'), width in bytes, address and value (big-endian);
+        /// the interface answers 4 bytes: the value read, or 1 when the write is done.
+        /// </summary>
+        private uint Register(char op, byte width, uint address, uint value)
+        {
+            int port = RegisterPort();
+            if (port == 0) throw new IOException("TDDL_E_FAIL: no register interface");
+            try
+            {
+                if (_registers == null || _registersPort != port)
+                {
+                    if (_registers != null) _registers.Close();
+                    _registers = new TcpClient(_host, _registersPort = port) { NoDelay = true };
+                }
+                byte[] request = new byte[10];
+                request[0] = (byte)op;
+                request[1] = width;
+                Array.Copy(Utils.Pack.ToBuffer(address), 0, request, 2, 4);
+                Array.Copy(Utils.Pack.ToBuffer(value), 0, request, 6, 4);
+                NetworkStream stream = _registers.GetStream();
+                stream.Write(request, 0, request.Length);
+                return Utils.Pack.ToUInt32(ReadExactly(stream, 4));
+            }
+            catch (Exception)
+            {
+                if (_registers != null) _registers.Close();
+                _registers = null;
+                throw;
+            }
+        }
 
         // Control channel commands of the emulator.
         protected const uint CMD_INIT = 2;

@@ -42,19 +42,26 @@ namespace Example
         /// <summary>SampleTest &lt;configuration file&gt;: exit code 0 when the report passes.</summary>
         public static int Main(string[] args)
         {
-            if (args.Length != 1 || !File.Exists(args[0]))
+            if (args.Length != 1)
             {
-                Console.Error.WriteLine("usage: SampleTest <configuration file> (an existing TpmConfig XML file)");
+                Console.Error.WriteLine("usage: SampleTest <configuration file>");
                 return 1;
             }
-            StatusCodes._PT_STATUS result;
-            using (SampleTest test = new SampleTest(args[0]))
+            if (!File.Exists(args[0]))
+            {
+                Console.Error.WriteLine("SampleTest: configuration file not found: " + Path.GetFullPath(args[0]));
+                return 1;
+            }
+            SampleTest test = new SampleTest(args[0]);
+            try
             {
                 test.Execute();
-                test.Dispose();
-                result = test.Result;
             }
-            return result == StatusCodes._PT_STATUS.PASS ? 0 : 1;
+            finally
+            {
+                test.Dispose();
+            }
+            return test.Result == StatusCodes._PT_STATUS.PASS ? 0 : 1;
         }
     }
 }

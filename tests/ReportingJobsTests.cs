@@ -1,0 +1,117 @@
+using System;
+using TPMConfig;
+using TpmOrdinals.DataEnum;
+using TpmOrdinals.DataStructure;
+using TpmOrdinals.DataType;
+using TpmOrdinals.Ordinals.Request;
+using TpmOrdinals.Ordinals.Response;
+using TpmOrdinals.Tddl;
+using TpmOrdinals.Utils;
+using TpmUtils;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Crypto and reporting jobs against swtpm in S1: random, SHA-1, counters, ticks, sign and certify, PCRs, EK, identity, DAA, random requests.</summary>
+    [Collection("TpmUtils")]
+    public class ReportingJobsTests : IClassFixture<SwtpmFixture>
+    {
+        private const uint SRK = 0x40000000, NOTRESETABLE = 0x32;
+        private readonly JobLog _log;
+        private readonly TpmCrypto _crypto = TpmCrypto.GetInstance();
+
+        public ReportingJobsTests(SwtpmFixture swtpm)
+        {
+            _log = JobLog.InS1(swtpm.Port);
+        }
+
+        [Fact]
+        public void Batteries()
+        {
+            // Random, SHA-1, counters, sign, certify (CertifyKey2 with an identity key), ticks.
+            _log.Battery(TpmBasic.CryptoOrdinals);
+            // Quote, Quote2, PCR_Reset, EK reads, MakeIdentity and ActivateIdentity; then a DAA join and sign.
+            _log.Battery(TpmBasic.ReportingOrdinals);
+            _log.Battery(TpmBasic.DAABasicFunctionality);
+        }
+
+        [Fact]
+        public void PcrAndSha1Rules()
+        {
+            // TPM_SHA1CompleteExtend makes the PCR SHA1(old || SHA1(data)), which TPM_PCRRead then reports.
+            TpmReporting reporting = TpmReporting.GetInstance();
+            TPM_DIGEST before, hash, extended, after;
+            uint max;
+            byte[] data = new byte[100];
+            Assert.Equal(0u, reporting.ReadPCR(12, out before));
+            Assert.Equal(0u, _crypto.SHA1Start(out max));
+            Assert.Equal(0u, _crypto.SHA1CompleteExtend(data, 12, out hash, out extended));
+            Assert.Equal(TpmCrypto.CreateSHA1(data), hash.Digest);
+            Assert.Equal(TpmCrypto.CreateSHA1(before.Digest, hash.Digest), extended.Digest);
+            Assert.Equal(0u, reporting.ReadPCR(12, out after));
+            Assert.Equal(extended.Digest, after.Digest);
+            // The TPM's SHA-1 over whole blocks and a remainder matches; PCR 0 cannot be reset.
+            Assert.True(_crypto.SimpleTestSHA1(200));
+            Assert.Equal(NOTRESETABLE, reporting.PCR_Reset(1));
+            Assert.Empty(_log.Errors);
+        }
+
+        [Fact]
+        public void RandomRequests()
+        {
+            // Every corrupted tag, size, handle, nonce and authorization of an owner-authorized request gets the expected code.
+            TPM_OwnerReadInternalPubReq req = new TPM_OwnerReadInternalPubReq { KeyHandle = SRK };
+            TPM_OwnerReadInternalPubResp resp = new TPM_OwnerReadInternalPubResp();
+            Assert.Equal(0u, TpmSession.GetInstance().SendTpmOrdinalUsingOIAP(req, resp));
+            TpmGeneral.VerifyErrorCodes(req, resp, TpmConfig.GetInstance().ConfAdmin.OwnerAuthData);
+            // TPM_GetCapabilityOwner's flag bitmaps, rebuilt by ConvertToStructure, are the flags TPM_GetCapability reads.
+            TpmAdmin admin = TpmAdmin.GetInstance();
+            TPM_PERMANENT_FLAGS permanent, ownerPermanent;
+            TPM_STCLEAR_FLAGS stclear, ownerStclear;
+            Assert.Equal(0u, admin.GetTPM_PERMANENT_FLAGS(out permanent));
+            Assert.Equal(0u, admin.GetTPM_STCLEAR_FLAGS(out stclear));
+            Assert.Equal(0u, admin.GetCapabilityOwner(out ownerPermanent, out ownerStclear));
+            Assert.Equal(Pack.ToBuffer(permanent), Pack.ToBuffer(ownerPermanent));
+            Assert.Equal(Pack.ToBuffer(stclear), Pack.ToBuffer(ownerStclear));
+            // Random enum values: a member, a value between the first and last member, or one outside every member.
+            Type usage = typeof(TPM_KEY_USAGE._TPM_KEY_USAGE);
+            for (int i = 0; i < 20; i++)
+            {
+                Assert.True(Enum.IsDefined(usage, TpmGeneral.GenerateRandomEnumValue(usage)));
+                Assert.InRange(TpmGeneral.GenerateRandomEnumValue(usage, true), 0x10, 0x16);
+                Assert.False(Enum.IsDefined(usage, (ushort)TpmGeneral.GenerateRandomEnumValue(usage, false)));
+            }
+            Assert.Empty(_log.Errors);
+        }
+    }
+
+    /// <summary>Jobs that change the TPM's state for good: all ordinals once, and ordinals answered before TPM_Startup.</summary>
+    [Collection("TpmUtils")]
+    public class AllOrdinalsTests : IClassFixture<SwtpmFixture>
+    {
+        private readonly JobLog _log;
+        private readonly SwtpmFixture _swtpm;
+
+        public AllOrdinalsTests(SwtpmFixture swtpm)
+        {
+            _log = JobLog.InS1(swtpm.Port);
+            _swtpm = swtpm;
+        }
+
+        [Fact]
+        public void AllOrdinalsAndPostInit()
+        {
+            // The operator secret is installed as the test template does; SendAllOrdinals then sends every non-destructive group.
+            Assert.Equal(0u, TpmAdmin.GetInstance().SetOperatorAuth(TpmCrypto.CreateSHA1(TpmUtils.TpmUtils.OPERATOR_AUTHDATA)));
+            _log.Battery(TpmBasic.SendAllOrdinals);
+            // After a power cycle every ordinal but TPM_Startup gets TPM_INVALID_POSTINIT. libtpms reads the (default) parameters of
+            // the excluded ones first and refuses those; it does not know TPM_FieldUpgrade.
+            ((TpmRemotePipe)_swtpm.Pipe).PerformPowerTransaction(TPM_REMOTING_CONSTANT._POWER_TRANSACTION_TYPE.POWER_TRANSACTION_G3);
+            TpmGeneral.VerifyOrdinalsReturnCodeInCurrentOperationMode(TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_INVALID_POSTINIT, new[] {
+                "TPM_StartupReq", "TPM_FieldUpgradeReq", "TPM_CMK_CreateBlobReq", "TPM_LoadContextReq",
+                "TPM_Delegate_CreateKeyDelegationReq", "TPM_Delegate_CreateOwnerDelegationReq", "TPM_Delegate_LoadOwnerDelegationReq" });
+            Assert.Empty(_log.Errors);
+            Assert.Equal(0u, TpmAdmin.GetInstance().TPMInit());
+        }
+    }
+}
