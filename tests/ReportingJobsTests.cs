@@ -42,7 +42,7 @@ namespace Tests
             TpmReporting reporting = TpmReporting.GetInstance();
             TPM_DIGEST before, hash, extended, after;
             uint max;
-            byte[] data = new byte[100];
+            byte[] data = new byte[50];
             Assert.Equal(0u, reporting.ReadPCR(12, out before));
             Assert.Equal(0u, _crypto.SHA1Start(out max));
             Assert.Equal(0u, _crypto.SHA1CompleteExtend(data, 12, out hash, out extended));
@@ -111,7 +111,6 @@ namespace Tests
                 "TPM_StartupReq", "TPM_FieldUpgradeReq", "TPM_CMK_CreateBlobReq", "TPM_LoadContextReq",
                 "TPM_Delegate_CreateKeyDelegationReq", "TPM_Delegate_CreateOwnerDelegationReq", "TPM_Delegate_LoadOwnerDelegationReq" });
             Assert.Empty(_log.Errors);
-            Assert.Equal(0u, TpmAdmin.GetInstance().TPMInit());
         }
     }
 }

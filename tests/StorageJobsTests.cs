@@ -43,6 +43,11 @@ namespace Tests
         {
             // Migration (rewrap and migrate), CMK, storage functions (keys of every usage, seal, sealx, bind, evict, owner evict), DIR, NV.
             _log.Battery(TpmBasic.StorageOrdinals);
+            // The owner's CMK restrictions are what the TPM then reports (TPM_CAP_PROPERTY, TPM_CAP_PROP_CMK_RESTRICTION).
+            byte[] restriction;
+            Assert.Equal(0u, _storage.CMK_SetRestrictions(1));
+            Assert.Equal(0u, TpmAdmin.GetInstance().GetCapability(5, 0x11Fu, out restriction));
+            Assert.Equal(new byte[] { 0, 0, 0, 1 }, restriction);
         }
 
         [Fact]

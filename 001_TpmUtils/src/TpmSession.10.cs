@@ -161,13 +161,13 @@ namespace TpmUtils
 
             // This path tests the tag of the outer resp, while the branch above tested respD, the
             // tag parsed from the wrapped bytes.
-            if (resp.Tag == (ushort)Constants.STRUCTURE_TAG.TPM_TAG_RSP_AUTH1_COMMAND)
+            if (respD.Tag == (ushort)Constants.STRUCTURE_TAG.TPM_TAG_RSP_AUTH1_COMMAND)
             {
                 // One more 4-byte handle is subtracted, so a 60-byte response with one trailer of
                 // size T gives 46 - T bytes, copied from offset 14.
                 byteToCopy = (int)transResp.WrappedRspSize - 2 - 4 - 4 - 4 - (int)TpmOrdinals.Utils.Pack.Size(new TPM_TRAILER_RESP_AUTH1());
             }
-            else if (resp.Tag == (ushort)Constants.STRUCTURE_TAG.TPM_TAG_RSP_AUTH2_COMMAND)
+            else if (respD.Tag == (ushort)Constants.STRUCTURE_TAG.TPM_TAG_RSP_AUTH2_COMMAND)
             {
                 byteToCopy = (int)transResp.WrappedRspSize - 2 - 4 - 4 - 4 - (2 * (int)TpmOrdinals.Utils.Pack.Size(new TPM_TRAILER_RESP_AUTH1()));
             }

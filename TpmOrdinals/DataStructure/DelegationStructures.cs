@@ -1,3 +1,4 @@
+using System.Linq;
 using TpmOrdinals.DataEnum;
 using TpmOrdinals.Utils;
 
@@ -53,9 +54,14 @@ namespace TpmOrdinals.DataStructure
         public TPM_DELEGATE_OWNER_BLOB() { SensitiveSize = Pack.Size(SensitiveArea); }
 
         public TPM_DELEGATE_OWNER_BLOB(TPM_DELEGATE_OWNER_BLOB other) { Pack.ToObject(Pack.ToBuffer(other), this); }
+
+        /// <summary>Blobs key the harness's delegation tables and are looked up from parsed copies: equal by wire bytes.</summary>
+        public override bool Equals(object obj) { return obj is TPM_DELEGATE_OWNER_BLOB && Pack.ToBuffer(obj).SequenceEqual(Pack.ToBuffer(this)); }
+
+        public override int GetHashCode() { return (int)Pub.FamilyID; }
     }
 
-    /// <summary>Key delegation blob. Blobs are dictionary keys of the harness: equality stays by reference.</summary>
+    /// <summary>Key delegation blob; equal by wire bytes as the owner blob.</summary>
     public class TPM_DELEGATE_KEY_BLOB : TpmStructure
     {
         public ushort Tag = (ushort)TPM_STRUCTURE_TAG.TPM_TAG_DELG_KEY_BLOB;
@@ -70,6 +76,10 @@ namespace TpmOrdinals.DataStructure
         public TPM_DELEGATE_KEY_BLOB() { }
 
         public TPM_DELEGATE_KEY_BLOB(TPM_DELEGATE_KEY_BLOB other) { Pack.ToObject(Pack.ToBuffer(other), this); }
+
+        public override bool Equals(object obj) { return obj is TPM_DELEGATE_KEY_BLOB && Pack.ToBuffer(obj).SequenceEqual(Pack.ToBuffer(this)); }
+
+        public override int GetHashCode() { return (int)Pub.FamilyID; }
     }
 
     public class TPM_FAMILY_LABEL : TpmStructure

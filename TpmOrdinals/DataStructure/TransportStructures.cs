@@ -8,7 +8,7 @@ namespace TpmOrdinals.DataStructure
         /// <summary>TPM_TRANSPORT_ENCRYPT / _LOG / _EXCLUSIVE bits.</summary>
         public uint TransAttributes;
         public uint AlgId;
-        public ushort EncSchem;
+        public ushort EncSchem = TPM_ENC_SCHEME.TPM_ES_NONE;
     }
 
     /// <summary>The transport session as the TPM keeps it; the harness keeps its own copy.</summary>

@@ -7,13 +7,11 @@ namespace TpmOrdinals.Ordinals.Request
         public TPM_OIAPReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_OIAP; }
     }
 
+    /// <summary>No parameter of TPM_OSAP/TPM_OIAP (request or response) enters the digest.</summary>
     public class TPM_OSAPReq : TPM_ORD_GEN_REQ
     {
-        [Sha1]
         public ushort EntityType;
-        [Sha1]
         public uint EntityValue;
-        [Sha1]
         public TPM_NONCE NonceOddOSAP = new TPM_NONCE();
 
         public TPM_OSAPReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_OSAP; }
@@ -21,10 +19,8 @@ namespace TpmOrdinals.Ordinals.Request
 
     public class TPM_DSAPReq : TPM_ORD_GEN_REQ
     {
-        [Sha1]
         public ushort EntityType;
         public uint KeyHandle;
-        [Sha1]
         public TPM_NONCE NonceOddDSAP = new TPM_NONCE();
         [Sha1]
         public uint EntityValueSize;
@@ -64,9 +60,7 @@ namespace TpmOrdinals.Ordinals.Response
     public class TPM_OSAPResp : TPM_ORD_GEN_RESP
     {
         public uint AuthHandle;
-        [Sha1]
         public TPM_NONCE NonceEven = new TPM_NONCE();
-        [Sha1]
         public TPM_NONCE NonceEvenOSAP = new TPM_NONCE();
 
         public TPM_OSAPResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_OSAP; }
@@ -75,9 +69,7 @@ namespace TpmOrdinals.Ordinals.Response
     public class TPM_DSAPResp : TPM_ORD_GEN_RESP
     {
         public uint AuthHandle;
-        [Sha1]
         public TPM_NONCE NonceEven = new TPM_NONCE();
-        [Sha1]
         public TPM_NONCE NonceEvenDSAP = new TPM_NONCE();
 
         public TPM_DSAPResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_DSAP; }
