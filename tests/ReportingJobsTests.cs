@@ -85,7 +85,7 @@ namespace Tests
         }
     }
 
-    /// <summary>Jobs that change the TPM's state for good: all ordinals once, and ordinals answered before TPM_Startup.</summary>
+    /// <summary>Jobs that leave the TPM changed: all ordinals once, and ordinals answered before TPM_Startup.</summary>
     [Collection("TpmUtils")]
     public class AllOrdinalsTests : IClassFixture<SwtpmFixture>
     {
@@ -99,11 +99,16 @@ namespace Tests
         }
 
         [Fact]
-        public void AllOrdinalsAndPostInit()
+        public void AllOrdinals()
         {
-            // The operator secret is installed as the test template does; SendAllOrdinals then sends every non-destructive group.
+            // The operator secret is installed as the test template does; then every non-destructive group is sent.
             Assert.Equal(0u, TpmAdmin.GetInstance().SetOperatorAuth(TpmCrypto.CreateSHA1(TpmUtils.TpmUtils.OPERATOR_AUTHDATA)));
             _log.Battery(TpmBasic.SendAllOrdinals);
+        }
+
+        [Fact]
+        public void OrdinalsBeforeStartup()
+        {
             // After a power cycle every ordinal but TPM_Startup gets TPM_INVALID_POSTINIT. libtpms reads the (default) parameters of
             // the excluded ones first and refuses those; it does not know TPM_FieldUpgrade.
             ((TpmRemotePipe)_swtpm.Pipe).PerformPowerTransaction(TPM_REMOTING_CONSTANT._POWER_TRANSACTION_TYPE.POWER_TRANSACTION_G3);

@@ -225,8 +225,17 @@ namespace Tests
             // OSAP session on TPM_Delegate_Manage (the code expects only delegated ones to end).
             uint family;
             Assert.Equal(0u, _session.Delegate_Manage_CreateFamily(out family, _session.CreateOIAP()));
-            // Family, owner and key delegations, load/verify, update verification, read table, DSAP (owner, SRK, key) as TpmBasic runs them.
+            // Family, owner and key delegations, load/verify, update verification, read table, DSAP (owner, SRK, key) as TpmBasic
+            // runs them, all wrapped in a transport as the test template's SetupTransportSession has it.
+            uint trans, locality;
+            TPM_CURRENT_TICKS ticks;
+            Assert.Equal(0u, _session.EstablishTransport(out trans, out locality, out ticks));
+            _session.ForceTransportUse = true;
+            _session.ContinueTransport = 1;
             _log.Battery(TpmBasic.DelegationBasicFunctionality);
+            Assert.Equal(0u, _session.FlushTransportSession(trans));
+            _session.ForceTransportUse = false;
+            _session.ContinueTransport = 0;
             // Invalidate the families: the table is then empty.
             Assert.NotEqual(0, _session.FlushAllTpmFamilies(true));
             TPM_FAMILY_TABLE families;
@@ -247,31 +256,12 @@ namespace Tests
             TPM_KEY_HANDLE_LIST saved;
             Assert.Equal(0u, _session.GetTpmContextCountList(out saved));
             Assert.Equal(0, saved.Loaded);
-            Assert.Empty(_log.Errors);
             // A flushed saved session context is refused.
             uint size, loaded;
             TPM_CONTEXT_BLOB blob;
             Assert.Equal(0u, _session.SaveAuthContext(_session.CreateOSAPSrk(), out blob, out size));
             Assert.Equal(1, _session.FlushAllContexts());
             Assert.Equal(0x5Au, _session.LoadContext(blob, size, out loaded, SRK));
-            Assert.Empty(_log.Errors);
-        }
-
-        [Fact]
-        public void Probe()
-        {
-            uint family, trans, locality;
-            TPM_CURRENT_TICKS ticks;
-            Assert.Equal(0u, _session.Delegate_Manage_CreateFamily(out family, _session.CreateOIAP()));
-            Assert.Equal(0u, _session.Delegate_Manage_EnableFamily(family, true, _session.CreateOIAP()));
-            Assert.Equal(0u, _session.EstablishTransport(out trans, out locality, out ticks));
-            _session.ForceTransportUse = true;
-            _session.ContinueTransport = 1;
-            uint dsap = _session.CreateDSAPOwner(family, 0x7fffffff);
-            Assert.NotEqual(TpmSession.BAD_HANDLE, dsap);
-            Assert.Equal(0u, TpmAdmin.GetInstance().ResetLockValue(dsap));
-            _session.ForceTransportUse = false;
-            _session.ContinueTransport = 0;
             Assert.Empty(_log.Errors);
         }
     }

@@ -180,7 +180,9 @@ namespace Tests
             remote.IpAddress = "127.0.0.1";
             remote.ListenPort = port;
             TpmAdmin admin = TpmAdmin.GetInstance();
-            TpmSession.GetInstance();
+            // a battery that failed half way leaves commands wrapped in its transport or sessions continued
+            TpmSession.GetInstance().ForceTransportUse = false;
+            TpmSession.GetInstance().ContinueSession = 0;
             TpmReporting.GetInstance();
             TpmStorage.GetInstance();
             TpmCrypto.GetInstance();

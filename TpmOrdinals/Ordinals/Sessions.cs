@@ -7,7 +7,7 @@ namespace TpmOrdinals.Ordinals.Request
         public TPM_OIAPReq() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_OIAP; }
     }
 
-    /// <summary>No parameter of TPM_OSAP/TPM_OIAP (request or response) enters the digest.</summary>
+    /// <summary>No parameter of TPM_OIAP/TPM_OSAP/TPM_DSAP enters the digest, but TPM_DSAP's entityValue.</summary>
     public class TPM_OSAPReq : TPM_ORD_GEN_REQ
     {
         public ushort EntityType;
@@ -22,7 +22,6 @@ namespace TpmOrdinals.Ordinals.Request
         public ushort EntityType;
         public uint KeyHandle;
         public TPM_NONCE NonceOddDSAP = new TPM_NONCE();
-        [Sha1]
         public uint EntityValueSize;
         [Sha1]
         public byte[] EntityValue = new byte[0];
