@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using TPMConfig;
 using TpmOrdinals.DataEnum;
 using TpmOrdinals.DataStructure;
@@ -101,9 +102,18 @@ namespace Tests
         [Fact]
         public void AllOrdinals()
         {
-            // The operator secret is installed as the test template does; then every non-destructive group is sent.
+            // The operator secret is installed as the test template does, and the harness's reserved family made under OIAP; then
+            // every non-destructive group is sent. The emulator's answers the code logs (as in SessionJobsTests): swtpm ends every
+            // OSAP session on TPM_Delegate_Manage, where the code expects the owner's to go on, and marks the ephemeral key of
+            // TPM_ChangeAuthAsymStart parentPCRStatus TRUE.
+            uint family;
+            TpmSession session = TpmSession.GetInstance();
+            // The reserved family the harness made on an earlier swtpm in this process is not on this one.
+            typeof(TpmSession).GetField("_reservedFamilyID", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(session, TpmSession.BAD_HANDLE);
             Assert.Equal(0u, TpmAdmin.GetInstance().SetOperatorAuth(TpmCrypto.CreateSHA1(TpmUtils.TpmUtils.OPERATOR_AUTHDATA)));
-            _log.Battery(TpmBasic.SendAllOrdinals);
+            Assert.Equal(0u, session.Delegate_Manage_CreateFamily(out family, session.CreateOIAP()));
+            _log.Battery(TpmBasic.SendAllOrdinals, "ContinueAuthSession mismatch", "Mismatch loaded auth sessions",
+                "Mismatch in TPM_CERTIFY_INFO", "The expected TPM_CERTIFY_INFO", "ParentPCRStatus was not set to FALSE", "Failed to verify signature of TPM_CERTIFY_INFO");
         }
 
         [Fact]

@@ -194,12 +194,13 @@ namespace Tests
             return log;
         }
 
-        /// <summary>A TpmBasic battery returns SUCCESS_CODE and logs no error.</summary>
-        public void Battery(Func<uint> battery)
+        /// <summary>A TpmBasic battery returns SUCCESS_CODE and logs no error but those starting with one of the known answers.</summary>
+        public void Battery(Func<uint> battery, params string[] known)
         {
             Errors.Clear();
             uint rc = battery();
-            Assert.True(rc == TpmRoutine.SUCCESS_CODE && Errors.Count == 0, battery.Method.Name + ": " + string.Join(" | ", Errors));
+            List<string> errors = Errors.FindAll(e => !Array.Exists(known, e.StartsWith));
+            Assert.True(rc == TpmRoutine.SUCCESS_CODE && errors.Count == 0, battery.Method.Name + ": " + string.Join(" | ", errors));
         }
 
         /// <summary>Extends pcr with TPM_SHA1Start and TPM_SHA1CompleteExtend.</summary>
