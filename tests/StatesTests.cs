@@ -1,25 +1,17 @@
-using System;
-using System.IO;
-using System.Xml;
-using System.Xml.Linq;
-using System.Xml.Serialization;
+using TpmOrdinals.Ordinals.Request;
+using TpmOrdinals.Ordinals.Response;
 using TPMConfig;
 using TpmUtils;
+using Utils;
 using Xunit;
 using TPM_RETURN_CODE = TpmOrdinals.DataEnum.TPM_RETURN_CODE._TPM_RETURN_CODE;
 
 namespace Tests
 {
-    /// <summary>
-    /// The eight TPM states and Flow.Test across them, on the dev platform (stubs/DevPlatform, a fresh emulator
-    /// state) in a new directory made the current one: activation changes restart the platform.
-    /// </summary>
+    /// <summary>The eight TPM states, and Flow.Test and TpmGeneral.TestInAllModeOfOperation across them, on the dev platform.</summary>
     [Collection("TpmUtils")]
-    public class StatesTests : IDisposable
+    public class StatesTests : IClassFixture<DevPlatformFixture>
     {
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "states-" + Guid.NewGuid().ToString("N"));
-        private readonly string _cwd = Environment.CurrentDirectory;
-
         /// <summary>TPM_GetRandom needs an enabled, activated TPM (no owner); disabled is checked first.</summary>
         private class GetRandomFlow : Flow
         {
@@ -41,41 +33,6 @@ namespace Tests
             }
         }
 
-        private readonly TpmConfig _config = TpmConfig.GetInstance();
-        private readonly TpmGeneralConfig _general;
-
-        public StatesTests()
-        {
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            Directory.CreateDirectory(_dir);
-            File.Copy(Path.Combine(bin, "DevPlatform.exe"), Path.Combine(_dir, "DevPlatform.exe"));
-            XDocument xml = XDocument.Load(Path.Combine(bin, "TpmConfigDevPlatform.xml"));
-            xml.Root.Element("ConfGeneral").Element("DllPath").Value = "127.0.0.1:" + SwtpmFixture.FreePortPair();
-            xml.Save(Path.Combine(_dir, "TpmConfigDevPlatform.xml"));
-            Environment.CurrentDirectory = _dir;
-            // The shipped dev platform settings (platform and operator secret) in the settings the singletons share.
-            TpmConfig shipped;
-            using (XmlReader reader = XmlReader.Create("TpmConfigDevPlatform.xml"))
-                shipped = (TpmConfig)new XmlSerializer(typeof(TpmConfig)).Deserialize(reader);
-            _general = _config.ConfGeneral;
-            _config.ConfGeneral = shipped.ConfGeneral;
-            _config.ConfAdmin.OperatorAuthData = shipped.ConfAdmin.OperatorAuthData;
-            TpmGeneral.StartDevPlatform();
-            TpmAdmin.GetInstance();
-            TpmSession.GetInstance();
-            TpmReporting.GetInstance();
-            TpmStorage.GetInstance();
-            TpmCrypto.GetInstance();
-        }
-
-        public void Dispose()
-        {
-            TpmGeneral.StopDevPlatform();
-            _config.ConfGeneral = _general;
-            Environment.CurrentDirectory = _cwd;
-            Directory.Delete(_dir, true);
-        }
-
         [Fact]
         public void SetsEveryStateAndTestsAFlowInThem()
         {
@@ -94,6 +51,28 @@ namespace Tests
             // only the owned states; the TPM stays in S3, the last one run
             Assert.Equal(new[] { true, true, true, true, false, false, false, false }, Flow.Test(flow, true));
             Assert.True(admin.IsTpmInSx(3, true));
+        }
+
+        [Fact]
+        public void TestsOrdinalsInEveryState()
+        {
+            // Each ordinal in S1..S8 against the ordinal table: an error is logged where the TPM's answer contradicts it.
+            TpmAdmin admin = TpmAdmin.GetInstance();
+            Assert.Equal(0u, admin.TPMInit());
+            JobLog log = new JobLog();
+            Logger.GetInstance().SetStrategy(log);
+            // no authorisation: needs an enabled, active TPM, with or without owner
+            TPM_GetRandomResp random = new TPM_GetRandomResp();
+            TpmGeneral.TestInAllModeOfOperation(new TPM_GetRandomReq { bytesRequested = 4 }, random);
+            Assert.Equal((uint)TPM_RETURN_CODE.TPM_DISABLED, random.ReturnCode);
+            // owner authorisation over OIAP (the session of the request names the type): needs the owner as well
+            TPM_GetCapabilityOwnerReq req = new TPM_GetCapabilityOwnerReq();
+            req.Trailer1.AuthHandle = TpmSession.GetInstance().CreateOIAP();
+            TPM_GetCapabilityOwnerResp owner = new TPM_GetCapabilityOwnerResp();
+            TpmGeneral.TestInAllModeOfOperation(req, owner, TpmConfig.GetInstance().ConfAdmin.OwnerAuthData);
+            Assert.Equal((uint)TPM_RETURN_CODE.TPM_DISABLED, owner.ReturnCode);
+            Assert.True(admin.IsTpmInSx(8, true));
+            Assert.Empty(log.Errors);
         }
     }
 }
