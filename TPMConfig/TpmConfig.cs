@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
@@ -73,7 +72,7 @@ namespace TPMConfig
 
         public class Remote
         {
-            /// <summary>G3 (power off and on) is the default: a new RESTART_TYPE[1] means it.</summary>
+            /// <summary>G3 (power off and on) is the default.</summary>
             public enum RESTART_TYPE { G3, SHORT_POWER_DOWN }
 
             public bool IsRemote;

@@ -22,12 +22,7 @@ namespace Tests
 
         public DevPlatformFixture()
         {
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            Directory.CreateDirectory(_dir);
-            File.Copy(Path.Combine(bin, "DevPlatform.exe"), Path.Combine(_dir, "DevPlatform.exe"));
-            XDocument xml = XDocument.Load(Path.Combine(bin, "TpmConfigDevPlatform.xml"));
-            xml.Root.Element("ConfGeneral").Element("DllPath").Value = "127.0.0.1:" + SwtpmFixture.FreePortPair();
-            xml.Save(Path.Combine(_dir, "TpmConfigDevPlatform.xml"));
+            Prepare(_dir);
             Environment.CurrentDirectory = _dir;
             // The shipped dev platform settings (platform and operator secret) in the settings the singletons share.
             TpmConfig shipped;
@@ -37,11 +32,18 @@ namespace Tests
             _config.ConfGeneral = shipped.ConfGeneral;
             _config.ConfAdmin.OperatorAuthData = shipped.ConfAdmin.OperatorAuthData;
             TpmGeneral.StartDevPlatform();
-            TpmAdmin.GetInstance();
-            TpmSession.GetInstance();
-            TpmReporting.GetInstance();
-            TpmStorage.GetInstance();
-            TpmCrypto.GetInstance();
+            JobLog.CreateSingletons();
+        }
+
+        /// <summary>A new directory with DevPlatform.exe and the shipped dev platform configuration on free ports.</summary>
+        internal static void Prepare(string dir)
+        {
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            Directory.CreateDirectory(dir);
+            File.Copy(Path.Combine(bin, "DevPlatform.exe"), Path.Combine(dir, "DevPlatform.exe"));
+            XDocument xml = XDocument.Load(Path.Combine(bin, "TpmConfigDevPlatform.xml"));
+            xml.Root.Element("ConfGeneral").Element("DllPath").Value = "127.0.0.1:" + SwtpmFixture.FreePortPair();
+            xml.Save(Path.Combine(dir, "TpmConfigDevPlatform.xml"));
         }
 
         public void Dispose()

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using Utils;
 using Xunit;
 
@@ -10,19 +8,10 @@ namespace Tests
 {
     public class LanConfServiceTests
     {
-        private static int FreePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void LanMachineConfiguresAdaptersThroughTheStandIn()
         {
-            int port = FreePort();
+            int port = SwtpmFixture.FreePortPair();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LanConfService.exe");
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + port)
             {

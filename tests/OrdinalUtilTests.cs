@@ -1,23 +1,32 @@
+using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Tests
 {
     public class OrdinalUtilTests
     {
-        private static int Run(string arg, out string stdout, out string stderr)
+        /// <summary>Runs a program of the test folder under Mono in dir (null: the current one) to its end.</summary>
+        internal static int Mono(string exe, string arguments, string dir, out string stdout, out string stderr)
         {
-            string exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "OrdinalUtil.exe");
-            ProcessStartInfo info = new ProcessStartInfo("mono", exe + " " + arg)
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + arguments)
+            { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process p = Process.Start(info))
             {
+                Task<string> err = p.StandardError.ReadToEndAsync();
                 stdout = p.StandardOutput.ReadToEnd();
-                stderr = p.StandardError.ReadToEnd();
+                stderr = err.Result;
                 p.WaitForExit();
                 return p.ExitCode;
             }
+        }
+
+        private static int Run(string arg, out string stdout, out string stderr)
+        {
+            return Mono("OrdinalUtil.exe", arg, null, out stdout, out stderr);
         }
 
         [Fact]

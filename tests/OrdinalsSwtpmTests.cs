@@ -44,6 +44,14 @@ namespace Tests
             Assert.Equal(0u, Send(new TPM_StartupReq { StartupType = TPM_ST_CLEAR }, new TPM_StartupResp()));
         }
 
+        /// <summary>Physical presence asserted by command, then TPM_PhysicalEnable.</summary>
+        protected void PhysicalEnable()
+        {
+            Assert.Equal(0u, Send(new TSC_PhysicalPresenceReq { PhysicalPresence = PP_CMD_ENABLE }, new TSC_PhysicalPresenceResp()));
+            Assert.Equal(0u, Send(new TSC_PhysicalPresenceReq { PhysicalPresence = PP_PRESENT }, new TSC_PhysicalPresenceResp()));
+            Assert.Equal(0u, Send(new TPM_PhysicalEnableReq(), new TPM_PhysicalEnableResp()));
+        }
+
         protected TPM_GetCapabilityResp GetCapability(uint capArea, params uint[] subCap)
         {
             TPM_GetCapabilityReq req = new TPM_GetCapabilityReq { CapArea = capArea };
@@ -110,10 +118,7 @@ namespace Tests
             cut[5] = (byte)cut.Length;
             Assert.Equal(1u, Pack.ToObject(cut, new TPM_GetRandomResp()));
 
-            Assert.Equal(0u, Send(new TSC_PhysicalPresenceReq { PhysicalPresence = PP_CMD_ENABLE }, new TSC_PhysicalPresenceResp()));
-            Assert.Equal(0u, Send(new TSC_PhysicalPresenceReq { PhysicalPresence = PP_PRESENT }, new TSC_PhysicalPresenceResp()));
-            Assert.Equal(0u, Send(new TPM_PhysicalEnableReq(), new TPM_PhysicalEnableResp()));
-
+            PhysicalEnable();
             TPM_PERMANENT_FLAGS permanent = Flags<TPM_PERMANENT_FLAGS>(TPM_CAP_FLAG_PERMANENT);
             Assert.Equal(1, permanent.PhysicalPresenceCMDEnable);
             Assert.Equal(0, permanent.Disable);
@@ -126,9 +131,7 @@ namespace Tests
         public void NvSpaceAndOiapSession()
         {
             Boot();
-            Send(new TSC_PhysicalPresenceReq { PhysicalPresence = PP_CMD_ENABLE }, new TSC_PhysicalPresenceResp());
-            Send(new TSC_PhysicalPresenceReq { PhysicalPresence = PP_PRESENT }, new TSC_PhysicalPresenceResp());
-            Assert.Equal(0u, Send(new TPM_PhysicalEnableReq(), new TPM_PhysicalEnableResp()));
+            PhysicalEnable();
 
             // No owner and nvLocked FALSE: define, write and read need no authorization.
             TPM_NV_DefineSpaceReq define = new TPM_NV_DefineSpaceReq { Tag = (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RQU_COMMAND };

@@ -86,7 +86,7 @@ namespace Tests
         }
     }
 
-    /// <summary>Jobs that leave the TPM changed: all ordinals once, and ordinals answered before TPM_Startup.</summary>
+    /// <summary>Jobs that leave the TPM changed: all ordinals once, init with ticks, a counter and the EK, and ordinals answered before TPM_Startup.</summary>
     [Collection("TpmUtils")]
     public class AllOrdinalsTests : IClassFixture<SwtpmFixture>
     {
@@ -114,6 +114,32 @@ namespace Tests
             Assert.Equal(0u, session.Delegate_Manage_CreateFamily(out family, session.CreateOIAP()));
             _log.Battery(TpmBasic.SendAllOrdinals, "ContinueAuthSession mismatch", "Mismatch loaded auth sessions",
                 "Mismatch in TPM_CERTIFY_INFO", "The expected TPM_CERTIFY_INFO", "ParentPCRStatus was not set to FALSE", "Failed to verify signature of TPM_CERTIFY_INFO");
+        }
+
+        [Fact]
+        public void InitTicksCounterAndEk()
+        {
+            // A new boot (an earlier test's incremented counter would be the only one allowed), then as a test case starts.
+            ((TpmRemotePipe)_swtpm.Pipe).PerformPowerTransaction(TPM_REMOTING_CONSTANT._POWER_TRANSACTION_TYPE.POWER_TRANSACTION_G3);
+            TpmAdmin admin = TpmAdmin.GetInstance();
+            Assert.Equal(0u, admin.TPMInit());
+            Assert.Equal(0u, admin.SetToS1());
+            TPM_CAP_VERSION_INFO version;
+            Assert.Equal(0u, admin.GetTPMVersionInfo(out version));
+            Assert.Equal(1, version.Version[0]);
+            Assert.True(admin.IsTpmInSx(1, true));
+            TpmCrypto crypto = TpmCrypto.GetInstance();
+            TPM_CURRENT_TICKS ticks;
+            Assert.Equal(0u, crypto.GetTicks(out ticks));
+            uint id;
+            TPM_COUNTER_VALUE created, incremented, read;
+            Assert.Equal(0u, crypto.CreateCounter(out id, out created));
+            Assert.Equal(0u, crypto.IncrementCounter(id, TpmSession.GetInstance().CreateOSAPCounter(id), out incremented));
+            Assert.Equal(0u, crypto.ReadCounter(id, out read));
+            Assert.Equal(created.Counter + 1, read.Counter);
+            TPM_PUBKEY ek;
+            Assert.Equal(0u, TpmReporting.GetInstance().OwnerReadInternalEKPub(out ek));
+            Assert.Equal(256u, ek.PubKey.KeyLength);
         }
 
         [Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Xml.Linq;
 using Xunit;
@@ -14,33 +13,19 @@ namespace Tests
     [Collection("TpmUtils")]
     public class SampleTestTests
     {
-        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-
         private static int Run(string dir, string config, out string stderr)
         {
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(Bin, "SampleTest.exe") + "\" " + config)
-            { UseShellExecute = false, WorkingDirectory = dir, RedirectStandardError = true };
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
-            using (Process p = Process.Start(info))
-            {
-                stderr = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                return p.ExitCode;
-            }
+            string stdout;
+            return OrdinalUtilTests.Mono("SampleTest.exe", config, dir, out stdout, out stderr);
         }
 
         [Fact]
         public void PassesOnTheDevPlatformAndRefusesAMissingConfiguration()
         {
             string dir = Path.Combine(Path.GetTempPath(), "sampletest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            DevPlatformFixture.Prepare(dir);
             try
             {
-                File.Copy(Path.Combine(Bin, "DevPlatform.exe"), Path.Combine(dir, "DevPlatform.exe"));
-                XDocument config = XDocument.Load(Path.Combine(Bin, "TpmConfigDevPlatform.xml"));
-                config.Root.Element("ConfGeneral").Element("DllPath").Value = "127.0.0.1:" + SwtpmFixture.FreePortPair();
-                config.Save(Path.Combine(dir, "TpmConfigDevPlatform.xml"));
-
                 string err;
                 Assert.True(Run(dir, "TpmConfigDevPlatform.xml", out err) == 0, err);
                 XElement status = XDocument.Load(Path.Combine(dir, "logs", "SampleTest.xml")).Root.Element("TEST_DETAILS").Element("test_final_status");

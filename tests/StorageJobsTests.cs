@@ -179,19 +179,27 @@ namespace Tests
             remote.IsRemote = true;
             remote.IpAddress = "127.0.0.1";
             remote.ListenPort = port;
+            CreateSingletons();
             TpmAdmin admin = TpmAdmin.GetInstance();
             // a battery that failed half way leaves commands wrapped in its transport or sessions continued
             TpmSession.GetInstance().ForceTransportUse = false;
             TpmSession.GetInstance().ContinueSession = 0;
-            TpmReporting.GetInstance();
-            TpmStorage.GetInstance();
-            TpmCrypto.GetInstance();
             Assert.Equal(0u, admin.TPMInit());
             Assert.Equal(0u, admin.SetToS1());
             TpmBasic.FlushAllResources();
             JobLog log = new JobLog();
             Logger.GetInstance().SetStrategy(log);
             return log;
+        }
+
+        /// <summary>As TpmTestTemplate's constructor: every command group exists before the first command.</summary>
+        public static void CreateSingletons()
+        {
+            TpmAdmin.GetInstance();
+            TpmSession.GetInstance();
+            TpmReporting.GetInstance();
+            TpmStorage.GetInstance();
+            TpmCrypto.GetInstance();
         }
 
         /// <summary>A TpmBasic battery returns SUCCESS_CODE and logs no error but those starting with one of the known answers.</summary>

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using TPMConfig;
 using TPMConfig.TpmHim.Locality;
 using TpmOrdinals.Ordinals.Request;
@@ -24,10 +22,7 @@ namespace Tests
 
         public TisFixture()
         {
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            RegisterPort = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            RegisterPort = FreePortPair();
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TisDevice.exe");
             _tis = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + RegisterPort + " 127.0.0.1:" + Port)
             { UseShellExecute = false, RedirectStandardOutput = true });
@@ -64,7 +59,7 @@ namespace Tests
             c.ConfHim.RegisterPort = tis.RegisterPort;
             TpmHimUtils.MAXIMUM_DATA_BYTES_IN_VEN_TEST_ORDINAL = 40;
             // The registers' connection is made at their first use, from the settings above.
-            _loc0 = LocalityRegisters.GetInstance(TPM_HIM_Locality.TPM_HIM_LOCALITY_0);
+            _loc0 = LocalityRegisters.GetInstance(TPM_HIM_Locality.LOCALITY_0);
         }
 
         public void Dispose()
@@ -78,7 +73,7 @@ namespace Tests
         public void LocalitiesAreGrantedAndHandedOverAndTheTestCaseReportsTheRegisters()
         {
             TpmConfig.GetInstance().ConfHim.LogHimRegisters = true;
-            LocalityRegisters loc2 = LocalityRegisters.GetInstance(TPM_HIM_Locality.TPM_HIM_LOCALITY_2);
+            LocalityRegisters loc2 = LocalityRegisters.GetInstance(TPM_HIM_Locality.LOCALITY_2);
             HimCase test = new HimCase("TisLocalities");
             using (test)
             {

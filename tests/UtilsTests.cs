@@ -60,7 +60,7 @@ namespace Tests
                 log.LogMessage("plain");
                 log.LogMessage("a < b & c", Message.Severity.Error);
                 log.AddFailureMessage("failed {0}");
-                log.AddWarningMessage("careful");
+                log.LogMessage("careful", Message.Severity.Warning);
                 log.AddExceptionMessage("boom");
                 log.LogColoredMessage("blue", Logger.MessageColor.Blue);
                 log.LogMessage("hidden", Message.Severity.Debug);
@@ -82,6 +82,11 @@ namespace Tests
             xsl.Transform(doc.CreateReader(), null, html);
             Assert.Contains("Final status: FAIL", html.ToString());
             Assert.Contains("a &lt; b &amp; c", html.ToString());
+
+            // A test with no failure, warning or exception passes; both reports are written.
+            Assert.Equal(StatusCodes._PT_STATUS.PASS, Run("Clean", l => l.AddInfoMessage("ok")));
+            Assert.True(File.Exists(Path.Combine(_dir, "logs", "Clean.xml")));
+            Assert.Contains("TEST RESULTS: PASS", File.ReadAllText(Path.Combine(_dir, "logs", "Clean.txt")));
         }
 
         [Fact]
@@ -98,14 +103,6 @@ namespace Tests
             Assert.Contains("TEST RESULTS: WARNING", report);
             Assert.Contains("TOTAL FAILURES:0  TOTAL WARNINGS:1  TOTAL EXCEPTIONS:0", report);
             Assert.Contains("coloured <x>", report);
-        }
-
-        [Fact]
-        public void PassingTestPassesAndWritesBothReports()
-        {
-            Assert.Equal(StatusCodes._PT_STATUS.PASS, Run("Clean", log => log.AddInfoMessage("ok")));
-            Assert.True(File.Exists(Path.Combine(_dir, "logs", "Clean.xml")));
-            Assert.Contains("TEST RESULTS: PASS", File.ReadAllText(Path.Combine(_dir, "logs", "Clean.txt")));
         }
 
         [Fact]

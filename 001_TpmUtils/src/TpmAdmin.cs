@@ -148,7 +148,7 @@ namespace TpmUtils
                 // A startup sent twice in one power cycle returns TPM_INVALID_POSTINIT. This is
                 // treated as "already started" and the self-test and PCR setup still run. Every
                 // other non-zero code aborts here.
-                if (TPM_RETURN_CODE.TPM_INVALID_POSTINIT == status)
+                if (TPM_RC.TPM_INVALID_POSTINIT == status)
                 {
                     _logger.LogMessage("The TPM start up was already done", Message.Severity.Debug);
                 }
@@ -260,7 +260,7 @@ namespace TpmUtils
             TpmGeneral.FailureMode = tmp;
 
             //check return code which must be 28 (TPM_FAILEDSELFTEST)
-            if (TPM_RETURN_CODE.TPM_FAILEDSELFTEST != status)
+            if (TPM_RC.TPM_FAILEDSELFTEST != status)
             {
                 return false;
             }
@@ -408,7 +408,7 @@ namespace TpmUtils
 
             // if the command was successful OR the TPM is already disabled, The flag is disable == True
             // TPM state is unchanged + update flag
-            if (TPM_SUCCESS == resp.ReturnCode || TPM_RETURN_CODE.TPM_DISABLED == resp.ReturnCode)
+            if (TPM_SUCCESS == resp.ReturnCode || TPM_RC.TPM_DISABLED == resp.ReturnCode)
             {
                 TPM_PERMANENT_FLAGS flag;
                 GetTPM_PERMANENT_FLAGS(out flag);
@@ -465,7 +465,7 @@ namespace TpmUtils
 
             // if the command was successful OR the TPM is already disabled, The flag is disable == True
             // TPM state is unchanged + update flag
-            if (TPM_SUCCESS == resp.ReturnCode || TPM_RETURN_CODE.TPM_DISABLED == resp.ReturnCode)
+            if (TPM_SUCCESS == resp.ReturnCode || TPM_RC.TPM_DISABLED == resp.ReturnCode)
             {
                 TPM_PERMANENT_FLAGS flag;
                 GetTPM_PERMANENT_FLAGS(out flag);
@@ -569,7 +569,7 @@ namespace TpmUtils
 
             // if the command was successful OR the TPM is already disabled, The flag is disable == True
             // TPM state is unchanged + update flag
-            if (TPM_SUCCESS == resp.ReturnCode || TPM_RETURN_CODE.TPM_DISABLED == resp.ReturnCode)
+            if (TPM_SUCCESS == resp.ReturnCode || TPM_RC.TPM_DISABLED == resp.ReturnCode)
             {
                 TPM_PERMANENT_FLAGS flag;
                 GetTPM_PERMANENT_FLAGS(out flag);
@@ -610,7 +610,7 @@ namespace TpmUtils
 
             // if TPM_DEACTIVATED was successful OR the TPM is already deactivated, The flag is deactivated == True
             // TPM state is unchanged + update flag
-            if (TPM_SUCCESS == resp.ReturnCode || TPM_RETURN_CODE.TPM_DEACTIVATED == resp.ReturnCode)
+            if (TPM_SUCCESS == resp.ReturnCode || TPM_RC.TPM_DEACTIVATED == resp.ReturnCode)
             {
                 TPM_PERMANENT_FLAGS flag;
                 GetTPM_PERMANENT_FLAGS(out flag);
@@ -696,7 +696,7 @@ namespace TpmUtils
 
             // TPM_DEACTIVATED means the permanent flag was already set, so the same restart path
             // is followed.
-            if ((TPM_SUCCESS == resp.ReturnCode) || (TPM_RETURN_CODE.TPM_DEACTIVATED == resp.ReturnCode))
+            if ((TPM_SUCCESS == resp.ReturnCode) || (TPM_RC.TPM_DEACTIVATED == resp.ReturnCode))
             {
                 if (!(TpmUtils._tpmConfig.ConfGeneral.ConfigRemote.IsRemote || TpmUtils._tpmConfig.ConfGeneral.ConfigDevPlatform.IsDevPlatform))
                 {
@@ -758,7 +758,7 @@ namespace TpmUtils
             // Authorized through OIAP with the operator secret. SetOperatorAuth must have
             // installed this secret first.
             TpmUtils._tpmSession.SendTpmOrdinalUsingOIAP(req, resp, TpmUtils._tpmConfig.ConfAdmin.OperatorAuthData);
-            if (resp.ReturnCode == TPM_RETURN_CODE.TPM_SUCCESS)
+            if (resp.ReturnCode == TPM_RC.TPM_SUCCESS)
             {
                 TPM_STCLEAR_FLAGS flag;
                 GetTPM_STCLEAR_FLAGS(out flag);
@@ -789,7 +789,7 @@ namespace TpmUtils
             TpmGeneral.SendTpmOrdinal(req, resp);
 
             // if the TPM is already deactivated the state is unchanged
-            if ((resp.ReturnCode == TPM_RETURN_CODE.TPM_SUCCESS) || (resp.ReturnCode == TPM_RETURN_CODE.TPM_DEACTIVATED))
+            if ((resp.ReturnCode == TPM_RC.TPM_SUCCESS) || (resp.ReturnCode == TPM_RC.TPM_DEACTIVATED))
             {
                 TPM_STCLEAR_FLAGS flag;
                 GetTPM_STCLEAR_FLAGS(out flag);
@@ -825,7 +825,7 @@ namespace TpmUtils
             req.OperatorAuth.AuthData = operatorAuth;
             TpmGeneral.SendTpmOrdinal(req, resp);
 
-            if (resp.ReturnCode == TPM_RETURN_CODE.TPM_SUCCESS)
+            if (resp.ReturnCode == TPM_RC.TPM_SUCCESS)
             {
                 TPM_PERMANENT_FLAGS flag;
                 GetTPM_PERMANENT_FLAGS(out flag);
@@ -914,17 +914,17 @@ namespace TpmUtils
                 // This code from reading the public EK is taken to mean ownership is already
                 // installed. The cached owner flag is refreshed and success is returned, so
                 // callers that only need an owner keep going.
-                case TPM_RETURN_CODE.TPM_DISABLED_CMD: // in this state we can't do a take ownership
+                case TPM_RC.TPM_DISABLED_CMD: // in this state we can't do a take ownership
                     _owner = GetOwner;
                     TpmUtils._logger.LogMessage("Canceling TakeOwnership, because already have owner", Message.Severity.Debug);
-                    return TPM_RETURN_CODE.TPM_SUCCESS;
+                    return TPM_RC.TPM_SUCCESS;
 
-                case TPM_RETURN_CODE.TPM_NO_ENDORSEMENT: // in this case we need to create EK and start TakeOwnership
+                case TPM_RC.TPM_NO_ENDORSEMENT: // in this case we need to create EK and start TakeOwnership
                     _status = TpmUtils._tpmReporting.CreateRevocableEK();
                     // A chip that does not know the revocable-EK command answers with a bad
                     // ordinal. Only then is the plain endorsement key pair command tried as a
                     // fallback.
-                    if (_status == TPM_RETURN_CODE.TPM_BAD_ORDINAL)
+                    if (_status == TPM_RC.TPM_BAD_ORDINAL)
                     {
                         _status = TpmUtils._tpmReporting.CreateEndorsementKeyPair();
                     }
@@ -936,10 +936,10 @@ namespace TpmUtils
                     // Once an endorsement key exists, control falls into the normal take-ownership
                     // path below. Both the fresh-EK case and the already-present case therefore
                     // share one encryption and send sequence.
-                    goto case TPM_RETURN_CODE.TPM_SUCCESS;
+                    goto case TPM_RC.TPM_SUCCESS;
 
                 // successful response means the EK is installed and we can call takeownership 
-                case TPM_RETURN_CODE.TPM_SUCCESS:
+                case TPM_RC.TPM_SUCCESS:
                     // Both secrets are encrypted to the endorsement key before they are sent. The
                     // plain values are stored in the config so that later owner and SRK
                     // authorizations can use them.
@@ -1214,7 +1214,7 @@ namespace TpmUtils
             TpmGeneral.SendTpmOrdinal(req, resp);
             // The volatile flags are read back only after a successful assert. The cached
             // PhysicalPresence is set to 1 even if the read-back shows otherwise.
-            if (resp.ReturnCode == TPM_RETURN_CODE.TPM_SUCCESS && physical_bit == (ushort)TPM_PHYSICAL_PRESENCE.TPM_PHYSICAL_PRESENCE_PRESENT)
+            if (resp.ReturnCode == TPM_RC.TPM_SUCCESS && physical_bit == (ushort)TPM_PHYSICAL_PRESENCE.TPM_PHYSICAL_PRESENCE_PRESENT)
             {
                 TPM_STCLEAR_FLAGS flag;
                 GetTPM_STCLEAR_FLAGS(out flag);
@@ -1243,7 +1243,7 @@ namespace TpmUtils
             // The cache is cleared only after a successful negate, so it still matches the chip if
             // the command fails.
             TpmGeneral.SendTpmOrdinal(req, resp);
-            if (resp.ReturnCode == TPM_RETURN_CODE.TPM_SUCCESS)
+            if (resp.ReturnCode == TPM_RC.TPM_SUCCESS)
             {
                 TPM_STCLEAR_FLAGS flag;
                 GetTPM_STCLEAR_FLAGS(out flag);
@@ -1336,7 +1336,7 @@ namespace TpmUtils
             // When the lockout is running the command is rejected before the session is used, so
             // the "still open" check would mean nothing. The check runs only for other return
             // codes.
-            if (resp.ReturnCode != TPM_RETURN_CODE.TPM_DEFEND_LOCK_RUNNING)
+            if (resp.ReturnCode != TPM_RC.TPM_DEFEND_LOCK_RUNNING)
             {
                 if (TpmUtils._tpmSession.IsTpmSessionOpen(authHandle))
                 {
@@ -1345,7 +1345,7 @@ namespace TpmUtils
             }
 
             // On failure both out parameters stay null.
-            if (resp.ReturnCode != TPM_RETURN_CODE.TPM_SUCCESS)
+            if (resp.ReturnCode != TPM_RC.TPM_SUCCESS)
             {
                 return resp.ReturnCode;
             }
@@ -1395,7 +1395,7 @@ namespace TpmUtils
         {
             // Failure is reported only when the presence command fails and the hardware presence
             // line is also off. Either path is enough for the no-auth capability change.
-            if (TPM_RETURN_CODE.TPM_SUCCESS != TpmUtils._tpmAdmin.PhysicalPresencePresent(TPM_PHYSICAL_PRESENCE.TPM_PHYSICAL_PRESENCE_PRESENT) && !GetPhysicalPresenceHWEnableState)
+            if (TPM_RC.TPM_SUCCESS != TpmUtils._tpmAdmin.PhysicalPresencePresent(TPM_PHYSICAL_PRESENCE.TPM_PHYSICAL_PRESENCE_PRESENT) && !GetPhysicalPresenceHWEnableState)
             {
                 TpmUtils._logger.LogMessage("Failed to set physical presence = present", Message.Severity.Informational);
                 return TPM_FAIL;
@@ -1426,7 +1426,7 @@ namespace TpmUtils
         {
             // Same rule as the disable variant: the hardware presence line can stand in for the
             // command path.
-            if (TPM_RETURN_CODE.TPM_SUCCESS != TpmUtils._tpmAdmin.PhysicalPresencePresent(TPM_PHYSICAL_PRESENCE.TPM_PHYSICAL_PRESENCE_PRESENT) && !GetPhysicalPresenceHWEnableState)
+            if (TPM_RC.TPM_SUCCESS != TpmUtils._tpmAdmin.PhysicalPresencePresent(TPM_PHYSICAL_PRESENCE.TPM_PHYSICAL_PRESENCE_PRESENT) && !GetPhysicalPresenceHWEnableState)
             {
                 TpmUtils._logger.LogMessage("Failed to set physical presence = present", Message.Severity.Informational);
                 return TPM_FAIL;
@@ -1546,7 +1546,7 @@ namespace TpmUtils
             TpmUtils._tpmSession.ContinueSession = continueSessionTemp;
             // The open-session warning is skipped while the lockout is running, because the
             // session was never consumed then.
-            if (resp.ReturnCode != TPM_RETURN_CODE.TPM_DEFEND_LOCK_RUNNING)
+            if (resp.ReturnCode != TPM_RC.TPM_DEFEND_LOCK_RUNNING)
             {
                 if (TpmUtils._tpmSession.IsTpmSessionOpen(authHandle))
                 {
@@ -1991,7 +1991,7 @@ namespace TpmUtils
                 // used as the owner secret.
                 TpmGeneral.SendTpmOrdinal(req, resp, authHandle, authData);
             }
-            if (resp.ReturnCode == TPM_RETURN_CODE.TPM_SUCCESS)
+            if (resp.ReturnCode == TPM_RC.TPM_SUCCESS)
             {
                 upgradeStatus = resp.UpgradeStatus;
             }
@@ -2126,7 +2126,7 @@ namespace TpmUtils
                     break;
 
                 default:
-                    status = (uint)TPM_RETURN_CODE.TPM_BAD_MODE;
+                    status = (uint)TPM_RC.TPM_BAD_MODE;
                     break;
             }
 
@@ -2282,7 +2282,7 @@ namespace TpmUtils
             {
                 status = TPMTakeOwnership();
                 // TPM_OWNER_SET counts as success here, since an owner is what S1 needs.
-                if (TPM_SUCCESS != status && TPM_RETURN_CODE.TPM_OWNER_SET != status)
+                if (TPM_SUCCESS != status && TPM_RC.TPM_OWNER_SET != status)
                 {
                     TpmUtils._logger.LogMessage("the TPM Take Ownership, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
@@ -2352,7 +2352,7 @@ namespace TpmUtils
             if (_prFlags.Disable != 1) // if the TPM is disable the rest still will be fine so we need to verify
             {
                 status = TPMDisable();
-                if (status != TPM_SUCCESS && status != TPM_RETURN_CODE.TPM_DISABLED)
+                if (status != TPM_SUCCESS && status != TPM_RC.TPM_DISABLED)
                 {
                     TpmUtils._logger.LogMessage("the TPM Disable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
@@ -2408,7 +2408,7 @@ namespace TpmUtils
                     TpmUtils._tpmAdmin.SetOperatorAuth(_tpmConfig.ConfAdmin.OperatorAuthData);
                 }
                 status = TpmUtils._tpmAdmin.SetTempDeactivated();
-                if (status != TPM_SUCCESS && status != TPM_RETURN_CODE.TPM_DEACTIVATED)
+                if (status != TPM_SUCCESS && status != TPM_RC.TPM_DEACTIVATED)
                 {
                     TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
@@ -2464,7 +2464,7 @@ namespace TpmUtils
                     TpmUtils._tpmAdmin.SetOperatorAuth(_tpmConfig.ConfAdmin.OperatorAuthData);
                 }
                 status = TpmUtils._tpmAdmin.SetTempDeactivated();
-                if (status != TPM_SUCCESS && status != TPM_RETURN_CODE.TPM_DEACTIVATED)
+                if (status != TPM_SUCCESS && status != TPM_RC.TPM_DEACTIVATED)
                 {
                     TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
@@ -2482,7 +2482,7 @@ namespace TpmUtils
             if (_prFlags.Disable != 1) // the TPM might be disable already - so we need to check this condition
             {
                 status = TPMDisable();
-                if (status != TPM_SUCCESS && status != TPM_RETURN_CODE.TPM_DISABLED)
+                if (status != TPM_SUCCESS && status != TPM_RC.TPM_DISABLED)
                 {
                     TpmUtils._logger.LogMessage("the TPM disable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
@@ -2521,7 +2521,7 @@ namespace TpmUtils
                     // DisableForceClear is a volatile flag that a platform restart resets, so one
                     // restart and retry is attempted. A second failure is only logged and the
                     // state change continues.
-                    if (status == TPM_RETURN_CODE.TPM_CLEAR_DISABLED)
+                    if (status == TPM_RC.TPM_CLEAR_DISABLED)
                     {
                         _logger.LogMessage("the clear was disable so restarting the platform", Message.Severity.Debug);
                         TpmGeneral.RestartPlatform(true);
@@ -2600,7 +2600,7 @@ namespace TpmUtils
                 status = ForceClear();
                 if (status != TPM_SUCCESS)
                 {
-                    if (status == TPM_RETURN_CODE.TPM_CLEAR_DISABLED)
+                    if (status == TPM_RC.TPM_CLEAR_DISABLED)
                     {
                         _logger.LogMessage("the clear was disable so restarting the platform", Message.Severity.Debug);
                         TpmGeneral.RestartPlatform(true);
@@ -2643,7 +2643,7 @@ namespace TpmUtils
             if (_prFlags.Disable != 1) // if the TPM is disable the rest still will be fine so we need to verify
             {
                 status = TPMDisable();
-                if (status != TPM_SUCCESS && status != TPM_RETURN_CODE.TPM_DISABLED)
+                if (status != TPM_SUCCESS && status != TPM_RC.TPM_DISABLED)
                 {
                     TpmUtils._logger.LogMessage("the TPM Disabled, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
@@ -2677,7 +2677,7 @@ namespace TpmUtils
                 status = ForceClear();
                 if (status != TPM_SUCCESS)
                 {
-                    if (status == TPM_RETURN_CODE.TPM_CLEAR_DISABLED)
+                    if (status == TPM_RC.TPM_CLEAR_DISABLED)
                     {
                         _logger.LogMessage("the clear was disable so restarting the platform", Message.Severity.Debug);
                         TpmGeneral.RestartPlatform(true);
@@ -2715,7 +2715,7 @@ namespace TpmUtils
                     TpmUtils._tpmAdmin.SetOperatorAuth(_tpmConfig.ConfAdmin.OperatorAuthData);
                 }
                 status = TpmUtils._tpmAdmin.SetTempDeactivated();
-                if (status != TPM_SUCCESS && status != TPM_RETURN_CODE.TPM_DEACTIVATED)
+                if (status != TPM_SUCCESS && status != TPM_RC.TPM_DEACTIVATED)
                 {
                     TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
@@ -2757,7 +2757,7 @@ namespace TpmUtils
                 status = ForceClear();
                 if (status != TPM_SUCCESS)
                 {
-                    if (status == TPM_RETURN_CODE.TPM_CLEAR_DISABLED)
+                    if (status == TPM_RC.TPM_CLEAR_DISABLED)
                     {
                         _logger.LogMessage("the clear was disable so restarting the platform", Message.Severity.Debug);
                         TpmGeneral.RestartPlatform(true);
@@ -2787,7 +2787,7 @@ namespace TpmUtils
                     TpmUtils._tpmAdmin.SetOperatorAuth(_tpmConfig.ConfAdmin.OperatorAuthData);
                 }
                 status = SetTempDeactivated();
-                if (status != TPM_SUCCESS && status != TPM_RETURN_CODE.TPM_DEACTIVATED)
+                if (status != TPM_SUCCESS && status != TPM_RC.TPM_DEACTIVATED)
                 {
                     TpmUtils._logger.LogMessage("the TPM deactivated, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
@@ -2803,7 +2803,7 @@ namespace TpmUtils
             if (_prFlags.Disable != 1) // if the TPM is disable the rest still will be fine so we need to verify
             {
                 status = TPMDisable();
-                if (status != TPM_SUCCESS && status != TPM_RETURN_CODE.TPM_DISABLED)
+                if (status != TPM_SUCCESS && status != TPM_RC.TPM_DISABLED)
                 {
                     TpmUtils._logger.LogMessage("the TPM Disable, failed - Error: " + Common.ReturnCodeOutput(status), Message.Severity.Error);
                     return status;
@@ -2847,7 +2847,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_OWNER, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_OWNER, out buffer);
                 // The owner property answers with a boolean in its first byte. Each read of
                 // GetOwner sends a command to the chip and overwrites the cached _owner.
                 _owner = Pack.ToBoolean(buffer[0]);
@@ -2878,7 +2878,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_MAX_KEYS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_MAX_KEYS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -2891,7 +2891,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_TRANSPORT, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_TRANSPORT, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -2904,7 +2904,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_SESSIONS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_SESSIONS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -2917,7 +2917,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_AUTHSESS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_AUTHSESS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -2930,7 +2930,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_MAX_COUNTERS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_MAX_COUNTERS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -2943,7 +2943,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_SESSIONS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_SESSIONS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -2956,7 +2956,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_AVAIL_AUTHSESS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_AVAIL_AUTHSESS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -2969,7 +2969,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_AVAIL_TRANSPORT, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_AVAIL_TRANSPORT, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -2982,7 +2982,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_AVAIL_COUNTERS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_AVAIL_COUNTERS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -2996,7 +2996,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_AVAIL_KEYS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_AVAIL_KEYS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3009,7 +3009,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_PCR, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_PCR, out buffer);
                 if (buffer != null)
                 {
                     return Pack.ToUInt32(buffer);
@@ -3031,7 +3031,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_DIR, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_DIR, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3044,7 +3044,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_ID, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_ID, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3057,7 +3057,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_MIN_COUNTER, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_MIN_COUNTER, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3070,7 +3070,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_AVAIL_CONTEXT, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_AVAIL_CONTEXT, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3083,7 +3083,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_MAX_CONTEXT, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_MAX_CONTEXT, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3096,7 +3096,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_MAX_FAMILY, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_MAX_FAMILY, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3109,7 +3109,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_TIS_TIMEOUT, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_TIS_TIMEOUT, out buffer);
                 return Pack.ToUInt32Array(buffer);
             }
         }
@@ -3122,7 +3122,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_STARTUP_EFFECT, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_STARTUP_EFFECT, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3135,7 +3135,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_MAX_DELEGATE, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_MAX_DELEGATE, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3148,7 +3148,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_MAX_DAA_SESSIONS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_MAX_DAA_SESSIONS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3161,7 +3161,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_DAA_SESSIONS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_DAA_SESSIONS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3174,7 +3174,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_CONTEXT_DIST, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_CONTEXT_DIST, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3187,7 +3187,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_DAA_INTERRUPT, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_DAA_INTERRUPT, out buffer);
                 return Pack.ToBoolean(buffer[0]);
             }
         }
@@ -3200,7 +3200,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_DELEGATE_COMMANDS, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_DELEGATE_COMMANDS, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3213,7 +3213,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_DURATION, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_DURATION, out buffer);
                 // A copy of the durations the chip reports replaces the built-in defaults in
                 // _commandDuration. The defaults are used only until this property has been read
                 // once.
@@ -3230,7 +3230,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_ACTIVE_COUNTER, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_ACTIVE_COUNTER, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3243,7 +3243,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_MAX_NV_AVAILABLE, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_MAX_NV_AVAILABLE, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }
@@ -3256,7 +3256,7 @@ namespace TpmUtils
             get
             {
                 byte[] buffer = null;
-                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_INPUT_BUFFER, out buffer);
+                GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY, (uint)TPM_CAP_PROP_SUB_CAP.TPM_CAP_PROP_INPUT_BUFFER, out buffer);
                 return Pack.ToUInt32(buffer);
             }
         }

@@ -1626,8 +1626,8 @@ namespace TpmUtils
             TPM_KEY12 signingKey = new TPM_KEY12();
             signingKey.KeyUsage = (ushort)TPM_KEY_USAGE._TPM_KEY_USAGE.TPM_KEY_SIGNING;
             signingKey.KeyLength = 512;
-            signingKey.AlgorithmParms.EncScheme = (ushort)(TPM_ENC_SCHEME._TPM_ENC_SCHEME.TPM_ES_NONE);
-            signingKey.AlgorithmParms.SigScheme = (ushort)(TPM_SIG_SCHEME._TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1);
+            signingKey.AlgorithmParms.EncScheme = (ushort)(TPM_ES._TPM_ENC_SCHEME.TPM_ES_NONE);
+            signingKey.AlgorithmParms.SigScheme = (ushort)(TPM_SS._TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1);
             _status = _tpmStorage.CreateWrapKey(signingKey);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
@@ -3429,8 +3429,8 @@ namespace TpmUtils
             //Using Legacy Keys
             TPM_KEY legacyKey = new TPM_KEY();
             legacyKey.KeyUsage = (ushort)(TPM_KEY_USAGE._TPM_KEY_USAGE.TPM_KEY_LEGACY);
-            legacyKey.AlgorithmParms.SigScheme = (ushort)(TPM_SIG_SCHEME._TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1);
-            legacyKey.AlgorithmParms.EncScheme = (ushort)(TPM_ENC_SCHEME._TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15);
+            legacyKey.AlgorithmParms.SigScheme = (ushort)(TPM_SS._TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1);
+            legacyKey.AlgorithmParms.EncScheme = (ushort)(TPM_ES._TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15);
             
             // Legacy Key
             _status = _tpmStorage.CreateWrapKey(legacyKey);

@@ -19,11 +19,6 @@ namespace TpmUtils
     /// </summary>
     public class TpmCrypto : TpmUtils
     {
-        private const uint KH_SRK = 0x40000000;
-        private const uint KH_EK = 0x40000006;
-        private const ushort TAG_RQU_COMMAND = 0xC1;
-        private const ushort TAG_RQU_AUTH1_COMMAND = 0xC2;
-        private const ushort ES_RSAESPKCSv15 = 0x0002;
         private static readonly byte[] DEFAULT_EXPONENT = { 0x01, 0x00, 0x01 };
         // DER prefix of a SHA-1 DigestInfo (PKCS#1 v1.5 signatures)
         private static readonly byte[] SHA1_DIGEST_INFO = { 0x30, 0x21, 0x30, 0x09, 0x06, 0x05, 0x2B, 0x0E, 0x03, 0x02, 0x1A, 0x05, 0x00, 0x04, 0x14 };
@@ -64,7 +59,7 @@ namespace TpmUtils
         /// <summary>Usage secret of a loaded key (SRK: from the config), null if unknown.</summary>
         private static byte[] KeyAuth(uint keyHandle)
         {
-            if (keyHandle == KH_SRK) return Config.ConfAdmin.SrkAuthData;
+            if (keyHandle == _KH_SRK) return Config.ConfAdmin.SrkAuthData;
             return Keys.ContainsKey(keyHandle) ? Keys[keyHandle].DataUsageAuth : null;
         }
 
@@ -107,10 +102,7 @@ namespace TpmUtils
                 Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding rsa = new Org.BouncyCastle.Crypto.Encodings.Pkcs1Encoding(new Org.BouncyCastle.Crypto.Engines.RsaEngine());
                 rsa.Init(false, BcKey(RsaParams(modulus, exponent)));
                 byte[] m = rsa.ProcessBlock(signature, 0, signature.Length);
-                byte[] info = new byte[SHA1_DIGEST_INFO.Length + digest.Length];
-                Array.Copy(SHA1_DIGEST_INFO, info, SHA1_DIGEST_INFO.Length);
-                Array.Copy(digest, 0, info, SHA1_DIGEST_INFO.Length, digest.Length);
-                return TpmGeneral.IsEqual(m, info) || TpmGeneral.IsEqual(m, digest);
+                return TpmGeneral.IsEqual(m, TpmGeneral.Concatenate(SHA1_DIGEST_INFO, digest)) || TpmGeneral.IsEqual(m, digest);
             }
             catch (Exception)
             {
@@ -148,7 +140,7 @@ namespace TpmUtils
         /// </summary>
         public static byte[] EncryptSecret(uint keyHandle, byte[] data)
         {
-            TPM_STORE_PUBKEY pub = keyHandle == KH_EK ? Config.ConfReporting.EKPubKey : keyHandle == KH_SRK ? Config.ConfAdmin.SrkPub : null;
+            TPM_STORE_PUBKEY pub = keyHandle == (uint)TPM_KEY_HANDLES.TPM_KH_EK ? Config.ConfReporting.EKPubKey : keyHandle == _KH_SRK ? Config.ConfAdmin.SrkPub : null;
             try
             {
                 // EK and SRK are always RSAESOAEP_SHA1_MGF1 keys
@@ -176,7 +168,7 @@ namespace TpmUtils
             {
                 RSAParameters p = RsaParams(key.PubKey.Key, Exponent(key.AlgorithmParms));
                 uint bits = (uint)key.PubKey.Key.Length * 8;
-                if (key.AlgorithmParms.EncScheme == ES_RSAESPKCSv15)
+                if (key.AlgorithmParms.EncScheme == TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15)
                 {
                     return RSAPKCSV15Encrypt(data, p, bits);
                 }
@@ -291,31 +283,30 @@ namespace TpmUtils
         }
         #endregion
 
-        #region Sending helpers
+        #region Sending helpers (TpmReporting uses them too)
         /// <summary>Sends with an existing session: OSAP/DSAP use their shared secret, others (OIAP) authData.</summary>
-        private static void SendAuth(TPM_ORD_REQ_AUTH1 req, TPM_ORD_RESP_AUTH1 resp, uint authHandle, byte[] authData)
+        internal static void SendAuth(TPM_ORD_REQ_AUTH1 req, TPM_ORD_RESP_AUTH1 resp, uint authHandle, byte[] authData)
         {
-            if (Session.IsOSAPSession(authHandle) || Session.IsDSAPSession(authHandle))
-            {
-                TpmGeneral.SendTpmOrdinal(req, resp, authHandle);
-            }
-            else
-            {
-                TpmGeneral.SendTpmOrdinal(req, resp, authHandle, authData);
-            }
+            TpmGeneral.SendTpmOrdinal(req, resp, authHandle, Session.IsOSAPSession(authHandle) || Session.IsDSAPSession(authHandle) ? null : authData);
+        }
+
+        /// <summary>A new owner session: OSAP or OIAP as the mode says.</summary>
+        internal static uint OwnerSession()
+        {
+            return Session.Osap ? Session.CreateOSAPOwner() : Session.CreateOIAP();
         }
 
         /// <summary>Sends an ordinal authorised by a key: none for AUTH_NEVER keys, else a new OSAP or OIAP session.</summary>
-        private void SendKeyOrdinal(TPM_ORD_REQ_AUTH1 req, TPM_ORD_RESP_AUTH1 resp, uint keyHandle)
+        internal static void SendKeyOrdinal(TPM_ORD_REQ_AUTH1 req, TPM_ORD_RESP_AUTH1 resp, uint keyHandle)
         {
             if (Keys.ContainsKey(keyHandle) && Keys[keyHandle].Key.AuthDataUsage == 0)
             {
-                req.Tag = TAG_RQU_COMMAND;
+                req.Tag = TPM_TAG.TPM_TAG_RQU_COMMAND;
                 TpmGeneral.SendTpmOrdinal(req, resp);
             }
-            else if (Osap)
+            else if (Session.Osap)
             {
-                TpmGeneral.SendTpmOrdinal(req, resp, keyHandle == KH_SRK ? Session.CreateOSAPSrk() : Session.CreateOSAPKeyHandle(keyHandle));
+                TpmGeneral.SendTpmOrdinal(req, resp, keyHandle == _KH_SRK ? Session.CreateOSAPSrk() : Session.CreateOSAPKeyHandle(keyHandle));
             }
             else
             {
@@ -323,24 +314,11 @@ namespace TpmUtils
             }
         }
 
-        /// <summary>Sends an owner-authorised ordinal with a new OSAP or OIAP owner session.</summary>
-        private void SendOwnerOrdinal(TPM_ORD_REQ_AUTH1 req, TPM_ORD_RESP_AUTH1 resp)
-        {
-            if (Osap)
-            {
-                TpmGeneral.SendTpmOrdinal(req, resp, Session.CreateOSAPOwner());
-            }
-            else
-            {
-                Session.SendTpmOrdinalUsingOIAP(req, resp);
-            }
-        }
-
         /// <summary>
         /// Two optional sessions (BAD_HANDLE = not used): both give AUTH2, one gives AUTH1 with it
         /// in Trailer1, none sends the command without authorization.
         /// </summary>
-        private static void SendAuth2(TPM_ORD_REQ_AUTH2 req, TPM_ORD_RESP_AUTH2 resp, uint handle1, byte[] auth1, uint handle2, byte[] auth2)
+        internal static void SendAuth2(TPM_ORD_REQ_AUTH2 req, TPM_ORD_RESP_AUTH2 resp, uint handle1, byte[] auth1, uint handle2, byte[] auth2)
         {
             bool use1 = handle1 != TpmSession.BAD_HANDLE, use2 = handle2 != TpmSession.BAD_HANDLE;
             if (use1 && use2)
@@ -358,12 +336,12 @@ namespace TpmUtils
             }
             else if (use1 || use2)
             {
-                req.Tag = TAG_RQU_AUTH1_COMMAND;
+                req.Tag = TPM_TAG.TPM_TAG_RQU_AUTH1_COMMAND;
                 SendAuth(req, resp, use1 ? handle1 : handle2, use1 ? auth1 : auth2);
             }
             else
             {
-                req.Tag = TAG_RQU_COMMAND;
+                req.Tag = TPM_TAG.TPM_TAG_RQU_COMMAND;
                 TpmGeneral.SendTpmOrdinal(req, resp);
             }
         }
@@ -415,11 +393,8 @@ namespace TpmUtils
         /// <summary>TPM_Sign with a new session for the key.</summary>
         public uint Sign(uint keyHandle, byte[] areaToSign, out byte[] signature)
         {
-            TPM_SignReq req = new TPM_SignReq();
+            TPM_SignReq req = SignReq(keyHandle, areaToSign);
             TPM_SignResp resp = new TPM_SignResp();
-            req.KeyHandle = keyHandle;
-            req.AreaToSignSize = (uint)areaToSign.Length;
-            req.AreaToSign = areaToSign;
             SendKeyOrdinal(req, resp, keyHandle);
             signature = resp.ReturnCode == 0 ? resp.Sig : null;
             return resp.ReturnCode;
@@ -428,15 +403,17 @@ namespace TpmUtils
         /// <summary>TPM_Sign with the given session; valid tells whether the signature verifies.</summary>
         public uint Sign(uint keyHandle, byte[] areaToSign, uint authHandle, out byte[] signature, out bool valid)
         {
-            TPM_SignReq req = new TPM_SignReq();
+            TPM_SignReq req = SignReq(keyHandle, areaToSign);
             TPM_SignResp resp = new TPM_SignResp();
-            req.KeyHandle = keyHandle;
-            req.AreaToSignSize = (uint)areaToSign.Length;
-            req.AreaToSign = areaToSign;
             SendAuth(req, resp, authHandle, KeyAuth(keyHandle));
             signature = resp.ReturnCode == 0 ? resp.Sig : null;
             valid = resp.ReturnCode == 0 && VerifySignature(keyHandle, areaToSign, signature);
             return resp.ReturnCode;
+        }
+
+        private static TPM_SignReq SignReq(uint keyHandle, byte[] areaToSign)
+        {
+            return new TPM_SignReq { KeyHandle = keyHandle, AreaToSignSize = (uint)areaToSign.Length, AreaToSign = areaToSign };
         }
 
         /// <summary>Signs a random digest with the key (TPM_Sign) and verifies it with the key's public part.</summary>
@@ -460,17 +437,7 @@ namespace TpmUtils
             req.KeyHandle = keyHandle;
             req.AntiReplay = antiReplay;
             SendAuth2(req, resp, certAuthHandle, KeyAuth(certKeyHandle), keyAuthHandle, KeyAuth(keyHandle));
-
-            certifyInfo = null;
-            signature = null;
-            valid = false;
-            if (resp.ReturnCode == 0)
-            {
-                certifyInfo = resp.CertifyInfo;
-                signature = resp.OutData;
-                valid = VerifySignature(certKeyHandle, CreateSHA1(Pack.ToBuffer(resp.CertifyInfo)), signature);
-            }
-            return resp.ReturnCode;
+            return Certified(resp, resp.CertifyInfo, resp.OutData, certKeyHandle, out certifyInfo, out signature, out valid);
         }
 
         /// <summary>TPM_CertifyKey2 (keyAuth = Trailer1, certAuth = Trailer2; with one session it is certAuth).</summary>
@@ -484,16 +451,16 @@ namespace TpmUtils
             req.MigrationPubDigest = migrationPubDigest;
             req.AntiReplay = antiReplay;
             SendAuth2(req, resp, keyAuthHandle, KeyAuth(keyHandle), certAuthHandle, KeyAuth(certKeyHandle));
+            return Certified(resp, resp.CertifyInfo, resp.OutData, certKeyHandle, out certifyInfo, out signature, out valid);
+        }
 
-            certifyInfo = null;
-            signature = null;
-            valid = false;
-            if (resp.ReturnCode == 0)
-            {
-                certifyInfo = resp.CertifyInfo;
-                signature = resp.OutData;
-                valid = VerifySignature(certKeyHandle, CreateSHA1(Pack.ToBuffer(resp.CertifyInfo)), signature);
-            }
+        /// <summary>Outputs of a certify command (null on failure); valid: certKeyHandle's signature over the info verifies.</summary>
+        private static uint Certified<T>(TPM_ORD_GEN_RESP resp, T info, byte[] outData, uint certKeyHandle, out T certifyInfo, out byte[] signature, out bool valid) where T : class
+        {
+            bool ok = resp.ReturnCode == 0;
+            certifyInfo = ok ? info : null;
+            signature = ok ? outData : null;
+            valid = ok && VerifySignature(certKeyHandle, CreateSHA1(Pack.ToBuffer(info)), outData);
             return resp.ReturnCode;
         }
         #endregion
@@ -559,12 +526,7 @@ namespace TpmUtils
         /// <summary>TPM_ReleaseCounterOwner with a new owner session.</summary>
         public uint ReleaseCounterOwner(uint countID)
         {
-            TPM_ReleaseCounterOwnerReq req = new TPM_ReleaseCounterOwnerReq();
-            TPM_ReleaseCounterOwnerResp resp = new TPM_ReleaseCounterOwnerResp();
-            req.CountID = countID;
-            SendOwnerOrdinal(req, resp);
-            if (resp.ReturnCode == 0) _tpmConfig.ConfCrypto.CounterStore.Remove(countID);
-            return resp.ReturnCode;
+            return ReleaseCounterOwner(countID, OwnerSession(), null);
         }
 
         /// <summary>TPM_ReleaseCounterOwner with the given session; an empty ownerAuth means the configured owner secret.</summary>

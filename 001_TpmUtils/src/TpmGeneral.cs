@@ -551,7 +551,7 @@ namespace TpmUtils
         //contains the filter, sorted by name
         public static Type[] GetTypesFromDLL(string dllName, string filter) {
             string currDir = Directory.GetCurrentDirectory();
-            currDir = Path.Combine(currDir, dllName);
+            currDir = currDir + "/" + dllName;
             Assembly a = Assembly.LoadFrom(currDir);
             Type[] ts = a.GetExportedTypes();
 
@@ -1568,7 +1568,7 @@ namespace TpmUtils
             string currDir = Directory.GetCurrentDirectory();
             TpmOrdinalsFactory tof = TpmOrdinalsFactory.GetInstance();
             TpmModes tm;
-            currDir = Path.Combine(currDir, "TpmOrdinals.dll");
+            currDir = currDir + "/TpmOrdinals.dll";
             Assembly a = Assembly.LoadFrom(currDir);
 
             for (int i = 0; i < ts.Length; i++) {
@@ -1610,7 +1610,7 @@ namespace TpmUtils
             string currDir = Directory.GetCurrentDirectory();
             TpmOrdinalsFactory tof = TpmOrdinalsFactory.GetInstance();
             TpmModes tm;
-            currDir = Path.Combine(currDir, "TpmOrdinals.dll");
+            currDir = currDir + "/TpmOrdinals.dll";
             Assembly a = Assembly.LoadFrom(currDir);
 
             for (int i = 0; i < ts.Length; i++) {

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
@@ -19,8 +18,6 @@ namespace TpmUtils
     /// </summary>
     public class TpmReporting : TpmUtils
     {
-        private readonly TPMDAA _daa = new TPMDAA();
-
         private TpmReporting() { }
 
         /// <summary>returns the single instance of the reporting commands</summary>
@@ -33,10 +30,7 @@ namespace TpmUtils
             return TpmUtils._tpmReporting;
         }
 
-        public TPMDAA DAA
-        {
-            get { return _daa; }
-        }
+        public TPMDAA DAA { get; } = new TPMDAA();
 
         #region PCR helpers (static)
 
@@ -147,36 +141,11 @@ namespace TpmUtils
 
         #endregion
 
-        #region Sending helpers
+        #region Sending helpers (the session ones are TpmCrypto's)
 
-        /// <summary>OIAP needs the secret itself; OSAP and DSAP carry their own.</summary>
-        private static byte[] Secret(uint authHandle, byte[] authData)
+        private static void SendOwner(TPM_ORD_REQ_AUTH1 req, TPM_ORD_RESP_AUTH1 resp, uint authHandle)
         {
-            return _tpmSession.IsOSAPSession(authHandle) || _tpmSession.IsDSAPSession(authHandle) ? null : authData;
-        }
-
-        private uint OwnerSession()
-        {
-            return Osap ? _tpmSession.CreateOSAPOwner() : _tpmSession.CreateOIAP();
-        }
-
-        private static void SendOwner(TPM_ORD_GEN_REQ req, TPM_ORD_GEN_RESP resp, uint authHandle)
-        {
-            TpmGeneral.SendTpmOrdinal(req, resp, authHandle, Secret(authHandle, _tpmConfig.ConfAdmin.OwnerAuthData));
-        }
-
-        /// <summary>Authorizes with the key's usage secret; sessionless when the key needs none.</summary>
-        private void SendWithKey(TPM_ORD_REQ_AUTH1 req, TPM_ORD_RESP_AUTH1 resp, uint keyHandle)
-        {
-            TPMConfig.TpmStorage.KeyHandle kh;
-            if (!TpmStorage.GetInstance().LoadedKeys.TryGetValue(keyHandle, out kh) || kh.Key.AuthDataUsage == 0)
-            {
-                req.Tag = (ushort)TPM_TAG._TPM_TAG.TPM_TAG_RQU_COMMAND;
-                TpmGeneral.SendTpmOrdinal(req, resp);
-                return;
-            }
-            uint authHandle = Osap ? _tpmSession.CreateOSAPKeyHandle(kh.DataUsageAuth, keyHandle) : _tpmSession.CreateOIAP();
-            TpmGeneral.SendTpmOrdinal(req, resp, authHandle, Secret(authHandle, kh.DataUsageAuth));
+            TpmCrypto.SendAuth(req, resp, authHandle, _tpmConfig.ConfAdmin.OwnerAuthData);
         }
 
         private uint Done(string name, uint rc)
@@ -240,7 +209,7 @@ namespace TpmUtils
             req.KeyHandle = keyHandle;
             req.ExternalData = externalData;
             req.TargetPCR = targetPCR;
-            SendWithKey(req, resp, keyHandle);
+            TpmCrypto.SendKeyOrdinal(req, resp, keyHandle);
             sig = resp.Sig;
             return Done("TPM_Quote", resp.ReturnCode);
         }
@@ -253,7 +222,7 @@ namespace TpmUtils
             req.ExternalData = externalData;
             req.TargetPCR = targetPCR;
             req.AddVersion = addVersion;
-            SendWithKey(req, resp, keyHandle);
+            TpmCrypto.SendKeyOrdinal(req, resp, keyHandle);
             sig = resp.Sig;
             versionInfo = resp.VersionInfo;
             return Done("TPM_Quote2", resp.ReturnCode);
@@ -305,7 +274,7 @@ namespace TpmUtils
 
         public uint OwnerReadPubek(out TPM_PUBKEY pubEndorsementKey)
         {
-            return OwnerReadPubek(OwnerSession(), out pubEndorsementKey);
+            return OwnerReadPubek(TpmCrypto.OwnerSession(), out pubEndorsementKey);
         }
 
         public uint OwnerReadPubek(uint authHandle, out TPM_PUBKEY pubEndorsementKey)
@@ -333,17 +302,17 @@ namespace TpmUtils
 
         public uint OwnerReadInternalSRKPub(out TPM_PUBKEY publicPortion)
         {
-            return OwnerReadInternalPub((uint)TPM_KEY_HANDLES.TPM_KH_SRK, OwnerSession(), out publicPortion);
+            return OwnerReadInternalPub((uint)TPM_KEY_HANDLES.TPM_KH_SRK, TpmCrypto.OwnerSession(), out publicPortion);
         }
 
         public uint OwnerReadInternalEKPub(out TPM_PUBKEY publicPortion)
         {
-            return OwnerReadInternalPub((uint)TPM_KEY_HANDLES.TPM_KH_EK, OwnerSession(), out publicPortion);
+            return OwnerReadInternalPub((uint)TPM_KEY_HANDLES.TPM_KH_EK, TpmCrypto.OwnerSession(), out publicPortion);
         }
 
         public uint DisablePubekRead()
         {
-            return DisablePubekRead(OwnerSession());
+            return DisablePubekRead(TpmCrypto.OwnerSession());
         }
 
         public uint DisablePubekRead(uint authHandle)
@@ -445,23 +414,14 @@ namespace TpmUtils
         {
             TPM_MakeIdentityReq req = new TPM_MakeIdentityReq();
             TPM_MakeIdentityResp resp = new TPM_MakeIdentityResp();
-            byte[] srkSecret = Secret(srkAuthHandle, _tpmConfig.ConfAdmin.SrkAuthData);
-            byte[] ownerSecret = Secret(ownerAuthHandle, _tpmConfig.ConfAdmin.OwnerAuthData);
             req.IdentityAuth = _tpmSession.EncryptAuthData(identityAuth, ownerAuthHandle) ?? new TPM_AUTHDATA();
             req.LabelPrivCADigest = labelPrivCADigest;
             req.IdKeyParams = idKeyParams;
-            _tpmSession.FillSessionTrailer1(req, srkSecret, srkAuthHandle, _tpmSession.ContinueSession);
-            _tpmSession.FillSessionTrailer2(req, ownerSecret, ownerAuthHandle, _tpmSession.ContinueSession);
-            TpmGeneral.SendTpmOrdinal(req, resp);
+            TpmCrypto.SendAuth2(req, resp, srkAuthHandle, _tpmConfig.ConfAdmin.SrkAuthData, ownerAuthHandle, _tpmConfig.ConfAdmin.OwnerAuthData);
             idKey = null;
             identityBinding = null;
             if (resp.ReturnCode == 0)
             {
-                if (_tpmSession.VerifySessionTrailer1(resp, srkSecret, srkAuthHandle) != 0 ||
-                    _tpmSession.VerifySessionTrailer2(resp, ownerSecret, ownerAuthHandle) != 0)
-                {
-                    _logger.LogMessage("Verification of the TPM_MakeIdentity Authorization Sessions Failed!!", Message.Severity.Error);
-                }
                 idKey = resp.IdKey;
                 identityBinding = resp.IdentityBinding;
                 TpmStorage.GetInstance().KeyList.Add(new TPMConfig.TpmStorage.KeyHandle(idKey, identityAuth.AuthData, new byte[20]));
@@ -543,20 +503,10 @@ namespace TpmUtils
             req.Blob = TpmCrypto.EncryptSecret((uint)TPM_KEY_HANDLES.TPM_KH_EK, plain) ?? new byte[0];
             req.BlobSize = (uint)req.Blob.Length;
 
-            uint keyAuthHandle = _tpmSession.CreateOIAP();
-            uint ownerAuthHandle = OwnerSession();
-            byte[] ownerSecret = Secret(ownerAuthHandle, _tpmConfig.ConfAdmin.OwnerAuthData);
-            _tpmSession.FillSessionTrailer1(req, kh.DataUsageAuth, keyAuthHandle, _tpmSession.ContinueSession);
-            _tpmSession.FillSessionTrailer2(req, ownerSecret, ownerAuthHandle, _tpmSession.ContinueSession);
-            TpmGeneral.SendTpmOrdinal(req, resp);
+            TpmCrypto.SendAuth2(req, resp, _tpmSession.CreateOIAP(), kh.DataUsageAuth, TpmCrypto.OwnerSession(), _tpmConfig.ConfAdmin.OwnerAuthData);
             symmetricKey = null;
             if (resp.ReturnCode == 0)
             {
-                if (_tpmSession.VerifySessionTrailer1(resp, kh.DataUsageAuth, keyAuthHandle) != 0 ||
-                    _tpmSession.VerifySessionTrailer2(resp, ownerSecret, ownerAuthHandle) != 0)
-                {
-                    _logger.LogMessage("Verification of the TPM_ActivateIdentity Authorization Sessions Failed!!", Message.Severity.Error);
-                }
                 symmetricKey = resp.SymmetricKey;
                 if (!TpmGeneral.IsEqual(symmetricKey.Data, sessionKeyData))
                 {
@@ -586,12 +536,7 @@ namespace TpmUtils
 
             private static uint Flush(uint handle)
             {
-                TPM_FlushSpecificReq req = new TPM_FlushSpecificReq();
-                TPM_FlushSpecificResp resp = new TPM_FlushSpecificResp();
-                req.Handle = handle;
-                req.ResourceType = (uint)TPM_RESOURCE_TYPE.TPM_RT_DAA_TPM;
-                TpmGeneral.SendTpmOrdinal(req, resp);
-                return resp.ReturnCode;
+                return TpmSession.GetInstance().FlushSpecific(handle, TPM_RESOURCE_TYPE._TPM_RESOURCE_TYPE.TPM_RT_DAA_TPM);
             }
 
             private static byte[] RandomBytes(int size)
@@ -647,10 +592,9 @@ namespace TpmUtils
 
             public class Issuer
             {
-                public readonly string Basename;
                 public readonly IssuerKey Key = new IssuerKey();
 
-                public Issuer(string basename) { Basename = basename; }
+                public Issuer(string basename) { }
             }
 
             public class Verifier

@@ -159,7 +159,6 @@ namespace TpmUtils
                 return false;
             }
 
-            // Like the branch above, this path tests respD, the tag parsed from the wrapped bytes.
             if (respD.Tag == (ushort)Constants.STRUCTURE_TAG.TPM_TAG_RSP_AUTH1_COMMAND)
             {
                 // One more 4-byte handle is subtracted, so a 60-byte response with one trailer of

@@ -237,7 +237,7 @@ namespace TpmUtils
             if (_tpmStorage.LoadedKeys[idHandle].Key.AuthDataUsage ==
                     (byte)TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER)
             {
-                ordReq.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
+                ordReq.Tag = (ushort)TPM_Tag.TPM_TAG_RQU_COMMAND;
 
                 TpmGeneral.SendTpmOrdinal(ordReq, ordResp);
             }
@@ -453,7 +453,7 @@ namespace TpmUtils
                     ==
                     (byte) TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
             {
-                ordReq.Tag = (ushort) TPM_TAG.TPM_TAG_RQU_COMMAND;
+                ordReq.Tag = (ushort) TPM_Tag.TPM_TAG_RQU_COMMAND;
 
                 TpmGeneral.SendTpmOrdinal(ordReq, ordResp);
             }
@@ -725,7 +725,7 @@ namespace TpmUtils
                     (byte)TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER) )
                )
             {
-                ordReq.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
+                ordReq.Tag = (ushort)TPM_Tag.TPM_TAG_RQU_COMMAND;
 
                 if (encHandle == (uint)TPM_KEY_HANDLES.TPM_KH_TRANSPORT)
                     ordReq.Secret = secret;

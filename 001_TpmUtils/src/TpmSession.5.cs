@@ -76,12 +76,12 @@ namespace TpmUtils
             // mentions keys and contexts.
             TPM_FlushSpecificReq req = new TPM_FlushSpecificReq();
             TPM_FlushSpecificResp resp = new TPM_FlushSpecificResp();
-            req.ResourceType = (uint)TPM_RESOURCE_TYPE.TPM_RT_AUTH; // Flushes only saved session handles
+            req.ResourceType = (uint)eTpmUtilsResourceType.TPM_RT_AUTH; // Flushes only saved session handles
             req.Handle = resourceHandle;
 
             TpmGeneral.SendTpmOrdinal(req, resp);
 
-            if (resp.ReturnCode == (uint)TPM_RESULT.TPM_SUCCESS)
+            if (resp.ReturnCode == (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 UpdateSessionStore(resourceHandle);
             }
@@ -120,13 +120,13 @@ namespace TpmUtils
             // touched.
             switch (resourceType)
             {
-                case (uint)TPM_RESOURCE_TYPE.TPM_RT_KEY:
+                case (uint)eTpmUtilsResourceType.TPM_RT_KEY:
                     return SaveKeyContext(resourceHandle, out contextBlob, out contextSize, transportHandle);
-                case (uint)TPM_RESOURCE_TYPE.TPM_RT_AUTH:
+                case (uint)eTpmUtilsResourceType.TPM_RT_AUTH:
                     return SaveAuthContext(resourceHandle, out contextBlob, out contextSize, transportHandle);
-                case (uint)TPM_RESOURCE_TYPE.TPM_RT_TRANS:
+                case (uint)eTpmUtilsResourceType.TPM_RT_TRANS:
                     return SaveTransportContext(resourceHandle, out contextBlob, out contextSize, transportHandle);
-                case (uint)TPM_RESOURCE_TYPE.TPM_RT_DAA_TPM:
+                case (uint)eTpmUtilsResourceType.TPM_RT_DAA_TPM:
                     return SaveDAAContext(resourceHandle, out contextBlob, out contextSize, transportHandle);
                 default:
                     {
@@ -173,9 +173,9 @@ namespace TpmUtils
         /// <returns> 0 for success, error code othewise</returns>
         public uint SaveKeyContext(uint keyHandle, out TPM_CONTEXT_BLOB contextBlob, out uint contextSize, params uint[] transportHandle)
         {
-            uint status = SaveResourceContext((uint)TPM_RESOURCE_TYPE.TPM_RT_KEY, keyHandle, out contextBlob, out contextSize, transportHandle);
+            uint status = SaveResourceContext((uint)eTpmUtilsResourceType.TPM_RT_KEY, keyHandle, out contextBlob, out contextSize, transportHandle);
 
-            if (status == (uint)TPM_RESULT.TPM_SUCCESS)
+            if (status == (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 // The key data is filed under the blob's hash code, and LoadContextOverTransport
                 // looks it up with the same expression. The blob handed back for loading must give
@@ -225,11 +225,11 @@ namespace TpmUtils
                 DSAPsession = true;
             }
 
-            uint status = SaveResourceContext((uint)TPM_RESOURCE_TYPE.TPM_RT_AUTH, sessionHandle, out contextBlob, out contextSize, transportHandle);
+            uint status = SaveResourceContext((uint)eTpmUtilsResourceType.TPM_RT_AUTH, sessionHandle, out contextBlob, out contextSize, transportHandle);
 
             // If a session is still open after the save, the method returns TPM_SUCCESS early. In
             // that case the session store keeps the handle and no context entry is recorded.
-            if (status == (uint)TPM_RESULT.TPM_SUCCESS)// if the session was closed or time out this will be unsuccessful
+            if (status == (uint)eTpmResultCode.TPM_SUCCESS)// if the session was closed or time out this will be unsuccessful
             {
                 if (OIAPsession)
                 {
@@ -269,7 +269,7 @@ namespace TpmUtils
 
 
                 // save the session data in the contextHandle structure
-                contextHandle = new ContextHandle((uint)TPM_RESOURCE_TYPE.TPM_RT_AUTH, sessionType, tempSessionHandle, contextBlob, contextSize);
+                contextHandle = new ContextHandle((uint)eTpmUtilsResourceType.TPM_RT_AUTH, sessionType, tempSessionHandle, contextBlob, contextSize);
 
                 // remove the context slot from the local session store
                 // update the local context store
@@ -296,12 +296,12 @@ namespace TpmUtils
         {
             ContextHandle contextHandle;
 
-            uint status = SaveResourceContext((uint)TPM_RESOURCE_TYPE.TPM_RT_TRANS, transHandle, out contextBlob, out contextSize, transportHandle);
+            uint status = SaveResourceContext((uint)eTpmUtilsResourceType.TPM_RT_TRANS, transHandle, out contextBlob, out contextSize, transportHandle);
 
-            if (status == (uint)TPM_RESULT.TPM_SUCCESS)
+            if (status == (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 // create the saved transport session struct
-                contextHandle = new ContextHandle((uint)TPM_RESOURCE_TYPE.TPM_RT_TRANS, (ushort)eSessionTypes.TPM_ST_TRANSPORT, _transportStore[transHandle], contextBlob, contextSize);
+                contextHandle = new ContextHandle((uint)eTpmUtilsResourceType.TPM_RT_TRANS, (ushort)eSessionTypes.TPM_ST_TRANSPORT, _transportStore[transHandle], contextBlob, contextSize);
 
                 // closed the transport session on the TPM 
                 if (IsTransportSessionOpen(transHandle))
@@ -333,13 +333,13 @@ namespace TpmUtils
         /// <returns> 0 for success, error code otherwise</returns>
         public uint SaveDAAContext(uint daaHandle, out TPM_CONTEXT_BLOB contextBlob, out uint contextSize, params uint[] transportHandle)
         {
-            uint status = SaveResourceContext((uint)TPM_RESOURCE_TYPE.TPM_RT_DAA_TPM, daaHandle, out contextBlob, out contextSize, transportHandle);
+            uint status = SaveResourceContext((uint)eTpmUtilsResourceType.TPM_RT_DAA_TPM, daaHandle, out contextBlob, out contextSize, transportHandle);
 
-            if (status == (uint)TPM_RESULT.TPM_SUCCESS)
+            if (status == (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 // A DAA context is stored with session type 0 and no resource data. Loading it
                 // returns before this entry is removed, so it stays in the context store.
-                _contextStore.Add(contextBlob.ContextCount, new ContextHandle((uint)TPM_RESOURCE_TYPE.TPM_RT_DAA_TPM, 0, null, contextBlob, contextSize));
+                _contextStore.Add(contextBlob.ContextCount, new ContextHandle((uint)eTpmUtilsResourceType.TPM_RT_DAA_TPM, 0, null, contextBlob, contextSize));
             }
 
             return status;
@@ -384,7 +384,7 @@ namespace TpmUtils
         {
             uint status = LoadResourceContext(contextBlob, contextSize, out resourceHandle, transportHandle, keepHandle, entityHandle);
 
-            if (status != (uint)TPM_RESULT.TPM_SUCCESS)
+            if (status != (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 return status;
             }
@@ -395,18 +395,18 @@ namespace TpmUtils
             uint newResourceHandle = resourceHandle; // may receive a handle different from the old one
 
             ushort sessionType = (ushort)eSessionTypes.TPM_ST_OIAP; // default value
-            if (contextBlob.ResourceType == (uint)TPM_RESOURCE_TYPE.TPM_RT_AUTH)
+            if (contextBlob.ResourceType == (uint)eTpmUtilsResourceType.TPM_RT_AUTH)
             {
                 // For an auth context, the session type comes from the local record made at save
                 // time. This throws KeyNotFoundException if the context was not saved through this
                 // class, or if that record was already removed.
                 sessionType = _contextStore[contextBlob.ContextCount].SessionType;
             }
-            else if (contextBlob.ResourceType == (uint)TPM_RESOURCE_TYPE.TPM_RT_TRANS)
+            else if (contextBlob.ResourceType == (uint)eTpmUtilsResourceType.TPM_RT_TRANS)
             {
                 sessionType = (ushort)eSessionTypes.TPM_ST_TRANSPORT;
             }
-            else if (contextBlob.ResourceType == (uint)TPM_RESOURCE_TYPE.TPM_RT_DAA_TPM)
+            else if (contextBlob.ResourceType == (uint)eTpmUtilsResourceType.TPM_RT_DAA_TPM)
             {
                 // DAA contexts skip all local bookkeeping.
                 return status; // we don't have to do anything
@@ -417,7 +417,7 @@ namespace TpmUtils
             // is already in the store.
             if (_tpmConfig.ConfGeneral.Test == true)
             {
-                if (contextBlob.ResourceType == (uint)TPM_RESOURCE_TYPE.TPM_RT_AUTH || contextBlob.ResourceType == (uint)TPM_RESOURCE_TYPE.TPM_RT_TRANS)
+                if (contextBlob.ResourceType == (uint)eTpmUtilsResourceType.TPM_RT_AUTH || contextBlob.ResourceType == (uint)eTpmUtilsResourceType.TPM_RT_TRANS)
                 {
                     if (sessionType == (uint)eSessionTypes.TPM_ST_OIAP)
                     {
@@ -600,7 +600,7 @@ namespace TpmUtils
                 //update the local context store
                 _contextStore.Remove(contextBlob.ContextCount);
             }
-            else if (contextBlob.ResourceType == (uint)TPM_RESOURCE_TYPE.TPM_RT_KEY)
+            else if (contextBlob.ResourceType == (uint)eTpmUtilsResourceType.TPM_RT_KEY)
             {
                 // Keys are tried last, only when the old handle is in neither the session store
                 // nor the transport store. The key data is found by the blob's hash code, as
@@ -629,11 +629,11 @@ namespace TpmUtils
             availableSlots = 0;
             byte[] resultBuffer;
             _status = _tpmAdmin.GetCapability(
-                (uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY,
+                (uint)eTpmCapabilityAreas.TPM_CAP_PROPERTY,
                  TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_AVAIL_SAVED_SESSIONS,
                 out resultBuffer);
 
-            if (_status != (uint)TPM_RESULT.TPM_SUCCESS)
+            if (_status != (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 _logger.LogMessage("TPM_GetCapability failed with error: " + Common.ReturnCodeOutput(_status), Severity.Warning);
                 return _status;
@@ -655,11 +655,11 @@ namespace TpmUtils
             maxSlots = 0;
             byte[] resultBuffer;
             _status = _tpmAdmin.GetCapability(
-                (uint)TPM_CAPABILITY_AREA.TPM_CAP_PROPERTY,
+                (uint)eTpmCapabilityAreas.TPM_CAP_PROPERTY,
                 TPM_CAPABILITY_AREA._TPM_CAP_PROPERTY.TPM_CAP_PROP_MAX_SAVED_SESSIONS,
                 out resultBuffer);
 
-            if (_status != (uint)TPM_RESULT.TPM_SUCCESS)
+            if (_status != (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 _logger.LogMessage("TPM_GetCapability failed with error: " + Common.ReturnCodeOutput(_status), Severity.Warning);
                 return _status;
@@ -682,11 +682,11 @@ namespace TpmUtils
             byte[] resultBuffer;
 
             _status = _tpmAdmin.GetCapability(
-                (uint)TPM_CAPABILITY_AREA.TPM_CAP_HANDLE,
-                (uint)TPM_RESOURCE_TYPE.TPM_RT_CONTEXT,
+                (uint)eTpmCapabilityAreas.TPM_CAP_HANDLE,
+                (uint)eTpmUtilsResourceType.TPM_RT_CONTEXT,
                 out resultBuffer);
 
-            if (_status != (uint)TPM_RESULT.TPM_SUCCESS)
+            if (_status != (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 _logger.LogMessage("TPM_GetCapability failed with error: " + Common.ReturnCodeOutput(_status), Severity.Warning);
                 return _status;
@@ -796,21 +796,21 @@ namespace TpmUtils
                 {
                     // A handle that is not a known OIAP, OSAP or DSAP session is rejected locally
                     // with TPM_INVALID_AUTHHANDLE, and nothing is sent.
-                    return (uint)TPM_RESULT.TPM_INVALID_AUTHHANDLE;
+                    return (uint)eTpmResultCode.TPM_INVALID_AUTHHANDLE;
                 }
             }
             else
             {
-                request.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND; // no authorisation is sent
+                request.Tag = (ushort)eTpmTagTypes.TPM_TAG_RQU_COMMAND; // no authorisation is sent
                 TpmGeneral.SendTpmOrdinal(request, response);
             }
 
             // This block runs for every return code except these three, including other error
             // codes. It runs before the success check below, so owner auth may be restored and
             // delegated sessions dropped even when the command failed.
-            if (response.ReturnCode != (uint)TPM_RESULT.TPM_BADINDEX
-                && response.ReturnCode != (uint)TPM_RESULT.TPM_DELEGATE_FAMILY
-                && response.ReturnCode != (uint)TPM_RESULT.TPM_AUTHFAIL)
+            if (response.ReturnCode != (uint)eTpmResultCode.TPM_BADINDEX
+                && response.ReturnCode != (uint)eTpmResultCode.TPM_DELEGATE_FAMILY
+                && response.ReturnCode != (uint)eTpmResultCode.TPM_AUTHFAIL)
             {
                 if (_tpmConfig.ConfSession.IsBackupOwnerInstalled)
                 {
@@ -825,7 +825,7 @@ namespace TpmUtils
                 RemoveAllDelegatedSessions();
             }
 
-            if (response.ReturnCode != (uint)TPM_RESULT.TPM_SUCCESS)
+            if (response.ReturnCode != (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 // The shared _status field is set on both the failure and the success return
                 // paths.
@@ -928,7 +928,7 @@ namespace TpmUtils
             // Family ID 0 is passed, because a create names no existing family.
             _status = Delegate_Manage(0, opCode, opDataSize, opData, out retDataSize, out retData, authHandle);
 
-            if (_status == (uint)TPM_RESULT.TPM_SUCCESS)
+            if (_status == (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 // A size other than 4 is logged, but the ID is still parsed from whatever bytes
                 // came back.
@@ -967,7 +967,7 @@ namespace TpmUtils
 
             _status = Delegate_Manage(familyID, opCode, opDataSize, opData, out retDataSize, out retData, authHandle);
 
-            if (_status == (uint)TPM_RESULT.TPM_SUCCESS)
+            if (_status == (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 if (retDataSize != 0)
                 {
@@ -1001,7 +1001,7 @@ namespace TpmUtils
 
             _status = Delegate_Manage(familyID, opCode, opDataSize, opData, out retDataSize, out retData, authHandle);
 
-            if (_status == (uint)TPM_RESULT.TPM_SUCCESS)
+            if (_status == (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 if (retDataSize != 0)
                 {
@@ -1029,7 +1029,7 @@ namespace TpmUtils
             // does not read opData for this opcode.
             _status = Delegate_Manage(familyID, opCode, 0, null, out retDataSize, out retData, authHandle);
 
-            if (_status == (uint)TPM_RESULT.TPM_SUCCESS)
+            if (_status == (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 if (retDataSize != 0)
                 {
@@ -1064,7 +1064,7 @@ namespace TpmUtils
             // The table read is sent without authorization.
             TpmGeneral.SendTpmOrdinal(request, response);
 
-            if (response.ReturnCode == (uint)TPM_RESULT.TPM_SUCCESS)
+            if (response.ReturnCode == (uint)eTpmResultCode.TPM_SUCCESS)
             {
                 // The returned family table is copied into a new object rather than handed out as
                 // is.

@@ -796,7 +796,7 @@ namespace TpmUtils
             }
             // pubKey stays null unless the TPM returns success, so a null pubKey always goes with
             // a nonzero code.
-            if(resp.ReturnCode == (uint)TPM_RETURN_CODE._TPM_RETURN_CODE.TPM_SUCCESS)
+            if(resp.ReturnCode == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 pubKey = resp.PubKey;
             }

@@ -47,7 +47,7 @@ namespace TpmUtils
             // structure first; other keys encrypt the raw bytes. Bind below makes the same choice,
             // and both must keep agreeing.
             if (key.KeyUsage == (ushort)TpmOrdinals.DataType.TPM_KEY_USAGE.TPM_KEY_BIND ||
-                key.AlgorithmParms.EncScheme == (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1)
+                key.AlgorithmParms.EncScheme == (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1)
             {
                 aux = Pack.ToBuffer(new TPM_BOUND_DATA(plainData));
             }
@@ -58,7 +58,7 @@ namespace TpmUtils
 
             // The padding follows the key's encryption scheme alone. OAEP is used only for
             // RSAESOAEP_SHA1_MGF1, and every other scheme falls back to PKCS#1 v1.5.
-            if (key.AlgorithmParms.EncScheme == (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1)
+            if (key.AlgorithmParms.EncScheme == (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1)
             {
                 // KeyLength is in bytes and the helpers take bits, e.g. a 256-byte modulus gives
                 // 2048.
@@ -482,7 +482,7 @@ namespace TpmUtils
         public byte[] Bind(uint keyHandle, byte[] dataToEncrypt)
         {
             if (LoadedKeys[keyHandle].Key.KeyUsage == (ushort)TpmOrdinals.DataType.TPM_KEY_USAGE.TPM_KEY_BIND ||
-                LoadedKeys[keyHandle].Key.AlgorithmParms.EncScheme == (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1)
+                LoadedKeys[keyHandle].Key.AlgorithmParms.EncScheme == (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1)
             {
                 /// if key usage is type TPM_KEY_BIND
                 return TpmCrypto.EncryptSecret(keyHandle, Pack.ToBuffer(new TPM_BOUND_DATA(dataToEncrypt)));
@@ -499,7 +499,7 @@ namespace TpmUtils
         public byte[] Bind(TPM_KEY_GEN key, byte[] dataToEncrypt)
         {
             if (key.KeyUsage == (ushort)TpmOrdinals.DataType.TPM_KEY_USAGE.TPM_KEY_BIND ||
-                    key.AlgorithmParms.EncScheme == (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1)
+                    key.AlgorithmParms.EncScheme == (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1)
             {
                 /// if key usage is type TPM_KEY_BIND
                 return TpmCrypto.EncryptSecret(key, Pack.ToBuffer(new TPM_BOUND_DATA(dataToEncrypt)));
@@ -516,7 +516,7 @@ namespace TpmUtils
         public uint UnBind(uint keyHandle, byte[] inData, out byte[] outData)
         {
             // no session is specified, if the key is there and requires authorization the call goes OIAP
-            if (!LoadedKeys.ContainsKey(keyHandle) || LoadedKeys[keyHandle].Key.AuthDataUsage==(byte)TpmOrdinals.DataType.TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER)
+            if (!LoadedKeys.ContainsKey(keyHandle) || LoadedKeys[keyHandle].Key.AuthDataUsage==(byte)AuthDataUsage.TPM_AUTH_NEVER)
             {
                 return UnBind(keyHandle, inData, 0, out outData);
             }

@@ -486,8 +486,8 @@ namespace TpmUtils
             if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_STORAGE ||
                 key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_MIGRATE)
             {
-                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme != (ushort)TPM_SIG_SCHEME.TPM_SS_NONE
+                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme != (ushort)TPM_SS.TPM_SS_NONE
                    )
                     return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
 
@@ -498,10 +498,10 @@ namespace TpmUtils
             {
                 // Legacy keys accept any encryption scheme from PKCS#1 v1.5 through OAEP, and
                 // signature schemes from SHA-1 through DER.
-                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15 ||
-                    key.AlgorithmParms.EncScheme > (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme < (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1 ||
-                    key.AlgorithmParms.SigScheme > (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_DER)
+                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ES.TPM_ES_RSAESPKCSv15 ||
+                    key.AlgorithmParms.EncScheme > (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme < (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_SHA1 ||
+                    key.AlgorithmParms.SigScheme > (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_DER)
                     return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
             }
 
@@ -509,16 +509,16 @@ namespace TpmUtils
             {
                 // Signing keys have no encryption scheme, and their signature scheme ranges from
                 // SHA-1 through INFO.
-                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ENC_SCHEME.TPM_ES_NONE ||
-                    key.AlgorithmParms.SigScheme < (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1 ||
-                    key.AlgorithmParms.SigScheme > (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_INFO)
+                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ES.TPM_ES_NONE ||
+                    key.AlgorithmParms.SigScheme < (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_SHA1 ||
+                    key.AlgorithmParms.SigScheme > (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_INFO)
                     return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
             }
             if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_BIND)
             {
-                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15 ||
-                    key.AlgorithmParms.EncScheme > (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme != (ushort)TPM_SIG_SCHEME.TPM_SS_NONE)
+                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ES.TPM_ES_RSAESPKCSv15 ||
+                    key.AlgorithmParms.EncScheme > (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme != (ushort)TPM_SS.TPM_SS_NONE)
                     return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
             }
 
@@ -596,8 +596,8 @@ namespace TpmUtils
             if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_STORAGE ||
                 key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_MIGRATE)
             {
-                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme != (ushort)TPM_SIG_SCHEME.TPM_SS_NONE)
+                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme != (ushort)TPM_SS.TPM_SS_NONE)
                     return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
 
                 // Storage and migrate keys have to be 2048 bits; a different length gives
@@ -607,10 +607,10 @@ namespace TpmUtils
 
             if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_LEGACY)
             {
-                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15 ||
-                    key.AlgorithmParms.EncScheme > (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme < (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1 ||
-                    key.AlgorithmParms.SigScheme > (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_DER)
+                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ES.TPM_ES_RSAESPKCSv15 ||
+                    key.AlgorithmParms.EncScheme > (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme < (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_SHA1 ||
+                    key.AlgorithmParms.SigScheme > (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_DER)
                     return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
                 if (isFIPS)
                     return (uint)TPM_RESULT.TPM_NOTFIPS; // not valid in FIPS
@@ -618,16 +618,16 @@ namespace TpmUtils
 
             if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_SIGNING)
             {
-                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ENC_SCHEME.TPM_ES_NONE ||
-                    key.AlgorithmParms.SigScheme < (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_SHA1 ||
-                    key.AlgorithmParms.SigScheme > (ushort)TPM_SIG_SCHEME.TPM_SS_RSASSAPKCS1v15_INFO)
+                if (key.AlgorithmParms.EncScheme != (ushort)TPM_ES.TPM_ES_NONE ||
+                    key.AlgorithmParms.SigScheme < (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_SHA1 ||
+                    key.AlgorithmParms.SigScheme > (ushort)TPM_SS.TPM_SS_RSASSAPKCS1v15_INFO)
                     return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
             }
             if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_BIND)
             {
-                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESPKCSv15 ||
-                    key.AlgorithmParms.EncScheme > (ushort)TPM_ENC_SCHEME.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
-                    key.AlgorithmParms.SigScheme != (ushort)TPM_SIG_SCHEME.TPM_SS_NONE)
+                if (key.AlgorithmParms.EncScheme < (ushort)TPM_ES.TPM_ES_RSAESPKCSv15 ||
+                    key.AlgorithmParms.EncScheme > (ushort)TPM_ES.TPM_ES_RSAESOAEP_SHA1_MGF1 ||
+                    key.AlgorithmParms.SigScheme != (ushort)TPM_SS.TPM_SS_NONE)
                     return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
             }
             // The migrate-authority flag cannot be set by this creation path.

@@ -106,7 +106,7 @@ namespace TpmUtils
             TPM_LoadKey2Req request = new TPM_LoadKey2Req();
             TPM_LoadKey2Resp response2 = new TPM_LoadKey2Resp();
             TPM_LoadKeyResp response1 = new TPM_LoadKeyResp();
-            TpmOrdinals.Utils.TPM_ORD_RESP_AUTH1 response = version == 1 ? (TpmOrdinals.Utils.TPM_ORD_RESP_AUTH1)response1 : response2;
+            TPM_ORD_RESP_AUTH1 response = version == 1 ? (TPM_ORD_RESP_AUTH1)response1 : response2;
             // TPM_LoadKey takes the same parameters as TPM_LoadKey2.
             if (version == 1)
             {
@@ -114,10 +114,7 @@ namespace TpmUtils
             }
             request.ParentHandle = parentHandle;
             request.InKey = inKey;
-            if (_tpmSession.IsOSAPSession(authHandle) || _tpmSession.IsDSAPSession(authHandle))
-                TpmGeneral.SendTpmOrdinal(request, response, authHandle);
-            else
-                TpmGeneral.SendTpmOrdinal(request, response, authHandle, parentAuthData);
+            TpmCrypto.SendAuth(request, response, authHandle, parentAuthData);
 
             inkeyHandle = UInt32.MaxValue;
             _status = response.ReturnCode;

@@ -1,5 +1,3 @@
-using System;
-
 namespace Utils
 {
     /// <summary>
@@ -76,11 +74,6 @@ namespace Utils
         public void AddExceptionMessage(string format, params object[] param)
         {
             foreach (ILoggerStrategy s in _strategies) s.AddExceptionMessage(format, param);
-        }
-
-        public void AddWarningMessage(string format, params object[] param)
-        {
-            foreach (ILoggerStrategy s in _strategies) s.AddWarningMessage(format, param);
         }
 
         public void AddInfoMessage(string format, params object[] param)

@@ -1,5 +1,3 @@
-using System;
-
 namespace TpmOrdinals.DataStructure
 {
     public class TPM_NONCE

@@ -1,4 +1,3 @@
-using System.Linq;
 using TpmOrdinals.DataEnum;
 using TpmOrdinals.Utils;
 
@@ -56,7 +55,7 @@ namespace TpmOrdinals.DataStructure
         public TPM_DELEGATE_OWNER_BLOB(TPM_DELEGATE_OWNER_BLOB other) { Pack.ToObject(Pack.ToBuffer(other), this); }
 
         /// <summary>Blobs key the harness's delegation tables and are looked up from parsed copies: equal by wire bytes.</summary>
-        public override bool Equals(object obj) { return obj is TPM_DELEGATE_OWNER_BLOB && Pack.ToBuffer(obj).SequenceEqual(Pack.ToBuffer(this)); }
+        public override bool Equals(object obj) { return SameWire(obj); }
 
         public override int GetHashCode() { return (int)Pub.FamilyID; }
     }
@@ -77,7 +76,7 @@ namespace TpmOrdinals.DataStructure
 
         public TPM_DELEGATE_KEY_BLOB(TPM_DELEGATE_KEY_BLOB other) { Pack.ToObject(Pack.ToBuffer(other), this); }
 
-        public override bool Equals(object obj) { return obj is TPM_DELEGATE_KEY_BLOB && Pack.ToBuffer(obj).SequenceEqual(Pack.ToBuffer(this)); }
+        public override bool Equals(object obj) { return SameWire(obj); }
 
         public override int GetHashCode() { return (int)Pub.FamilyID; }
     }

@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Xml.Serialization;
 using TpmOrdinals.DataEnum;
 using TpmOrdinals.DataType;
@@ -7,10 +6,8 @@ using TpmOrdinals.Utils;
 namespace TpmOrdinals.DataStructure
 {
     /// <summary>
-    /// Common part of TPM_KEY and TPM_KEY12. They differ on the wire only in their first 4 bytes
-    /// (TPM_KEY: TPM_STRUCT_VER 1.1.0.0; TPM_KEY12: tag TPM_TAG_KEY12 + fill) and in the kind of
-    /// PCR info. Pack puts base fields first, so every wire field lives here: both classes pack in
-    /// wire order, and any key parses whole into either. The PCR info is kept as its bytes.
+    /// Common part of TPM_KEY and TPM_KEY12, which differ on the wire only in their first 4 bytes
+    /// (TPM_STRUCT_VER 1.1.0.0, or tag TPM_TAG_KEY12 + fill) and in the kind of PCR info, kept as its bytes.
     /// </summary>
     public class TPM_KEY_GEN : TpmStructure
     {
@@ -89,11 +86,7 @@ namespace TpmOrdinals.DataStructure
     /// <summary>TPM_KEY12 (1.2 key structure). A fresh one is a 2048-bit RSA storage key.</summary>
     public class TPM_KEY12 : TPM_KEY_GEN
     {
-        public TPM_KEY12()
-        {
-            ushort tag = (ushort)TPM_STRUCTURE_TAG.TPM_TAG_KEY12;
-            _head = new byte[] { (byte)(tag >> 8), (byte)tag, 0, 0 };
-        }
+        public TPM_KEY12() { _head = new byte[] { 0, (byte)TPM_STRUCTURE_TAG.TPM_TAG_KEY12, 0, 0 }; }
 
         /// <summary>A key of the given usage, with the schemes that usage requires.</summary>
         public TPM_KEY12(TPM_KEY_USAGE._TPM_KEY_USAGE usage) : this()
@@ -206,10 +199,7 @@ namespace TpmOrdinals.DataStructure
         public ushort Loaded;
         public uint[] Handle = new uint[0];
 
-        public override bool Equals(object obj)
-        {
-            return obj is TPM_KEY_HANDLE_LIST && Pack.ToBuffer(obj).SequenceEqual(Pack.ToBuffer(this));
-        }
+        public override bool Equals(object obj) { return SameWire(obj); }
 
         public override int GetHashCode() { return Loaded; }
     }
@@ -245,10 +235,7 @@ namespace TpmOrdinals.DataStructure
             PCRInfo = key.PcrInfoBytes;
         }
 
-        public override bool Equals(object obj)
-        {
-            return obj is TPM_CERTIFY_INFO && Pack.ToBuffer(obj).SequenceEqual(Pack.ToBuffer(this));
-        }
+        public override bool Equals(object obj) { return SameWire(obj); }
 
         public override int GetHashCode() { return KeyUsage; }
     }

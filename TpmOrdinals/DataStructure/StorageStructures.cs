@@ -5,9 +5,7 @@ namespace TpmOrdinals.DataStructure
 {
     /// <summary>
     /// Common part of TPM_STORED_DATA and TPM_STORED_DATA12, which differ on the wire only in their
-    /// first 4 bytes (TPM_STORED_DATA: TPM_STRUCT_VER 1.1.0.0; TPM_STORED_DATA12: tag
-    /// TPM_TAG_STORED_DATA12 + et). As with TPM_KEY_GEN every wire field lives here (Pack puts
-    /// base fields first); the seal info is kept as its bytes.
+    /// first 4 bytes (TPM_STRUCT_VER 1.1.0.0, or tag TPM_TAG_STORED_DATA12 + et); the seal info is kept as its bytes.
     /// </summary>
     public class TPM_STORED_GEN : TpmStructure
     {
@@ -27,11 +25,7 @@ namespace TpmOrdinals.DataStructure
 
     public class TPM_STORED_DATA12 : TPM_STORED_GEN
     {
-        public TPM_STORED_DATA12()
-        {
-            ushort tag = (ushort)TPM_STRUCTURE_TAG.TPM_TAG_STORED_DATA12;
-            _head = new byte[] { (byte)(tag >> 8), (byte)tag, 0, 0 };
-        }
+        public TPM_STORED_DATA12() { _head = new byte[] { 0, (byte)TPM_STRUCTURE_TAG.TPM_TAG_STORED_DATA12, 0, 0 }; }
 
         /// <summary>TPM_ENTITY_TYPE of the encryption of encData (0: not encrypted by an ADIP scheme).</summary>
         public ushort Et { get { return (ushort)(_head[2] << 8 | _head[3]); } }

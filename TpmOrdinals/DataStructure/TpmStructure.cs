@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Text;
 using TpmOrdinals.Utils;
@@ -16,6 +17,9 @@ namespace TpmOrdinals.DataStructure
                 sb.Append(fi.Name.TrimStart('_') + ": " + Text(fi.GetValue(this)) + Common.NEW_LINE);
             return sb.ToString();
         }
+
+        /// <summary>Same type, same wire bytes.</summary>
+        protected bool SameWire(object obj) { return obj != null && obj.GetType() == GetType() && Pack.ToBuffer(obj).SequenceEqual(Pack.ToBuffer(this)); }
 
         private static string Text(object v)
         {

@@ -7,8 +7,8 @@ namespace TpmOrdinals.DataStructure
         public const byte TRUE = 0x01;
         public const uint TPM_KH_SRK = 0x40000000;
         public const uint TPM_DIGEST_SIZE = 20;
-        /// <summary>65537; implicitly a byte[] (big-endian 01 00 01), explicitly (uint)/(int) the value.</summary>
-        public static readonly RsaExponent RSA_DEFAULT_EXPONENT = new RsaExponent(65537);
+        /// <summary>65537: (uint)/(int) give the number, implicitly the big-endian byte[] 01 00 01.</summary>
+        public static readonly RsaExponent RSA_DEFAULT_EXPONENT = new RsaExponent();
         /// <summary>Well-known SRK secret: 20 zero bytes.</summary>
         public static readonly byte[] SRK_AUTHDATA = new byte[20];
         /// <summary>Stand-in for tpmProof (the TPM's secret, never readable): 20 zero bytes.</summary>
@@ -16,25 +16,11 @@ namespace TpmOrdinals.DataStructure
         /// <summary>TPM_CAP_VERSION_INFO.tpmVendorID of Intel: "INTC".</summary>
         public static readonly byte[] TPM_VENDOR_ID_INTC = { 0x49, 0x4E, 0x54, 0x43 };
 
-        /// <summary>An RSA public exponent usable both as a number and as the byte[] of RSAParameters.</summary>
         public sealed class RsaExponent
         {
-            public readonly uint Value;
-
-            public RsaExponent(uint value) { Value = value; }
-
-            public static explicit operator uint(RsaExponent e) { return e.Value; }
-            public static explicit operator int(RsaExponent e) { return (int)e.Value; }
-
-            public static implicit operator byte[](RsaExponent e)
-            {
-                int n = e.Value > 0xFFFFFF ? 4 : e.Value > 0xFFFF ? 3 : e.Value > 0xFF ? 2 : 1;
-                byte[] b = new byte[n];
-                for (int i = 0; i < n; i++) b[i] = (byte)(e.Value >> (8 * (n - 1 - i)));
-                return b;
-            }
-
-            public override string ToString() { return Value.ToString(); }
+            public static explicit operator uint(RsaExponent e) { return 65537; }
+            public static explicit operator int(RsaExponent e) { return 65537; }
+            public static implicit operator byte[](RsaExponent e) { return new byte[] { 1, 0, 1 }; }
         }
     }
 
@@ -88,9 +74,7 @@ namespace TpmOrdinals.DataStructure
         {
             TPM_ES_NONE = 0x0001,
             TPM_ES_RSAESPKCSv15 = 0x0002,
-            TPM_ES_RSAESOAEP_SHA1_MGF1 = 0x0003,
-            TPM_ES_SYM_CTR = 0x0004,
-            TPM_ES_SYM_OFB = 0x0005
+            TPM_ES_SYM_CTR = 0x0004
         }
 
         public const ushort TPM_ES_NONE = 0x0001;
@@ -103,10 +87,7 @@ namespace TpmOrdinals.DataStructure
     {
         public enum _TPM_SIG_SCHEME : ushort
         {
-            TPM_SS_NONE = 0x0001,
-            TPM_SS_RSASSAPKCS1v15_SHA1 = 0x0002,
-            TPM_SS_RSASSAPKCS1v15_DER = 0x0003,
-            TPM_SS_RSASSAPKCS1v15_INFO = 0x0004
+            TPM_SS_RSASSAPKCS1v15_SHA1 = 0x0002
         }
 
         public const ushort TPM_SS_NONE = 0x0001;
@@ -129,4 +110,15 @@ namespace TpmOrdinals.DataStructure
         public const uint TPM_TRANSPORT_LOG = 0x00000002;
         public const uint TPM_TRANSPORT_EXCLUSIVE = 0x00000004;
     }
+
+    // Other names the harness's files use for these classes.
+    public class TPM_RC : TpmOrdinals.DataEnum.TPM_RETURN_CODE { }
+    public class eTpmResultCode : TpmOrdinals.DataEnum.TPM_RETURN_CODE { }
+    public class eTpmUtilsResourceType : TPM_RESOURCE_TYPE { }
+    public class eTpmCapabilityAreas : TPM_CAPABILITY_AREA { }
+    public class eTpmTagTypes : TPM_TAG { }
+    public class TPM_Tag : TPM_TAG { }
+    public class TPM_ES : TPM_ENC_SCHEME { }
+    public class TPM_SS : TPM_SIG_SCHEME { }
+    public class AuthDataUsage : TpmOrdinals.DataType.TPM_AUTH_DATA_USAGE { }
 }

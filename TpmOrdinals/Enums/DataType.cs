@@ -2,8 +2,7 @@ namespace TpmOrdinals.DataType
 {
     public enum BOOL : byte
     {
-        FALSE = 0x00,
-        TRUE = 0x01
+        FALSE = 0x00
     }
 
     /// <summary>Algorithm ids (TPM_ALGORITHM_ID, Part 2 §4.8).</summary>
@@ -72,10 +71,8 @@ namespace TpmOrdinals.DataType
     {
         public enum _TPM_KEY_FLAGS : uint
         {
-            REDIRECTION = 0x00000001,
             MIGRATABLE = 0x00000002,
             VOLATILE = 0x00000004,
-            PCRIGNOREDONREAD = 0x00000008,
             MIGRATEAUTHORITY = 0x00000010,
             // Not a TPM 1.2 flag: the harness strips it from random flags; value chosen (first reserved bit).
             LOCAL = 0x00000020
@@ -100,9 +97,7 @@ namespace TpmOrdinals.DataType
     {
         TPM_MS_MIGRATE = 0x0001,
         TPM_MS_REWRAP = 0x0002,
-        TPM_MS_MAINT = 0x0003,
-        TPM_MS_RESTRICT_MIGRATE = 0x0004,
-        TPM_MS_RESTRICT_APPROVE = 0x0005
+        TPM_MS_RESTRICT_MIGRATE = 0x0004
     }
 
     /// <summary>Payload types (TPM_PAYLOAD_TYPE, Part 2 §4.2).</summary>
@@ -112,12 +107,8 @@ namespace TpmOrdinals.DataType
         {
             TPM_PT_ASYM = 0x01,
             TPM_PT_BIND = 0x02,
-            TPM_PT_MIGRATE = 0x03,
-            TPM_PT_MAINT = 0x04,
-            TPM_PT_SEAL = 0x05,
             TPM_PT_MIGRATE_RESTRICTED = 0x06,
-            TPM_PT_MIGRATE_EXTERNAL = 0x07,
-            TPM_PT_CMK_MIGRATE = 0x08
+            TPM_PT_MIGRATE_EXTERNAL = 0x07
         }
     }
 

@@ -113,6 +113,7 @@ namespace TpmOrdinals.DataEnum
         // The same codes as uint constants, for direct comparisons, returns and case labels.
         public const uint TPM_SUCCESS = 0;
         public const uint TPM_AUTHFAIL = 1;
+        public const uint TPM_BADINDEX = 2;
         public const uint TPM_BAD_PARAMETER = 3;
         public const uint TPM_CLEAR_DISABLED = 5;
         public const uint TPM_DEACTIVATED = 6;
@@ -120,6 +121,7 @@ namespace TpmOrdinals.DataEnum
         public const uint TPM_DISABLED_CMD = 8;
         public const uint TPM_BAD_ORDINAL = 10;
         public const uint TPM_INVALID_KEYHANDLE = 12;
+        public const uint TPM_INVALID_AUTHHANDLE = 34;
         public const uint TPM_OWNER_SET = 20;
         public const uint TPM_FAILEDSELFTEST = 28;
         public const uint TPM_NO_ENDORSEMENT = 35;
@@ -128,7 +130,7 @@ namespace TpmOrdinals.DataEnum
         public const uint TPM_BAD_LOCALITY = 61;
         public const uint TPM_FAMILY_COUNT = 64;      // TPM_FAMILYCOUNT
         public const uint TPM_KEY_OWNER_CONTROL = 68;
-        public const uint TPM_OWNER_CONTROL = 79;
+        public const uint TPM_DELEGATE_FAMILY = 76;
         public const uint TPM_DEFEND_LOCK_RUNNING = 0x803;
     }
 }

@@ -13,8 +13,8 @@ namespace TpmOrdinals
             TPM_TAG_RSP_AUTH2_COMMAND = 0x00C6
         }
 
-        public const ushort TPM_TAG_RQU_COMMAND = (ushort)_TPM_TAG.TPM_TAG_RQU_COMMAND;
-        public const ushort TPM_TAG_RQU_AUTH1_COMMAND = (ushort)_TPM_TAG.TPM_TAG_RQU_AUTH1_COMMAND;
+        public const ushort TPM_TAG_RQU_COMMAND = 0x00C1;
+        public const ushort TPM_TAG_RQU_AUTH1_COMMAND = 0x00C2;
     }
 
     /// <summary>Entity types (TPM_ENTITY_TYPE, Part 2 §4.3): LSB = entity, MSB = ADIP encryption scheme.</summary>
@@ -22,19 +22,7 @@ namespace TpmOrdinals
     {
         public enum _TPM_ENTITY_TYPE : ushort
         {
-            TPM_ET_KEYHANDLE = 0x0001,
-            TPM_ET_OWNER = 0x0002,
-            TPM_ET_DATA = 0x0003,
-            TPM_ET_SRK = 0x0004,
-            TPM_ET_KEY = 0x0005,
-            TPM_ET_REVOKE = 0x0006,
-            TPM_ET_DEL_OWNER_BLOB = 0x0007,
-            TPM_ET_DEL_ROW = 0x0008,
-            TPM_ET_DEL_KEY_BLOB = 0x0009,
-            TPM_ET_COUNTER = 0x000A,
-            TPM_ET_NV = 0x000B,
-            TPM_ET_OPERATOR = 0x000C,
-            TPM_ET_RESERVED_HANDLE = 0x0040
+            TPM_ET_KEY = 0x0005
         }
 
         public const ushort TPM_ET_KEYHANDLE = 0x0001;
@@ -89,42 +77,47 @@ namespace TpmOrdinals
         public const uint TPM_CAP_DA_LOGIC = 0x19;
         public const uint TPM_CAP_VERSION_VAL = 0x1A;
 
-        /// <summary>Sub-caps of TPM_CAP_PROPERTY; the spec name is given where the code's name differs.</summary>
+        /// <summary>Sub-caps of TPM_CAP_PROPERTY read by TpmSession.5.cs.</summary>
         public enum _TPM_CAP_PROPERTY : uint
         {
-            TPM_CAP_PROP_PCR = 0x101,
-            TPM_CAP_PROP_DIR = 0x102,
-            TPM_CAP_PROP_ID = 0x103,                  // TPM_CAP_PROP_MANUFACTURER
-            TPM_CAP_PROP_AVAIL_KEYS = 0x104,          // TPM_CAP_PROP_KEYS
-            TPM_CAP_PROP_MIN_COUNTER = 0x107,
-            TPM_CAP_PROP_AVAIL_AUTHSESS = 0x10A,      // TPM_CAP_PROP_AUTHSESS (available)
-            TPM_CAP_PROP_AVAIL_TRANSPORT = 0x10B,     // TPM_CAP_PROP_TRANSESS
-            TPM_CAP_PROP_AVAIL_COUNTERS = 0x10C,      // TPM_CAP_PROP_COUNTERS
-            TPM_CAP_PROP_AUTHSESS = 0x10D,            // TPM_CAP_PROP_MAX_AUTHSESS (the code reads it as the maximum)
-            TPM_CAP_PROP_TRANSPORT = 0x10E,           // TPM_CAP_PROP_MAX_TRANSESS
-            TPM_CAP_PROP_MAX_COUNTERS = 0x10F,
-            TPM_CAP_PROP_MAX_KEYS = 0x110,
-            TPM_CAP_PROP_OWNER = 0x111,
-            TPM_CAP_PROP_AVAIL_CONTEXT = 0x112,       // TPM_CAP_PROP_CONTEXT
             TPM_CAP_PROP_AVAIL_SAVED_SESSIONS = 0x112,
-            TPM_CAP_PROP_MAX_CONTEXT = 0x113,
-            TPM_CAP_PROP_MAX_SAVED_SESSIONS = 0x113,
-            TPM_CAP_PROP_MAX_FAMILY = 0x114,          // TPM_CAP_PROP_FAMILYROWS
-            TPM_CAP_PROP_TIS_TIMEOUT = 0x115,
-            TPM_CAP_PROP_STARTUP_EFFECT = 0x116,
-            TPM_CAP_PROP_MAX_DELEGATE = 0x117,        // TPM_CAP_PROP_DELEGATE_ROW
-            TPM_CAP_PROP_MAX_DAA_SESSIONS = 0x119,    // TPM_CAP_PROP_MAX_DAASESS
-            TPM_CAP_PROP_DAA_SESSIONS = 0x11A,        // TPM_CAP_PROP_DAASESS
-            TPM_CAP_PROP_CONTEXT_DIST = 0x11B,
-            TPM_CAP_PROP_DAA_INTERRUPT = 0x11C,
-            TPM_CAP_PROP_SESSIONS = 0x11D,
-            TPM_CAP_SESSIONS = 0x11E,                 // TPM_CAP_PROP_MAX_SESSIONS
-            TPM_CAP_PROP_DELEGATE_COMMANDS = 0x11F,   // TPM_CAP_PROP_CMK_RESTRICTION
-            TPM_CAP_PROP_DURATION = 0x120,
-            TPM_CAP_PROP_ACTIVE_COUNTER = 0x122,
-            TPM_CAP_PROP_MAX_NV_AVAILABLE = 0x123,
-            TPM_CAP_PROP_INPUT_BUFFER = 0x124
+            TPM_CAP_PROP_MAX_SAVED_SESSIONS = 0x113
         }
+    }
+
+    /// <summary>Sub-caps of TPM_CAP_PROPERTY (Part 2 §21.2) as TpmAdmin.cs names them; the spec name is given where it differs.</summary>
+    public enum TPM_CAP_PROP_SUB_CAP : uint
+    {
+        TPM_CAP_PROP_PCR = 0x101,
+        TPM_CAP_PROP_DIR = 0x102,
+        TPM_CAP_PROP_ID = 0x103,                  // TPM_CAP_PROP_MANUFACTURER
+        TPM_CAP_PROP_AVAIL_KEYS = 0x104,          // TPM_CAP_PROP_KEYS
+        TPM_CAP_PROP_MIN_COUNTER = 0x107,
+        TPM_CAP_PROP_AVAIL_AUTHSESS = 0x10A,      // TPM_CAP_PROP_AUTHSESS (available)
+        TPM_CAP_PROP_AVAIL_TRANSPORT = 0x10B,     // TPM_CAP_PROP_TRANSESS
+        TPM_CAP_PROP_AVAIL_COUNTERS = 0x10C,      // TPM_CAP_PROP_COUNTERS
+        TPM_CAP_PROP_AUTHSESS = 0x10D,            // TPM_CAP_PROP_MAX_AUTHSESS (the code reads it as the maximum)
+        TPM_CAP_PROP_TRANSPORT = 0x10E,           // TPM_CAP_PROP_MAX_TRANSESS
+        TPM_CAP_PROP_MAX_COUNTERS = 0x10F,
+        TPM_CAP_PROP_MAX_KEYS = 0x110,
+        TPM_CAP_PROP_OWNER = 0x111,
+        TPM_CAP_PROP_AVAIL_CONTEXT = 0x112,       // TPM_CAP_PROP_CONTEXT
+        TPM_CAP_PROP_MAX_CONTEXT = 0x113,
+        TPM_CAP_PROP_MAX_FAMILY = 0x114,          // TPM_CAP_PROP_FAMILYROWS
+        TPM_CAP_PROP_TIS_TIMEOUT = 0x115,
+        TPM_CAP_PROP_STARTUP_EFFECT = 0x116,
+        TPM_CAP_PROP_MAX_DELEGATE = 0x117,        // TPM_CAP_PROP_DELEGATE_ROW
+        TPM_CAP_PROP_MAX_DAA_SESSIONS = 0x119,    // TPM_CAP_PROP_MAX_DAASESS
+        TPM_CAP_PROP_DAA_SESSIONS = 0x11A,        // TPM_CAP_PROP_DAASESS
+        TPM_CAP_PROP_CONTEXT_DIST = 0x11B,
+        TPM_CAP_PROP_DAA_INTERRUPT = 0x11C,
+        TPM_CAP_PROP_SESSIONS = 0x11D,
+        TPM_CAP_SESSIONS = 0x11E,                 // TPM_CAP_PROP_MAX_SESSIONS
+        TPM_CAP_PROP_DELEGATE_COMMANDS = 0x11F,   // TPM_CAP_PROP_CMK_RESTRICTION
+        TPM_CAP_PROP_DURATION = 0x120,
+        TPM_CAP_PROP_ACTIVE_COUNTER = 0x122,
+        TPM_CAP_PROP_MAX_NV_AVAILABLE = 0x123,
+        TPM_CAP_PROP_INPUT_BUFFER = 0x124
     }
 
     /// <summary>Session types kept by the harness; the values are the protocol ids of the sessions.</summary>

@@ -1,5 +1,3 @@
-using TpmOrdinals.Utils;
-
 namespace TpmOrdinals.Ordinals.Request
 {
     /// <summary>TPM_StirRandom: adds entropy to the TPM's RNG (DataSize &lt; 256).</summary>

@@ -1,5 +1,4 @@
 using TpmOrdinals.DataStructure;
-using TpmOrdinals.Utils;
 
 namespace TpmOrdinals.Ordinals.Request
 {
@@ -67,10 +66,8 @@ namespace TpmOrdinals.Ordinals.Response
         public TPM_SHA1CompleteResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_SHA1Complete; }
     }
 
-    public class TPM_SHA1CompleteExtendResp : TPM_ORD_GEN_RESP
+    public class TPM_SHA1CompleteExtendResp : TPM_SHA1CompleteResp
     {
-        [Sha1]
-        public TPM_DIGEST HashValue = new TPM_DIGEST();
         [Sha1]
         public TPM_DIGEST OutDigest = new TPM_DIGEST();
 

@@ -189,13 +189,8 @@ namespace TpmOrdinals.Ordinals.Response
         public TPM_ConvertMigrationBlobResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_ConvertMigrationBlob; }
     }
 
-    public class TPM_MigrateKeyResp : TPM_ORD_RESP_AUTH1
+    public class TPM_MigrateKeyResp : TPM_ConvertMigrationBlobResp
     {
-        [Sha1]
-        public uint OutDataSize;
-        [Sha1]
-        public byte[] OutData = new byte[0];
-
         public TPM_MigrateKeyResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_MigrateKey; }
     }
 
@@ -243,13 +238,8 @@ namespace TpmOrdinals.Ordinals.Response
         public TPM_CMK_CreateBlobResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_CMK_CreateBlob; }
     }
 
-    public class TPM_CMK_ConvertMigrationResp : TPM_ORD_RESP_AUTH1
+    public class TPM_CMK_ConvertMigrationResp : TPM_ConvertMigrationBlobResp
     {
-        [Sha1]
-        public uint OutDataSize;
-        [Sha1]
-        public byte[] OutData = new byte[0];
-
         public TPM_CMK_ConvertMigrationResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_CMK_ConvertMigration; }
     }
 }

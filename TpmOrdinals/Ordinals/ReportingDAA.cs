@@ -51,13 +51,8 @@ namespace TpmOrdinals.Ordinals.Response
         public TPM_DAA_JoinResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_DAA_Join; }
     }
 
-    public class TPM_DAA_SignResp : TPM_ORD_RESP_AUTH1
+    public class TPM_DAA_SignResp : TPM_DAA_JoinResp
     {
-        [Sha1]
-        public uint OutputSize;
-        [Sha1]
-        public byte[] OutputData = new byte[0];
-
         public TPM_DAA_SignResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_DAA_Sign; }
     }
 }

@@ -36,12 +36,8 @@ namespace TpmOrdinals.Ordinals.Request
     }
 
     /// <summary>TPM_CreateRevocableEK: generates an EK that TPM_RevokeTrust can remove.</summary>
-    public class TPM_CreateRevocableEKReq : TPM_ORD_GEN_REQ
+    public class TPM_CreateRevocableEKReq : TPM_CreateEndorsementKeyPairReq
     {
-        [Sha1]
-        public TPM_NONCE AntiReplay = new TPM_NONCE();
-        [Sha1]
-        public TPM_KEY_PARMS KeyInfo = new TPM_KEY_PARMS();
         [Sha1]
         public bool GenerateReset;
         [Sha1]
@@ -103,22 +99,13 @@ namespace TpmOrdinals.Ordinals.Response
         public TPM_DisablePubekReadResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_DisablePubekRead; }
     }
 
-    public class TPM_CreateEndorsementKeyPairResp : TPM_ORD_GEN_RESP
+    public class TPM_CreateEndorsementKeyPairResp : TPM_ReadPubekResp
     {
-        [Sha1]
-        public TPM_PUBKEY PubEndorsementKey = new TPM_PUBKEY();
-        [Sha1]
-        public TPM_DIGEST Checksum = new TPM_DIGEST();
-
         public TPM_CreateEndorsementKeyPairResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_CreateEndorsementKeyPair; }
     }
 
-    public class TPM_CreateRevocableEKResp : TPM_ORD_GEN_RESP
+    public class TPM_CreateRevocableEKResp : TPM_ReadPubekResp
     {
-        [Sha1]
-        public TPM_PUBKEY PubEndorsementKey = new TPM_PUBKEY();
-        [Sha1]
-        public TPM_DIGEST Checksum = new TPM_DIGEST();
         [Sha1]
         public TPM_NONCE OutputEKreset = new TPM_NONCE();
 

@@ -69,11 +69,8 @@ namespace TpmOrdinals.Ordinals.Response
         public TPM_PCRReadResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_PcrRead; }
     }
 
-    public class TPM_ExtendResp : TPM_ORD_GEN_RESP
+    public class TPM_ExtendResp : TPM_PCRReadResp
     {
-        [Sha1]
-        public TPM_DIGEST OutDigest = new TPM_DIGEST();
-
         public TPM_ExtendResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_Extend; }
     }
 

@@ -1,4 +1,3 @@
-using System;
 using TpmOrdinals.DataStructure;
 using TpmOrdinals.Utils;
 
@@ -58,30 +57,11 @@ namespace TpmOrdinals.Ordinals.Request
 
 namespace TpmOrdinals.Ordinals.Response
 {
-    /// <summary>Pack parses a field into its declared type: this re-reads a TPM_KEY_GEN / TPM_STORED_GEN as the 1.1 or 1.2 structure its first byte names.</summary>
-    internal static class WireType
-    {
-        internal static T Typed<T>(T gen, Func<T> v11, Func<T> v12) where T : class
-        {
-            if (gen == null || gen.GetType() != typeof(T)) return gen;
-            byte[] wire = Pack.ToBuffer(gen);
-            T typed = wire[0] == 1 ? v11() : v12();
-            Pack.ToObject(wire, typed);
-            return typed;
-        }
-    }
-
     public class TPM_CreateWrapKeyResp : TPM_ORD_RESP_AUTH1
     {
-        [Sha1]
-        private TPM_KEY_GEN _wrappedKey = new TPM_KEY12();
-
         /// <summary>TPM_KEY or TPM_KEY12, as the keyInfo sent.</summary>
-        public TPM_KEY_GEN WrappedKey
-        {
-            get { return _wrappedKey = WireType.Typed(_wrappedKey, () => new TPM_KEY(), () => new TPM_KEY12()); }
-            set { _wrappedKey = value; }
-        }
+        [Sha1]
+        public TPM_KEY_GEN WrappedKey = new TPM_KEY12();
 
         public TPM_CreateWrapKeyResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_CreateWrapKey; }
     }

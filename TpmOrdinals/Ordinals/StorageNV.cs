@@ -95,13 +95,8 @@ namespace TpmOrdinals.Ordinals.Response
         public TPM_NV_ReadValueResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_NV_ReadValue; }
     }
 
-    public class TPM_NV_ReadValueAuthResp : TPM_ORD_RESP_AUTH1
+    public class TPM_NV_ReadValueAuthResp : TPM_NV_ReadValueResp
     {
-        [Sha1]
-        public uint DataSize;
-        [Sha1]
-        public byte[] Data = new byte[0];
-
         public TPM_NV_ReadValueAuthResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_NV_ReadValueAuth; }
     }
 }

@@ -66,15 +66,9 @@ namespace TpmOrdinals.Ordinals.Response
 {
     public class TPM_SealResp : TPM_ORD_RESP_AUTH1
     {
-        [Sha1]
-        private TPM_STORED_GEN _sealedData = new TPM_STORED_DATA12();
-
         /// <summary>TPM_STORED_DATA or TPM_STORED_DATA12, as the pcrInfo sent.</summary>
-        public TPM_STORED_GEN SealedData
-        {
-            get { return _sealedData = WireType.Typed(_sealedData, () => new TPM_STORED_DATA(), () => new TPM_STORED_DATA12()); }
-            set { _sealedData = value; }
-        }
+        [Sha1]
+        public TPM_STORED_GEN SealedData = new TPM_STORED_DATA12();
 
         public TPM_SealResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_Seal; }
     }

@@ -12,15 +12,7 @@ namespace TpmOrdinals.Tddl
     {
         public const uint TDDL_E_SUCCESS = 0;
 
-        public enum _TDDL_ERROR : uint
-        {
-            TDDL_E_SUCCESS = 0,
-            TDDL_E_FAIL = 0x1001,
-            TDDL_E_TIMEOUT = 0x1012,
-            TDDL_E_ALREADY_OPENED = 0x1081,
-            TDDL_E_ALREADY_CLOSED = 0x1082,
-            TDDL_E_IOERROR = 0x1087
-        }
+        public enum _TDDL_ERROR : uint { TDDL_E_FAIL = 0x1001, TDDL_E_ALREADY_OPENED = 0x1081 }
     }
 
     public class DriverDirect
@@ -93,23 +85,15 @@ namespace TpmOrdinals.Tddl
 
         public uint Open()
         {
-            if (_client != null && _client.Connected)
+            uint rc = (uint)TDDL_ERROR._TDDL_ERROR.TDDL_E_ALREADY_OPENED;
+            if (_client == null || !_client.Connected)
             {
-                _previousCommand = new byte[0];
-                return (uint)TDDL_ERROR._TDDL_ERROR.TDDL_E_ALREADY_OPENED;
+                try { _client = new TcpClient(_host, _port) { NoDelay = true }; }
+                catch (SocketException) { _client = null; return (uint)TDDL_ERROR._TDDL_ERROR.TDDL_E_FAIL; }
+                rc = TDDL_ERROR.TDDL_E_SUCCESS;
             }
-            try
-            {
-                _client = new TcpClient(_host, _port);
-                _client.NoDelay = true;
-                _previousCommand = new byte[0];
-                return TDDL_ERROR.TDDL_E_SUCCESS;
-            }
-            catch (SocketException)
-            {
-                _client = null;
-                return (uint)TDDL_ERROR._TDDL_ERROR.TDDL_E_FAIL;
-            }
+            _previousCommand = new byte[0];
+            return rc;
         }
 
         protected void Close()

@@ -32,8 +32,8 @@ namespace TpmOrdinals.Utils
         public static string OrdinalCmdOutput(uint value) { return Named(typeof(TPM_ORD.Ordinals), value, 8); }
         public static string TpmTagOutput(ushort value) { return Named(typeof(TPM_TAG._TPM_TAG), value, 4); }
         public static string AlgorithmIdOutput(uint value) { return Named(typeof(TPM_ALGORITHM_ID._TPM_ALGORITHM_ID), value, 8); }
-        public static string EncSchemeOutput(ushort value) { return Named(typeof(TPM_ENC_SCHEME._TPM_ENC_SCHEME), value, 4); }
-        public static string SigSchemeOutput(ushort value) { return Named(typeof(TPM_SIG_SCHEME._TPM_SIG_SCHEME), value, 4); }
+        public static string EncSchemeOutput(ushort value) { return Named(typeof(TPM_KEY_USAGE._TPM_ENC_SCHEME), value, 4); }
+        public static string SigSchemeOutput(ushort value) { return Named(typeof(TPM_KEY_USAGE._TPM_SIG_SCHEME), value, 4); }
         public static string AuthDataUsageOutput(byte value) { return Named(typeof(TPM_AUTH_DATA_USAGE._TPM_AUTH_DATA_USAGE), value, 2); }
         public static string ProtocolIdOutput(ushort value) { return Named(typeof(TPM_PROTOCOL_ID._TPM_PROTOCOL_ID), value, 4); }
         public static string ResourceTypeOutput(uint value) { return Named(typeof(TPM_RESOURCE_TYPE._TPM_RESOURCE_TYPE), value, 8); }

@@ -1,4 +1,4 @@
-using System.Text;
+using System;
 
 namespace TpmOrdinals.Utils
 {
@@ -7,14 +7,7 @@ namespace TpmOrdinals.Utils
         /// <summary>Bytes as upper-case hex pairs separated by spaces; "" for null.</summary>
         public static new string ToString(byte[] data)
         {
-            if (data == null) return string.Empty;
-            StringBuilder sb = new StringBuilder(data.Length * 3);
-            for (int i = 0; i < data.Length; i++)
-            {
-                if (i > 0) sb.Append(' ');
-                sb.Append(data[i].ToString("X2"));
-            }
-            return sb.ToString();
+            return data == null ? string.Empty : BitConverter.ToString(data).Replace('-', ' ');
         }
     }
 }

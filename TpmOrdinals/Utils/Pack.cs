@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using TpmOrdinals.DataEnum;
+using TpmOrdinals.DataStructure;
 
 namespace TpmOrdinals.Utils
 {
@@ -162,11 +164,8 @@ namespace TpmOrdinals.Utils
             foreach (FieldInfo fi in fields)
             {
                 if (!Packed(fi)) continue;
-                if (ord != null && (fi.FieldType == typeof(TPM_HEADER) || fi.DeclaringType == typeof(TPM_ORD_GEN_RESP) || fi.Name == "Ordinal" && fi.DeclaringType == typeof(TPM_ORD_GEN_REQ)))
-                {
-                    if (ord is TPM_ORD_GEN_REQ && fi.Name == "Ordinal") ((TPM_ORD_GEN_REQ)ord).Ordinal = (uint)ReadNumber(buffer, ref offset, 4, end);
-                    continue;
-                }
+                // Header and return code are read by ToObject.
+                if (fi.FieldType == typeof(TPM_HEADER) || fi.DeclaringType == typeof(TPM_ORD_GEN_RESP)) continue;
                 if (IsTrailer(fi) && trailers-- <= 0) continue;
                 fi.SetValue(obj, ReadValue(buffer, ref offset, IsTrailer(fi) ? end : end - trailerSize, fi, obj, previous));
                 previous = fi;
@@ -193,18 +192,11 @@ namespace TpmOrdinals.Utils
             if (t.IsArray)
             {
                 Type element = t.GetElementType();
-                if (length < 0)
-                {
-                    // No count on the wire: the elements fill the rest of the window.
-                    List<object> items = new List<object>();
-                    while (offset < end) items.Add(ReadElement(buffer, ref offset, end, element));
-                    length = items.Count;
-                    Array all = Array.CreateInstance(element, length);
-                    for (int i = 0; i < length; i++) all.SetValue(items[i], i);
-                    return all;
-                }
-                Array array = Array.CreateInstance(element, length);
-                for (int i = 0; i < array.Length; i++) array.SetValue(ReadElement(buffer, ref offset, end, element), i);
+                List<object> items = new List<object>();
+                // No count on the wire: the elements fill the rest of the window.
+                while (length < 0 ? offset < end : items.Count < length) items.Add(ReadElement(buffer, ref offset, end, element));
+                Array array = Array.CreateInstance(element, items.Count);
+                Array.Copy(items.ToArray(), array, items.Count);
                 return array;
             }
             if (IsNumber(t)) return ReadElement(buffer, ref offset, end, t);
@@ -213,7 +205,7 @@ namespace TpmOrdinals.Utils
                 // A structure whose byte length stands in another field: absent when that length is 0.
                 if (length == 0) return null;
                 int windowEnd = offset + length;
-                object value = Activator.CreateInstance(t);
+                object value = Create(t, buffer, offset);
                 Read(buffer, ref offset, windowEnd, value);
                 offset = windowEnd;
                 return value;
@@ -232,9 +224,18 @@ namespace TpmOrdinals.Utils
                 object number = IsSigned(u) ? Convert.ChangeType(SignExtend(v, width), u) : Convert.ChangeType(v, u);
                 return t.IsEnum ? Enum.ToObject(t, number) : number;
             }
-            object value = Activator.CreateInstance(t);
+            object value = Create(t, buffer, offset);
             Read(buffer, ref offset, end, value);
             return value;
+        }
+
+        /// <summary>A TPM_KEY_GEN or TPM_STORED_GEN is parsed as the 1.2 structure when its tag leads, else as the 1.1 one.</summary>
+        private static object Create(Type t, byte[] buffer, int offset)
+        {
+            int tag = offset + 1 < buffer.Length ? buffer[offset] << 8 | buffer[offset + 1] : 0;
+            if (t == typeof(TPM_KEY_GEN)) t = tag == (int)TPM_STRUCTURE_TAG.TPM_TAG_KEY12 ? typeof(TPM_KEY12) : typeof(TPM_KEY);
+            else if (t == typeof(TPM_STORED_GEN)) t = tag == (int)TPM_STRUCTURE_TAG.TPM_TAG_STORED_DATA12 ? typeof(TPM_STORED_DATA12) : typeof(TPM_STORED_DATA);
+            return Activator.CreateInstance(t);
         }
 
         private static long SignExtend(ulong v, int width)

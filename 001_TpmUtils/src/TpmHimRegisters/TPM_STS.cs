@@ -13,11 +13,8 @@ namespace TpmUtils.TpmHimRegisters
 	{
 		#region Register addresses
 		public const string REGISTER_NAME = "TPM_STS";
+		/// <summary>Locality n: TPM_STS_0_ADDRESS + 0x1000 * n.</summary>
 		public const UInt32 TPM_STS_0_ADDRESS = 0x18;
-		public const UInt32 TPM_STS_1_ADDRESS = 0x1018;
-		public const UInt32 TPM_STS_2_ADDRESS = 0x2018;
-		public const UInt32 TPM_STS_3_ADDRESS = 0x3018;
-		public const UInt32 TPM_STS_4_ADDRESS = 0x4018;
 		#endregion
 
 		#region Private / Protected Fields
@@ -30,11 +27,6 @@ namespace TpmUtils.TpmHimRegisters
 		#endregion
 
 		#region Properties
-		public bool StsValid
-		{
-			get { return _stsValid; }
-		}
-
 		public bool CommandReady
 		{
 			get { return _commandReady; }
@@ -65,7 +57,6 @@ namespace TpmUtils.TpmHimRegisters
 
 		private enum TPM_STS_Bits
 		{
-			ResponseRetry = 1,
 			Expect = 3,
 			DataAvailable = 4,
 			TPMGo = 5,
@@ -83,15 +74,9 @@ namespace TpmUtils.TpmHimRegisters
 
 		protected override void InitAddress()
 		{
-			switch (this.Locality)
-			{
-				case TPM_HIM_Locality.TPM_HIM_LOCALITY_0: _address = TPM_STS_0_ADDRESS; break;
-				case TPM_HIM_Locality.TPM_HIM_LOCALITY_1: _address = TPM_STS_1_ADDRESS; break;
-				case TPM_HIM_Locality.TPM_HIM_LOCALITY_2: _address = TPM_STS_2_ADDRESS; break;
-				case TPM_HIM_Locality.TPM_HIM_LOCALITY_3: _address = TPM_STS_3_ADDRESS; break;
-				case TPM_HIM_Locality.TPM_HIM_LOCALITY_4: _address = TPM_STS_4_ADDRESS; break;
-				default: throw new FormatException("TPM_STS.cs:<ctor(Locality)>: Given Locality isn't considered");
-			}
+			if (this.Locality > TPM_HIM_Locality.LOCALITY_4 || this.Locality < 0)
+				throw new FormatException("TPM_STS.cs:<ctor(Locality)>: Given Locality isn't considered");
+			_address = TPM_STS_0_ADDRESS + 0x1000 * (UInt32)this.Locality;
 		}
 
 		protected override HimStatusCodes.STATUS InitBits(UInt32 _registerValue)
@@ -115,7 +100,7 @@ namespace TpmUtils.TpmHimRegisters
 			str = str + "dataAvail[4] = " + TpmHimUtils.BoolToBin(DataAvailable) + TpmHimUtils.NEW_LINE;
 			str = str + "tpmGo[5] = " + TpmHimUtils.BoolToBin(TPMGo) + TpmHimUtils.NEW_LINE;
 			str = str + "commandReady[6] = " + TpmHimUtils.BoolToBin(CommandReady) + TpmHimUtils.NEW_LINE;
-			str = str + "stsValid[7] = " + TpmHimUtils.BoolToBin(StsValid) + TpmHimUtils.NEW_LINE;
+			str = str + "stsValid[7] = " + TpmHimUtils.BoolToBin(_stsValid) + TpmHimUtils.NEW_LINE;
 			str = str + "burstCount[8:23] = " + BurstCount + TpmHimUtils.NEW_LINE;
 			return str;
 		}
