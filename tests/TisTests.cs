@@ -59,7 +59,7 @@ namespace Tests
             c.ConfHim.RegisterPort = tis.RegisterPort;
             TpmHimUtils.MAXIMUM_DATA_BYTES_IN_VEN_TEST_ORDINAL = 40;
             // The registers' connection is made at their first use, from the settings above.
-            _loc0 = LocalityRegisters.GetInstance(TPM_HIM_Locality.LOCALITY_0);
+            _loc0 = LocalityRegisters.GetInstance(TPM_HIM_Locality.TPM_HIM_LOCALITY_0);
         }
 
         public void Dispose()
@@ -73,7 +73,7 @@ namespace Tests
         public void LocalitiesAreGrantedAndHandedOverAndTheTestCaseReportsTheRegisters()
         {
             TpmConfig.GetInstance().ConfHim.LogHimRegisters = true;
-            LocalityRegisters loc2 = LocalityRegisters.GetInstance(TPM_HIM_Locality.LOCALITY_2);
+            LocalityRegisters loc2 = LocalityRegisters.GetInstance(TPM_HIM_Locality.TPM_HIM_LOCALITY_2);
             HimCase test = new HimCase("TisLocalities");
             using (test)
             {

@@ -935,7 +935,7 @@ namespace TpmUtils
                 return;
             }
 
-            LocalityRegisters registers = LocalityRegisters.GetInstance(TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_0);
+            LocalityRegisters registers = LocalityRegisters.GetInstance(TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_0);
             // Locality 0 is activated before the registers are read.
             TpmHimUtils.ActivateLocality(registers);
             registers.ReadRegisters();

@@ -86,50 +86,50 @@ namespace TpmUtils.TpmHimRegisters
 			// lazy creation has no locking.
 			switch(locality)
 			{
-				case TPM_HIM_Locality.LOCALITY_0 :
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_0 :
 
 					if(_locality0 == null)
 					{
-						_locality0 = new LocalityRegisters(TPM_HIM_Locality.LOCALITY_0);
+						_locality0 = new LocalityRegisters(TPM_HIM_Locality.TPM_HIM_LOCALITY_0);
 						// The locality is stored after construction because the constructor only
 						// hands it to the registers.
-						_locality0._locality = TPM_HIM_Locality.LOCALITY_0;
+						_locality0._locality = TPM_HIM_Locality.TPM_HIM_LOCALITY_0;
 					}
 
 					return _locality0;
 
-				case TPM_HIM_Locality.LOCALITY_1 :
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_1 :
 					if(_locality1 == null)
 					{
-						_locality1 = new LocalityRegisters(TPM_HIM_Locality.LOCALITY_1);
-						_locality1._locality = TPM_HIM_Locality.LOCALITY_1;
+						_locality1 = new LocalityRegisters(TPM_HIM_Locality.TPM_HIM_LOCALITY_1);
+						_locality1._locality = TPM_HIM_Locality.TPM_HIM_LOCALITY_1;
 					}
 
 					return _locality1;
 
-				case TPM_HIM_Locality.LOCALITY_2 :
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_2 :
 					if(_locality2 == null)
 					{
-						_locality2 = new LocalityRegisters(TPM_HIM_Locality.LOCALITY_2);
-						_locality2._locality = TPM_HIM_Locality.LOCALITY_2;
+						_locality2 = new LocalityRegisters(TPM_HIM_Locality.TPM_HIM_LOCALITY_2);
+						_locality2._locality = TPM_HIM_Locality.TPM_HIM_LOCALITY_2;
 					}
 
 					return _locality2;
 
-				case TPM_HIM_Locality.LOCALITY_3 :
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_3 :
 					if(_locality3 == null)
 					{
-						_locality3 = new LocalityRegisters(TPM_HIM_Locality.LOCALITY_3);
-						_locality3._locality = TPM_HIM_Locality.LOCALITY_3;
+						_locality3 = new LocalityRegisters(TPM_HIM_Locality.TPM_HIM_LOCALITY_3);
+						_locality3._locality = TPM_HIM_Locality.TPM_HIM_LOCALITY_3;
 					}
 
 					return _locality3;
 
-				case TPM_HIM_Locality.LOCALITY_4 :
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_4 :
 					if(_locality4 == null)
 					{
-						_locality4 = new LocalityRegisters(TPM_HIM_Locality.LOCALITY_4);
-						_locality4._locality = TPM_HIM_Locality.LOCALITY_4;
+						_locality4 = new LocalityRegisters(TPM_HIM_Locality.TPM_HIM_LOCALITY_4);
+						_locality4._locality = TPM_HIM_Locality.TPM_HIM_LOCALITY_4;
 					}
 
 					return _locality4;

@@ -152,19 +152,19 @@ namespace TpmUtils.TpmHimRegisters
             // Only localities 0 to 4 have a FIFO address; any other value throws.
             switch (Locality)
             {
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_0:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_0:
                     _address = TPM_DATA_FIFO_0_ADDRESS;
                     break;
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_1:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_1:
                     _address = TPM_DATA_FIFO_1_ADDRESS;
                     break;
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_2:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_2:
                     _address = TPM_DATA_FIFO_2_ADDRESS;
                     break;
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_3:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_3:
                     _address = TPM_DATA_FIFO_3_ADDRESS;
                     break;
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_4:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_4:
                     _address = TPM_DATA_FIFO_4_ADDRESS;
                     break;
                 default:

@@ -39,19 +39,19 @@ namespace TpmUtils.TpmHimRegisters{
         /// </summary>
         protected override void InitAddress() {
             switch (this.Locality) {
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_0:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_0:
                     _address = TPM_DID_VID_0_ADDRESS;
                     break;
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_1:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_1:
                     _address = TPM_DID_VID_1_ADDRESS;
                     break;
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_2:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_2:
                     _address = TPM_DID_VID_2_ADDRESS;
                     break;
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_3:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_3:
                     _address = TPM_DID_VID_3_ADDRESS;
                     break;
-                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.LOCALITY_4:
+                case TPMConfig.TpmHim.Locality.TPM_HIM_Locality.TPM_HIM_LOCALITY_4:
                     _address = TPM_DID_VID_4_ADDRESS;
                     break;
                 default: throw 

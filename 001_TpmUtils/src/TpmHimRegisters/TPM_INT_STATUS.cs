@@ -134,23 +134,23 @@ namespace TpmUtils.TpmHimRegisters
 			// The locality picks which of the five addresses is used; any other value throws.
 			switch (this.Locality)
 			{
-				case TPM_HIM_Locality.LOCALITY_0:
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_0:
 					_address = TPM_INT_STATUS_0_ADDRESS;
 					break;
 
-				case TPM_HIM_Locality.LOCALITY_1:
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_1:
 					_address = TPM_INT_STATUS_1_ADDRESS;
 					break;
 
-				case TPM_HIM_Locality.LOCALITY_2:
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_2:
 					_address = TPM_INT_STATUS_2_ADDRESS;
 					break;
 
-				case TPM_HIM_Locality.LOCALITY_3:
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_3:
 					_address = TPM_INT_STATUS_3_ADDRESS;
 					break;
 
-				case TPM_HIM_Locality.LOCALITY_4:
+				case TPM_HIM_Locality.TPM_HIM_LOCALITY_4:
 					_address = TPM_INT_STATUS_4_ADDRESS;
 					break;
 				

@@ -76,19 +76,19 @@ namespace TpmUtils.TpmHimRegisters
             // gets an address.
             switch (this.Locality)
             {
-                case TPM_HIM_Locality.LOCALITY_0:
+                case TPM_HIM_Locality.TPM_HIM_LOCALITY_0:
                     this._address = TPM_RID_0_ADDRESS;
                     break;
-                case TPM_HIM_Locality.LOCALITY_1:
+                case TPM_HIM_Locality.TPM_HIM_LOCALITY_1:
                     this._address = TPM_RID_1_ADDRESS;
                     break;
-                case TPM_HIM_Locality.LOCALITY_2:
+                case TPM_HIM_Locality.TPM_HIM_LOCALITY_2:
                     this._address = TPM_RID_2_ADDRESS;
                     break;
-                case TPM_HIM_Locality.LOCALITY_3:
+                case TPM_HIM_Locality.TPM_HIM_LOCALITY_3:
                     this._address = TPM_RID_3_ADDRESS;
                     break;
-                case TPM_HIM_Locality.LOCALITY_4:
+                case TPM_HIM_Locality.TPM_HIM_LOCALITY_4:
                     this._address = TPM_RID_4_ADDRESS;
                     break;
                 default:

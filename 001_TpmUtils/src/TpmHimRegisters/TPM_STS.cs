@@ -74,7 +74,7 @@ namespace TpmUtils.TpmHimRegisters
 
 		protected override void InitAddress()
 		{
-			if (this.Locality > TPM_HIM_Locality.LOCALITY_4 || this.Locality < 0)
+			if (this.Locality > TPM_HIM_Locality.TPM_HIM_LOCALITY_4 || this.Locality < 0)
 				throw new FormatException("TPM_STS.cs:<ctor(Locality)>: Given Locality isn't considered");
 			_address = TPM_STS_0_ADDRESS + 0x1000 * (UInt32)this.Locality;
 		}
