@@ -54,6 +54,23 @@ namespace Tests
             // The TPM's SHA-1 over whole blocks and a remainder matches; PCR 0 cannot be reset.
             Assert.True(_crypto.SimpleTestSHA1(200));
             Assert.Equal(NOTRESETABLE, reporting.PCR_Reset(1));
+            // At locality 2 PCR_Reset gives 16 zeros and 21, 22 all ones; the tracked values follow, so a quote over 21-22 verifies.
+            Assert.Equal(0u, TpmGeneral.SetLocality(2));
+            Assert.Equal(0u, reporting.PCR_Reset(0x610000));
+            TPM_DIGEST[] tracked = (TPM_DIGEST[])TpmConfig.GetInstance().ConfReporting.PcrValues.Clone();
+            TPM_KEY12 signing = new TPM_KEY12(TPM_KEY_USAGE._TPM_KEY_USAGE.TPM_KEY_SIGNING);
+            Assert.Equal(0u, TpmStorage.GetInstance().CreateWrapKey(signing));
+            uint key = TpmStorage.GetInstance().LoadKeyUsingOSAP(signing);
+            TPM_NONCE nonce = new TPM_NONCE();
+            byte[] sig;
+            Assert.Equal(0u, reporting.Quote(key, new TPM_PCR_SELECTION(0x600000, true), nonce, out sig));
+            Assert.True(TpmReporting.VerifyQuote(nonce, new TPM_PCR_SELECTION(0x600000, true), sig, key));
+            foreach (uint pcr in new uint[] { 16, 21, 22 })
+            {
+                Assert.Equal(0u, reporting.ReadPCR(pcr, out after));
+                Assert.Equal(after.Digest, tracked[pcr].Digest);
+            }
+            Assert.Equal(0u, TpmGeneral.SetLocality(0));
             Assert.Empty(_log.Errors);
         }
 

@@ -30,8 +30,11 @@ namespace Tests
                 Assert.True(Run(dir, "TpmConfigDevPlatform.xml", out err) == 0, err);
                 XElement status = XDocument.Load(Path.Combine(dir, "logs", "SampleTest.xml")).Root.Element("TEST_DETAILS").Element("test_final_status");
                 Assert.Equal("PASS", status.Value.Trim());
-                // again on the state the first run left: a TPM found owned
+                // again on the state the first run left: a TPM found owned by the configuration's owner secret, so kept
                 Assert.True(Run(dir, "TpmConfigDevPlatform.xml", out err) == 0, err);
+                string report = File.ReadAllText(Path.Combine(dir, "logs", "SampleTest.txt"));
+                Assert.Contains("Reset Lock Value done successfully", report);
+                Assert.DoesNotContain("Clearing the TPM", report);
 
                 Assert.Equal(1, Run(dir, "missing.xml", out err));
                 Assert.Contains("configuration file not found", err);

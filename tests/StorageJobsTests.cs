@@ -83,7 +83,10 @@ namespace Tests
         public void SealingRules()
         {
             // Data sealed to PCR 10 unseals with its secret; a wrong secret gives TPM_AUTH2FAIL, a moved PCR TPM_WRONGPCRVAL.
-            uint key = _storage.LoadKey2UsingOIAP(_storage.CreateStorageKey12(), SRK);
+            // LoadKey2UsingOIAP(key) sets the shared mode to OIAP.
+            _storage.Osap = true;
+            uint key = _storage.LoadKey2UsingOIAP(_storage.CreateStorageKey12());
+            Assert.False(_storage.Osap);
             TPM_PCR_INFO pcrInfo = TpmReporting.GetPcrInfo(TpmReporting.GetPCRSelection(10));
             byte[] data = { 1, 2, 3 };
             TPM_STORED_GEN sealedData = _storage.SealUsingXor(key, new TPM_AUTHDATA(Auth), (uint)Pack.Size(pcrInfo), pcrInfo, 3, data);
@@ -109,12 +112,22 @@ namespace Tests
             Assert.Equal(0u, _storage.ReadValue(pub.NvIndex, 0, 8, out read));
             Assert.Equal(data, read);
             Assert.Equal(NOSPACE, _storage.WriteValue(pub.NvIndex, 4, 8, data, false, false));
-            // ClearAllNvSpace deletes every space it may; the TPM has a single DIR.
+            // GetAllNvIndex lists it (TPM_CAP_NV_LIST) and ClearAllNvSpace deletes every space it may; the TPM has a single DIR.
+            Assert.Contains(pub.NvIndex, _storage.GetAllNvIndex);
             Assert.Equal(0, _storage.ClearAllNvSpace());
             Assert.DoesNotContain(pub.NvIndex, _storage.GetAllNvIndex);
             TPM_DIGEST dir;
             Assert.Equal(BADINDEX, _storage.DirRead(1, out dir));
             Assert.Empty(_log.Errors);
+        }
+
+        [Fact]
+        public void MaxLoad()
+        {
+            // FillTPMWithMaxData loads a bind key under the harness's SRK until no key slot is left.
+            TpmBasic.FillTPMWithMaxData();
+            Assert.DoesNotContain("Failed to load bind key", _log.Errors);
+            Assert.Equal(0u, TpmAdmin.GetInstance().GetAvailableKeys);
         }
 
         [Fact]

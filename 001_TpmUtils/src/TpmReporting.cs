@@ -228,7 +228,7 @@ namespace TpmUtils
             return Done("TPM_Quote2", resp.ReturnCode);
         }
 
-        /// <summary>Resets the PCRs whose bits are set in pcrSelection (bit n = PCR n).</summary>
+        /// <summary>Resets the PCRs whose bits are set in pcrSelection (bit n = PCR n) to their startup values.</summary>
         public uint PCR_Reset(int pcrSelection)
         {
             TPM_PCR_ResetReq req = new TPM_PCR_ResetReq();
@@ -237,7 +237,7 @@ namespace TpmUtils
             TpmGeneral.SendTpmOrdinal(req, resp);
             for (int i = 0; resp.ReturnCode == 0 && i < 32; i++)
             {
-                if ((pcrSelection & (1 << i)) != 0) SetPcr((uint)i, new TPM_DIGEST());
+                if ((pcrSelection & (1 << i)) != 0) SetPcr((uint)i, GetPCRValuesInitial(32, TPM_STARTUP_TYPE._TPM_STARTUP_TYPE.TPM_ST_CLEAR)[i]);
             }
             return Done("TPM_PCR_Reset", resp.ReturnCode);
         }

@@ -910,9 +910,9 @@ namespace TpmUtils
         public uint LoadKey2UsingOIAP(TPM_KEY_GEN inkey)
         {
             uint returnKeyHandle = UInt32.MaxValue;
-            // Sets the Osap property before delegating to the overload that picks its own parent
+            // Sets the Oiap property before delegating to the overload that picks its own parent
             // and session. The setting remains on this instance after the call.
-            Osap = true;
+            Oiap = true;
             InternalLoadKey(2, inkey, out returnKeyHandle);
             return returnKeyHandle;
         }

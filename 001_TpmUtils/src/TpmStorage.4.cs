@@ -98,7 +98,7 @@ namespace TpmUtils
             get
             {
                 byte[] results;
-                _tpmAdmin.GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_NV_INDEX, null, out results);
+                _tpmAdmin.GetCapability((uint)TPM_CAPABILITY_AREA.TPM_CAP_NV_LIST, null, out results);
                 if (results == null)
                     return null;
                 // A null capability result makes the getter return null, which callers must

@@ -9,8 +9,8 @@ namespace TpmOrdinals.DataStructure
         public const uint TPM_DIGEST_SIZE = 20;
         /// <summary>65537: (uint)/(int) give the number, implicitly the big-endian byte[] 01 00 01.</summary>
         public static readonly RsaExponent RSA_DEFAULT_EXPONENT = new RsaExponent();
-        /// <summary>Well-known SRK secret: 20 zero bytes.</summary>
-        public static readonly byte[] SRK_AUTHDATA = new byte[20];
+        /// <summary>The harness's SRK secret: SHA-1 of UTF-16 "srk", as TpmAdmin.TPMTakeOwnership installs it.</summary>
+        public static readonly byte[] SRK_AUTHDATA = new System.Security.Cryptography.SHA1Managed().ComputeHash(System.Text.Encoding.Unicode.GetBytes("srk"));
         /// <summary>Stand-in for tpmProof (the TPM's secret, never readable): 20 zero bytes.</summary>
         public static readonly byte[] TPM_PROOF = new byte[20];
         /// <summary>TPM_CAP_VERSION_INFO.tpmVendorID of Intel: "INTC".</summary>
