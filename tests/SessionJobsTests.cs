@@ -236,6 +236,24 @@ namespace Tests
             Assert.Equal(0u, _session.FlushTransportSession(trans));
             _session.ForceTransportUse = false;
             _session.ContinueTransport = 0;
+            // A key delegation granting GetPubKey and Sign by the enum's names is honoured: TestKeyDelegation sends every key
+            // ordinal under it and the TPM allows exactly those two.
+            uint delegations;
+            Assert.Equal(0u, _session.Delegate_Manage_CreateFamily(out delegations, _session.CreateOIAP()));
+            Assert.Equal(0u, _session.Delegate_Manage_EnableFamily(delegations, true, _session.CreateOIAP()));
+            TpmStorage storage = TpmStorage.GetInstance();
+            TPM_KEY12 key = new TPM_KEY12(TPM_KEY_USAGE._TPM_KEY_USAGE.TPM_KEY_SIGNING);
+            Assert.Equal(0u, storage.CreateWrapKey(key));
+            uint keyHandle = storage.LoadKey2UsingOIAP(key), size;
+            uint granted = (uint)(TPM_KEY_PERMISSION_SETTING._TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_GetPubKey | TPM_KEY_PERMISSION_SETTING._TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_Sign);
+            TPM_DELEGATE_KEY_BLOB keyBlob;
+            Assert.Equal(0u, _session.Delegate_CreateKeyDelegation(keyHandle, delegations, _session.CreateOSAPKeyHandle(keyHandle), out size, out keyBlob, granted));
+            Assert.Equal(0u, _session.TestKeyDelegation(keyHandle, 0, _session.CreateDSAP(keyBlob, keyHandle), granted));
+            // An owner delegation loaded into a table row: updating the row's verification count gives no output.
+            TPM_DELEGATE_OWNER_BLOB ownerBlob;
+            Assert.Equal(0u, _session.Delegate_CreateOwnerDelegation(false, delegations, _session.CreateOSAPOwner(), out size, out ownerBlob));
+            Assert.Equal(0u, _session.Delegate_LoadOwnerDelegation(0, ownerBlob, _session.CreateOIAP()));
+            Assert.Equal(0u, _session.Delegate_UpdateVerification(0, _session.CreateOIAP()));
             // Invalidate the families: the table is then empty.
             Assert.NotEqual(0, _session.FlushAllTpmFamilies(true));
             TPM_FAMILY_TABLE families;

@@ -407,9 +407,107 @@ namespace TpmUtils
             }
         }
 
+        /// <summary>
+        /// Sends the command matching one key permission on the key that delegatedAuthHandle (a
+        /// DSAP session on a key delegation) was opened for, and returns its return code. The TPM
+        /// ends a session on every refused command and on every one not continued, so the command
+        /// under test runs in a new DSAP session on that same delegation; preparatory steps use
+        /// their own sessions. A permission with no case returns 1024, which counts as a failure.
+        /// </summary>
         public uint SendKeyOrdinal(_TPM_KEY_PERMISSION_SETTING keyOrdinal, uint delegatedAuthHandle)
         {
-            return 0;
+            Session.SessionHandle delegated = _sessionStore[delegatedAuthHandle];
+            uint keyHandle = delegated.DSAPKeyHandle;
+            Func<uint> delegatedSession = () => CreateDSAP(delegated.EntityType, delegated.DSAPEntityValueBuffer, keyHandle);
+
+            TPM_KEY12 key = new TPM_KEY12();
+            TPM_NONCE antiReplay = new TPM_NONCE();
+            byte[] data = new byte[(int)TPM_CONSTANT.TPM_DIGEST_SIZE];
+            byte[] outData;
+            TPM_PUBKEY pubKey;
+            TPM_KEY_GEN keyGen;
+            TPM_DIGEST digest;
+            TPM_CERTIFY_INFO_GEN certifyInfo;
+            TPM_CERTIFY_INFO2 certifyInfo2;
+            TPM_CERTIFY_INFO asymCertifyInfo;
+            TPM_KEY tempKey;
+            TPM_DELEGATE_KEY_BLOB blob;
+            TPM_CURRENT_TICKS ticks;
+            uint handle, blobLen, locality, transHandle;
+            bool valid;
+            Rng.NextBytes(data);
+            Rng.NextBytes(antiReplay.Nonce);
+
+            switch (keyOrdinal)
+            {
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_LoadKey:
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_LoadKey2:
+                    {
+                        // The child is wrapped under the delegated key with the key's own session.
+                        if ((_status = _tpmStorage.CreateWrapKey(keyHandle, key)) != 0) return _status;
+                        if (keyOrdinal == _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_LoadKey)
+                            return _tpmStorage.LoadKey(keyHandle, key, delegatedSession(), out handle);
+                        return _tpmStorage.LoadKey2(keyHandle, key, delegatedSession(), out handle);
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_UnBind:
+                    {
+                        return _tpmStorage.UnBind(keyHandle, _tpmStorage.Bind(keyHandle, data), 0, out outData, delegatedSession());
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_GetPubKey:
+                    {
+                        return _tpmStorage.GetPubKey(keyHandle, delegatedSession(), out pubKey);
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_ChangeAuthAsymStart:
+                    {
+                        return ChangeAuthAsymStart(keyHandle, antiReplay, new TPM_KEY_PARMS(), delegatedSession(),
+                            out asymCertifyInfo, out outData, out handle, out tempKey, out valid);
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_CreateKeyDelegation:
+                    {
+                        return Delegate_CreateKeyDelegation(keyHandle, ((TPM_DELEGATE_KEY_BLOB)delegated.DSAPEntityValue).Pub.FamilyID,
+                            delegatedSession(), out blobLen, out blob);
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_CreateWrapKey:
+                    {
+                        return _tpmStorage.CreateWrapKey(keyHandle, new TPM_AUTHDATA(), new TPM_AUTHDATA(), key, delegatedSession());
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_CertifyKey:
+                    {
+                        // The delegated key certifies itself; its second role is authorized by its own OIAP session.
+                        return _tpmCrypto.CertifyKey(keyHandle, keyHandle, antiReplay, delegatedSession(), CreateOIAP(),
+                            out certifyInfo, out outData, out valid);
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_CertifyKey2:
+                    {
+                        return _tpmCrypto.CertifyKey2(keyHandle, keyHandle, new TPM_DIGEST(), antiReplay, CreateOIAP(), delegatedSession(),
+                            out certifyInfo2, out outData, out valid);
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_Sign:
+                    {
+                        return _tpmCrypto.Sign(keyHandle, data, delegatedSession(), out outData, out valid);
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_MakeIdentity:
+                    {
+                        // The delegated key stands in the SRK's place; the owner side uses its own session.
+                        return _tpmReporting.MakeIdentity(new TPM_AUTHDATA(), new TPM_DIGEST(), new TPM_KEY12(_TPM_KEY_USAGE.TPM_KEY_IDENTITY),
+                            delegatedSession(), CreateOSAPOwner(), out keyGen, out outData);
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_ReleaseTransportSigned:
+                    {
+                        // A signed release needs a logged transport (TPM_TRANSPORT_LOG).
+                        if ((_status = EstablishTransport(new TPM_TRANSPORT_PUBLIC { TransAttributes = 2 }, data, out transHandle, out locality, out ticks)) != 0) return _status;
+                        return ReleaseTransportSigned(keyHandle, delegatedSession(), transHandle, out locality, out ticks, out outData, out valid);
+                    }
+                case _TPM_KEY_PERMISSION_SETTING.TPM_KEY_DELEGATE_CMK_CreateKey:
+                    {
+                        // The migration authority is approved by the owner first, as in the owner twin's CMK_CreateTicket.
+                        if ((_status = _tpmStorage.CMK_ApproveMA(new TPM_DIGEST(), out digest)) != 0) return _status;
+                        return _tpmStorage.CMK_CreateKey(keyHandle, new TPM_AUTHDATA(), new TPM_KEY12(_TPM_KEY_USAGE.TPM_KEY_SIGNING),
+                            digest, new TPM_DIGEST(), delegatedSession());
+                    }
+                default:
+                    return 1024;
+            }
         }
 
         public uint TestOwnerDelegation(uint ownerAuthHandle, uint delegatedAuthHandle, uint permissions)

@@ -144,8 +144,8 @@ namespace TpmOrdinals.Ordinals.Response
     {
         [Sha1]
         public uint OutputSize;
-        [Sha1]
-        public byte[] OutputData = new byte[0];
+        [Sha1, Size("OutputSize")]
+        public byte[] OutputData; // null for a zero-size output (a table row), as TpmSession expects
 
         public TPM_Delegate_UpdateVerificationResp() { Ordinal = (uint)TPM_ORD.Ordinals.TPM_ORD_Delegate_UpdateVerification; }
     }

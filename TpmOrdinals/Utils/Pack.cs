@@ -183,6 +183,8 @@ namespace TpmOrdinals.Utils
             if (t == typeof(byte[]))
             {
                 if (length < 0) length = end - offset;
+                // A sized byte field declared without a default is absent (null) when its length is 0.
+                if (length == 0 && size != null && fi.GetValue(owner) == null) return null;
                 if (offset + length > end) throw new ArgumentException("buffer too short");
                 byte[] data = new byte[length];
                 Array.Copy(buffer, offset, data, 0, length);
