@@ -2595,8 +2595,9 @@ namespace TpmUtils
 
             byte[] dataToStir = new byte[_tpmSession.Rng.Next(256)];
             _logger.LogMessage(dataToStir.Length + " bytes are requested using TPM_StirRandom");
-            // Only the length is random; an empty buffer is passed as the stir data.
-            _status = _tpmCrypto.StirRandom((uint)dataToStir.Length, new byte[0]);
+            // Both the length and the stir data are random.
+            _tpmSession.Rng.NextBytes(dataToStir);
+            _status = _tpmCrypto.StirRandom((uint)dataToStir.Length, dataToStir);
             if (_status == (uint)TPM_RETURN_CODE.TPM_SUCCESS)
             {
                 _logger.LogMessage("TPM_StirRandom was sent successfully");
