@@ -1330,7 +1330,7 @@ namespace TpmUtils
                         if (!(VerifyStepResults(locality, false, false, true, false, false, "Reception 0 0 1 - send_more_data ==> Reception 0 0 1")))
                         {
                             _log.LogColoredMessage("There is an error in the request ordinal", Logger.MessageColor.Brown);
-                            return true;
+                            return false;
                         }
                 }
             }
