@@ -215,6 +215,13 @@ namespace Tests
             ulong tick;
             Assert.Equal(0x22u, _session.ExecuteTransport(trans, new TPM_GetRandomReq { bytesRequested = 4 }, new TPM_GetRandomResp(), out tick, out locality));
             Assert.False(_session.IsTransportSessionOpen(trans));
+            // In test mode an exclusive transport ended by a command outside it is dropped from the records while it is
+            // still the latest one; a command for it then gets the TPM's refusal.
+            TpmConfig.GetInstance().ConfGeneral.Test = true;
+            Assert.Equal(0u, _session.EstablishExclusiveTransport(out trans, out locality, out ticks));
+            Assert.False(_session.IsTpmTransportSessionOpen(trans));
+            Assert.NotEqual(0u, _session.ExecuteTransport(trans, new TPM_GetRandomReq { bytesRequested = 4 }, new TPM_GetRandomResp(), out tick, out locality));
+            TpmConfig.GetInstance().ConfGeneral.Test = false;
             Assert.Empty(_log.Errors);
         }
 

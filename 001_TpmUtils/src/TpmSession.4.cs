@@ -33,7 +33,7 @@ namespace TpmUtils
             locality = 0;
             currentTicks = 0;
 
-            if (!_transportStore.ContainsKey(tranHandle) && tranHandle != LatestTransportSessionHandle)
+            if (!_transportStore.ContainsKey(tranHandle))
             {
                 SendTpmOrdinal(transReq, transResp);
                 return transResp.ReturnCode;
