@@ -93,6 +93,14 @@ namespace Tests
             Assert.Equal(data, _storage.UnSeal(key, sealedData, Auth));
             Assert.Null(_storage.UnSeal(key, sealedData, Auth2));
             Assert.Equal(AUTH2FAIL, _storage.Status);
+            // Under a key with no usage secret only the data is authorised, and UnSeal leaves no session open.
+            TPM_KEY12 noAuth = new TPM_KEY12(TPM_KEY_USAGE._TPM_KEY_USAGE.TPM_KEY_STORAGE) { AuthDataUsage = 0 };
+            Assert.Equal(0u, _storage.CreateWrapKey(noAuth));
+            uint noAuthKey = _storage.LoadKey2UsingOIAP(noAuth);
+            TPM_STORED_GEN noAuthData = _storage.SealUsingXor(noAuthKey, new TPM_AUTHDATA(Auth), (uint)Pack.Size(pcrInfo), pcrInfo, 3, data);
+            uint sessions = TpmAdmin.GetInstance().GetAvailableAuthSessions;
+            Assert.Equal(data, _storage.UnSeal(noAuthKey, noAuthData, Auth));
+            Assert.Equal(sessions, TpmAdmin.GetInstance().GetAvailableAuthSessions);
             JobLog.Extend(10);
             Assert.Null(_storage.UnSeal(key, sealedData, Auth));
             Assert.Equal(WRONGPCRVAL, _storage.Status);

@@ -299,45 +299,62 @@ namespace TpmUtils
 
             uint oiapHandle = _tpmSession.CreateOIAP();
 
-            if (_loadedKeys.ContainsKey(parentHandle))
+            try
             {
-                /// if inData is either TPM_STORED_DATA12 or a key with authorization
-
-                if ((inData.GetType() == typeof(TPM_STORED_DATA12) && ((TPM_STORED_DATA12)inData).Et != 0) ||
-				_loadedKeys[parentHandle].Key.AuthDataUsage != 0)
+                if (_loadedKeys.ContainsKey(parentHandle))
                 {
-                    if (parentHandle == (uint)TPM_RESOURCE.SRK)
+                    /// if inData is either TPM_STORED_DATA12 or a key with authorization
+
+                    if ((inData.GetType() == typeof(TPM_STORED_DATA12) && ((TPM_STORED_DATA12)inData).Et != 0) ||
+					_loadedKeys[parentHandle].Key.AuthDataUsage != 0)
                     {
-                        authHandle = _tpmSession.CreateOSAPSrk();
+                        if (parentHandle == (uint)TPM_RESOURCE.SRK)
+                        {
+                            authHandle = _tpmSession.CreateOSAPSrk();
+                        }
+                        else
+                        {
+							// Create OSAP associated with the key indicated by the parentHandle parameter
+                            authHandle = _tpmSession.CreateOSAPKeyHandle(_loadedKeys[parentHandle].DataUsageAuth, parentHandle);
+                        }
+
+                        // Trailer1 authorises the parent key and trailer2 authorises the sealed data.
+                        // Each fill aborts with its status on failure.
+                        _status = _tpmSession.FillSessionTrailer1(request, null, authHandle, (byte)ContinueAuthSession.TPM_CONTINUESESSION_YES);
+
+                        if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
+                        {
+                            _logger.LogMessage("Failed to fill session trailer1 (for parentHandle)", Message.Severity.Warning);
+                            return null;
+                        }
+
+                        _status = _tpmSession.FillSessionTrailer2(request, encData, oiapHandle, (byte)ContinueAuthSession.TPM_CONTINUESESSION_NO);
+
+                        if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
+                        {
+                            _logger.LogMessage("Failed to fill session trailer2 (for inData)", Message.Severity.Warning);
+                            return null;
+                        }
                     }
                     else
                     {
-						// Create OSAP associated with the key indicated by the parentHandle parameter
-                        authHandle = _tpmSession.CreateOSAPKeyHandle(_loadedKeys[parentHandle].DataUsageAuth, parentHandle);
+                        // the key is specified to be "does not require authorization" so all data
+                        // in encData (inData) should have "ET = XOR EncAuth = 0"
+                        request.Tag = (UInt16)TPM_TAG.TPM_TAG_RQU_AUTH1_COMMAND;
+
+                        _status = _tpmSession.FillSessionTrailer1(request, encData, oiapHandle, (byte)ContinueAuthSession.TPM_CONTINUESESSION_YES);
+
+                        if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
+                        {
+                            _logger.LogMessage("Failed to fill session trailer1 (for inData)", Message.Severity.Warning);
+                            return null;
+                        }
                     }
 
-                    // Trailer1 authorises the parent key and trailer2 authorises the sealed data.
-                    // Each fill aborts with its status on failure.
-                    _status = _tpmSession.FillSessionTrailer1(request, null, authHandle, (byte)ContinueAuthSession.TPM_CONTINUESESSION_YES);
-
-                    if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
-                    {
-                        _logger.LogMessage("Failed to fill session trailer1 (for parentHandle)", Message.Severity.Warning);
-                        return null;
-                    }
-
-                    _status = _tpmSession.FillSessionTrailer2(request, encData, oiapHandle, (byte)ContinueAuthSession.TPM_CONTINUESESSION_NO);
-
-                    if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
-                    {
-                        _logger.LogMessage("Failed to fill session trailer2 (for inData)", Message.Severity.Warning);
-                        return null;
-                    }
                 }
                 else
                 {
-                    // the key is specified to be "does not require authorization" so all data
-                    // in encData (inData) should have "ET = XOR EncAuth = 0"
+                    // the key is not loaded, so all data in encData should have "ET = XOR EncAuth = 0"
                     request.Tag = (UInt16)TPM_TAG.TPM_TAG_RQU_AUTH1_COMMAND;
 
                     _status = _tpmSession.FillSessionTrailer1(request, encData, oiapHandle, (byte)ContinueAuthSession.TPM_CONTINUESESSION_YES);
@@ -349,130 +366,120 @@ namespace TpmUtils
                     }
                 }
 
-            }
-            else
-            {
-                // the key is not loaded, so all data in encData should have "ET = XOR EncAuth = 0"
-                request.Tag = (UInt16)TPM_TAG.TPM_TAG_RQU_AUTH1_COMMAND;
 
-                _status = _tpmSession.FillSessionTrailer1(request, encData, oiapHandle, (byte)ContinueAuthSession.TPM_CONTINUESESSION_YES);
+                TpmGeneral.SendTpmOrdinal(request, response);
 
-                if (_status != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
+                _status = response.ReturnCode;
+
+                if (response.ReturnCode != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
                 {
-                    _logger.LogMessage("Failed to fill session trailer1 (for inData)", Message.Severity.Warning);
                     return null;
                 }
-            }
 
+                bool verified = true;
 
-            TpmGeneral.SendTpmOrdinal(request, response);
-
-            _status = response.ReturnCode;
-
-            if (response.ReturnCode != (uint)TPM_RETURN_CODE.TPM_SUCCESS)
-            {
-                return null;
-            }
-
-            bool verified = true;
-
-            //verify hmac
-            if (request.Tag == (UInt16)TPM_TAG.TPM_TAG_RQU_AUTH1_COMMAND)
-            {
-                // only the inData authorization is verified if sent as TPM_TAG_RQU_AUTH1_COMMAND
-                var status = _tpmSession.VerifySessionTrailer1(response, encData, oiapHandle);
-
-                if (status == (uint)TPM_RETURN_CODE.TPM_AUTHFAIL)
+                //verify hmac
+                if (request.Tag == (UInt16)TPM_TAG.TPM_TAG_RQU_AUTH1_COMMAND)
                 {
-                    _logger.LogMessage("verification failed", Message.Severity.Warning);
-                    verified = false;
-                }
-            }
-            else
-            {
-                byte[] plainEncAuth = null;
+                    // only the inData authorization is verified if sent as TPM_TAG_RQU_AUTH1_COMMAND
+                    var status = _tpmSession.VerifySessionTrailer1(response, encData, oiapHandle);
 
-                // The secret is decrypted here but written back only after both HMACs are checked,
-                // because the response HMAC covers the encrypted bytes as returned.
-                if (inData.GetType() == typeof(TPM_STORED_DATA12) && ((TPM_STORED_DATA12)inData).Et != 0)
-                {
-                    plainEncAuth = DecryptData(response.Secret, authHandle, ((TPM_STORED_DATA12)inData).Et);
-                    // This marks the OSAP session inactive locally once its shared secret has been
-                    // used for decryption.
-                    _tpmSession.SessionStore[authHandle].Active = 0;        // this auth session has been finished so no longer active
-                }
-
-                _status = _tpmSession.VerifySessionTrailer1(response, _loadedKeys[parentHandle].DataUsageAuth, authHandle);
-
-                if (_status == (uint)TPM_RETURN_CODE.TPM_AUTHFAIL)
-                {
-                    _logger.LogMessage("verification failed", Message.Severity.Warning);
-                    verified = false;
-                }
-
-                _status = _tpmSession.VerifySessionTrailer2(response, encData, oiapHandle);
-
-                if (_status == (uint)TPM_RETURN_CODE.TPM_AUTHFAIL)
-                {
-                    _logger.LogMessage("verification failed", Message.Severity.Warning);
-                    verified = false;
-                }
-
-                // Only now is the returned secret replaced with the decrypted bytes.
-                if (inData.GetType() == typeof(TPM_STORED_DATA12) && ((TPM_STORED_DATA12)inData).Et != 0)
-                {
-                    response.Secret = plainEncAuth;
-                }
-
-                //close sessions
-                if (inData.GetType() == typeof(TPM_STORED_DATA12) && ((TPM_STORED_DATA12)inData).Et != 0)
-                {
-                    // close off the OSAP session before ever checking for trailer1 return code
-                    if (response.Trailer1.ContinueAuthSession != 0)
+                    if (status == (uint)TPM_RETURN_CODE.TPM_AUTHFAIL)
                     {
-                        _logger.LogMessage("ContinueAuthSession was not set to FALSE!", Message.Severity.Warning);
-                    }
-
-                    if (!_tpmSession.IsTpmSessionOpen(authHandle))
-                    {
-                        _logger.LogMessage("OSAP Session was terminated", Message.Severity.Informational);
-                    }
-                    else
-                    {
-                        _logger.LogMessage("OSAP Session is still open!", Message.Severity.Warning);
+                        _logger.LogMessage("verification failed", Message.Severity.Warning);
+                        verified = false;
                     }
                 }
                 else
                 {
-                    // no OSAP session specified by the user so ContinueAuthSession should be false
-                    if (response.Trailer1.ContinueAuthSession != (uint)ContinueAuthSession.TPM_CONTINUESESSION_YES)
+                    byte[] plainEncAuth = null;
+
+                    // The secret is decrypted here but written back only after both HMACs are checked,
+                    // because the response HMAC covers the encrypted bytes as returned.
+                    if (inData.GetType() == typeof(TPM_STORED_DATA12) && ((TPM_STORED_DATA12)inData).Et != 0)
                     {
-                        _logger.LogMessage("ContinueAuthSession was set to FALSE!", Message.Severity.Warning);
+                        plainEncAuth = DecryptData(response.Secret, authHandle, ((TPM_STORED_DATA12)inData).Et);
+                        // This marks the OSAP session inactive locally once its shared secret has been
+                        // used for decryption.
+                        _tpmSession.SessionStore[authHandle].Active = 0;        // this auth session has been finished so no longer active
                     }
 
-                    if (!_tpmSession.IsTpmSessionOpen(authHandle))
+                    _status = _tpmSession.VerifySessionTrailer1(response, _loadedKeys[parentHandle].DataUsageAuth, authHandle);
+
+                    if (_status == (uint)TPM_RETURN_CODE.TPM_AUTHFAIL)
                     {
-                        _logger.LogMessage("OSAP Session was terminated", Message.Severity.Warning);
+                        _logger.LogMessage("verification failed", Message.Severity.Warning);
+                        verified = false;
+                    }
+
+                    _status = _tpmSession.VerifySessionTrailer2(response, encData, oiapHandle);
+
+                    if (_status == (uint)TPM_RETURN_CODE.TPM_AUTHFAIL)
+                    {
+                        _logger.LogMessage("verification failed", Message.Severity.Warning);
+                        verified = false;
+                    }
+
+                    // Only now is the returned secret replaced with the decrypted bytes.
+                    if (inData.GetType() == typeof(TPM_STORED_DATA12) && ((TPM_STORED_DATA12)inData).Et != 0)
+                    {
+                        response.Secret = plainEncAuth;
+                    }
+
+                    //close sessions
+                    if (inData.GetType() == typeof(TPM_STORED_DATA12) && ((TPM_STORED_DATA12)inData).Et != 0)
+                    {
+                        // close off the OSAP session before ever checking for trailer1 return code
+                        if (response.Trailer1.ContinueAuthSession != 0)
+                        {
+                            _logger.LogMessage("ContinueAuthSession was not set to FALSE!", Message.Severity.Warning);
+                        }
+
+                        if (!_tpmSession.IsTpmSessionOpen(authHandle))
+                        {
+                            _logger.LogMessage("OSAP Session was terminated", Message.Severity.Informational);
+                        }
+                        else
+                        {
+                            _logger.LogMessage("OSAP Session is still open!", Message.Severity.Warning);
+                        }
                     }
                     else
                     {
-                        _logger.LogMessage("OSAP Session is still open!", Message.Severity.Informational);
+                        // no OSAP session specified by the user so ContinueAuthSession should be false
+                        if (response.Trailer1.ContinueAuthSession != (uint)ContinueAuthSession.TPM_CONTINUESESSION_YES)
+                        {
+                            _logger.LogMessage("ContinueAuthSession was set to FALSE!", Message.Severity.Warning);
+                        }
+
+                        if (!_tpmSession.IsTpmSessionOpen(authHandle))
+                        {
+                            _logger.LogMessage("OSAP Session was terminated", Message.Severity.Warning);
+                        }
+                        else
+                        {
+                            _logger.LogMessage("OSAP Session is still open!", Message.Severity.Informational);
+                        }
+
+                        _logger.LogMessage("Close the OSAP Session using TPM_FlushSpecific", Message.Severity.Informational);
+                        _tpmSession.FlushSession(authHandle);
                     }
-
-                    _logger.LogMessage("Close the OSAP Session using TPM_FlushSpecific", Message.Severity.Informational);
-                    _tpmSession.FlushSession(authHandle);
                 }
-            }
 
-            // A failed HMAC check overrides the TPM's success code with TPM_AUTHFAIL and discards
-            // the secret.
-            if (!verified)
+                // A failed HMAC check overrides the TPM's success code with TPM_AUTHFAIL and discards
+                // the secret.
+                if (!verified)
+                {
+                    _status = (uint)TPM_RETURN_CODE.TPM_AUTHFAIL;
+                    return null;
+                }
+
+                return response.Secret;
+            }
+            finally
             {
-                _status = (uint)TPM_RETURN_CODE.TPM_AUTHFAIL;
-                return null;
+                _tpmSession.FlushSession(oiapHandle);
             }
-
-            return response.Secret;
         }
 
 
