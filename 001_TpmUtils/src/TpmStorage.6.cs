@@ -389,7 +389,7 @@ namespace TpmUtils
                         if (_tpmConfig.ConfGeneral.ConfigRemote.IsRemote &&
                             _tpmConfig.ConfMigration.IpAddress != null &&
                             TpmPipe.Ip == _tpmConfig.ConfMigration.IpAddress)
-                            authHandle = _tpmSession.CreateOSAPKeyHandle(LoadedKeys[parentHandle].DataUsageAuth,
+                            authHandle = _tpmSession.CreateOSAPKeyHandle(_tpmConfig.ConfMigration.SrkAuthData,
                                 parentHandle, adipEncryptionScheme);
                         else
                             authHandle = _tpmSession.CreateOSAPKeyHandle(parentHandle, adipEncryptionScheme);
@@ -490,8 +490,6 @@ namespace TpmUtils
                     key.AlgorithmParms.SigScheme != (ushort)TPM_SS.TPM_SS_NONE
                    )
                     return (uint)TPM_RESULT.TPM_BAD_PARAMETER;
-
-                if (rsaParms.KeyLength != 2048) return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
             }
 
             if (key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_LEGACY)
@@ -528,6 +526,10 @@ namespace TpmUtils
                 key.AlgorithmParms.Parms.Length != key.AlgorithmParms.ParmSize)
                 return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
             Pack.ToObject(key.AlgorithmParms.Parms, rsaParms);
+            if ((key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_STORAGE ||
+                 key.KeyUsage == (ushort)TPM_KEY_USAGE.TPM_KEY_MIGRATE) &&
+                rsaParms.KeyLength != 2048)
+                return (uint)TPM_RESULT.TPM_BAD_KEY_PROPERTY;
 
             // Only two-prime keys with the default exponent (size zero) and lengths of 512, 1024
             // or 2048 bits pass.
