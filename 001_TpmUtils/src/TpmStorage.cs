@@ -120,7 +120,7 @@ namespace TpmUtils
 
             //setup PCR INFO
             ((TPM_KEY12)(createWrapKeyReq.KeyInfo)).PcrInfo =
-                    TpmReporting.GetPcrInfoLong(new TPM_PCR_SELECTION((int)pcrSelection, false), digest, (Byte)TPM_LOCALITY.ALL);
+                    TpmReporting.GetPcrInfoLong(new TPM_PCR_SELECTION((int)pcrSelection, false), digest, localitySelection);
             
 
             ((TPM_KEY12)createWrapKeyReq.KeyInfo).PcrInfoSize = Pack.Size(((TPM_KEY12)createWrapKeyReq.KeyInfo).PcrInfo);
