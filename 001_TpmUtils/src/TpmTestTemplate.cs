@@ -130,6 +130,7 @@ namespace TpmUtils
                 else
                 {
                     AddMessage("Failed to Init TPM ,returncode = " + Common.ReturnCodeOutput(_status), Message.Severity.Error);
+                    throw new Exception("Failed to Init TPM ,returncode = " + Common.ReturnCodeOutput(_status));
                 }
 
                 AddMessage("Maximun number of Session (Authorization and Transport) supported: " + _tpmCapability.MaxSess + Common.NEW_LINE +
