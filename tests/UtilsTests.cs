@@ -87,6 +87,10 @@ namespace Tests
             Assert.Equal(StatusCodes._PT_STATUS.PASS, Run("Clean", l => l.AddInfoMessage("ok")));
             Assert.True(File.Exists(Path.Combine(_dir, "logs", "Clean.xml")));
             Assert.Contains("TEST RESULTS: PASS", File.ReadAllText(Path.Combine(_dir, "logs", "Clean.txt")));
+
+            // A title with markup characters is written as text.
+            Run("R&D <1>", l => { });
+            Assert.Equal("R&D <1>", XDocument.Load(Path.Combine(_dir, "logs", "R&D <1>.xml")).Root.Element("TEST_DETAILS").Element("test_title").Value.Trim());
         }
 
         [Fact]

@@ -226,9 +226,9 @@ namespace Utils
             WriteFullTag(TEST_DETAILS);
             //write the tag of test title
             WriteFullTag(TEST_TITLE);
-            // The title is written without escaping, so '<' or '&' in it becomes raw markup in the
+            // The title is encoded, so '<' or '&' in it is written as an entity reference in the
             // XML.
-            WriteString(this.testTitle);
+            _writer.WriteEncodedText(this.testTitle);
             WriteEndTag(TEST_TITLE);
             
 
