@@ -1553,7 +1553,7 @@ namespace TpmUtils
                burstCountToCheck = MAX_BURST_COUNT - 1;
             }
 
-            //Bug#22136 - Want to exclude cases when TPM burst count is 0, however 1 or (FIFO - 1) < burstCount < FIFO is expected, to exclude flakiness test
+            // Want to exclude cases when TPM burst count is 0, however 1 or (FIFO - 1) < burstCount < FIFO is expected, to exclude flakiness test
             if (burstCountToCheck == 0)
             {
                 // An expected count of 0 is checked as 64. While the chip still reads 0, it is
