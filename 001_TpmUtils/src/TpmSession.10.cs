@@ -30,7 +30,7 @@ namespace TpmUtils
         {
             // Responses to ordinal 17 bypass decryption and are returned exactly as wrapped.
             // TransportWrappedCmd gives the same ordinal its own offset on the request side.
-            if (resp.Ordinal == 17u)
+            if (resp.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_DSAP)
                 return transResp.WrappedRsp;
 
             MemoryStream tempStream = new MemoryStream();
@@ -88,7 +88,7 @@ namespace TpmUtils
 
             TpmOrdinalsFactory factory = TpmOrdinalsFactory.GetInstance();
 
-            if (req.Ordinal == 17u)
+            if (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_DSAP)
             {
                 // Ordinal 17 keeps its parameters at offset 40, unlike every other ordinal handled
                 // here.

@@ -55,8 +55,8 @@ namespace TpmUtils
             // ordinals are always sent in clear, and MGF1 is chosen by AlgId with AES as the
             // fallback.
             if ((_transportStore[tranHandle].TransInternal.TransPublic.TransAttributes & 0x00000001) == 1
-                && req.Ordinal != 11u
-                && req.Ordinal != 10u)
+                && req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_OSAP
+                && req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_OIAP)
             {
                 byte[] buffWrappedCmd;
 
@@ -159,9 +159,9 @@ namespace TpmUtils
                 // The response is decrypted for the same ordinals as the request, plus one extra
                 // ordinal whose response is excluded from decryption.
                 if ((_transportStore[tranHandle].TransInternal.TransPublic.TransAttributes & 0x00000001) == 1
-                    && req.Ordinal != 11u
-                    && req.Ordinal != 17u
-                    && req.Ordinal != 10u)
+                    && req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_OSAP
+                    && req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_DSAP
+                    && req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_OIAP)
                 {
                     if (_transportStore[tranHandle].TransInternal.TransPublic.AlgId == (uint)TPM_ALGORITHM_ID._TPM_ALGORITHM_ID.TPM_ALG_MGF1)
                         TransportDecryptMGF1WrappedCmd(tranHandle, transResp, resp);
@@ -192,17 +192,17 @@ namespace TpmUtils
                 // returned continue flag has to be FALSE whatever was requested. For every other
                 // command it must echo the requested value.
                 if (resp.ReturnCode == (uint)TPM_RESULT.TPM_SUCCESS
-                    && ((req.Ordinal == 16u
-                       || req.Ordinal == 115u
-                       || req.Ordinal == 112u
-                       || req.Ordinal == 91u
-                       || (req.Ordinal == 110u
+                    && ((req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_ChangeAuthOwner
+                       || req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_SetTempDeactivated
+                       || req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_PhysicalDisable
+                       || req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_OwnerClear
+                       || (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_OwnerSetDisable
                            && ((TPM_OwnerSetDisableReq)req).DisableState == 1)
-                       || req.Ordinal == 93u
-                       || req.Ordinal == 128u
-                       || (req.Ordinal == 186u
+                       || req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_ForceClear
+                       || req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_RevokeTrust
+                       || (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_FlushSpecific
                           && ((TPM_FlushSpecificReq)req).Handle == tranHandle)
-                       || (req.Ordinal == 63u
+                       || (req.Ordinal == (uint)TPM_ORD.Ordinals.TPM_ORD_SetCapability
                        && ((TPM_SetCapabilityReq)req).CapArea == 0x00000001
                        && TpmGeneral.IsEqual(((TPM_SetCapabilityReq)req).SubCap, Pack.ToBuffer((uint)0x00000001))
                        && ((TPM_SetCapabilityReq)req).SetValue[0] == 0x01))))
@@ -251,10 +251,10 @@ namespace TpmUtils
                     {
                         if (_tpmConfig.ConfGeneral.Test
                             && transResp.Trailer1.ContinueAuthSession != 0
-                            && req.Ordinal != 162u
-                            && req.Ordinal != 163u
-                            && req.Ordinal != 161u
-                            && req.Ordinal != 160u)
+                            && req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_SHA1Complete
+                            && req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_SHA1CompleteExtend
+                            && req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_SHA1Update
+                            && req.Ordinal != (uint)TPM_ORD.Ordinals.TPM_ORD_SHA1Start)
                         {
                             // Get the TPM log from the transport handle and compare with the internal one
                             byte[] buff = GetTransportLog(tranHandle);
