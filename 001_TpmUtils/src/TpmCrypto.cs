@@ -570,16 +570,11 @@ namespace TpmUtils
             return resp.ReturnCode;
         }
 
-        /// <summary>TPM_StirRandom; data shorter than dataSize is replaced by dataSize random bytes.</summary>
+        /// <summary>TPM_StirRandom (dataSize below 256).</summary>
         public uint StirRandom(uint dataSize, byte[] data)
         {
             TPM_StirRandomReq req = new TPM_StirRandomReq();
             TPM_StirRandomResp resp = new TPM_StirRandomResp();
-            if (data == null || data.Length < dataSize)
-            {
-                data = new byte[dataSize];
-                Rng.NextBytes(data);
-            }
             req.DataSize = dataSize;
             req.InData = data;
             TpmGeneral.SendTpmOrdinal(req, resp);
