@@ -77,7 +77,7 @@ namespace TpmOrdinals
         public const uint TPM_CAP_DA_LOGIC = 0x19;
         public const uint TPM_CAP_VERSION_VAL = 0x1A;
 
-        /// <summary>Sub-caps of TPM_CAP_PROPERTY read by TpmSession.5.cs.</summary>
+        /// <summary>Sub-caps of TPM_CAP_PROPERTY read by TpmSession.ContextsAndFamilies.cs.</summary>
         public enum _TPM_CAP_PROPERTY : uint
         {
             TPM_CAP_PROP_AVAIL_SAVED_SESSIONS = 0x112,
