@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using TPMConfig;
 using TpmOrdinals;
 using TpmOrdinals.DataStructure;
@@ -71,6 +72,15 @@ namespace Tests
             Assert.DoesNotContain(osap, _session.ActiveSessionList);
             Assert.Equal(0x22u, _session.SendTpmOrdinalUsingOSAP(new TPM_OwnerReadInternalPubReq { KeyHandle = SRK }, new TPM_OwnerReadInternalPubResp(), osap));
             Assert.Empty(_log.Errors);
+            // With TPM_Terminate_Handle (deprecated mode), terminating all sessions ends when the TPM refuses a session it
+            // already ended: the refusal is logged and the session dropped.
+            uint ended = _session.CreateOIAP();
+            TpmGeneral.SendTpmOrdinal(new TPM_FlushSpecificReq { ResourceType = 2, Handle = ended }, new TPM_FlushSpecificResp());
+            TpmConfig.GetInstance().ConfGeneral.Deprecated = true;
+            try { Assert.True(Task.Run(() => Assert.Equal(0, _session.TerminateAllActiveSession())).Wait(60000)); }
+            finally { TpmConfig.GetInstance().ConfGeneral.Deprecated = false; }
+            Assert.Empty(_session.ActiveSessionList);
+            Assert.Single(_log.Errors);
         }
 
         [Fact]

@@ -148,6 +148,19 @@ namespace Tests
             migration.IpAddress = other;
             migration.OwnerAuthData = migration.SrkAuthData = secret;
             migration.LoadedKeys[SRK] = new KeyHandle(new TPM_KEY(), secret, secret);
+            // Here first: a parent loaded by the plain ordinal (outside the key list) with no usage secret converts a blob
+            // made for it, as the conversion then goes out as a plain command.
+            TPM_KEY12 noAuth = new TPM_KEY12(TPM_KEY_USAGE._TPM_KEY_USAGE.TPM_KEY_STORAGE) { AuthDataUsage = 0 };
+            Assert.Equal(0u, _storage.CreateWrapKey(noAuth));
+            TPM_LoadKey2Resp loaded = new TPM_LoadKey2Resp();
+            Assert.Equal(0u, TpmSession.GetInstance().SendTpmOrdinalUsingOIAP(new TPM_LoadKey2Req { ParentHandle = SRK, InKey = noAuth }, loaded, TpmConfig.GetInstance().ConfAdmin.SrkAuthData));
+            TPM_MIGRATIONKEYAUTH migAuth;
+            Assert.Equal(0u, _storage.AuthorizeMigrationKey((ushort)TPM_MIGRATE_SCHEME.TPM_MS_MIGRATE, new TPM_PUBKEY(noAuth.AlgorithmParms, noAuth.PubKey), out migAuth));
+            TPM_KEY12 moving = _storage.CreateBindKey12(SRK, 1024, Auth, Auth);
+            byte[] random, blob, converted;
+            Assert.Equal(0u, _storage.CreateMigrationBlob(SRK, (ushort)TPM_MIGRATE_SCHEME.TPM_MS_MIGRATE, migAuth, moving.EncData, _storage.LoadKey2UsingOIAP(moving, SRK), out random, out blob));
+            Assert.Equal(0u, _storage.ConvertMigrationBlob(loaded.InKeyHandle, blob, random, out converted));
+            Assert.NotNull(converted);
             TPM_OwnerReadInternalPubResp srk = new TPM_OwnerReadInternalPubResp();
             try
             {

@@ -122,8 +122,8 @@ namespace TpmUtils
             // The stored entity type is the one sent to the chip, including any encryption scheme
             // bits, and the delegator is kept as the decoded blob or row index rather than the raw
             // bytes.
-            _sessionStore.Add(resp.AuthHandle, new Session.SessionHandle((ushort)eSessionTypes.TPM_ST_DSAP, resp.NonceEven, resp.AuthHandle, 
-                mac, delAuth, cmd.EntityType, 0, delegator, keyHandle, _isOwnerDelegated));
+            _sessionStore[resp.AuthHandle] = new Session.SessionHandle((ushort)eSessionTypes.TPM_ST_DSAP, resp.NonceEven, resp.AuthHandle, 
+                mac, delAuth, cmd.EntityType, 0, delegator, keyHandle, _isOwnerDelegated);
 
             _activeDSAPSessionList.Add(resp.AuthHandle);
             _activeSessionList.Add(resp.AuthHandle);

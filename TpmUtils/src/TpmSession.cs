@@ -637,18 +637,23 @@ namespace TpmUtils
 		{
 			int ok=0;
 
-			// Each TerminateSession call is expected to take the handle out of _activeSessionList.
-			// When the configuration is not deprecated it goes through FlushSession instead, so
-			// that path must also remove the handle or this loop will spin.
+			// A terminated handle leaves _activeSessionList through TerminateSession; one the TPM
+			// refuses to terminate (a session it already evicted, say) is dropped here, so the
+			// loop always ends.
 			while(_activeSessionList.Count > 0)
 			{
 				// Handles are taken from the end so that removal does not shift the index being
 				// read.
-				_status = TerminateSession(_activeSessionList[_activeSessionList.Count - 1]);
+				uint handle = _activeSessionList[_activeSessionList.Count - 1];
+				_status = TerminateSession(handle);
 				
 				if(_status == 0x00)
 				{
 					ok++;
+				}
+				else
+				{
+					UpdateSessionStore(handle);
 				}
 			}
 			
@@ -720,10 +725,9 @@ namespace TpmUtils
 				
 				LatestOiapSessionHandle = response.AuthHandle;
 			
-				// Dictionary.Add throws if the chip hands back a handle that is still stored. That
-				// happens when an earlier session was closed outside UpdateSessionStore while not
-				// in test mode.
-				_sessionStore.Add(response.AuthHandle, new SessionHandle(TpmOrdinals.TPM_Const.TPM_PID_OIAP, response.NonceEven, response.AuthHandle, _isOwnerDelegated));
+				// Outside test mode a closed session stays stored as inactive; when the chip hands
+				// its handle out again, the new session takes the entry's place.
+				_sessionStore[response.AuthHandle] = new SessionHandle(TpmOrdinals.TPM_Const.TPM_PID_OIAP, response.NonceEven, response.AuthHandle, _isOwnerDelegated);
 				_activeOIAPSessionList.Add(response.AuthHandle);
 				_activeSessionList.Add(response.AuthHandle);
 
@@ -758,7 +762,7 @@ namespace TpmUtils
 				
 				LatestOiapSessionHandle = response.AuthHandle;
 			
-				_sessionStore.Add(response.AuthHandle, new SessionHandle(TpmOrdinals.TPM_Const.TPM_PID_OIAP, response.NonceEven, response.AuthHandle, _isOwnerDelegated));
+				_sessionStore[response.AuthHandle] = new SessionHandle(TpmOrdinals.TPM_Const.TPM_PID_OIAP, response.NonceEven, response.AuthHandle, _isOwnerDelegated);
 				_activeOIAPSessionList.Add(response.AuthHandle);
 				_activeSessionList.Add(response.AuthHandle);
 
@@ -884,7 +888,7 @@ namespace TpmUtils
 
 				LatestOsapSessionHandle = response.AuthHandle;
 			
-				_sessionStore.Add(response.AuthHandle, new SessionHandle(TpmOrdinals.TPM_Const.TPM_PID_OSAP, response.NonceEven, response.AuthHandle, hmacResult, entityAuthData, entityType, entityValue, _isOwnerDelegated));
+				_sessionStore[response.AuthHandle] = new SessionHandle(TpmOrdinals.TPM_Const.TPM_PID_OSAP, response.NonceEven, response.AuthHandle, hmacResult, entityAuthData, entityType, entityValue, _isOwnerDelegated);
 				_activeOSAPSessionList.Add(response.AuthHandle);
 				_activeSessionList.Add(response.AuthHandle);
 
@@ -946,7 +950,7 @@ namespace TpmUtils
 			
 				LatestOsapSessionHandle = response.AuthHandle;
 				
-				_sessionStore.Add(response.AuthHandle, new SessionHandle(TpmOrdinals.TPM_Const.TPM_PID_OSAP, response.NonceEven, response.AuthHandle, hmacResult /* Shared Secret */, entityAuthData, entityType, entityValue, _isOwnerDelegated));
+				_sessionStore[response.AuthHandle] = new SessionHandle(TpmOrdinals.TPM_Const.TPM_PID_OSAP, response.NonceEven, response.AuthHandle, hmacResult /* Shared Secret */, entityAuthData, entityType, entityValue, _isOwnerDelegated);
 				_activeOSAPSessionList.Add(response.AuthHandle);
 				_activeSessionList.Add(response.AuthHandle);
 

@@ -211,16 +211,15 @@ public uint ConvertMigrationBlob(uint parentHandle, uint inDataSize, byte[] inDa
     else
         req.RandomSize = 0;
 
-    // With an unknown parent key the request is sent with no session or auth data, and the chip's
-    // code is returned at once without copying outData.
+    // With an unknown parent key the request is sent as a plain no-auth command, and the chip's
+    // return code decides the outcome.
     if (!LoadedKeys.ContainsKey(parentHandle))
     {
         _logger.LogMessage("Key to be used to decrypt the key is not loaded!", Message.Severity.Informational);
+        req.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
         TpmGeneral.SendTpmOrdinal(req, rsp);
-        return rsp.ReturnCode;
     }
-
-    if (LoadedKeys[parentHandle].Key.AuthDataUsage == (TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
+    else if (LoadedKeys[parentHandle].Key.AuthDataUsage == (TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
     {
         req.Tag = (ushort)TPM_TAG.TPM_TAG_RQU_COMMAND;
         TpmGeneral.SendTpmOrdinal(req, rsp);
@@ -359,7 +358,7 @@ public uint CreateMigrationBlob( uint parentHandle,
         // skips this local check.
         if (LoadedKeys[parentHandle].Key.AuthDataUsage != (TPM_AUTH_DATA_USAGE.TPM_AUTH_NEVER))
         {
-            _tpmSession.VerifySessionTrailer1(rsp, LoadedKeys[parentHandle].DataUsageAuth, parentAuthHandle);
+            _tpmSession.VerifySessionTrailer1(rsp, parentHandle == TPM_KH_SRK ? _tpmConfig.ConfAdmin.SrkAuthData : LoadedKeys[parentHandle].DataUsageAuth, parentAuthHandle);
             _tpmSession.VerifySessionTrailer2(rsp, entityMigrationAuth, entityAuthHandle);
         }
         
